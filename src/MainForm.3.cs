@@ -1,0 +1,792 @@
+using System;
+using System.ComponentModel;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+#nullable disable
+
+namespace JallaLix
+{
+  public sealed partial class MainForm : Form
+  {
+    /// <summary>
+    /// Builds the whole main window in one pass. Controls are created before the handlers that use
+    /// them, so the order of the blocks below matters: for example _headerCommandPanel must be set
+    /// before the AI button is moved into it.
+    /// </summary>
+    private void BuildUi()
+    {
+      TableLayoutPanel _root = new TableLayoutPanel()
+      {
+        Dock = DockStyle.Fill,
+        RowCount = 4,
+        ColumnCount = 1,
+        Padding = new Padding(RestrictedWorkshopUnlockHours, 12, RestrictedWorkshopUnlockHours, 6)
+      };
+      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 76f));
+      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
+      _root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
+      this.Controls.Add((Control) _root);
+      TableLayoutPanel tableLayoutPanel1 = new TableLayoutPanel();
+      tableLayoutPanel1.Dock = DockStyle.Fill;
+      tableLayoutPanel1.RowCount = 1;
+      tableLayoutPanel1.ColumnCount = 3;
+      tableLayoutPanel1.BackColor = this.BackColor;
+      TableLayoutPanel table = tableLayoutPanel1;
+      table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
+      table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
+      _root.Controls.Add((Control) table, 0, 0);
+      MainForm mainForm1 = this;
+      Label label1 = new Label();
+      label1.Text = AppTitle;
+      label1.AutoSize = false;
+      label1.Font = new Font("Segoe UI", 17f, FontStyle.Bold);
+      label1.Dock = DockStyle.Fill;
+      label1.TextAlign = ContentAlignment.MiddleLeft;
+      label1.Padding = new Padding(8, 4, 0, 0);
+      mainForm1._titleLabel = label1;
+      table.Controls.Add((Control) this._titleLabel, 0, 0);
+      table.Controls.Add((Control) new Panel()
+      {
+        Dock = DockStyle.Fill
+      }, 1, 0);
+      Panel langPanel = new Panel()
+      {
+        Dock = DockStyle.Fill,
+        Padding = new Padding(0),
+        Margin = new Padding(0)
+      };
+      // The Faults button starts hidden. Its VisibleChanged handler below lays out the header
+      // again, so the language list moves when the button is shown.
+      this._simulationFaultsButton = this.MakeActionButton("Faults", 58);
+      this._simulationFaultsButton.Width = 58;
+      this._simulationFaultsButton.Height = 22;
+      this._simulationFaultsButton.MinimumSize = new Size(58, 22);
+      // Minimum and maximum are both fixed at 58x22 so the header layout cannot stretch the
+      // button.
+      this._simulationFaultsButton.MaximumSize = new Size(58, 22);
+      this._simulationFaultsButton.Padding = new Padding(0);
+      this._simulationFaultsButton.Margin = new Padding(0);
+      this._simulationFaultsButton.FlatAppearance.BorderSize = 1;
+      this._simulationFaultsButton.Visible = false;
+      this._simulationFaultsButton.Click += (EventHandler) ((s, e) => this.OpenSimulationFaultSelector());
+      MainForm mainForm2 = this;
+      ComboBox comboBox = new ComboBox();
+      comboBox.Width = 136;
+      comboBox.Height = 22;
+      comboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+      comboBox.Margin = new Padding(0);
+      mainForm2._languageCombo = comboBox;
+      this._languageCombo.MinimumSize = new Size(136, 22);
+      this._languageCombo.MaximumSize = new Size(136, 22);
+      this._languageCombo.Items.Add((object) "Dansk");
+      this._languageCombo.Items.Add((object) "English");
+      this._languageCombo.Items.Add((object) "Italiano");
+      this._languageCombo.Items.Add((object) "Français");
+      this._languageCombo.Items.Add((object) "Español");
+      this._languageCombo.Items.Add((object) "Deutsch");
+      this._languageCombo.Items.Add((object) "日本語");
+      // Index 1 is English, so the list shows English before any saved setting is applied. Setting
+      // the index here, before the handler is attached, keeps this first choice from running a
+      // language change.
+      this._languageCombo.SelectedIndex = 1;
+      // On a language change both name caches are cleared before ApplyLanguage runs. Otherwise
+      // mapped rows would keep names from the old language. Settings are saved last, after the new
+      // text has been applied.
+      this._languageCombo.SelectedIndexChanged += (EventHandler) ((s, e) => this.RunUiProgress("Changing language", (Action) (() =>
+      {
+        this._ecuDisplayNameCache.Clear();
+        this._functionLanguageCache.Clear();
+        this.ApplyLanguage();
+        this.RefreshMappedTextRows();
+        this.SaveSettings();
+      })));
+      this._headerCommandPanel = langPanel;
+      langPanel.Controls.Add((Control) this._simulationFaultsButton);
+      langPanel.Controls.Add((Control) this._languageCombo);
+      // The header has no docking of its own, so it is laid out again on the panel's Layout event,
+      // when the button is shown or hidden, and when the list changes size.
+      langPanel.Layout += (LayoutEventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
+      this._simulationFaultsButton.VisibleChanged += (EventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
+      this._languageCombo.SizeChanged += (EventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
+      table.Controls.Add((Control) langPanel, 2, 0);
+      TableLayoutPanel tableLayoutPanel2 = new TableLayoutPanel();
+      tableLayoutPanel2.Dock = DockStyle.Fill;
+      tableLayoutPanel2.RowCount = 1;
+      tableLayoutPanel2.ColumnCount = 5;
+      tableLayoutPanel2.Padding = new Padding(0, 0, 0, 8);
+      TableLayoutPanel tableLayoutPanel2_1 = tableLayoutPanel2;
+      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
+      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
+      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 390f));
+      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260f));
+      _root.Controls.Add((Control) tableLayoutPanel2_1, 0, 1);
+      MainForm mainForm3 = this;
+      Panel panel1 = new Panel();
+      panel1.Dock = DockStyle.Fill;
+      panel1.Margin = new Padding(0, 0, 12, 0);
+      panel1.Padding = new Padding(12, 10, 8, 10);
+      panel1.BackColor = Color.Transparent;
+      mainForm3._headerLogoHost = panel1;
+      MainForm mainForm4 = this;
+      PictureBox pictureBox = new PictureBox();
+      pictureBox.Dock = DockStyle.Fill;
+      pictureBox.SizeMode = PictureBoxSizeMode.Zoom;
+      pictureBox.BackColor = Color.Transparent;
+      mainForm4._headerLogo = pictureBox;
+      // The brand image is applied before the logo box is added to its host panel.
+      this.UpdateBrandVisuals();
+      this._headerLogoHost.Controls.Add((Control) this._headerLogo);
+      MainForm mainForm5 = this;
+      GroupBox groupBox1 = new GroupBox();
+      groupBox1.Text = "Interface";
+      groupBox1.Dock = DockStyle.Fill;
+      groupBox1.Margin = new Padding(0, 0, 12, 0);
+      mainForm5._j2534Panel = groupBox1;
+      MainForm mainForm6 = this;
+      GroupBox groupBox2 = new GroupBox();
+      groupBox2.Text = "Model";
+      groupBox2.Dock = DockStyle.Fill;
+      groupBox2.Margin = new Padding(0, 0, 12, 0);
+      mainForm6._modelPanel = groupBox2;
+      MainForm mainForm7 = this;
+      GroupBox groupBox3 = new GroupBox();
+      groupBox3.Text = "ECU";
+      groupBox3.Dock = DockStyle.Fill;
+      groupBox3.Margin = new Padding(0, 0, 12, 0);
+      mainForm7._ecuPanel = groupBox3;
+      MainForm mainForm8 = this;
+      GroupBox groupBox4 = new GroupBox();
+      groupBox4.Text = "Connection";
+      groupBox4.Dock = DockStyle.Fill;
+      groupBox4.Margin = new Padding(0);
+      mainForm8._connectionPanel = groupBox4;
+      tableLayoutPanel2_1.Controls.Add((Control) this._headerLogoHost, 0, 0);
+      tableLayoutPanel2_1.Controls.Add((Control) this._j2534Panel, 1, 0);
+      tableLayoutPanel2_1.Controls.Add((Control) this._modelPanel, 2, 0);
+      tableLayoutPanel2_1.Controls.Add((Control) this._ecuPanel, 3, 0);
+      tableLayoutPanel2_1.Controls.Add((Control) this._connectionPanel, 4, 0);
+      // The four panels are filled only after they are placed in the table.
+      this.BuildJ2534Panel();
+      this.BuildModelPanel();
+      this.BuildEcuPanel();
+      this.BuildConnectionPanel();
+      TableLayoutPanel tableLayoutPanel3 = new TableLayoutPanel();
+      tableLayoutPanel3.Dock = DockStyle.Fill;
+      tableLayoutPanel3.RowCount = 2;
+      tableLayoutPanel3.ColumnCount = 1;
+      tableLayoutPanel3.Padding = new Padding(0);
+      TableLayoutPanel tableLayoutPanel3_1 = tableLayoutPanel3;
+      tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 61f));
+      tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 39f));
+      _root.Controls.Add((Control) tableLayoutPanel3_1, 0, 2);
+      MainForm mainForm9 = this;
+      GroupBox groupBox5 = new GroupBox();
+      groupBox5.Text = "Main Diagnostics";
+      groupBox5.Dock = DockStyle.Fill;
+      groupBox5.Padding = new Padding(8);
+      groupBox5.Margin = new Padding(2, 0, 2, 6);
+      mainForm9._sessionPanel = groupBox5;
+      tableLayoutPanel3_1.Controls.Add((Control) this._sessionPanel, 0, 0);
+      TableLayoutPanel tableLayoutPanel4 = new TableLayoutPanel();
+      tableLayoutPanel4.Dock = DockStyle.Fill;
+      tableLayoutPanel4.RowCount = 3;
+      tableLayoutPanel4.ColumnCount = 1;
+      tableLayoutPanel4.Padding = new Padding(6);
+      TableLayoutPanel tableLayoutPanel4_1 = tableLayoutPanel4;
+      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 44f));
+      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
+      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      this._sessionPanel.Controls.Add((Control) tableLayoutPanel4_1);
+      // These view buttons and the cycles button are set to null on purpose. Code elsewhere must
+      // check for null before it uses them.
+      this._viewFaultsButton = (Button) null;
+      this._viewParamsButton = (Button) null;
+      this._faultResultsGrid = this.MakeGrid(new string[4]
+      {
+        "Type",
+        "Code",
+        "Description",
+        "Fault Finding"
+      });
+      this.ConfigureFaultResultsGridColumns();
+      this._faultResultsGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        // The OBD2 rescan handling comes first. When it claims the click, fault help is never
+        // captured for that row.
+        if (this.HandleAllObd2FaultGridRescanClick(e.RowIndex, e.ColumnIndex))
+          return;
+        // Column 3 is "Fault Finding". A row whose text there is "Rescan" or "Re-scan", in any
+        // case, runs a new fault read instead of opening help. The bounds check keeps header
+        // clicks (RowIndex -1) and stale indexes from reaching Rows[].
+        if (e.ColumnIndex == 3 && e.RowIndex >= 0 && e.RowIndex < this._faultResultsGrid.Rows.Count)
+        {
+          // A null cell value is read as empty text, so it never matches the rescan words.
+          string lower = (this._faultResultsGrid.Rows[e.RowIndex].Cells[3].Value ?? (object) string.Empty).ToString().Trim();
+          if (string.Equals(lower, "Rescan", StringComparison.OrdinalIgnoreCase) || string.Equals(lower, "Re-scan", StringComparison.OrdinalIgnoreCase))
+          {
+            this.RunMainDiagnosticButtonAction("Rescan Fault Codes", (Action) (() =>
+            {
+              this.ShowMiddleView("faults");
+              this.ReadFaultResults();
+            }));
+            return;
+          }
+        }
+        // Any other click on a row records its fault for help. Only a click in column 3 then opens
+        // the help window.
+        this.CaptureFaultHelpFromRow(e.RowIndex);
+        if (e.ColumnIndex != 3)
+          return;
+        this.OpenSelectedFaultHelp();
+      });
+      // A double-click opens help from any column, but the OBD2 rescan check still comes first.
+      this._faultResultsGrid.CellDoubleClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        if (this.HandleAllObd2FaultGridRescanClick(e.RowIndex, e.ColumnIndex))
+          return;
+        this.CaptureFaultHelpFromRow(e.RowIndex);
+        this.OpenSelectedFaultHelp();
+      });
+      MainForm mainForm10 = this;
+      Label label2 = new Label();
+      label2.Text = "Not read";
+      label2.Dock = DockStyle.Fill;
+      label2.TextAlign = ContentAlignment.MiddleLeft;
+      label2.ForeColor = Color.DimGray;
+      label2.Padding = new Padding(2, 0, 0, 0);
+      mainForm10._faultStatusLabel = label2;
+      TableLayoutPanel tableLayoutPanel5 = new TableLayoutPanel();
+      tableLayoutPanel5.Dock = DockStyle.Fill;
+      tableLayoutPanel5.RowCount = 1;
+      tableLayoutPanel5.ColumnCount = 3;
+      tableLayoutPanel5.Padding = new Padding(0, 4, 0, 4);
+      tableLayoutPanel5.Margin = new Padding(0);
+      TableLayoutPanel tableLayoutPanel5_1 = tableLayoutPanel5;
+      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+      tableLayoutPanel5_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      FlowLayoutPanel flowLayoutPanel1 = new FlowLayoutPanel();
+      flowLayoutPanel1.AutoSize = true;
+      flowLayoutPanel1.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+      flowLayoutPanel1.Dock = DockStyle.None;
+      flowLayoutPanel1.Anchor = AnchorStyles.None;
+      flowLayoutPanel1.FlowDirection = FlowDirection.LeftToRight;
+      flowLayoutPanel1.WrapContents = false;
+      flowLayoutPanel1.Padding = new Padding(0);
+      flowLayoutPanel1.Margin = new Padding(0);
+      FlowLayoutPanel flowLayoutPanel = flowLayoutPanel1;
+      this._liveButton = this.MakeActionButton("▶  Start Live Data", 150);
+      this._readParamsButton = this.MakeActionButton("Read Parameters", 145);
+      this._readFaultsButton = this.MakeActionButton("Read Faults", 120);
+      this._clearFaultsButton = this.MakeActionButton("Clear Results", 130);
+      this._printButton = this.MakeActionButton("Print", 115);
+      this._saveReportButton = this.MakeActionButton("Save Report", 130);
+      this._aiControlButton = this.MakeActionButton("AI", 72);
+      this._openHelpButton = this.MakeActionButton("Fault Finding", 135);
+      this._viewActuatorsButton = this.MakeActionButton("Actions", 130);
+      this._viewCyclesButton = (Button) null;
+      this._viewProgrammingButton = this.MakeActionButton("Coding", 120);
+      this._viewProcedureButton = this.MakeActionButton("Procedure", 125);
+      // Margins are set for every button in the bar, including AI, before AI is moved to the
+      // header below. The header block then sets AI's margin back to zero.
+      this.ApplyCenteredButtonBarMargins(new Button[] { this._liveButton, this._readParamsButton, this._readFaultsButton, this._openHelpButton, this._clearFaultsButton, this._viewActuatorsButton, this._viewProgrammingButton, this._viewProcedureButton, this._printButton, this._saveReportButton, this._aiControlButton });
+      flowLayoutPanel.Controls.Add((Control) this._liveButton);
+      flowLayoutPanel.Controls.Add((Control) this._readParamsButton);
+      flowLayoutPanel.Controls.Add((Control) this._readFaultsButton);
+      flowLayoutPanel.Controls.Add((Control) this._openHelpButton);
+      flowLayoutPanel.Controls.Add((Control) this._clearFaultsButton);
+      flowLayoutPanel.Controls.Add((Control) this._viewActuatorsButton);
+      flowLayoutPanel.Controls.Add((Control) this._viewProgrammingButton);
+      flowLayoutPanel.Controls.Add((Control) this._viewProcedureButton);
+      flowLayoutPanel.Controls.Add((Control) this._printButton);
+      flowLayoutPanel.Controls.Add((Control) this._saveReportButton);
+      // The AI button is placed in the header beside the language list, not in the action bar, and
+      // is sized to match the 58x22 Faults button. Without a header panel it is left out of every
+      // container.
+      if (this._aiControlButton != null && this._headerCommandPanel != null)
+      {
+        this._aiControlButton.Width = 58;
+        this._aiControlButton.Height = 22;
+        this._aiControlButton.MinimumSize = new Size(58, 22);
+        this._aiControlButton.MaximumSize = new Size(58, 22);
+        this._aiControlButton.Margin = new Padding(0);
+        this._aiControlButton.Padding = new Padding(0);
+        this._aiControlButton.FlatAppearance.BorderSize = 1;
+        this._headerCommandPanel.Controls.Add((Control) this._aiControlButton);
+        // The header is laid out again at once, so the new button gets a position before the first
+        // Layout event fires.
+        this.LayoutHeaderLanguageControls(this._headerCommandPanel);
+      }
+      this._liveButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Start Live Data", (Action) (() => this.StartLive())));
+      this._readParamsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Read Parameters", (Action) (() => this.ReadParameterSnapshot(true))));
+      this._clearFaultsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Clear Results", (Action) (() => this.HandleClearResultsClick())));
+      this._readFaultsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Read Faults", (Action) (() =>
+      {
+        this.ShowMiddleView("faults");
+        this.ReadFaultResults();
+      })));
+      this._openHelpButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Fault Finding", (Action) (() =>
+      {
+        if (!this.EnsureCatalogueConnectedForMainDiagnostics("Fault Finding"))
+          return;
+        this._selectedFaultHelp = null;
+        this.OpenFaultFindingCatalogForCurrentSelection();
+      })));
+      this._viewActuatorsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Actions", (Action) (() =>
+      {
+        if (!this.EnsureCatalogueConnectedForMainDiagnostics("Actions"))
+          return;
+        this.LoadActuatorRowsFromDefinition();
+        this.LoadCycleRowsFromDefinition();
+        this.ShowMiddleView("actuators");
+        this.SetStatus("Actions shown. Actuators and Cycles are available side by side.");
+        this.AppendLog("Actions page opened: Actuators and Cycles shown side by side.");
+        this.ShowActuatorSafetyMessage(false);
+      })));
+      this._viewProgrammingButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Coding", (Action) (() =>
+      {
+        if (!this.EnsureCatalogueConnectedForMainDiagnostics("Coding"))
+          return;
+        this.LoadProgrammingCodingRowsFromDefinition();
+        this.ShowMiddleView("programming");
+        this.SetStatus("Coding shown. PRO license required. Click a guided procedure to continue.");
+        this.AppendLog("Coding page opened.");
+      })));
+      this._viewProcedureButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Procedure", (Action) (() =>
+      {
+        if (!this.EnsureCatalogueConnectedForMainDiagnostics("Procedure"))
+          return;
+        this.LoadGuidedProcedureRowsFromDefinition();
+        this.ShowMiddleView("procedures");
+        this.SetStatus("Procedure page shown. Guided procedures are ECU-based and ready.");
+        this.AppendLog("Procedure page opened: ECU-based guided procedures loaded.");
+      })));
+      this._printButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Print", (Action) (() => this.PrintCurrentReport())));
+      this._saveReportButton.Click += (EventHandler) ((s, e) => this.OpenSaveReportChoiceFromButton("Save Report"));
+      if (this._aiControlButton != null)
+        this._aiControlButton.Click += (EventHandler) ((s, e) => this.OpenAiControlPanel());
+      tableLayoutPanel5.Controls.Add((Control) flowLayoutPanel, 1, 0);
+      tableLayoutPanel4_1.Controls.Add((Control) tableLayoutPanel5, 0, 0);
+      tableLayoutPanel4_1.Controls.Add((Control) this._faultStatusLabel, 0, 1);
+      this._paramGrid = this.MakeGrid(new string[8]
+      {
+        "Name",
+        "Value",
+        "Unit",
+        "Min",
+        "Max",
+        "Address",
+        "View",
+        "Select"
+      });
+      this._actuatorGrid = this.MakeGrid(new string[4]
+      {
+        "Actuator",
+        "Description",
+        "License",
+        "Run"
+      });
+      this._cycleGrid = this.MakeGrid(new string[4]
+      {
+        "Cycle",
+        "Description",
+        "License",
+        "Run"
+      });
+      // Only some of these headers go through TranslateUiRuntimeText at build time. "License" is
+      // passed as it is.
+      this._programmingGrid = this.MakeGrid(new string[4]
+      {
+        this.TranslateUiRuntimeText("Function"),
+        this.TranslateUiRuntimeText("Type"),
+        "License",
+        this.TranslateUiRuntimeText("Guided Procedure")
+      });
+      this._procedureGrid = this.MakeGrid(new string[2]
+      {
+        this.TranslateUiRuntimeText("Procedure"),
+        this.TranslateUiRuntimeText("Type")
+      });
+      this.MakeRunColumnButtonLike(this._actuatorGrid);
+      this.MakeRunColumnButtonLike(this._cycleGrid);
+      this.MakeFunctionColumnButtonLike(this._programmingGrid);
+      this.MakeFunctionColumnButtonLike(this._procedureGrid);
+      try
+      {
+        DataGridViewCheckBoxColumn viewCheckBoxColumn = new DataGridViewCheckBoxColumn();
+        viewCheckBoxColumn.HeaderText = "Select";
+        viewCheckBoxColumn.Name = "Select";
+        viewCheckBoxColumn.Width = 58;
+        viewCheckBoxColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+        viewCheckBoxColumn.TrueValue = (object) true;
+        viewCheckBoxColumn.FalseValue = (object) false;
+        viewCheckBoxColumn.ThreeState = false;
+        // The Select column made by MakeGrid is swapped for a checkbox column at the same index 7,
+        // so code that finds it by index or by the name "Select" keeps working. If the swap
+        // throws, the catch keeps the column MakeGrid made and the UI still builds.
+        this._paramGrid.Columns.RemoveAt(7);
+        this._paramGrid.Columns.Insert(7, (DataGridViewColumn) viewCheckBoxColumn);
+        // Display order is set apart from the column index. Select is shown first on screen but
+        // stays at index 7 in the data, so every Columns[n] lookup below still matches the header
+        // array.
+        this._paramGrid.Columns[7].DisplayIndex = 0;
+      }
+      catch
+      {
+      }
+      // "View" is turned into a button-like column at index 6 after Select has been replaced, so
+      // the two changes do not clash.
+      this.MakeNamedColumnButtonLike(this._paramGrid, "View", 6);
+      this.AttachAiToFunctionGrid(this._faultResultsGrid, "Fault Results");
+      this.AttachAiToFunctionGrid(this._paramGrid, "Parameters");
+      this.AttachAiToFunctionGrid(this._actuatorGrid, "Actions / Actuators");
+      this.AttachAiToFunctionGrid(this._cycleGrid, "Actions / Cycles");
+      this.AttachAiToFunctionGrid(this._programmingGrid, "Coding");
+      this.AttachAiToFunctionGrid(this._procedureGrid, "Procedure");
+      // Columns with a fixed width have AutoSizeMode set to None. Without this the grid's own
+      // sizing would undo the widths.
+      this._actuatorGrid.Columns[2].Width = 230;
+      this._actuatorGrid.Columns[2].MinimumWidth = 140;
+      this._actuatorGrid.Columns[2].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._actuatorGrid.Columns[3].Width = 72;
+      this._actuatorGrid.Columns[3].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._cycleGrid.Columns[2].Width = 230;
+      this._cycleGrid.Columns[2].MinimumWidth = 140;
+      this._cycleGrid.Columns[2].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._cycleGrid.Columns[3].Width = 72;
+      this._cycleGrid.Columns[3].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._programmingGrid.Columns[1].Width = 230;
+      this._programmingGrid.Columns[1].MinimumWidth = 170;
+      this._programmingGrid.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._programmingGrid.Columns[2].Width = 135;
+      this._programmingGrid.Columns[2].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._procedureGrid.Columns[1].Width = 245;
+      this._procedureGrid.Columns[1].MinimumWidth = 180;
+      this._procedureGrid.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._paramGrid.Columns[3].Width = 90;
+      this._paramGrid.Columns[3].MinimumWidth = 55;
+      this._paramGrid.Columns[3].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._paramGrid.Columns[4].Width = 90;
+      this._paramGrid.Columns[4].MinimumWidth = 55;
+      this._paramGrid.Columns[4].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._paramGrid.Columns[6].Width = 120;
+      this._paramGrid.Columns[6].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._paramGrid.Columns[7].Width = 58;
+      this._paramGrid.Columns[7].AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+      this._paramGrid.RowHeadersVisible = false;
+      this._paramGrid.SelectionMode = DataGridViewSelectionMode.CellSelect;
+      this._paramGrid.ReadOnly = false;
+      // Every parameter column is read-only even though the grid is not. The grid has to stay
+      // editable so checkbox clicks are taken, but values typed by the user never reach a cell.
+      foreach (DataGridViewColumn readOnly in this._paramGrid.Columns)
+        readOnly.ReadOnly = true;
+      // Select is also kept read-only, so clicking it does not toggle it through editing.
+      // ToggleParameterSelectForGraph in the CellClick handler changes it instead, and that gives
+      // one path for the graph selection.
+      this._paramGrid.Columns[7].ReadOnly = true;
+      this._paramGrid.Columns[6].Visible = true;
+      this._paramGrid.Columns[7].Visible = true;
+      // The display order is applied as a set, from Select at 0 to View at 7. One failed
+      // assignment stops the rest, and the catch then leaves the order partly applied instead of
+      // failing the build.
+      try
+      {
+        this._paramGrid.Columns[7].DisplayIndex = 0;
+        this._paramGrid.Columns[0].DisplayIndex = 1;
+        this._paramGrid.Columns[1].DisplayIndex = 2;
+        this._paramGrid.Columns[2].DisplayIndex = 3;
+        this._paramGrid.Columns[3].DisplayIndex = 4;
+        this._paramGrid.Columns[4].DisplayIndex = 5;
+        this._paramGrid.Columns[5].DisplayIndex = 6;
+        this._paramGrid.Columns[5].MinimumWidth = 80;
+        this._paramGrid.Columns[6].DisplayIndex = 7;
+        // The Name column fills the remaining width, with at least 260 px.
+        this._paramGrid.Columns[0].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
+        this._paramGrid.Columns[0].MinimumWidth = 260;
+      }
+      catch
+      {
+      }
+      // New rows get their graph cell here, whichever code added them. The loop is limited by both
+      // e.RowCount and Rows.Count, so a range that has already shrunk by the time the event runs
+      // is skipped. For example, RowIndex 5 with RowCount 3 handles rows 5 to 7 only while they
+      // exist.
+      this._paramGrid.RowsAdded += (DataGridViewRowsAddedEventHandler) ((sender, e) =>
+      {
+        try
+        {
+          for (int index = e.RowIndex; index < e.RowIndex + e.RowCount && index < this._paramGrid.Rows.Count; ++index)
+            this.ApplyParameterGraphCell(this._paramGrid.Rows[index]);
+        }
+        catch
+        {
+        }
+      });
+      this._actuatorGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        // Only the last column ("Run") starts an actuator. The check uses Columns.Count - 1 rather
+        // than 3, so it still holds if columns are added later.
+        if (e.RowIndex < 0 || e.ColumnIndex != this._actuatorGrid.Columns.Count - 1)
+          return;
+        this.RunActuatorRowClick(e.RowIndex);
+      });
+      this._cycleGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        // Same rule as the actuator grid: only the last column starts a cycle.
+        if (e.RowIndex < 0 || e.ColumnIndex != this._cycleGrid.Columns.Count - 1)
+          return;
+        this.RunCycleRowClick(e.RowIndex);
+      });
+      this._programmingGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        // RowIndex is -1 for header clicks. Any real row in the coding grid, whichever column is
+        // clicked, starts the row action.
+        if (e.RowIndex < 0)
+          return;
+        this.RunProgrammingRowClick(e.RowIndex);
+      });
+      this._paramGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        if (e.RowIndex < 0)
+          return;
+        // The Select and View columns are looked up by name, with 7 and 6 used when the name is
+        // not found, so the handler follows the columns even if they are rebuilt.
+        int num1 = this.ParamColumnIndex("Select", 7);
+        int num2 = this.ParamColumnIndex("View", 6);
+        if (e.ColumnIndex == num1)
+        {
+          this.ToggleParameterSelectForGraph(e.RowIndex);
+        }
+        else
+        {
+          // View only opens a live view when the row's action cell is active. Clicks on inactive
+          // rows, and on any other column, do nothing.
+          if (e.ColumnIndex != num2 || !this.IsParameterActionCellActive(e.RowIndex))
+            return;
+          this.OpenLiveParameterViewForRow(e.RowIndex);
+        }
+      });
+      this._paramGrid.CellDoubleClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        if (e.RowIndex < 0 || e.ColumnIndex != this.ParamColumnIndex("View", 6) || !this.IsParameterActionCellActive(e.RowIndex))
+          return;
+        this.OpenLiveParameterViewForRow(e.RowIndex);
+      });
+      // EditOnEnter lets a single click reach the checkbox instead of needing a click to select
+      // the cell first.
+      this._paramGrid.EditMode = DataGridViewEditMode.EditOnEnter;
+      // A checkbox change stays "dirty" until the cell loses focus. Committing at once makes the
+      // new value visible straight away, and exceptions from the commit are ignored.
+      this._paramGrid.CurrentCellDirtyStateChanged += (EventHandler) ((sender, e) =>
+      {
+        try
+        {
+          if (this._paramGrid == null || !this._paramGrid.IsCurrentCellDirty)
+            return;
+          this._paramGrid.CommitEdit(DataGridViewDataErrorContexts.Commit);
+        }
+        catch
+        {
+        }
+      });
+      this._procedureGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      {
+        if (e.RowIndex < 0)
+          return;
+        this.SelectGuidedProcedureRow(e.RowIndex);
+      });
+      this._workshopPanel = this.BuildActuatorsCyclesMainDiagnosticsPanel();
+      this._procedurePanel = this.BuildProcedureMainDiagnosticsPanel();
+      MainForm mainForm11 = this;
+      Panel panel2 = new Panel();
+      panel2.Dock = DockStyle.Fill;
+      mainForm11._middleContentPanel = panel2;
+      this._middleContentPanel.Controls.Add((Control) this._faultResultsGrid);
+      this._middleContentPanel.Controls.Add((Control) this._paramGrid);
+      this._middleContentPanel.Controls.Add((Control) this._workshopPanel);
+      this._middleContentPanel.Controls.Add((Control) this._programmingGrid);
+      this._middleContentPanel.Controls.Add((Control) this._procedurePanel);
+      tableLayoutPanel4_1.Controls.Add((Control) this._middleContentPanel, 0, 2);
+      // All five views share one panel. ShowMiddleView picks which one is shown, and faults is
+      // shown first with a placeholder.
+      this.ClearFaultResultsPlaceholder();
+      this.ShowMiddleView("faults");
+      MainForm mainForm12 = this;
+      TabControl tabControl = new TabControl();
+      tabControl.Dock = DockStyle.Fill;
+      tabControl.Margin = new Padding(2, 0, 2, 0);
+      mainForm12._tabs = tabControl;
+      tableLayoutPanel3_1.Controls.Add((Control) this._tabs, 0, 1);
+      this._infoGrid = this.MakeGrid(new string[2]
+      {
+        "Field",
+        "Value"
+      });
+      MainForm mainForm13 = this;
+      TextBox textBox = new TextBox();
+      textBox.Dock = DockStyle.Fill;
+      textBox.Multiline = true;
+      textBox.ScrollBars = ScrollBars.Vertical;
+      textBox.WordWrap = false;
+      textBox.Font = new Font("Consolas", 9f);
+      mainForm13._rawLog = textBox;
+      TableLayoutPanel tableLayoutPanel6 = new TableLayoutPanel();
+      tableLayoutPanel6.Dock = DockStyle.Fill;
+      tableLayoutPanel6.RowCount = 2;
+      tableLayoutPanel6.ColumnCount = 1;
+      tableLayoutPanel6.Padding = new Padding(0);
+      TableLayoutPanel tableLayoutPanel6_1 = tableLayoutPanel6;
+      tableLayoutPanel6_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 42f));
+      tableLayoutPanel6_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      FlowLayoutPanel flowLayoutPanel2 = new FlowLayoutPanel();
+      flowLayoutPanel2.Dock = DockStyle.Fill;
+      flowLayoutPanel2.FlowDirection = FlowDirection.LeftToRight;
+      flowLayoutPanel2.WrapContents = false;
+      flowLayoutPanel2.Padding = new Padding(0, 3, 0, 2);
+      FlowLayoutPanel flowLayoutPanel3 = flowLayoutPanel2;
+      this._saveRawLogButton = this.MakeActionButton("Save Report", 120);
+      this._saveRawLogButton.Click += (EventHandler) ((s, e) => this.OpenSaveReportChoiceFromButton("Save Report"));
+      this._clearLogButton = this.MakeActionButton("Clear Log", 120);
+      this._clearLogButton.Click += (EventHandler) ((s, e) => this.ClearLogWindow());
+      this._aiReplyButton = this.MakeActionButton("Reply", 90);
+      this._aiReplyButton.Click += (EventHandler) ((s, e) => this.ReplyToAiFromTxRxLog());
+      MainForm mainForm14 = this;
+      CheckBox checkBox1 = new CheckBox();
+      checkBox1.Text = "Record Live Data";
+      checkBox1.AutoSize = false;
+      checkBox1.Width = 150;
+      checkBox1.Height = 28;
+      checkBox1.Margin = new Padding(0, 7, 10, 0);
+      checkBox1.Checked = false;
+      mainForm14._liveRecordSwitch = checkBox1;
+      // Turning recording on clears earlier samples and the min and max values and starts a new
+      // timer. Turning it off keeps the samples so they can still be saved or played back.
+      this._liveRecordSwitch.CheckedChanged += (EventHandler) ((s, e) =>
+      {
+        if (this._liveRecordSwitch.Checked)
+        {
+          this._liveRecordingPoints.Clear();
+          this._liveRecordMin.Clear();
+          this._liveRecordMax.Clear();
+          this._liveRecordingStart = DateTime.Now;
+          this.AppendLog("Live Data recording armed. Selected parameter rows will be recorded; if nothing is selected, all live values are recorded.");
+        }
+        else
+          this.AppendLog("Live Data recording stopped. Samples: " + this._liveRecordingPoints.Count.ToString());
+      });
+      MainForm mainForm15 = this;
+      CheckBox checkBox2 = new CheckBox();
+      checkBox2.Text = "Developer mode";
+      checkBox2.AutoSize = false;
+      checkBox2.Width = 150;
+      checkBox2.Height = 28;
+      checkBox2.Margin = new Padding(0, 7, 10, 0);
+      // The box starts from the current mode before its handler is attached, so building the UI
+      // does not call SetDeveloperModeRuntime.
+      checkBox2.Checked = this.IsDeveloperMode();
+      mainForm15._developerModeSwitch = checkBox2;
+      this._developerModeSwitch.CheckedChanged += (EventHandler) ((s, e) =>
+      {
+        // The flag stops changes made from code from calling SetDeveloperModeRuntime again.
+        if (this._updatingDeveloperModeSwitch)
+          return;
+        this.SetDeveloperModeRuntime(this._developerModeSwitch.Checked, "developer-mode-checkbox");
+      });
+      this._saveLiveRecordingButton = this.MakeActionButton("Save Live", 105);
+      this._saveLiveRecordingButton.Click += (EventHandler) ((s, e) => this.SaveLiveRecordingAs());
+      this._playLiveRecordingButton = this.MakeActionButton("Playback", 105);
+      this._playLiveRecordingButton.Click += (EventHandler) ((s, e) => this.OpenLiveRecordingPlayback());
+      flowLayoutPanel3.Controls.Add((Control) this._saveRawLogButton);
+      flowLayoutPanel3.Controls.Add((Control) this._clearLogButton);
+      flowLayoutPanel3.Controls.Add((Control) this._aiReplyButton);
+      flowLayoutPanel3.Controls.Add((Control) this._liveRecordSwitch);
+      flowLayoutPanel3.Controls.Add((Control) this._saveLiveRecordingButton);
+      flowLayoutPanel3.Controls.Add((Control) this._playLiveRecordingButton);
+      tableLayoutPanel6_1.Controls.Add((Control) flowLayoutPanel3, 0, 0);
+      tableLayoutPanel6_1.Controls.Add((Control) this._rawLog, 0, 1);
+      this._tabs.TabPages.Add(this.MakePage("Log", (Control) tableLayoutPanel6_1));
+      this._tabs.TabPages.Add(this.MakePage("ECU Info", (Control) this._infoGrid));
+      this._printDocument = new System.Drawing.Printing.PrintDocument();
+      this._printDocument.DocumentName = "SelsaNex SDx J2534 Report";
+      this._printDocument.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.PrintDocument_PrintPage);
+      TableLayoutPanel tableLayoutPanel7 = new TableLayoutPanel();
+      tableLayoutPanel7.Dock = DockStyle.Fill;
+      tableLayoutPanel7.RowCount = 1;
+      tableLayoutPanel7.ColumnCount = 4;
+      tableLayoutPanel7.BackColor = this.BackColor;
+      tableLayoutPanel7.Padding = new Padding(0, 0, 0, 0);
+      TableLayoutPanel tableLayoutPanel7_1 = tableLayoutPanel7;
+      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220f));
+      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 300f));
+      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 104f));
+      MainForm mainForm16 = this;
+      textBox = new TextBox();
+      textBox.Dock = DockStyle.Fill;
+      textBox.BorderStyle = BorderStyle.None;
+      textBox.ReadOnly = true;
+      textBox.Text = "Ready";
+      textBox.BackColor = this.BackColor;
+      mainForm16._statusBox = textBox;
+      tableLayoutPanel7_1.Controls.Add((Control) this._statusBox, 0, 0);
+      MainForm mainForm17 = this;
+      ProgressBar progressBar = new ProgressBar();
+      progressBar.Dock = DockStyle.Fill;
+      progressBar.Style = ProgressBarStyle.Marquee;
+      progressBar.MarqueeAnimationSpeed = 28;
+      progressBar.Visible = false;
+      progressBar.Margin = new Padding(6, 5, 10, 5);
+      mainForm17._modeSwitchProgress = progressBar;
+      tableLayoutPanel7_1.Controls.Add((Control) this._modeSwitchProgress, 1, 0);
+      FlowLayoutPanel flowLayoutPanel4 = new FlowLayoutPanel();
+      flowLayoutPanel4.Dock = DockStyle.Fill;
+      flowLayoutPanel4.FlowDirection = FlowDirection.LeftToRight;
+      flowLayoutPanel4.WrapContents = false;
+      flowLayoutPanel4.Padding = new Padding(4, 0, 0, 0);
+      flowLayoutPanel4.Margin = new Padding(0);
+      FlowLayoutPanel flowLayoutPanel5 = flowLayoutPanel4;
+      this._actionDot = this.MakeConnectionDot();
+      MainForm mainForm18 = this;
+      Label label3 = new Label();
+      label3.Text = "Action idle";
+      label3.AutoSize = false;
+      label3.Width = 260;
+      label3.Height = 22;
+      label3.Margin = new Padding(0, 2, 0, 0);
+      label3.TextAlign = ContentAlignment.MiddleLeft;
+      label3.ForeColor = Color.DimGray;
+      mainForm18._actionLabel = label3;
+      flowLayoutPanel5.Controls.Add((Control) this._actionDot);
+      flowLayoutPanel5.Controls.Add((Control) this._actionLabel);
+      tableLayoutPanel7_1.Controls.Add((Control) flowLayoutPanel5, 2, 0);
+      FlowLayoutPanel flowLayoutPanel6 = new FlowLayoutPanel();
+      flowLayoutPanel6.Dock = DockStyle.Fill;
+      flowLayoutPanel6.FlowDirection = FlowDirection.LeftToRight;
+      flowLayoutPanel6.WrapContents = false;
+      flowLayoutPanel6.Padding = new Padding(18, 0, 0, 0);
+      flowLayoutPanel6.Margin = new Padding(0);
+      FlowLayoutPanel flowLayoutPanel7 = flowLayoutPanel6;
+      this._redDot = this.MakeConnectionDot();
+      this._yellowDot = this.MakeConnectionDot();
+      this._greenDot = this.MakeConnectionDot();
+      this._greenDot.Cursor = Cursors.Hand;
+      // Clicking the green light also switches dark mode.
+      this._greenDot.Click += (EventHandler) ((s, e) => this.ToggleDarkModeFromGreenLightSecret());
+      flowLayoutPanel7.Controls.Add((Control) this._redDot);
+      flowLayoutPanel7.Controls.Add((Control) this._yellowDot);
+      flowLayoutPanel7.Controls.Add((Control) this._greenDot);
+      tableLayoutPanel7_1.Controls.Add((Control) flowLayoutPanel7, 3, 0);
+      _root.Controls.Add((Control) tableLayoutPanel7_1, 0, 3);
+      // The lights and action status are set only after every dot exists. ApplyLanguage runs last
+      // so it can reach every control built above.
+      this.UpdateConnectionLights();
+      this.SetActionStatus("Action idle", Color.Gainsboro);
+      this.ApplyLanguage();
+    }
+  }
+}

@@ -345,7 +345,7 @@ namespace JallaLix
             bool allPins = IsAllPinSelection();
             int modelPin = GetModelDiagnosticPinNumber(_currentVehicle);
             string plugType = !allPins ? "OBD2" : FormatVehiclePinLabel(modelPin);
-            string selectionTitle = !allPins ? "ALL OBD2 ECUs" : (plugType + " ALL ECUs");
+            string selectionTitle = AllScanSelectionLabel();
             List<Tuple<VehicleItem, EcuCatalogItem>> scanTargets = GetAllObd2ScanTargets();
             AddInfoRow("vehicle", _currentVehicle == null ? "Selected " + plugType + " model" : _currentVehicle.name);
             AddInfoRow("model_plug_type", plugType);

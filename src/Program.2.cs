@@ -501,7 +501,7 @@ namespace JallaLix
             // before using the OBD2 scan.
             if (IsAllScanSelection())
             {
-                TryAutoVinDetectBeforeAllScanConnect();
+                TryRunVinDetectBeforeAllScanConnect();
                 if (IsAllScanSelection())
                 {
                     ConnectAllObd2Scan();

@@ -159,7 +159,12 @@ namespace JallaLix
         /// <summary>Per-brand folder for settings, reports, backups and licence files; follows the selected brand (ALL has its own).</summary>
         public static string BrandSettingsDir()
         {
-            string dir = Path.Combine(UserRoot(), _allSelected ? AllProfile.Key : _selected.Key);
+            return BrandSettingsDir(_allSelected ? AllProfile.Key : _selected.Key);
+        }
+
+        public static string BrandSettingsDir(string key)
+        {
+            string dir = Path.Combine(UserRoot(), key);
             try { Directory.CreateDirectory(dir); } catch { }
             return dir;
         }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using JallaLix.Brands;
 
 namespace JallaLix
 {
@@ -209,14 +208,25 @@ namespace JallaLix
         public static string ResolveHeaderLogoPath(bool allMode = false)
         {
             string key = allMode || _allSelected ? AllProfile.Key : Current.Key;
-            return BrandAssets.Find("logo-" + key + ".png");
+            return FindAsset("logo-" + key + ".png");
+        }
+
+        /// <summary>A brand image (logo, icon) in the Assets or Branding folder beside the exe, or "".</summary>
+        private static string FindAsset(string file)
+        {
+            foreach (string folder in new[] { "Assets", "Branding" })
+            {
+                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder, file);
+                if (File.Exists(path)) return path;
+            }
+            return string.Empty;
         }
 
         public static void TryApplyFormIcon(Form form)
         {
             try
             {
-                string path = BrandAssets.Find(Current.Key + ".ico");
+                string path = FindAsset(Current.Key + ".ico");
                 if (form != null && path.Length > 0) form.Icon = new System.Drawing.Icon(path);
             }
             catch { }
@@ -250,23 +260,6 @@ namespace JallaLix
         public static string UpgradeRequestPrefix
         {
             get { return Current.ReportFilePrefix + "_UpgradeRequest_"; }
-        }
-    }
-}
-
-namespace JallaLix.Brands
-{
-    /// <summary>Brand images (logos, icons) shipped in the Assets or Branding folder beside the exe.</summary>
-    internal static class BrandAssets
-    {
-        internal static string Find(string file)
-        {
-            foreach (string folder in new[] { "Assets", "Branding" })
-            {
-                string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, folder, file);
-                if (File.Exists(path)) return path;
-            }
-            return string.Empty;
         }
     }
 }

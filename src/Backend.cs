@@ -159,8 +159,10 @@ namespace JallaLix
                 List<Dictionary<string, object>> faults = new List<Dictionary<string, object>>();
                 for (int i = f.FaultSkip; i + f.FaultRecord <= body.Length; i += f.FaultRecord)
                 {
-                    bool present = f.FaultRecord > 2 && (body[i + 2] & 0x60) == 0x60;
-                    faults.Add(FaultItem(entries, (body[i] << 8) | body[i + 1], present));
+                    // 00 00 pads an OBD answer frame and is no fault.
+                    int raw = (body[i] << 8) | body[i + 1];
+                    if (raw == 0) continue;
+                    faults.Add(FaultItem(entries, raw, f.FaultRecord > 2 && (body[i + 2] & 0x60) == 0x60));
                 }
                 r["ok"] = true;
                 r["faults"] = faults;

@@ -265,9 +265,11 @@ namespace JallaLix
             // sentences with such a pair also lose those words. For example, "Check Engine.Light"
             // becomes "Check [internal removed]".
             sanitized = Regex.Replace(sanitized, @"\b[A-Z][a-zA-Z0-9_]*\.[A-Z][a-zA-Z0-9_]+\b", "[internal removed]");
-            // This runs last, so the gaps left by the removals above fold into single spaces. It
-            // also flattens line breaks inside the message.
-            sanitized = Regex.Replace(sanitized, @"\s{2,}", " ");
+            // This runs last, so the gaps left by the removals above fold into single spaces. A gap
+            // holding line breaks folds into one line break, so a JALVALIX_COMMAND line stays on
+            // its own line.
+            sanitized = Regex.Replace(sanitized, @"\s*\n\s*", Environment.NewLine);
+            sanitized = Regex.Replace(sanitized, @"[ \t]{2,}", " ");
 
             return sanitized.Trim();
         }
@@ -344,7 +346,7 @@ namespace JallaLix
             return new AiCallResult { Ok = true, Text = SanitizeForUser(text) };
         }
 
-        private static AiCallResult CallBackendProxy(string input, string apiRoute, bool reportMode)
+        internal static AiCallResult CallBackendProxy(string input, string apiRoute, bool reportMode)
         {
             string route = MapBackendRoute(apiRoute, reportMode);
             string payload = BuildBackendPayload(input, apiRoute);
@@ -554,7 +556,7 @@ namespace JallaLix
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://api.openai.com/v1/responses");
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(JalvalixAiConfig.ResponsesUrl);
             request.Method = "POST";
             request.ContentType = "application/json";
             request.Headers["Authorization"] = "Bearer " + apiKey.Trim();

@@ -35,6 +35,7 @@ namespace JallaLix
         private bool _busy;
         private string _pendingAiCommand = string.Empty;
         private string _pendingEvaluationComment = string.Empty;
+        private SplitContainer _mainSplit;
 
         public AiControlPanel(string title, Func<string> contextProvider, Func<string, string, string> diagnosticDataProvider, Func<string, string> commandExecutor, Action<string> appendLog)
             : this(title, contextProvider, diagnosticDataProvider, commandExecutor, null, appendLog, string.Empty, string.Empty)
@@ -275,9 +276,10 @@ namespace JallaLix
             _allowButton.BackColor = Color.FromArgb(255, 243, 205);
             _allowButton.FlatStyle = FlatStyle.Flat;
             commandStack.Controls.Add(_allowButton, 0, 2);
-            // The confirmation pane starts collapsed, so the list and ALLOW button are hidden
-            // unless it is expanded.
+            // The confirmation pane starts collapsed; it opens when the AI suggests a command.
+            mainSplit.Panel2.Controls.Add(commandGroup);
             mainSplit.Panel2Collapsed = true;
+            _mainSplit = mainSplit;
 
             FlowLayoutPanel bottom = new FlowLayoutPanel();
             bottom.Dock = DockStyle.Fill;
@@ -806,6 +808,8 @@ namespace JallaLix
             PrependResponse("AI suggested an app action: " + JalvalixAiCommands.Describe(_pendingAiCommand) + Environment.NewLine +
                 "Use the visible app step/button or TX/RX Reply to confirm what should happen next.");
             AppendLogSafe("AI suggested action; waiting for visible-step operator confirmation: " + _pendingAiCommand);
+            _mainSplit.Panel2Collapsed = false;
+            _commandList.SelectedItem = JalvalixAiCommands.BaseToken(_pendingAiCommand);
             // The suggestion is cleared straight after being shown, so a later ALLOW press uses
             // the list selection, not this AI text; execution has to come from a visible step the
             // operator picks.

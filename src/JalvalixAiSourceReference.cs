@@ -769,7 +769,7 @@ namespace JallaLix
                     return;
                 }
                 JavaScriptSerializer ser = new JavaScriptSerializer { MaxJsonLength = Int32.MaxValue };
-                _index = ser.Deserialize<Dictionary<string, object>>(File.ReadAllText(indexPath, Encoding.UTF8));
+                _index = ser.DeserializeObject(File.ReadAllText(indexPath, Encoding.UTF8)) as Dictionary<string, object>;
                 _indexLoaded = DateTime.UtcNow;
             }
             catch

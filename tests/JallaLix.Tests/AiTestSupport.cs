@@ -27,6 +27,7 @@ namespace JallaLix.Tests
         internal const string Token = "test-token";
         private readonly string _savedSettings;
         private readonly HashSet<string> _before;
+        private readonly bool _createdFolder;
         private Process _server;
 
         internal int Port { get; private set; }
@@ -35,6 +36,7 @@ namespace JallaLix.Tests
         internal AiEnv(bool withServer, bool withKey, params string[] settings)
         {
             Port = FreePort();
+            _createdFolder = !Directory.Exists(JalvalixAiConfig.SettingsDirectory);
             Directory.CreateDirectory(JalvalixAiConfig.SettingsDirectory);
             _before = new HashSet<string>(Directory.GetFiles(JalvalixAiConfig.SettingsDirectory, "*", SearchOption.AllDirectories));
             _savedSettings = File.Exists(JalvalixAiConfig.SettingsPath) ? File.ReadAllText(JalvalixAiConfig.SettingsPath) : null;
@@ -74,6 +76,7 @@ namespace JallaLix.Tests
                 if (!_before.Contains(file)) File.Delete(file);
             }
             if (_savedSettings != null) File.WriteAllText(JalvalixAiConfig.SettingsPath, _savedSettings);
+            if (_createdFolder) Directory.Delete(JalvalixAiConfig.SettingsDirectory, true);
         }
 
         internal static int FreePort()

@@ -36,7 +36,7 @@ namespace JallaLix.Tests
         internal AiEnv(bool withServer, bool withKey, params string[] settings)
         {
             Port = FreePort();
-            _createdFolder = !Directory.Exists(JalvalixAiConfig.SettingsDirectory);
+            _createdFolder = !Directory.Exists(Path.GetDirectoryName(JalvalixAiConfig.SettingsDirectory));
             Directory.CreateDirectory(JalvalixAiConfig.SettingsDirectory);
             _before = new HashSet<string>(Directory.GetFiles(JalvalixAiConfig.SettingsDirectory, "*", SearchOption.AllDirectories));
             _savedSettings = File.Exists(JalvalixAiConfig.SettingsPath) ? File.ReadAllText(JalvalixAiConfig.SettingsPath) : null;
@@ -76,7 +76,7 @@ namespace JallaLix.Tests
                 if (!_before.Contains(file)) File.Delete(file);
             }
             if (_savedSettings != null) File.WriteAllText(JalvalixAiConfig.SettingsPath, _savedSettings);
-            if (_createdFolder) Directory.Delete(JalvalixAiConfig.SettingsDirectory, true);
+            if (_createdFolder) Directory.Delete(Path.GetDirectoryName(JalvalixAiConfig.SettingsDirectory), true);
         }
 
         internal static int FreePort()

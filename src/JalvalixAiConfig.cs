@@ -47,7 +47,7 @@ namespace JallaLix
         internal static string Model { get { return Get("Model", null); } }
         internal static string Provider { get { return Get("Provider", "openai"); } }
         internal static string Language { get { return Get("Language", "en"); } }
-        internal static string Hwid { get { return Get("Hwid", string.Empty); } }
+        internal static string Hwid { get { return LicenseManager.CurrentHwid(); } }
         internal static string UploadToken { get { return Get("UploadToken", string.Empty); } }
         internal static bool UploadReports { get { return GetBool("UploadReports", true); } }
         internal static bool OfflineMasterEnabled { get { return GetBool("OfflineMasterEnabled", true); } }

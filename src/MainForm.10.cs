@@ -55,8 +55,8 @@ private string TextWsdc32ForwardArmedShort()
     string lang = SelectedUiLanguage();
     if (lang == "Dansk") return "Live kommunikation klar";
     if (lang == "Italiano") return "Comunicazione live pronta";
-    if (lang == "FranÃ§ais") return "Communication live prÃªte";
-    if (lang == "EspaÃ±ol") return "ComunicaciÃƒÂ³n en vivo lista";
+    if (lang == "Français") return "Communication live prÃªte";
+    if (lang == "Español") return "ComunicaciÃƒÂ³n en vivo lista";
     if (lang == "Deutsch") return "Live-Kommunikation bereit";
     // Japanese is matched through a helper rather than a fixed string, unlike the other languages,
     // and any unmatched language falls back to English.
@@ -69,8 +69,8 @@ private string TextWsdc32ForwardArmedLong()
     string lang = SelectedUiLanguage();
     if (lang == "Dansk") return "Live kommunikation er klar. Den valgte model/ECU fÃ¸lger diagnoseflowet. OperatÃ¸ren fÃ¸lger de guidede trin i dette program.";
     if (lang == "Italiano") return "La comunicazione live Ã¨ pronta. Il modello/ECU selezionato segue il flusso diagnostico. L'operatore segue i passaggi guidati in questo programma.";
-    if (lang == "FranÃ§ais") return "La communication live est prÃªte. Le modÃ¨le/ECU sÃ©lectionnÃ© suit le flux de diagnostic. L'opÃ©rateur suit les Ã©tapes guidÃ©es dans ce programme.";
-    if (lang == "EspaÃ±ol") return "La comunicaciÃƒÂ³n en vivo estÃƒÂ¡ lista. El modelo/ECU seleccionado sigue el flujo de diagnÃƒÂ³stico. El operador sigue los pasos guiados en este programa.";
+    if (lang == "Français") return "La communication live est prÃªte. Le modÃ¨le/ECU sÃ©lectionnÃ© suit le flux de diagnostic. L'opÃ©rateur suit les Ã©tapes guidÃ©es dans ce programme.";
+    if (lang == "Español") return "La comunicaciÃƒÂ³n en vivo estÃƒÂ¡ lista. El modelo/ECU seleccionado sigue el flujo de diagnÃƒÂ³stico. El operador sigue los pasos guiados en este programa.";
     if (lang == "Deutsch") return "Die Live-Kommunikation ist bereit. Das ausgewÃ¤hlte Modell/ECU folgt dem Diagnoseablauf. Der Bediener folgt den gefÃ¼hrten Schritten in diesem Programm.";
     if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â©Ã£â€šÂ¤Ã£Æ’â€“Ã¨Â»Å\u00A0Ã¤Â¸Â¡Ã©â‚¬Å¡Ã¤Â¿Â¡Ã£Â\u0081Â®Ã¦Âºâ€“Ã¥â€šâ„¢Ã£Â\u0081Å’Ã¥Â®Å’Ã¤Âºâ€\u00A0Ã£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£â‚¬â€šÃ©Â\u0081Â¸Ã¦Å\u00A0Å¾Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£Æ’Â¢Ã£Æ’â€¡Ã£Æ’Â«/ECUÃ£Â\u0081Â¯Ã¨Â¨ÂºÃ¦â€“Â\u00ADÃ£Æ’â€¢Ã£Æ’Â\u00ADÃ£Æ’Â¼Ã£Â\u0081Â«Ã¥Â¾â€œÃ£Â\u0081â€žÃ£Â\u0081Â¾Ã£Â\u0081â„¢Ã£â‚¬â€šÃ£â€šÂªÃ£Æ’Å¡Ã£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ¿Ã£Æ’Â¼Ã£Â\u0081Â¯Ã¦Å“Â¬Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Â\u00A0Ã£Â\u0081Â®Ã£â€šÂ¬Ã£â€šÂ¤Ã£Æ’â€°Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0Ã£Â\u0081Â«Ã¥Â¾â€œÃ£Â\u0081â€žÃ£Â\u0081Â¾Ã£Â\u0081â„¢Ã£â‚¬â€š";
     return "Live vehicle communication is ready. The selected model/ECU follows the diagnostic flow; the operator follows the guided steps in this program.";

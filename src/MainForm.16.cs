@@ -9,9 +9,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        private readonly JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-        private bool _wsdc32SimulateMode;
-
         /// <summary>
         /// Precedence matters: internal checks win over ECU command prompts, those over outcome
         /// text, and any prompt with choices becomes "configuration" or "answer" before instruction
@@ -590,8 +587,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "VÃ¦lg kommandoen og tryk Send kommando. Vinduet bliver Ã¥bent, sÃ¥ du kan sende flere kommandoer. Tryk BekrÃ¦ftet OK hvis udgangen reagerede korrekt, eller Fejlet hvis den ikke gjorde.";
             if (lang == "Italiano") return "Selezionare il comando e premere Invia comando. La finestra rimane aperta per inviare altri comandi. Premere Confermato OK se l'uscita reagisce correttamente, oppure Fallito se non reagisce.";
-            if (lang == "FranÃ§ais") return "SÃ©lectionnez la commande puis Envoyer commande. La fenÃªtre reste ouverte pour envoyer plusieurs commandes. Choisissez ConfirmÃ© OK si la sortie rÃ©agit correctement, ou Ãƒâ€°chec si elle ne rÃ©agit pas.";
-            if (lang == "EspaÃ±ol") return "Seleccione el comando y pulse Enviar comando. La ventana permanece abierta para enviar mÃƒÂ¡s comandos. Pulse Confirmado OK si la salida responde correctamente, o Fallido si no responde.";
+            if (lang == "Français") return "SÃ©lectionnez la commande puis Envoyer commande. La fenÃªtre reste ouverte pour envoyer plusieurs commandes. Choisissez ConfirmÃ© OK si la sortie rÃ©agit correctement, ou Ãƒâ€°chec si elle ne rÃ©agit pas.";
+            if (lang == "Español") return "Seleccione el comando y pulse Enviar comando. La ventana permanece abierta para enviar mÃƒÂ¡s comandos. Pulse Confirmado OK si la salida responde correctamente, o Fallido si no responde.";
             if (lang == "Deutsch") return "Befehl auswÃ¤hlen und Befehl senden drÃ¼cken. Das Fenster bleibt offen, damit weitere Befehle gesendet werden kÃ¶nnen. BestÃ¤tigt OK wÃ¤hlen, wenn der Ausgang korrekt reagiert, oder Fehlgeschlagen, wenn nicht.";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£â€šâ€™Ã©Â\u0081Â¸Ã¦Å\u00A0Å¾Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£â‚¬Å’Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£â‚¬Â\u008DÃ£â€šâ€™Ã¦Å\u00A0Â¼Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šÃ§Â¶Å¡Ã£Â\u0081â€˜Ã£Â\u0081Â¦Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£â€šâ€™Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â„¢Ã£â‚¬â€š";
             return "Select the command and press Send Command. The window stays open so you can send more commands. Choose Confirmed OK if the output reacted correctly, or Failed if it did not.";
@@ -602,8 +599,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Kommandostyring";
             if (lang == "Italiano") return "Controllo comando";
-            if (lang == "FranÃ§ais") return "Commande de sortie";
-            if (lang == "EspaÃ±ol") return "Control de comando";
+            if (lang == "Français") return "Commande de sortie";
+            if (lang == "Español") return "Control de comando";
             if (lang == "Deutsch") return "Befehlssteuerung";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã¥Ë†Â¶Ã¥Â¾Â¡";
             return "Command control";
@@ -614,8 +611,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Kommando:";
             if (lang == "Italiano") return "Comando:";
-            if (lang == "FranÃ§ais") return "Commande :";
-            if (lang == "EspaÃ±ol") return "Comando:";
+            if (lang == "Français") return "Commande :";
+            if (lang == "Español") return "Comando:";
             if (lang == "Deutsch") return "Befehl:";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°:";
             return "Command:";
@@ -626,8 +623,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "VÃ¦lg den kommando, der skal sendes til denne udgang.";
             if (lang == "Italiano") return "Selezionare il comando da inviare a questa uscita.";
-            if (lang == "FranÃ§ais") return "SÃ©lectionnez la commande ÃƒÂ\u00A0 envoyer ÃƒÂ\u00A0 cette sortie.";
-            if (lang == "EspaÃ±ol") return "Seleccione el comando que se enviarÃƒÂ¡ a esta salida.";
+            if (lang == "Français") return "SÃ©lectionnez la commande ÃƒÂ\u00A0 envoyer ÃƒÂ\u00A0 cette sortie.";
+            if (lang == "Español") return "Seleccione el comando que se enviarÃƒÂ¡ a esta salida.";
             if (lang == "Deutsch") return "Den Befehl auswÃ¤hlen, der an diesen Ausgang gesendet werden soll.";
             if (IsJapaneseLanguageName(lang)) return "Ã£Â\u0081â€œÃ£Â\u0081Â®Ã¥â€¡ÂºÃ¥Å\u00A0â€ºÃ£Â\u0081Â«Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081â„¢Ã£â€šâ€¹Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£â€šâ€™Ã©Â\u0081Â¸Ã¦Å\u00A0Å¾Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€š";
             return "Select the command to send to this output.";

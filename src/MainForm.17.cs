@@ -173,8 +173,8 @@ namespace JallaLix
             string language = SelectedUiLanguage();
             if (language == "Dansk") return "Ingen Programming/Coding-procedurer fundet for denne ECU.";
             if (language == "Italiano") return "Nessuna procedura Programming/Coding trovata per questa ECU.";
-            if (language == "FranÃ§ais") return "Aucune procÃ©dure Programming/Coding trouvÃ©e pour cet ECU.";
-            if (language == "EspaÃ±ol") return "No se encontraron procedimientos Programming/Coding para esta ECU.";
+            if (language == "Français") return "Aucune procÃ©dure Programming/Coding trouvÃ©e pour cet ECU.";
+            if (language == "Español") return "No se encontraron procedimientos Programming/Coding para esta ECU.";
             if (language == "Deutsch") return "Keine Programming/Coding-Prozeduren fÃ¼r dieses SteuergerÃ¤t gefunden.";
             if (IsJapaneseLanguageName(language)) return "Ã£Â\u0081â€œÃ£Â\u0081Â®ECUÃ£Â\u0081Â®Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0Ã£Â\u0081Å’Ã¨Â¦â€¹Ã£Â\u0081Â¤Ã£Â\u0081â€¹Ã£â€šÅ\u00A0Ã£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "No Programming/Coding procedures found for this ECU.";

@@ -265,7 +265,7 @@ namespace JallaLix
             return true;
         }
 
-        private void AddGuidedProcedure(List<GuidedProcedureUiRow> rows, HashSet<string> seen, string name, string category, string detail, string haystack, string[] terms)
+        private void AddGuidedProcedure(List<GuidedProcedureUiRow> rows, HashSet<string> seen, string name, string category, string detail, string haystack, params string[] terms)
         {
             if (rows == null || seen == null) return;
             if (!IsSafeProfessionalProcedureName(name)) return;

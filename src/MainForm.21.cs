@@ -12,10 +12,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        private IBackendForwardProvider _sourceBackendForward;
-        private BackendForwardOrchestrator _backendForward;
-        private EcuDefinition _currentDefinition;
-        private DataGridView _actuatorGrid;
         /// <summary>
         /// Maps one function name, in any of the supported languages, to a single language-neutral
         /// key, so that rows for the same function collapse into one grid row. The first matching

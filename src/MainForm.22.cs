@@ -12,8 +12,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        private DateTime _lastFunctionClickTime;
-
         private SafeFunctionPlan BuildBaseSafeFunctionPlan(bool cycle, string name, string reference, ExecutionDef execution, string catalogueTier, string catalogueSafety, string catalogueGridStatus)
         {
             // The keyword scan runs over name, reference and the current definition's vehicle and
@@ -263,7 +261,7 @@ namespace JallaLix
             if (source.Contains("wire-verified") || source.Contains("bench-verified") || source.Contains("manual-verified")) return true;
             return false;
         }
-        private static bool ContainsAny(string text, string[] needles)
+        private static bool ContainsAny(string text, params string[] needles)
         {
             // Empty text or a null list never matches, and blank entries in the list are skipped.
             if (String.IsNullOrWhiteSpace(text) || needles == null) return false;
@@ -506,8 +504,8 @@ namespace JallaLix
             string l = SelectedUiLanguage();
             if (l == "Dansk") return "Forbind ECU fÃ¸rst. " + (!cycle ? "Aktuatorer" : "Cyklusser") + " kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
             if (l == "Italiano") return "Collegare prima la ECU. " + (!cycle ? "Gli attuatori" : "I cicli") + " non possono essere avviati finchÃ© l'init ECU non Ã¨ confermato.";
-            if (l == "FranÃ§ais") return "Connectez d'abord l'ECU. " + (!cycle ? "Les actionneurs" : "Les cycles") + " ne peuvent pas dÃ©marrer avant confirmation de l'initialisation ECU.";
-            if (l == "EspaÃ±ol") return "Conecte primero la ECU. " + (!cycle ? "Los actuadores" : "Los ciclos") + " no pueden iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
+            if (l == "Français") return "Connectez d'abord l'ECU. " + (!cycle ? "Les actionneurs" : "Les cycles") + " ne peuvent pas dÃ©marrer avant confirmation de l'initialisation ECU.";
+            if (l == "Español") return "Conecte primero la ECU. " + (!cycle ? "Los actuadores" : "Los ciclos") + " no pueden iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
             if (l == "Deutsch") return "Zuerst ECU verbinden. " + (!cycle ? "Aktoren" : "Zyklen") + " kÃ¶nnen erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
             if (IsJapaneseLanguageName(l)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§" + (!cycle ? "Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿" : "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«") + "Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Connect ECU first. " + (!cycle ? "Actuators" : "Cycles") + " cannot start until ECU initialization is confirmed.";
@@ -519,8 +517,8 @@ namespace JallaLix
             {
                 if (l == "Dansk") return "Forbind ECU fÃ¸rst. Programmering/Kodning kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
                 if (l == "Italiano") return "Collegare prima la ECU. Programmazione/Codifica non puÃƒÂ² essere avviata finchÃ© l'init ECU non Ã¨ confermato.";
-                if (l == "FranÃ§ais") return "Connectez d'abord l'ECU. La programmation/le codage ne peut pas dÃ©marrer avant confirmation de l'initialisation ECU.";
-                if (l == "EspaÃ±ol") return "Conecte primero la ECU. ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n no puede iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
+                if (l == "Français") return "Connectez d'abord l'ECU. La programmation/le codage ne peut pas dÃ©marrer avant confirmation de l'initialisation ECU.";
+                if (l == "Español") return "Conecte primero la ECU. ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n no puede iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
                 if (l == "Deutsch") return "Zuerst ECU verbinden. Programmierung/Codierung kann erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
                 if (IsJapaneseLanguageName(l)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
                 return "Connect ECU first. Programming/Coding cannot start until ECU initialization is confirmed.";

@@ -342,17 +342,16 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// The language names are compared exactly as SelectedUiLanguage returns them, including
-        /// their stored character sequences. Changing the spelling of a key here breaks the match,
-        /// and the English text is used instead.
+        /// The language names are compared exactly as SelectedUiLanguage returns them. Changing the
+        /// spelling of a key here breaks the match, and the English text is used instead.
         /// </summary>
         private string TextProcedurePossibleResultsIntro()
         {
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Mulige resultater fra den e test:";
             if (eLang == "Italiano") return "Risultati possibili dal test e:";
-            if (eLang == "FranÃ§ais") return "RÃ©sultats possibles du test d'origine :";
-            if (eLang == "EspaÃ±ol") return "Resultados posibles de la prueba :";
+            if (eLang == "Français") return "RÃ©sultats possibles du test d'origine :";
+            if (eLang == "Español") return "Resultados posibles de la prueba :";
             if (eLang == "Deutsch") return "MÃ¶gliche Ergebnisse des tests:";
             if (IsJapaneseLanguageName(eLang)) return "Ã£Æ’â€\u00A0Ã£â€šÂ¹Ã£Æ’Ë†Ã£Â\u0081Â§Ã¨â‚¬Æ’Ã£Â\u0081Ë†Ã£â€šâ€°Ã£â€šÅ’Ã£â€šâ€¹Ã§ÂµÂ\u0090Ã¦Å¾Å“:";
             return "Possible results from the  test:";
@@ -363,8 +362,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "RelÃ¦kommando simuleret";
             if (eLang == "Italiano") return "Comando relÃ¨ simulato";
-            if (eLang == "FranÃ§ais") return "Commande relais simulÃ©e";
-            if (eLang == "EspaÃ±ol") return "Comando de relÃ© simulado";
+            if (eLang == "Français") return "Commande relais simulÃ©e";
+            if (eLang == "Español") return "Comando de relÃ© simulado";
             if (eLang == "Deutsch") return "Relaisbefehl simuliert";
             if (IsJapaneseLanguageName(eLang)) return "Ã£Æ’ÂªÃ£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£â€šâ€™Ã£â€šÂ·Ã£Æ’Å¸Ã£Æ’Â¥Ã£Æ’Â¬Ã£Æ’Â¼Ã£Æ’Ë†";
             return "Relay command simulated";
@@ -375,8 +374,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "RelÃ¦kommando sendt/forwarded";
             if (eLang == "Italiano") return "Comando relÃ¨ inviato/inoltrato";
-            if (eLang == "FranÃ§ais") return "Commande relais envoyÃ©e/transfÃ©rÃ©e";
-            if (eLang == "EspaÃ±ol") return "Comando de relÃ© enviado/reenviado";
+            if (eLang == "Français") return "Commande relais envoyÃ©e/transfÃ©rÃ©e";
+            if (eLang == "Español") return "Comando de relÃ© enviado/reenviado";
             if (eLang == "Deutsch") return "Relaisbefehl gesendet/weitergeleitet";
             if (IsJapaneseLanguageName(eLang)) return "Ã£Æ’ÂªÃ£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã©â‚¬Â\u0081Ã¤Â¿Â¡/Ã¨Â»Â¢Ã©â‚¬Â\u0081";
             return "Relay command sent/forwarded";
@@ -387,8 +386,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Simulation fuldfÃ¸rt - ECU-resultatet er ikke verificeret i simulation.";
             if (eLang == "Italiano") return "Simulazione completata - il risultato ECU non Ã¨ verificato in simulazione.";
-            if (eLang == "FranÃ§ais") return "Simulation terminÃ©e - le rÃ©sultat ECU n'est pas vÃ©rifiÃ© en simulation.";
-            if (eLang == "EspaÃ±ol") return "SimulaciÃƒÂ³n completada - el resultado ECU no estÃƒÂ¡ verificado en simulaciÃƒÂ³n.";
+            if (eLang == "Français") return "Simulation terminÃ©e - le rÃ©sultat ECU n'est pas vÃ©rifiÃ© en simulation.";
+            if (eLang == "Español") return "SimulaciÃƒÂ³n completada - el resultado ECU no estÃƒÂ¡ verificado en simulaciÃƒÂ³n.";
             if (eLang == "Deutsch") return "Simulation abgeschlossen - ECU-Ergebnis wird in der Simulation nicht verifiziert.";
             if (IsJapaneseLanguageName(eLang)) return "Ã£â€šÂ·Ã£Æ’Å¸Ã£Æ’Â¥Ã£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³Ã¥Â®Å’Ã¤Âºâ€\u00A0Ã£â‚¬â€šECUÃ§ÂµÂ\u0090Ã¦Å¾Å“Ã£Â\u0081Â¯Ã£â€šÂ·Ã£Æ’Å¸Ã£Æ’Â¥Ã£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³Ã£Â\u0081Â§Ã£Â\u0081Â¯Ã¦Â¤Å“Ã¨Â¨Â¼Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Simulation completed. ECU result is not verified in simulation.";
@@ -399,8 +398,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Simulationen er afsluttet. Dette var kun testflow og ingen real ECU/VCI-trafik blev sendt.";
             if (eLang == "Italiano") return "Simulazione completata. Era solo un flusso di prova; nessun traffico ECU/VCI reale inviato.";
-            if (eLang == "FranÃ§ais") return "Simulation terminÃ©e. Il s'agissait uniquement du flux de test; aucun trafic ECU/VCI rÃ©el n'a Ã©tÃ© envoyÃ©.";
-            if (eLang == "EspaÃ±ol") return "SimulaciÃƒÂ³n completada. Solo fue un flujo de prueba; no se enviÃƒÂ³ trÃƒÂ¡fico ECU/VCI real.";
+            if (eLang == "Français") return "Simulation terminÃ©e. Il s'agissait uniquement du flux de test; aucun trafic ECU/VCI rÃ©el n'a Ã©tÃ© envoyÃ©.";
+            if (eLang == "Español") return "SimulaciÃƒÂ³n completada. Solo fue un flujo de prueba; no se enviÃƒÂ³ trÃƒÂ¡fico ECU/VCI real.";
             if (eLang == "Deutsch") return "Simulation abgeschlossen. Dies war nur ein Testablauf; es wurde kein realer ECU/VCI-Verkehr gesendet.";
             if (IsJapaneseLanguageName(eLang)) return "Ã£â€šÂ·Ã£Æ’Å¸Ã£Æ’Â¥Ã£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³Ã¥Â®Å’Ã¤Âºâ€\u00A0Ã£â‚¬â€šÃ£Â\u0081â€œÃ£â€šÅ’Ã£Â\u0081Â¯Ã£Æ’â€\u00A0Ã£â€šÂ¹Ã£Æ’Ë†Ã£Æ’â€¢Ã£Æ’Â\u00ADÃ£Æ’Â¼Ã£Â\u0081Â®Ã£Â\u0081Â¿Ã£Â\u0081Â§Ã£â‚¬Â\u0081Ã¥Â®Å¸Ã©Å¡â€ºÃ£Â\u0081Â®ECU/VCIÃ©â‚¬Å¡Ã¤Â¿Â¡Ã£Â\u0081Â¯Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¦Ã£Â\u0081â€žÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Simulation completed. This was only a test flow; no real ECU/VCI traffic was sent.";
@@ -411,8 +410,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Proceduren er afsluttet. Resultatet nedenfor er fra den aktuelle kÃ¸rsel.";
             if (eLang == "Italiano") return "Procedura completata. Il risultato sotto proviene dall'esecuzione corrente.";
-            if (eLang == "FranÃ§ais") return "ProcÃ©dure terminÃ©e. Le rÃ©sultat ci-dessous provient de l'exÃ©cution en cours.";
-            if (eLang == "EspaÃ±ol") return "Procedimiento completado. El resultado siguiente pertenece a la ejecuciÃƒÂ³n actual.";
+            if (eLang == "Français") return "ProcÃ©dure terminÃ©e. Le rÃ©sultat ci-dessous provient de l'exÃ©cution en cours.";
+            if (eLang == "Español") return "Procedimiento completado. El resultado siguiente pertenece a la ejecuciÃƒÂ³n actual.";
             if (eLang == "Deutsch") return "Prozedur abgeschlossen. Das Ergebnis unten stammt aus dem aktuellen Lauf.";
             if (IsJapaneseLanguageName(eLang)) return "Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0Ã¥Â®Å’Ã¤Âºâ€\u00A0Ã£â‚¬â€šÃ¤Â»Â¥Ã¤Â¸â€¹Ã£Â\u0081Â®Ã§ÂµÂ\u0090Ã¦Å¾Å“Ã£Â\u0081Â¯Ã¤Â»Å\u00A0Ã¥â€ºÅ¾Ã£Â\u0081Â®Ã¥Â®Å¸Ã¨Â¡Å’Ã£Â\u0081Â«Ã£â€šË†Ã£â€šâ€¹Ã£â€šâ€šÃ£Â\u0081Â®Ã£Â\u0081Â§Ã£Â\u0081â„¢Ã£â‚¬â€š";
             return "Procedure completed. The result below is from the current run.";
@@ -423,8 +422,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Resultat:";
             if (eLang == "Italiano") return "Risultato:";
-            if (eLang == "FranÃ§ais") return "RÃ©sultat :";
-            if (eLang == "EspaÃ±ol") return "Resultado:";
+            if (eLang == "Français") return "RÃ©sultat :";
+            if (eLang == "Español") return "Resultado:";
             if (eLang == "Deutsch") return "Ergebnis:";
             if (IsJapaneseLanguageName(eLang)) return "Ã§ÂµÂ\u0090Ã¦Å¾Å“:";
             return "Result:";
@@ -435,8 +434,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Brugerens valgte/indtastede svar:";
             if (eLang == "Italiano") return "Risposte selezionate/inserite dall'utente:";
-            if (eLang == "FranÃ§ais") return "RÃ©ponses sÃ©lectionnÃ©es/saisies par l'utilisateur :";
-            if (eLang == "EspaÃ±ol") return "Respuestas seleccionadas/introducidas por el usuario:";
+            if (eLang == "Français") return "RÃ©ponses sÃ©lectionnÃ©es/saisies par l'utilisateur :";
+            if (eLang == "Español") return "Respuestas seleccionadas/introducidas por el usuario:";
             if (eLang == "Deutsch") return "Vom Benutzer ausgewÃ¤hlte/eingegebene Antworten:";
             if (IsJapaneseLanguageName(eLang)) return "Ã£Æ’Â¦Ã£Æ’Â¼Ã£â€šÂ¶Ã£Æ’Â¼Ã£Â\u0081Å’Ã©Â\u0081Â¸Ã¦Å\u00A0Å¾/Ã¥â€¦Â¥Ã¥Å\u00A0â€ºÃ£Â\u0081â€”Ã£Â\u0081Å¸Ã¥â€ºÅ¾Ã§Â\u00ADâ€\u009D:";
             return "User selected/entered answers:";
@@ -451,8 +450,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "OK";
             if (eLang == "Italiano") return "OK";
-            if (eLang == "FranÃ§ais") return "OK";
-            if (eLang == "EspaÃ±ol") return "OK";
+            if (eLang == "Français") return "OK";
+            if (eLang == "Español") return "OK";
             if (eLang == "Deutsch") return "OK";
             if (IsJapaneseLanguageName(eLang)) return "OK";
             return "OK";
@@ -463,8 +462,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Simulation procedure/status registreret. Ingen real ECU/VCI trafik blev sendt.";
             if (eLang == "Italiano") return "Procedura/stato di simulazione registrato. Nessun traffico ECU/VCI reale inviato.";
-            if (eLang == "FranÃ§ais") return "ProcÃ©dure/Ã©tat de simulation enregistrÃ©. Aucun trafic ECU/VCI rÃ©el envoyÃ©.";
-            if (eLang == "EspaÃ±ol") return "Procedimiento/estado de simulaciÃƒÂ³n registrado. No se enviÃƒÂ³ trÃƒÂ¡fico ECU/VCI real.";
+            if (eLang == "Français") return "ProcÃ©dure/Ã©tat de simulation enregistrÃ©. Aucun trafic ECU/VCI rÃ©el envoyÃ©.";
+            if (eLang == "Español") return "Procedimiento/estado de simulaciÃƒÂ³n registrado. No se enviÃƒÂ³ trÃƒÂ¡fico ECU/VCI real.";
             if (eLang == "Deutsch") return "Simulationsprozedur/-status erfasst. Kein realer ECU/VCI-Verkehr gesendet.";
             if (IsJapaneseLanguageName(eLang)) return "Ã£â€šÂ·Ã£Æ’Å¸Ã£Æ’Â¥Ã£Æ’Â¬Ã£Æ’Â¼Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0/Ã§Å\u00A0Â¶Ã¦â€¦â€¹Ã£â€šâ€™Ã¨Â¨ËœÃ©Å’Â²Ã£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£â‚¬â€šÃ¥Â®Å¸Ã©Å¡â€ºÃ£Â\u0081Â®ECU/VCIÃ©â‚¬Å¡Ã¤Â¿Â¡Ã£Â\u0081Â¯Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¦Ã£Â\u0081â€žÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Simulation procedure/status recorded. No real ECU/VCI traffic was sent.";
@@ -475,8 +474,8 @@ namespace JallaLix
             string eLang = SelectedUiLanguage();
             if (eLang == "Dansk") return "Procedure/status registreret under real kÃ¸rsel.";
             if (eLang == "Italiano") return "Procedura/stato registrato durante l'esecuzione reale.";
-            if (eLang == "FranÃ§ais") return "ProcÃ©dure/Ã©tat enregistrÃ© pendant l'exÃ©cution rÃ©elle.";
-            if (eLang == "EspaÃ±ol") return "Procedimiento/estado registrado durante la ejecuciÃƒÂ³n real.";
+            if (eLang == "Français") return "ProcÃ©dure/Ã©tat enregistrÃ© pendant l'exÃ©cution rÃ©elle.";
+            if (eLang == "Español") return "Procedimiento/estado registrado durante la ejecuciÃƒÂ³n real.";
             if (eLang == "Deutsch") return "Prozedur/Status wÃ¤hrend realer AusfÃ¼hrung erfasst.";
             if (IsJapaneseLanguageName(eLang)) return "Ã¥Â®Å¸Ã¨Â¡Å’Ã¤Â¸Â\u00ADÃ£Â\u0081Â«Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0/Ã§Å\u00A0Â¶Ã¦â€¦â€¹Ã£â€šâ€™Ã¨Â¨ËœÃ©Å’Â²Ã£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£â‚¬â€š";
             return "Procedure/status recorded during real execution.";

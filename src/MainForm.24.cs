@@ -16,8 +16,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "BekrÃ¦ftet fuldfÃ¸rt og korrekt";
             if (ui == "Italiano") return "Confermato completato e corretto";
-            if (ui == "FranÃ§ais") return "ConfirmÃ© terminÃ© et correct";
-            if (ui == "EspaÃ±ol") return "Confirmado completo y correcto";
+            if (ui == "Français") return "ConfirmÃ© terminÃ© et correct";
+            if (ui == "Español") return "Confirmado completo y correcto";
             if (ui == "Deutsch") return "BestÃ¤tigt vollstÃ¤ndig und korrekt";
             if (IsJapaneseLanguageName(ui)) return "Ã¥Â®Å’Ã¤Âºâ€\u00A0Ã£Æ’Â»Ã¦Â\u00ADÂ£Ã¥Â¸Â¸Ã£â€šâ€™Ã§Â¢ÂºÃ¨ÂªÂ\u008D";
             return "Confirmed complete and correct";
@@ -28,8 +28,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "Fejlet / ikke korrekt";
             if (ui == "Italiano") return "Fallito / non corretto";
-            if (ui == "FranÃ§ais") return "Ãƒâ€°chec / incorrect";
-            if (ui == "EspaÃ±ol") return "Fallido / incorrecto";
+            if (ui == "Français") return "Ãƒâ€°chec / incorrect";
+            if (ui == "Español") return "Fallido / incorrecto";
             if (ui == "Deutsch") return "Fehlgeschlagen / nicht korrekt";
             if (IsJapaneseLanguageName(ui)) return "Ã¥Â¤Â±Ã¦â€¢â€”/Ã¦Â\u00ADÂ£Ã¥Â¸Â¸Ã£Â\u0081Â§Ã£Â\u0081ÂªÃ£Â\u0081â€ž";
             return "Failed / not correct";
@@ -40,8 +40,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "Print Results sendt.";
             if (ui == "Italiano") return "Stampa risultati inviata.";
-            if (ui == "FranÃ§ais") return "Impression des rÃ©sultats envoyÃ©e.";
-            if (ui == "EspaÃ±ol") return "ImpresiÃƒÂ³n de resultados enviada.";
+            if (ui == "Français") return "Impression des rÃ©sultats envoyÃ©e.";
+            if (ui == "Español") return "ImpresiÃƒÂ³n de resultados enviada.";
             if (ui == "Deutsch") return "Ergebnisdruck gesendet.";
             if (IsJapaneseLanguageName(ui)) return "Ã§ÂµÂ\u0090Ã¦Å¾Å“Ã£Â\u0081Â®Ã¥Â\u008DÂ°Ã¥Ë†Â·Ã£â€šâ€™Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£â‚¬â€š";
             return "Print Results sent.";
@@ -52,8 +52,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "Print Results mislykkedes";
             if (ui == "Italiano") return "Stampa risultati non riuscita";
-            if (ui == "FranÃ§ais") return "Ãƒâ€°chec impression rÃ©sultats";
-            if (ui == "EspaÃ±ol") return "Error al imprimir resultados";
+            if (ui == "Français") return "Ãƒâ€°chec impression rÃ©sultats";
+            if (ui == "Español") return "Error al imprimir resultados";
             if (ui == "Deutsch") return "Ergebnisdruck fehlgeschlagen";
             if (IsJapaneseLanguageName(ui)) return "Ã§ÂµÂ\u0090Ã¦Å¾Å“Ã£Â\u0081Â®Ã¥Â\u008DÂ°Ã¥Ë†Â·Ã£Â\u0081Â«Ã¥Â¤Â±Ã¦â€¢â€”Ã£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸";
             return "Print Results failed";
@@ -513,8 +513,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "Programmering/Kodning";
             if (ui == "Italiano") return "Programmazione/Codifica";
-            if (ui == "FranÃ§ais") return "Programmation/Codage";
-            if (ui == "EspaÃ±ol") return "ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n";
+            if (ui == "Français") return "Programmation/Codage";
+            if (ui == "Español") return "ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n";
             if (ui == "Deutsch") return "Programmierung/Codierung";
             if (IsJapaneseLanguageName(ui)) return "Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°";
             return "Programming/Coding";
@@ -525,8 +525,8 @@ namespace JallaLix
             string ui = SelectedUiLanguage();
             if (ui == "Dansk") return "Programmerings-/kodningsprocedure";
             if (ui == "Italiano") return "Procedura di programmazione/codifica";
-            if (ui == "FranÃ§ais") return "ProcÃ©dure de programmation/codage";
-            if (ui == "EspaÃ±ol") return "Procedimiento de programaciÃƒÂ³n/codificaciÃƒÂ³n";
+            if (ui == "Français") return "ProcÃ©dure de programmation/codage";
+            if (ui == "Español") return "Procedimiento de programaciÃƒÂ³n/codificaciÃƒÂ³n";
             if (ui == "Deutsch") return "Programmierungs-/Codierungsprozedur";
             if (IsJapaneseLanguageName(ui)) return "Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0";
             return "Programming/Coding procedure";
@@ -563,8 +563,8 @@ namespace JallaLix
                 string ui = SelectedUiLanguage();
                 if (ui == "Dansk") return "Guidet procedure - Programmering/Kodning";
                 if (ui == "Italiano") return "Procedura guidata - Programmazione/Codifica";
-                if (ui == "FranÃ§ais") return "ProcÃ©dure guidÃ©e - Programmation/Codage";
-                if (ui == "EspaÃ±ol") return "Procedimiento guiado - ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n";
+                if (ui == "Français") return "ProcÃ©dure guidÃ©e - Programmation/Codage";
+                if (ui == "Español") return "Procedimiento guiado - ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n";
                 if (ui == "Deutsch") return "GefÃ¼hrte Prozedur - Programmierung/Codierung";
                 if (IsJapaneseLanguageName(ui)) return "Ã£â€šÂ¬Ã£â€šÂ¤Ã£Æ’â€°Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0 - Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°";
                 return "Guided Procedure - Programming/Coding";

@@ -34,11 +34,11 @@ namespace JallaLix
             {
                 return "Annullato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "AnnulÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Cancelado";
             }
@@ -72,11 +72,11 @@ namespace JallaLix
             {
                 return "Bloccato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "BloquÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Bloqueado";
             }
@@ -104,11 +104,11 @@ namespace JallaLix
             {
                 return "Non disponibile";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Non disponible";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "No disponible";
             }
@@ -136,11 +136,11 @@ namespace JallaLix
             {
                 return "Attenzione";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Attention";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "PrecauciÃƒÂ³n";
             }
@@ -168,11 +168,11 @@ namespace JallaLix
             {
                 return "Verificato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "VÃ©rifiÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Verificado";
             }
@@ -204,11 +204,11 @@ namespace JallaLix
             {
                 return "AddOn";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "AddOn";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "AddOn";
             }
@@ -240,11 +240,11 @@ namespace JallaLix
             {
                 return "Sbloccato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "DÃ©verrouillÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Desbloqueado";
             }
@@ -275,11 +275,11 @@ namespace JallaLix
             {
                 return "Sbloccato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "DÃ©verrouillÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Desbloqueado";
             }
@@ -321,11 +321,11 @@ namespace JallaLix
             {
                 return "Bloccato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "VerrouillÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Bloqueado";
             }
@@ -356,11 +356,11 @@ namespace JallaLix
             {
                 return "Bloccato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "VerrouillÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Bloqueado";
             }
@@ -388,11 +388,11 @@ namespace JallaLix
             {
                 return "Pronto";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "PrÃªt";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Listo";
             }
@@ -423,11 +423,11 @@ namespace JallaLix
             {
                 return "VCI pronta";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "VCI prÃªt";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "VCI listo";
             }
@@ -471,11 +471,11 @@ namespace JallaLix
             {
                 return "AVVISO: questa funzione puÃƒÂ² muovere sistemi o modificare adattamenti. Usare solo a proprio rischio e solo con la licenza gruppo corretta.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "AVERTISSEMENT : cette fonction peut dÃ©placer des systÃ¨mes ou modifier des adaptations. Utiliser ÃƒÂ\u00A0 vos propres risques et uniquement avec la licence de groupe correcte.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "ADVERTENCIA: esta funciÃƒÂ³n puede mover sistemas o cambiar adaptaciones. Usar bajo su propia responsabilidad y solo con la licencia de grupo correcta.";
             }
@@ -511,11 +511,11 @@ namespace JallaLix
             {
                 return !simulation ? "live vehicle communication richiesto." : "ModalitÃƒÂ\u00A0 simulazione.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return !simulation ? "live vehicle communication requis." : "Mode simulation.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return !simulation ? "Se requiere live vehicle communication." : "Modo simulaciÃƒÂ³n.";
             }
@@ -541,11 +541,11 @@ namespace JallaLix
             {
                 return "VCI reale pronto: licenza, init ECU e tensione vengono controllati.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "VCI rÃ©el prÃªt : licence, init ECU et tension sont contrÃƒÂ´lÃ©s.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "VCI real listo: se comprueban licencia, init ECU y tensiÃƒÂ³n.";
             }
@@ -573,11 +573,11 @@ namespace JallaLix
             {
                 return "Mappa comando verificata trovata. Il comando puÃƒÂ² essere inviato dopo conferma.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Cartographie de commande vÃ©rifiÃ©e trouvÃ©e. La commande peut Ãªtre envoyÃ©e aprÃ¨s confirmation.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Mapa de comando verificado encontrado. El comando puede enviarse tras confirmaciÃƒÂ³n.";
             }
@@ -614,11 +614,11 @@ namespace JallaLix
             {
                 return "TX candidato trovato. Usare la licenza gruppo/PRO corretta e la conferma operatore." + diagHex;
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "TX candidat trouvÃ©. Utiliser la licence groupe/PRO correcte et la confirmation opÃ©rateur." + diagHex;
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "TX candidato encontrado. Use la licencia grupo/PRO correcta y confirmaciÃƒÂ³n del operador." + diagHex;
             }
@@ -650,11 +650,11 @@ namespace JallaLix
                 {
                     return "Esecuzione programmazione/codifica";
                 }
-                if (language == "FranÃ§ais")
+                if (language == "Français")
                 {
                     return "Programmation/codage en cours";
                 }
-                if (language == "EspaÃ±ol")
+                if (language == "Español")
                 {
                     return "Ejecutando programaciÃƒÂ³n/codificaciÃƒÂ³n";
                 }
@@ -689,11 +689,11 @@ namespace JallaLix
             {
                 return !cycle ? "Esecuzione attuatore" : "Esecuzione ciclo";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return !cycle ? "Actionneur en cours" : "Cycle en cours";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return !cycle ? "Ejecutando actuador" : "Ejecutando ciclo";
             }
@@ -717,11 +717,11 @@ namespace JallaLix
             {
                 return "In corso";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "En cours";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Ejecutando";
             }
@@ -760,11 +760,11 @@ namespace JallaLix
             {
                 return "Backend richiesto";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Backend requis";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Backend requerido";
             }
@@ -792,11 +792,11 @@ namespace JallaLix
             {
                 return "Inviato";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "EnvoyÃ©";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Enviado";
             }
@@ -824,11 +824,11 @@ namespace JallaLix
             {
                 return "Risposta ECU";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "RÃ©ponse ECU";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Respuesta ECU";
             }
@@ -859,11 +859,11 @@ namespace JallaLix
             {
                 return "OK";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "OK";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "OK";
             }
@@ -891,11 +891,11 @@ namespace JallaLix
             {
                 return "Errore";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Erreur";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Error";
             }
@@ -923,11 +923,11 @@ namespace JallaLix
             {
                 return "Funzione completata.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Fonction terminÃ©e.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "FunciÃƒÂ³n completada.";
             }
@@ -953,11 +953,11 @@ namespace JallaLix
             {
                 return "Funzione non riuscita.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Ãƒâ€°chec de la fonction.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "FallÃƒÂ³ la funciÃƒÂ³n.";
             }
@@ -986,11 +986,11 @@ namespace JallaLix
             {
                 return "live vehicle communication richiesto per questa funzione.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "live vehicle communication requis pour cette fonction.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "live vehicle communication requerido para esta funciÃƒÂ³n.";
             }
@@ -1018,11 +1018,11 @@ namespace JallaLix
             {
                 return "live vehicle communication richiesto.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "live vehicle communication requis.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "live vehicle communication requerido.";
             }
@@ -1048,11 +1048,11 @@ namespace JallaLix
             {
                 return "Risposta ECU vista. Controllare risultato e reazione del veicolo.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "RÃ©ponse ECU observÃ©e. ContrÃƒÂ´lez le rÃ©sultat et la rÃ©action du vÃ©hicule.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Respuesta ECU vista. Compruebe resultado y reacciÃƒÂ³n del vehÃƒÂ\u00ADculo.";
             }
@@ -1078,11 +1078,11 @@ namespace JallaLix
             {
                 return "Comando inviato, ma nessuna risposta ECU vista.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Commande envoyÃ©e, mais aucune rÃ©ponse ECU observÃ©e.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Comando enviado, pero no se vio respuesta ECU.";
             }

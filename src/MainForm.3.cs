@@ -60,7 +60,7 @@ namespace JallaLix
       };
       // The Faults button starts hidden. Its VisibleChanged handler below lays out the header
       // again, so the language list moves when the button is shown.
-      this._simulationFaultsButton = this.MakeActionButton("Faults", 58);
+      this._simulationFaultsButton = MakeActionButton("Faults", 58);
       this._simulationFaultsButton.Width = 58;
       this._simulationFaultsButton.Height = 22;
       this._simulationFaultsButton.MinimumSize = new Size(58, 22);
@@ -205,7 +205,7 @@ namespace JallaLix
       // check for null before it uses them.
       this._viewFaultsButton = (Button) null;
       this._viewParamsButton = (Button) null;
-      this._faultResultsGrid = this.MakeGrid(new string[4]
+      this._faultResultsGrid = MakeGrid(new string[4]
       {
         "Type",
         "Code",
@@ -280,21 +280,21 @@ namespace JallaLix
       flowLayoutPanel1.Padding = new Padding(0);
       flowLayoutPanel1.Margin = new Padding(0);
       FlowLayoutPanel flowLayoutPanel = flowLayoutPanel1;
-      this._liveButton = this.MakeActionButton("▶  Start Live Data", 150);
-      this._readParamsButton = this.MakeActionButton("Read Parameters", 145);
-      this._readFaultsButton = this.MakeActionButton("Read Faults", 120);
-      this._clearFaultsButton = this.MakeActionButton("Clear Results", 130);
-      this._printButton = this.MakeActionButton("Print", 115);
-      this._saveReportButton = this.MakeActionButton("Save Report", 130);
-      this._aiControlButton = this.MakeActionButton("AI", 72);
-      this._openHelpButton = this.MakeActionButton("Fault Finding", 135);
-      this._viewActuatorsButton = this.MakeActionButton("Actions", 130);
+      this._liveButton = MakeActionButton("▶  Start Live Data", 150);
+      this._readParamsButton = MakeActionButton("Read Parameters", 145);
+      this._readFaultsButton = MakeActionButton("Read Faults", 120);
+      this._clearFaultsButton = MakeActionButton("Clear Results", 130);
+      this._printButton = MakeActionButton("Print", 115);
+      this._saveReportButton = MakeActionButton("Save Report", 130);
+      this._aiControlButton = MakeActionButton("AI", 72);
+      this._openHelpButton = MakeActionButton("Fault Finding", 135);
+      this._viewActuatorsButton = MakeActionButton("Actions", 130);
       this._viewCyclesButton = (Button) null;
-      this._viewProgrammingButton = this.MakeActionButton("Coding", 120);
-      this._viewProcedureButton = this.MakeActionButton("Procedure", 125);
+      this._viewProgrammingButton = MakeActionButton("Coding", 120);
+      this._viewProcedureButton = MakeActionButton("Procedure", 125);
       // Margins are set for every button in the bar, including AI, before AI is moved to the
       // header below. The header block then sets AI's margin back to zero.
-      this.ApplyCenteredButtonBarMargins(new Button[] { this._liveButton, this._readParamsButton, this._readFaultsButton, this._openHelpButton, this._clearFaultsButton, this._viewActuatorsButton, this._viewProgrammingButton, this._viewProcedureButton, this._printButton, this._saveReportButton, this._aiControlButton });
+      ApplyCenteredButtonBarMargins(new Button[] { this._liveButton, this._readParamsButton, this._readFaultsButton, this._openHelpButton, this._clearFaultsButton, this._viewActuatorsButton, this._viewProgrammingButton, this._viewProcedureButton, this._printButton, this._saveReportButton, this._aiControlButton });
       flowLayoutPanel.Controls.Add((Control) this._liveButton);
       flowLayoutPanel.Controls.Add((Control) this._readParamsButton);
       flowLayoutPanel.Controls.Add((Control) this._readFaultsButton);
@@ -373,7 +373,7 @@ namespace JallaLix
       tableLayoutPanel5.Controls.Add((Control) flowLayoutPanel, 1, 0);
       tableLayoutPanel4_1.Controls.Add((Control) tableLayoutPanel5, 0, 0);
       tableLayoutPanel4_1.Controls.Add((Control) this._faultStatusLabel, 0, 1);
-      this._paramGrid = this.MakeGrid(new string[8]
+      this._paramGrid = MakeGrid(new string[8]
       {
         "Name",
         "Value",
@@ -384,14 +384,14 @@ namespace JallaLix
         "View",
         "Select"
       });
-      this._actuatorGrid = this.MakeGrid(new string[4]
+      this._actuatorGrid = MakeGrid(new string[4]
       {
         "Actuator",
         "Description",
         "License",
         "Run"
       });
-      this._cycleGrid = this.MakeGrid(new string[4]
+      this._cycleGrid = MakeGrid(new string[4]
       {
         "Cycle",
         "Description",
@@ -400,22 +400,22 @@ namespace JallaLix
       });
       // Only some of these headers go through TranslateUiRuntimeText at build time. "License" is
       // passed as it is.
-      this._programmingGrid = this.MakeGrid(new string[4]
+      this._programmingGrid = MakeGrid(new string[4]
       {
         this.TranslateUiRuntimeText("Function"),
         this.TranslateUiRuntimeText("Type"),
         "License",
         this.TranslateUiRuntimeText("Guided Procedure")
       });
-      this._procedureGrid = this.MakeGrid(new string[2]
+      this._procedureGrid = MakeGrid(new string[2]
       {
         this.TranslateUiRuntimeText("Procedure"),
         this.TranslateUiRuntimeText("Type")
       });
-      this.MakeRunColumnButtonLike(this._actuatorGrid);
-      this.MakeRunColumnButtonLike(this._cycleGrid);
-      this.MakeFunctionColumnButtonLike(this._programmingGrid);
-      this.MakeFunctionColumnButtonLike(this._procedureGrid);
+      MakeRunColumnButtonLike(this._actuatorGrid);
+      MakeRunColumnButtonLike(this._cycleGrid);
+      MakeFunctionColumnButtonLike(this._programmingGrid);
+      MakeFunctionColumnButtonLike(this._procedureGrid);
       try
       {
         DataGridViewCheckBoxColumn viewCheckBoxColumn = new DataGridViewCheckBoxColumn();
@@ -441,7 +441,7 @@ namespace JallaLix
       }
       // "View" is turned into a button-like column at index 6 after Select has been replaced, so
       // the two changes do not clash.
-      this.MakeNamedColumnButtonLike(this._paramGrid, "View", 6);
+      MakeNamedColumnButtonLike(this._paramGrid, "View", 6);
       this.AttachAiToFunctionGrid(this._faultResultsGrid, "Fault Results");
       this.AttachAiToFunctionGrid(this._paramGrid, "Parameters");
       this.AttachAiToFunctionGrid(this._actuatorGrid, "Actions / Actuators");
@@ -622,7 +622,7 @@ namespace JallaLix
       tabControl.Margin = new Padding(2, 0, 2, 0);
       mainForm12._tabs = tabControl;
       tableLayoutPanel3_1.Controls.Add((Control) this._tabs, 0, 1);
-      this._infoGrid = this.MakeGrid(new string[2]
+      this._infoGrid = MakeGrid(new string[2]
       {
         "Field",
         "Value"
@@ -649,11 +649,11 @@ namespace JallaLix
       flowLayoutPanel2.WrapContents = false;
       flowLayoutPanel2.Padding = new Padding(0, 3, 0, 2);
       FlowLayoutPanel flowLayoutPanel3 = flowLayoutPanel2;
-      this._saveRawLogButton = this.MakeActionButton("Save Report", 120);
+      this._saveRawLogButton = MakeActionButton("Save Report", 120);
       this._saveRawLogButton.Click += (EventHandler) ((s, e) => this.OpenSaveReportChoiceFromButton("Save Report"));
-      this._clearLogButton = this.MakeActionButton("Clear Log", 120);
+      this._clearLogButton = MakeActionButton("Clear Log", 120);
       this._clearLogButton.Click += (EventHandler) ((s, e) => this.ClearLogWindow());
-      this._aiReplyButton = this.MakeActionButton("Reply", 90);
+      this._aiReplyButton = MakeActionButton("Reply", 90);
       this._aiReplyButton.Click += (EventHandler) ((s, e) => this.ReplyToAiFromTxRxLog());
       MainForm mainForm14 = this;
       CheckBox checkBox1 = new CheckBox();
@@ -697,9 +697,9 @@ namespace JallaLix
           return;
         this.SetDeveloperModeRuntime(this._developerModeSwitch.Checked, "developer-mode-checkbox");
       });
-      this._saveLiveRecordingButton = this.MakeActionButton("Save Live", 105);
+      this._saveLiveRecordingButton = MakeActionButton("Save Live", 105);
       this._saveLiveRecordingButton.Click += (EventHandler) ((s, e) => this.SaveLiveRecordingAs());
-      this._playLiveRecordingButton = this.MakeActionButton("Playback", 105);
+      this._playLiveRecordingButton = MakeActionButton("Playback", 105);
       this._playLiveRecordingButton.Click += (EventHandler) ((s, e) => this.OpenLiveRecordingPlayback());
       flowLayoutPanel3.Controls.Add((Control) this._saveRawLogButton);
       flowLayoutPanel3.Controls.Add((Control) this._clearLogButton);
@@ -709,8 +709,8 @@ namespace JallaLix
       flowLayoutPanel3.Controls.Add((Control) this._playLiveRecordingButton);
       tableLayoutPanel6_1.Controls.Add((Control) flowLayoutPanel3, 0, 0);
       tableLayoutPanel6_1.Controls.Add((Control) this._rawLog, 0, 1);
-      this._tabs.TabPages.Add(this.MakePage("Log", (Control) tableLayoutPanel6_1));
-      this._tabs.TabPages.Add(this.MakePage("ECU Info", (Control) this._infoGrid));
+      this._tabs.TabPages.Add(MakePage("Log", (Control) tableLayoutPanel6_1));
+      this._tabs.TabPages.Add(MakePage("ECU Info", (Control) this._infoGrid));
       this._printDocument = new System.Drawing.Printing.PrintDocument();
       this._printDocument.DocumentName = "SelsaNex SDx J2534 Report";
       this._printDocument.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.PrintDocument_PrintPage);
@@ -750,7 +750,7 @@ namespace JallaLix
       flowLayoutPanel4.Padding = new Padding(4, 0, 0, 0);
       flowLayoutPanel4.Margin = new Padding(0);
       FlowLayoutPanel flowLayoutPanel5 = flowLayoutPanel4;
-      this._actionDot = this.MakeConnectionDot();
+      this._actionDot = MakeConnectionDot();
       MainForm mainForm18 = this;
       Label label3 = new Label();
       label3.Text = "Action idle";
@@ -771,9 +771,9 @@ namespace JallaLix
       flowLayoutPanel6.Padding = new Padding(18, 0, 0, 0);
       flowLayoutPanel6.Margin = new Padding(0);
       FlowLayoutPanel flowLayoutPanel7 = flowLayoutPanel6;
-      this._redDot = this.MakeConnectionDot();
-      this._yellowDot = this.MakeConnectionDot();
-      this._greenDot = this.MakeConnectionDot();
+      this._redDot = MakeConnectionDot();
+      this._yellowDot = MakeConnectionDot();
+      this._greenDot = MakeConnectionDot();
       this._greenDot.Cursor = Cursors.Hand;
       // Clicking the green light also switches dark mode.
       this._greenDot.Click += (EventHandler) ((s, e) => this.ToggleDarkModeFromGreenLightSecret());

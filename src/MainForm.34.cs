@@ -245,8 +245,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "FejlsÃ¸gning";
             if (lang == "Italiano") return "Ricerca guasto";
-            if (lang == "FranÃ§ais") return "Recherche de panne";
-            if (lang == "EspaÃ±ol") return "LocalizaciÃƒÂ³n de averÃƒÂ\u00ADas";
+            if (lang == "Français") return "Recherche de panne";
+            if (lang == "Español") return "LocalizaciÃƒÂ³n de averÃƒÂ\u00ADas";
             if (lang == "Deutsch") return "Fehlersuche";
             if (IsJapaneseLanguageName(lang)) return "Ã¦â€¢â€¦Ã©Å¡Å“Ã¨Â¨ÂºÃ¦â€“Â\u00AD";
             return "Fault Finding";

@@ -24,11 +24,11 @@ namespace JallaLix
             {
                 return "Il file guida non Ã¨ stato trovato. Copia il file/la cartella guida nel percorso mostrato per aprire direttamente il riferimento.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Le fichier d'aide utilisÃ© par " + BrandContext.ProductTitle + " est introuvable. Copiez le fichier/dossier d'aide dans le chemin affichÃ© pour ouvrir directement la rÃ©fÃ©rence.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "No se encontrÃƒÂ³ el archivo de ayuda. Copie el archivo/carpeta de ayuda en la ruta mostrada para abrir la referencia directamente.";
             }
@@ -58,11 +58,11 @@ namespace JallaLix
             {
                 return "Il file guida ECU e esatto manca. Vuoi cercarlo e importarlo ora?";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Le fichier d'aide ECU  exact est manquant. Voulez-vous le localiser et l'importer maintenant ?";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Falta el archivo de ayuda ECU  exacto. Ã‚Â¿Desea buscarlo e importarlo ahora?";
             }
@@ -91,11 +91,11 @@ namespace JallaLix
             {
                 return "Trova file guida e";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Localiser le fichier d'aide ";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Buscar archivo de ayuda ";
             }
@@ -133,11 +133,11 @@ namespace JallaLix
             {
                 return "Apri";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Ouvrir";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Abrir";
             }
@@ -171,11 +171,11 @@ namespace JallaLix
             {
                 return "Seleziona prima un riferimento errore.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "SÃ©lectionnez d'abord une rÃ©fÃ©rence de dÃ©faut.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Seleccione primero una referencia de averÃƒÂ\u00ADa.";
             }
@@ -201,11 +201,11 @@ namespace JallaLix
             {
                 return "Questo errore non ha un riferimento guida e.";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Ce dÃ©faut n'a pas de rÃ©fÃ©rence d'aide e.";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Esta averÃƒÂ\u00ADa no tiene referencia de ayuda .";
             }
@@ -231,11 +231,11 @@ namespace JallaLix
             {
                 return "Riferimento aiuto aperto";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "RÃ©fÃ©rence d'aide ouverte";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Referencia de ayuda abierta";
             }
@@ -263,11 +263,11 @@ namespace JallaLix
             {
                 return "Riferimento guida e SDx:";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "RÃ©fÃ©rence d'aide SDx e :";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Referencia de ayuda SDx :";
             }
@@ -297,11 +297,11 @@ namespace JallaLix
             {
                 return "Riferimento";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "RÃ©fÃ©rence";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Referencia";
             }
@@ -330,11 +330,11 @@ namespace JallaLix
             {
                 return "Guida";
             }
-            if (language == "FranÃ§ais")
+            if (language == "Français")
             {
                 return "Aide";
             }
-            if (language == "EspaÃ±ol")
+            if (language == "Español")
             {
                 return "Ayuda";
             }

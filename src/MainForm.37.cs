@@ -12,16 +12,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        private string _currentDefinitionPath;
-        private EcuDefinition _currentDefinition;
-        private CheckBox _liveRecordSwitch;
-        private DataGridView _paramGrid;
-        private bool _ecuConnected;
-        private bool _vciConnected;
-        private readonly JavaScriptSerializer _json = new JavaScriptSerializer();
-        private readonly List<LiveRecordPoint> _liveRecordingPoints = new List<LiveRecordPoint>();
-        private readonly Dictionary<string, double> _liveRecordMin = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-        private readonly Dictionary<string, double> _liveRecordMax = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
         // Part2: real-world mapped ECU init. This connects only with the SDx plan already built from .session + .per2.
         // No VIN-list fallback, no VIN-generated addressword, no classic ISO2-only startHex path.
         private void ConnectSdxNetMappedRealWorld(JDeviceInfo d, App.SdxNetConnectPlan plan)

@@ -871,8 +871,8 @@ namespace JallaLix
             {
                 if (selected == "Dansk") return "Afbryd ECU";
                 if (selected == "Italiano") return "Disconnetti ECU";
-                if (selected == "FranÃ§ais") return "DÃ©connecter ECU";
-                if (selected == "EspaÃ±ol" || selected == "EspaÃ±ol") return "Desconectar";
+                if (selected == "Français") return "DÃ©connecter ECU";
+                if (selected == "Español" || selected == "Español") return "Desconectar";
                 if (selected == "Deutsch") return "Trennen";
                 if (IsJapaneseLanguageName(selected)) return "åˆ‡æ–\u00AD";
                 return "Disconnect";
@@ -880,8 +880,8 @@ namespace JallaLix
 
             if (selected == "Dansk") return "Forbind";
             if (selected == "Italiano") return "Connetti";
-            if (selected == "FranÃ§ais" || selected == "FranÃ§ais") return "Connecter";
-            if (selected == "EspaÃ±ol" || selected == "EspaÃ±ol") return "Conectar";
+            if (selected == "Français" || selected == "Français") return "Connecter";
+            if (selected == "Español" || selected == "Español") return "Conectar";
             if (selected == "Deutsch") return "Verbinden";
             if (IsJapaneseLanguageName(selected)) return "æŽ¥ç¶š";
             return "Connect";

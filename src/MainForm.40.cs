@@ -170,16 +170,16 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// The language names are compared exactly as stored, encoded text included. They have to
-        /// match what SelectedUiLanguage returns, character for character.
+        /// The language names are compared exactly as stored. They have to match what
+        /// SelectedUiLanguage returns, character for character.
         /// </summary>
         private string TextFaultCurrent()
         {
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Aktuel";
             if (lang == "Italiano") return "Attuale";
-            if (lang == "FranÃ§ais") return "Actuel";
-            if (lang == "EspaÃ±ol") return "Actual";
+            if (lang == "Français") return "Actuel";
+            if (lang == "Español") return "Actual";
             if (lang == "Deutsch") return "Aktuell";
             if (IsJapaneseLanguageName(lang)) return "Ã§Â\u008FÂ¾Ã¥Å“Â¨";
             return "Current";
@@ -190,8 +190,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Lagret";
             if (lang == "Italiano") return "Memorizzato";
-            if (lang == "FranÃ§ais") return "MÃ©morisÃ©";
-            if (lang == "EspaÃ±ol") return "Memorizado";
+            if (lang == "Français") return "MÃ©morisÃ©";
+            if (lang == "Español") return "Memorizado";
             if (lang == "Deutsch") return "Gespeichert";
             if (IsJapaneseLanguageName(lang)) return "Ã¤Â¿Â\u009DÃ¥Â\u00ADËœÃ¦Â¸Ë†Ã£Â\u0081Â¿";
             return "Stored";

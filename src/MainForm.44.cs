@@ -18,16 +18,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        private ComboBox _brandCombo;
-        private ComboBox _modelCombo;
-        private ComboBox _ecuCombo;
-        private DataGridView _actuatorGrid;
-        private DataGridView _cycleGrid;
-        private DataGridView _programmingGrid;
-        private DataGridView _procedureGrid;
-        private Button _liveButton;
-        private readonly System.Windows.Forms.Timer _liveTimer;
-
         private string ExecuteAiAllowedCommand(string command)
         {
             // A null command is treated as empty, so the token and argument helpers always receive

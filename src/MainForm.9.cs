@@ -114,8 +114,8 @@ namespace JallaLix
             string s = CleanText(name);
             if (string.IsNullOrEmpty(s)) return s;
             bool da = lang == "Dansk";
-            bool fr = lang == "FranÃ§ais";
-            bool es = lang == "EspaÃ±ol";
+            bool fr = lang == "Français";
+            bool es = lang == "Español";
             bool de = lang == "Deutsch";
             bool en = lang == "English";
             if (!(da || fr || es || de || en)) return s;
@@ -262,15 +262,15 @@ namespace JallaLix
             {
                 if (lang == "Dansk") return "PRO Full Access aktiv. Alle funktioner er Ã¥bne uden ekstra 24-timers pass.";
                 if (lang == "Italiano") return "PRO Full Access attiva. Tutte le funzioni sono aperte senza pass extra di 24 ore.";
-                if (lang == "FranÃ§ais") return "PRO Full Access active. Toutes les fonctions sont ouvertes sans pass 24 h supplÃ©mentaire.";
-                if (lang == "EspaÃ±ol") return "PRO Full Access activa. Todas las funciones estÃƒÂ¡n abiertas sin pase extra de 24 horas.";
+                if (lang == "Français") return "PRO Full Access active. Toutes les fonctions sont ouvertes sans pass 24 h supplÃ©mentaire.";
+                if (lang == "Español") return "PRO Full Access activa. Todas las funciones estÃƒÂ¡n abiertas sin pase extra de 24 horas.";
                 if (lang == "Deutsch") return "PRO Full Access aktiv. Alle Funktionen sind ohne zusÃ¤tzlichen 24-Stunden-Pass offen.";
                 return "PRO Full Access active. All functions are unlocked with no extra 24-hour pass.";
             }
             if (lang == "Dansk") return "AddOn licens aktiv. Funktioner sendes efter bekrÃ¦ftelse.";
             if (lang == "Italiano") return "Licenza AddOn attiva. Le funzioni vengono inviate dopo conferma.";
-            if (lang == "FranÃ§ais") return "Licence AddOn active. Les fonctions sont envoyÃ©es aprÃ¨s confirmation.";
-            if (lang == "EspaÃ±ol") return "Licencia AddOn activa. Las funciones se envÃƒÂ\u00ADan tras confirmaciÃƒÂ³n.";
+            if (lang == "Français") return "Licence AddOn active. Les fonctions sont envoyÃ©es aprÃ¨s confirmation.";
+            if (lang == "Español") return "Licencia AddOn activa. Las funciones se envÃƒÂ\u00ADan tras confirmaciÃƒÂ³n.";
             if (lang == "Deutsch") return "AddOn-Lizenz aktiv. Funktionen werden nach BestÃ¤tigung gesendet.";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ¢Ã£Æ’â€°Ã£â€šÂªÃ£Æ’Â³Ã£Æ’Â©Ã£â€šÂ¤Ã£â€šÂ»Ã£Æ’Â³Ã£â€šÂ¹Ã¦Å“â€°Ã¥Å\u00A0Â¹Ã£â‚¬â€šÃ¦Â©Å¸Ã¨Æ’Â½Ã£Â\u0081Â¯Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ¥Â¾Å’Ã£Â\u0081Â«Ã©â‚¬Â\u0081Ã¤Â¿Â¡Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¾Ã£Â\u0081â„¢Ã£â‚¬â€š";
             return "AddOn license active. Functions are sent after confirmation.";
@@ -282,8 +282,8 @@ namespace JallaLix
             string need = cycle ? "AddOn Cycles or PRO" : "AddOn Actuators or PRO";
             if (lang == "Dansk") return "Denne funktion krÃ¦ver: " + need + ".";
             if (lang == "Italiano") return "Questa funzione richiede: " + need + ".";
-            if (lang == "FranÃ§ais") return "Cette fonction nÃ©cessite : " + need + ".";
-            if (lang == "EspaÃ±ol") return "Esta funciÃƒÂ³n requiere: " + need + ".";
+            if (lang == "Français") return "Cette fonction nÃ©cessite : " + need + ".";
+            if (lang == "Español") return "Esta funciÃƒÂ³n requiere: " + need + ".";
             if (lang == "Deutsch") return "Diese Funktion erfordert: " + need + ".";
             return "This function requires: " + need + ".";
         }
@@ -297,8 +297,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Denne funktion krÃ¦ver: " + need + ".";
             if (lang == "Italiano") return "Questa funzione richiede: " + need + ".";
-            if (lang == "FranÃ§ais") return "Cette fonction nÃ©cessite : " + need + ".";
-            if (lang == "EspaÃ±ol") return "Esta funciÃƒÂ³n requiere: " + need + ".";
+            if (lang == "Français") return "Cette fonction nÃ©cessite : " + need + ".";
+            if (lang == "Español") return "Esta funciÃƒÂ³n requiere: " + need + ".";
             if (lang == "Deutsch") return "Diese Funktion erfordert: " + need + ".";
             return "This function requires: " + need + ".";
         }
@@ -313,8 +313,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Ã…ben";
             if (lang == "Italiano") return "Sbloccato";
-            if (lang == "FranÃ§ais") return "DÃ©verrouillÃ©";
-            if (lang == "EspaÃ±ol") return "Desbloqueado";
+            if (lang == "Français") return "DÃ©verrouillÃ©";
+            if (lang == "Español") return "Desbloqueado";
             if (lang == "Deutsch") return "Entsperrt";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£Æ’Æ’Ã£â€šÂ¯Ã¨Â§Â£Ã©â„¢Â¤Ã¦Â¸Ë†Ã£Â\u0081Â¿";
             return "Unlocked";
@@ -325,8 +325,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             bool da = lang == "Dansk";
             bool it = lang == "Italiano";
-            bool fr = lang == "FranÃ§ais";
-            bool es = lang == "EspaÃ±ol";
+            bool fr = lang == "Français";
+            bool es = lang == "Español";
             bool de = lang == "Deutsch";
             bool ja = IsJapaneseLanguageName(lang);
             if (_viewActuatorsButton != null)

@@ -16,8 +16,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Aktuatorer";
             if (lang == "Italiano") return "Attuatori";
-            if (lang == "FranÃ§ais") return "Actionneurs";
-            if (lang == "EspaÃ±ol") return "Actuadores";
+            if (lang == "Français") return "Actionneurs";
+            if (lang == "Español") return "Actuadores";
             if (lang == "Deutsch") return "Aktoren";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿";
             return "Actuators";
@@ -28,8 +28,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Cyklusser";
             if (lang == "Italiano") return "Cicli";
-            if (lang == "FranÃ§ais") return "Cycles";
-            if (lang == "EspaÃ±ol") return "Ciclos";
+            if (lang == "Français") return "Cycles";
+            if (lang == "Español") return "Ciclos";
             if (lang == "Deutsch") return "Zyklen";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«";
             return "Cycles";
@@ -40,8 +40,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Aktuatorfunktion";
             if (lang == "Italiano") return "Funzione attuatore";
-            if (lang == "FranÃ§ais") return "Fonction actionneur";
-            if (lang == "EspaÃ±ol") return "FunciÃƒÂ³n de actuador";
+            if (lang == "Français") return "Fonction actionneur";
+            if (lang == "Español") return "FunciÃƒÂ³n de actuador";
             if (lang == "Deutsch") return "Aktor-Funktion";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿Ã¦Â©Å¸Ã¨Æ’Â½";
             return "Actuator function";
@@ -52,8 +52,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Cyklusfunktion";
             if (lang == "Italiano") return "Funzione ciclo";
-            if (lang == "FranÃ§ais") return "Fonction cycle";
-            if (lang == "EspaÃ±ol") return "FunciÃƒÂ³n de ciclo";
+            if (lang == "Français") return "Fonction cycle";
+            if (lang == "Español") return "FunciÃƒÂ³n de ciclo";
             if (lang == "Deutsch") return "Zyklus-Funktion";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«Ã¦Â©Å¸Ã¨Æ’Â½";
             return "Cycle function";
@@ -64,8 +64,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Denne funktion krÃ¦ver PRO-licens.";
             if (lang == "Italiano") return "Questa funzione richiede una licenza PRO.";
-            if (lang == "FranÃ§ais") return "Cette fonction nÃ©cessite une licence PRO.";
-            if (lang == "EspaÃ±ol") return "Esta funciÃƒÂ³n requiere licencia PRO.";
+            if (lang == "Français") return "Cette fonction nÃ©cessite une licence PRO.";
+            if (lang == "Español") return "Esta funciÃƒÂ³n requiere licencia PRO.";
             if (lang == "Deutsch") return "Diese Funktion erfordert eine PRO-Lizenz.";
             if (IsJapaneseLanguageName(lang)) return "Ã£Â\u0081â€œÃ£Â\u0081Â®Ã¦Â©Å¸Ã¨Æ’Â½Ã£Â\u0081Â«Ã£Â\u0081Â¯PROÃ£Æ’Â©Ã£â€šÂ¤Ã£â€šÂ»Ã£Æ’Â³Ã£â€šÂ¹Ã£Â\u0081Å’Ã¥Â¿â€¦Ã¨Â¦Â\u0081Ã£Â\u0081Â§Ã£Â\u0081â„¢Ã£â‚¬â€š";
             return "This function requires a PRO license.";
@@ -85,8 +85,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Direkte aktuatorkÃ¸rsel startes ikke fra denne metadataliste fÃ¸r protokol og kommandodata er endeligt valideret.";
             if (lang == "Italiano") return "L'esecuzione diretta dell'attuatore non viene avviata da questo elenco metadata prima della validazione finale di protocollo e dati comando.";
-            if (lang == "FranÃ§ais") return "L'exÃ©cution directe de l'actionneur n'est pas lancÃ©e depuis cette liste de mÃ©tadonnÃ©es avant validation finale du protocole et des donnÃ©es de commande.";
-            if (lang == "EspaÃ±ol") return "La ejecuciÃƒÂ³n directa del actuador no se inicia desde esta lista de metadatos hasta validar protocolo y datos de comando.";
+            if (lang == "Français") return "L'exÃ©cution directe de l'actionneur n'est pas lancÃ©e depuis cette liste de mÃ©tadonnÃ©es avant validation finale du protocole et des donnÃ©es de commande.";
+            if (lang == "Español") return "La ejecuciÃƒÂ³n directa del actuador no se inicia desde esta lista de metadatos hasta validar protocolo y datos de comando.";
             if (lang == "Deutsch") return "Die direkte Aktor-AusfÃ¼hrung wird aus dieser Metadatenliste erst nach finaler Protokoll- und Befehlsdatenvalidierung gestartet.";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£Æ’Ë†Ã£â€šÂ³Ã£Æ’Â«Ã£Â\u0081Â¨Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£Â\u0081Å’Ã¦Â¤Å“Ã¨Â¨Â¼Ã£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§Ã£â‚¬Â\u0081Ã£Â\u0081â€œÃ£Â\u0081Â®Ã¤Â¸â‚¬Ã¨Â¦Â§Ã£Â\u0081â€¹Ã£â€šâ€°Ã§â€ºÂ´Ã¦Å½Â¥Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿Ã¥Â®Å¸Ã¨Â¡Å’Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Direct actuator execution is not started from this metadata list until protocol and command data are finally validated.";
@@ -97,8 +97,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Direkte cyklus-/servicerutine startes ikke fra denne metadataliste fÃ¸r protokol og kommandodata er endeligt valideret.";
             if (lang == "Italiano") return "L'esecuzione diretta del ciclo/routine di servizio non viene avviata da questo elenco metadata prima della validazione finale di protocollo e dati comando.";
-            if (lang == "FranÃ§ais") return "L'exÃ©cution directe du cycle/de la routine service n'est pas lancÃ©e depuis cette liste de mÃ©tadonnÃ©es avant validation finale du protocole et des donnÃ©es de commande.";
-            if (lang == "EspaÃ±ol") return "La ejecuciÃƒÂ³n directa del ciclo/rutina de servicio no se inicia desde esta lista de metadatos hasta validar protocolo y datos de comando.";
+            if (lang == "Français") return "L'exÃ©cution directe du cycle/de la routine service n'est pas lancÃ©e depuis cette liste de mÃ©tadonnÃ©es avant validation finale du protocole et des donnÃ©es de commande.";
+            if (lang == "Español") return "La ejecuciÃƒÂ³n directa del ciclo/rutina de servicio no se inicia desde esta lista de metadatos hasta validar protocolo y datos de comando.";
             if (lang == "Deutsch") return "Die direkte Zyklus-/Serviceroutinen-AusfÃ¼hrung wird aus dieser Metadatenliste erst nach finaler Protokoll- und Befehlsdatenvalidierung gestartet.";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£Æ’Ë†Ã£â€šÂ³Ã£Æ’Â«Ã£Â\u0081Â¨Ã£â€šÂ³Ã£Æ’Å¾Ã£Æ’Â³Ã£Æ’â€°Ã£Â\u0081Å’Ã¦Â¤Å“Ã¨Â¨Â¼Ã£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§Ã£â‚¬Â\u0081Ã£Â\u0081â€œÃ£Â\u0081Â®Ã¤Â¸â‚¬Ã¨Â¦Â§Ã£Â\u0081â€¹Ã£â€šâ€°Ã§â€ºÂ´Ã¦Å½Â¥Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«/Ã£â€šÂµÃ£Æ’Â¼Ã£Æ’â€œÃ£â€šÂ¹Ã¥Â®Å¸Ã¨Â¡Å’Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081â€¢Ã£â€šÅ’Ã£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Direct cycle/service routine execution is not started from this metadata list until protocol and command data are finally validated.";
@@ -368,8 +368,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "LÃ¥st";
             if (lang == "Italiano") return "Bloccato";
-            if (lang == "FranÃ§ais") return "VerrouillÃ©";
-            if (lang == "EspaÃ±ol") return "Bloqueado";
+            if (lang == "Français") return "VerrouillÃ©";
+            if (lang == "Español") return "Bloqueado";
             if (lang == "Deutsch") return "Gesperrt";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£Æ’Æ’Ã£â€šÂ¯";
             return "Locked";

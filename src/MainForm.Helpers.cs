@@ -6,28 +6,6 @@ namespace JallaLix
 {
     public sealed partial class MainForm
     {
-        private EcuCatalogItem _currentCatalogEcu;
-        private VehicleItem _currentVehicle;
-        private ComboBox _modelCombo;
-        private ComboBox _ecuCombo;
-        private TextBox _rawLog;
-        private ProgressBar _modeSwitchProgress;
-        private string _savedRawLogPath;
-        private string _autoRawLogPath;
-        private bool _autoRawLogArchiving;
-        /// <summary>
-        /// Archive threshold for the combined size of every .log file in the AutoRaw folder, not
-        /// just the current one: 10 * 1024 * 1024 = 10,485,760 bytes.
-        /// </summary>
-        private const long AutoRawLogArchiveThresholdBytes = 10L * 1024L * 1024L;
-        private bool _rawLogSaved;
-        private bool _aiLiveAssistantActive;
-        private bool _aiAutoReportBusy;
-        private bool _aiLiveDiagnosticBusy;
-        private bool _aiSuppressLiveLog;
-        private DateTime _aiLastLiveDiagnosticUtc;
-        private DateTime _aiLastAutoReportUtc;
-
         /// <summary>
         /// Runs on the UI thread and hands the assistant call to the thread pool. At most one
         /// analysis runs at a time, and a new one can start no sooner than 25 seconds after the
@@ -426,8 +404,8 @@ namespace JallaLix
             var lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Ryd log";
             if (lang == "Italiano") return "Cancella log";
-            if (lang == "FranÃ§ais") return "Effacer log";
-            if (lang == "EspaÃ±ol") return "Borrar log";
+            if (lang == "Français") return "Effacer log";
+            if (lang == "Español") return "Borrar log";
             if (lang == "Deutsch") return "Log lÃ¶schen";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£â€šÂ°Ã¦Â¶Ë†Ã¥Å½Â»";
             return "Clear Log";
@@ -438,8 +416,8 @@ namespace JallaLix
             var lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Gem log";
             if (lang == "Italiano") return "Salva log";
-            if (lang == "FranÃ§ais") return "Enregistrer le log";
-            if (lang == "EspaÃ±ol") return "Guardar log";
+            if (lang == "Français") return "Enregistrer le log";
+            if (lang == "Español") return "Guardar log";
             if (lang == "Deutsch") return "Log speichern";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£â€šÂ°Ã¤Â¿Â\u009DÃ¥Â\u00ADËœ";
             return "Save Log";
@@ -450,8 +428,8 @@ namespace JallaLix
             var lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Log gemt:";
             if (lang == "Italiano") return "Log salvato:";
-            if (lang == "FranÃ§ais") return "Log enregistrÃ© :";
-            if (lang == "EspaÃ±ol") return "Log guardado:";
+            if (lang == "Français") return "Log enregistrÃ© :";
+            if (lang == "Español") return "Log guardado:";
             if (lang == "Deutsch") return "Log gespeichert:";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£â€šâ€™Ã¤Â¿Â\u009DÃ¥Â\u00ADËœÃ£Â\u0081â€”Ã£Â\u0081Â¾Ã£Â\u0081â€”Ã£Â\u0081Å¸:";
             return "Log saved:";
@@ -462,8 +440,8 @@ namespace JallaLix
             var lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Kunne ikke gemme log.";
             if (lang == "Italiano") return "Impossibile salvare il log.";
-            if (lang == "FranÃ§ais") return "Impossible d'enregistrer le log.";
-            if (lang == "EspaÃ±ol") return "No se pudo guardar el log.";
+            if (lang == "Français") return "Impossible d'enregistrer le log.";
+            if (lang == "Español") return "No se pudo guardar el log.";
             if (lang == "Deutsch") return "Log konnte nicht gespeichert werden.";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£â€šâ€™Ã¤Â¿Â\u009DÃ¥Â\u00ADËœÃ£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£Â\u0081Â§Ã£Â\u0081â€”Ã£Â\u0081Å¸Ã£â‚¬â€š";
             return "Could not save Log.";

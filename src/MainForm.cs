@@ -104,8 +104,9 @@ namespace JallaLix {
         private bool _autoRawLogArchiving;
         private bool _vinDetectAttempted;
         /// <summary>
-        /// 10L * 1024L * 1024L is 10,485,760 bytes. The L suffixes keep the multiplication in
-        /// 64-bit long arithmetic, so larger multipliers would not overflow int.
+        /// Archive threshold for the combined size of every .log file in the AutoRaw folder, not
+        /// just the current one: 10L * 1024L * 1024L is 10,485,760 bytes. The L suffixes keep the
+        /// multiplication in 64-bit long arithmetic, so larger multipliers would not overflow int.
         /// </summary>
         private const long AutoRawLogArchiveThresholdBytes = 10L * 1024L * 1024L;
         private bool _rawLogSaved;

@@ -114,8 +114,8 @@ namespace JallaLix
             // none of these, including an empty one, falls through to the English texts.
             bool danish = lang == "Dansk";
             bool italian = lang == "Italiano";
-            bool french = lang == "FranÃ§ais";
-            bool spanish = lang == "EspaÃ±ol";
+            bool french = lang == "Français";
+            bool spanish = lang == "Español";
             bool german = lang == "Deutsch";
             bool japanese = IsJapaneseLanguageName(lang);
 
@@ -312,8 +312,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Type";
             if (lang == "Italiano") return "Tipo";
-            if (lang == "FranÃ§ais") return "Type";
-            if (lang == "EspaÃ±ol") return "Tipo";
+            if (lang == "Français") return "Type";
+            if (lang == "Español") return "Tipo";
             if (lang == "Deutsch") return "Typ";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ¿Ã£â€šÂ¤Ã£Æ’â€”";
             return "Type";
@@ -323,8 +323,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Kode";
             if (lang == "Italiano") return "Codice";
-            if (lang == "FranÃ§ais") return "Code";
-            if (lang == "EspaÃ±ol") return "CÃƒÂ³digo";
+            if (lang == "Français") return "Code";
+            if (lang == "Español") return "CÃƒÂ³digo";
             if (lang == "Deutsch") return "Code";
             if (IsJapaneseLanguageName(lang)) return "Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€°";
             return "Code";
@@ -334,8 +334,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Beskrivelse";
             if (lang == "Italiano") return "Descrizione";
-            if (lang == "FranÃ§ais") return "Description";
-            if (lang == "EspaÃ±ol") return "DescripciÃƒÂ³n";
+            if (lang == "Français") return "Description";
+            if (lang == "Español") return "DescripciÃƒÂ³n";
             if (lang == "Deutsch") return "Beschreibung";
             if (IsJapaneseLanguageName(lang)) return "Ã¨ÂªÂ¬Ã¦ËœÅ½";
             return "Description";
@@ -345,8 +345,8 @@ namespace JallaLix
         {
             bool danish = lang == "Dansk";
             bool italian = lang == "Italiano";
-            bool french = lang == "FranÃ§ais";
-            bool spanish = lang == "EspaÃ±ol";
+            bool french = lang == "Français";
+            bool spanish = lang == "Español";
             bool german = lang == "Deutsch";
             bool japanese = IsJapaneseLanguageName(lang);
 
@@ -444,8 +444,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "ECU-procedurer";
             if (lang == "Italiano") return "Procedure ECU";
-            if (lang == "FranÃ§ais") return "ProcÃ©dures ECU";
-            if (lang == "EspaÃ±ol") return "Procedimientos ECU";
+            if (lang == "Français") return "ProcÃ©dures ECU";
+            if (lang == "Español") return "Procedimientos ECU";
             if (lang == "Deutsch") return "ECU-Prozeduren";
             if (IsJapaneseLanguageName(lang)) return "ECUÃ¦â€°â€¹Ã©Â\u00A0â€\u00A0";
             return "ECU Procedures";
@@ -455,8 +455,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Procedureguide";
             if (lang == "Italiano") return "Guida procedura";
-            if (lang == "FranÃ§ais") return "Guide procÃ©dure";
-            if (lang == "EspaÃ±ol") return "GuÃƒÂ\u00ADa de procedimiento";
+            if (lang == "Français") return "Guide procÃ©dure";
+            if (lang == "Español") return "GuÃƒÂ\u00ADa de procedimiento";
             if (lang == "Deutsch") return "ProzedurfÃ¼hrung";
             if (IsJapaneseLanguageName(lang)) return "Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0Ã£â€šÂ¬Ã£â€šÂ¤Ã£Æ’â€°";
             return "Procedure Guide";
@@ -467,8 +467,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Optag livedata";
             if (lang == "Italiano") return "Registra dati live";
-            if (lang == "FranÃ§ais") return "Enregistrer live data";
-            if (lang == "EspaÃ±ol") return "Grabar datos live";
+            if (lang == "Français") return "Enregistrer live data";
+            if (lang == "Español") return "Grabar datos live";
             if (lang == "Deutsch") return "Live-Daten aufzeichnen";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â©Ã£â€šÂ¤Ã£Æ’â€“Ã£Æ’â€¡Ã£Æ’Â¼Ã£â€šÂ¿Ã¨Â¨ËœÃ©Å’Â²";
             return "Record Live Data";
@@ -478,8 +478,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Udviklertilstand";
             if (lang == "Italiano") return "Modo sviluppatore";
-            if (lang == "FranÃ§ais") return "Mode dÃ©veloppeur";
-            if (lang == "EspaÃ±ol") return "Modo desarrollador";
+            if (lang == "Français") return "Mode dÃ©veloppeur";
+            if (lang == "Español") return "Modo desarrollador";
             if (lang == "Deutsch") return "Entwicklermodus";
             if (IsJapaneseLanguageName(lang)) return "Ã©â€“â€¹Ã§â„¢ÂºÃ¨â‚¬â€¦Ã£Æ’Â¢Ã£Æ’Â¼Ã£Æ’â€°";
             return "Developer mode";
@@ -489,8 +489,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Gem live";
             if (lang == "Italiano") return "Salva live";
-            if (lang == "FranÃ§ais") return "Enregistrer live";
-            if (lang == "EspaÃ±ol") return "Guardar live";
+            if (lang == "Français") return "Enregistrer live";
+            if (lang == "Español") return "Guardar live";
             if (lang == "Deutsch") return "Live speichern";
             if (IsJapaneseLanguageName(lang)) return "Ã£Æ’Â©Ã£â€šÂ¤Ã£Æ’â€“Ã¤Â¿Â\u009DÃ¥Â\u00ADËœ";
             return "Save Live";
@@ -500,8 +500,8 @@ namespace JallaLix
             string lang = SelectedUiLanguage();
             if (lang == "Dansk") return "Afspilning";
             if (lang == "Italiano") return "Riproduzione";
-            if (lang == "FranÃ§ais") return "Lecture";
-            if (lang == "EspaÃ±ol") return "ReproducciÃƒÂ³n";
+            if (lang == "Français") return "Lecture";
+            if (lang == "Español") return "ReproducciÃƒÂ³n";
             if (lang == "Deutsch") return "Wiedergabe";
             if (IsJapaneseLanguageName(lang)) return "Ã¥â€\u00A0Â\u008DÃ§â€\u009DÅ¸";
             return "Playback";

@@ -3,7 +3,6 @@ using System.Media;
 using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using JallaLix.Resources;
 
 namespace JallaLix
 {

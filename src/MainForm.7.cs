@@ -10,7 +10,6 @@ using System.Linq;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using JallaLix;
-using JallaLix.Brands;
 
 namespace JallaLix
 {

@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.IO.Compression;
-using EcuFaultReader;
 
 namespace JallaLix
 {

@@ -387,7 +387,7 @@ namespace JallaLix
             if (popup) MessageBox.Show(this, msg, TextActuatorsTitle(), MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
-        private static string FaultFieldForSourceFilter(object value)
+        private static string FormatValue(object value)
         {
             return value == null ? string.Empty : Convert.ToString(value);
         }
@@ -401,13 +401,13 @@ namespace JallaLix
         {
             if (f == null) return false;
 
-            // Numeric or object fields go through FaultFieldForSourceFilter so that null becomes
+            // Numeric or object fields go through FormatValue so that null becomes
             // an empty string and never the literal text of a null value.
             string a = CleanText(string.Join(" ", new[]
             {
-                FaultFieldForSourceFilter(f.code),
-                FaultFieldForSourceFilter(f.id),
-                FaultFieldForSourceFilter(f.address),
+                FormatValue(f.code),
+                FormatValue(f.id),
+                FormatValue(f.address),
                 f.name ?? string.Empty,
                 f.description ?? string.Empty,
                 f.source ?? string.Empty,

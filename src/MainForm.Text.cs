@@ -60,6 +60,9 @@ namespace JallaLix
         private static string RepairMojibake(string text)
         {
             if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
+            bool ascii = true;
+            foreach (char c in text) { if (c >= 0x80) { ascii = false; break; } }
+            if (ascii) return text;
             for (int pass = 0; pass < 3; pass++)
             {
                 StringBuilder sb = new StringBuilder(text.Length);

@@ -194,10 +194,14 @@ namespace JallaLix
         private void SanitizeVisibleUiText(Control root)
         {
             if (root == null) return;
-            if (!(root is TextBoxBase)) root.Text = RepairMojibake(root.Text);
+            string text = root.Text;
+            if (!(root is TextBoxBase) && RepairMojibake(text) != text) root.Text = RepairMojibake(text);
             DataGridView grid = root as DataGridView;
             if (grid != null)
-                foreach (DataGridViewColumn column in grid.Columns) column.HeaderText = RepairMojibake(column.HeaderText);
+            {
+                foreach (DataGridViewColumn column in grid.Columns)
+                    if (RepairMojibake(column.HeaderText) != column.HeaderText) column.HeaderText = RepairMojibake(column.HeaderText);
+            }
             ToolStrip strip = root as ToolStrip;
             if (strip != null) SanitizeToolStripItems(strip.Items);
             foreach (Control child in root.Controls) SanitizeVisibleUiText(child);
@@ -207,7 +211,7 @@ namespace JallaLix
         {
             foreach (ToolStripItem item in items)
             {
-                item.Text = RepairMojibake(item.Text);
+                if (RepairMojibake(item.Text) != item.Text) item.Text = RepairMojibake(item.Text);
                 ToolStripDropDownItem dropDown = item as ToolStripDropDownItem;
                 if (dropDown != null) SanitizeToolStripItems(dropDown.DropDownItems);
             }
@@ -243,7 +247,7 @@ namespace JallaLix
                 "Les définitions de défauts nécessitent Model Specific License ou PRO",
                 "Las definiciones de averías requieren Model Specific License o PRO",
                 "Fehlerdefinitionen erfordern Model Specific License oder PRO",
-                "故障定義にはModel Specific LicenseまたはPROが必要です") + modelSuffix + ".";
+                "故障定義にはModel Specific LicenseまたはPROが必要です") + modelSuffix;
         }
 
         private string TextNoConvertedDefinition()

@@ -23,7 +23,7 @@ namespace JallaLix
             // The flash checks come before the "market"/"coding assistant" test below, so a name
             // matching both always opens the flash manager. Matching is a case-insensitive
             // substring test, and a null name becomes empty, so it matches no keyword here.
-            if (IsWorkshopLockedFlashGuide(guide) || n.Contains("flash ecu") || n.Contains("flash manager") || n.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
+            if (IsSoftwareFlashBackupRestoreGuide(guide) || n.Contains("flash ecu") || n.Contains("flash manager") || n.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
             if (n.Contains("tcu settings") || n.Contains("tcu data")) { RunFlashBackupRestoreManager(guide, "TCU Settings/Data Manager"); return; }
             // This branch only builds and shows a text report. It does not start the
             // backup/restore dialog.
@@ -97,7 +97,7 @@ namespace JallaLix
         {
             // PRO licences skip the pass prompt. Only workshop-locked flash guides ask for it
             // here, and always as a non-persistent unlock.
-            if (IsWorkshopLockedFlashGuide(guide) && !IsProLicense())
+            if (IsSoftwareFlashBackupRestoreGuide(guide) && !IsProLicense())
             {
                 if (!EnsureRestrictedWorkshopUnlock(guide, false, "24-Hour Workshop Pass - Flash ECU"))
                 {
@@ -190,15 +190,15 @@ namespace JallaLix
                 {
                     if (!HasProgrammingCodingProAccess())
                     {
-                        if (IsWorkshopLockedFlashGuide(guideRow) || IsRestrictedWorkshopProcedure(guideRow))
+                        if (IsSoftwareFlashBackupRestoreGuide(guideRow) || IsRestrictedWorkshopProcedure(guideRow))
                         {
                             // The title is chosen in priority order: flash, then instrument
                             // cluster, then odometer-zero, then the generic sensitive write.
-                            string reasonTitle = IsWorkshopLockedFlashGuide(guideRow) ? "24-Hour Workshop Pass - Flash ECU" : (IsInstrumentClusterReplacementProcedure(guideRow) ? "24-Hour Workshop Pass - Cluster" : (IsOdometerZeroRestrictedWorkshopProcedure(guideRow) ? "24-Hour Workshop Pass" : "24-Hour Workshop Pass - Sensitive Write"));
+                            string reasonTitle = IsSoftwareFlashBackupRestoreGuide(guideRow) ? "24-Hour Workshop Pass - Flash ECU" : (IsInstrumentClusterReplacementProcedure(guideRow) ? "24-Hour Workshop Pass - Cluster" : (IsOdometerZeroRestrictedWorkshopProcedure(guideRow) ? "24-Hour Workshop Pass" : "24-Hour Workshop Pass - Sensitive Write"));
                             // A persistent unlock is asked for only for odometer-zero procedures
                             // that are neither flash nor cluster procedures. All the others use
                             // the 24-hour pass.
-                            bool persistentNeeded = !IsWorkshopLockedFlashGuide(guideRow) && !IsInstrumentClusterReplacementProcedure(guideRow) && IsOdometerZeroRestrictedWorkshopProcedure(guideRow);
+                            bool persistentNeeded = !IsSoftwareFlashBackupRestoreGuide(guideRow) && !IsInstrumentClusterReplacementProcedure(guideRow) && IsOdometerZeroRestrictedWorkshopProcedure(guideRow);
                             if (!EnsureRestrictedWorkshopUnlock(guideRow, persistentNeeded, reasonTitle))
                             {
                                 SetStatus("Workshop Access required (PRO or 24-hour pass): " + guideRow.Name);

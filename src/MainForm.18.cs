@@ -131,7 +131,7 @@ namespace JallaLix
                 return false;
 
             string discoveryNorm = Normalize(BuildProcedureDiscoveryTextForCurrentEcu());
-            if (ContainsWorkshopKeyword(discoveryNorm, new[] { "write vin", "vin write", "program vin", "vin programming", "master vin", "slave vin" }))
+            if (ContainsAny(discoveryNorm, new[] { "write vin", "vin write", "program vin", "vin programming", "master vin", "slave vin" }))
                 return true;
 
             if (_currentDefinition != null && _currentDefinition.procedures != null)
@@ -149,13 +149,13 @@ namespace JallaLix
                 ecuNorm.Contains("ecm") || ecuNorm.Contains("generic obd2") || ecuNorm.Contains("803diag") ||
                 ecuNorm.Contains("ncm") || ecuNorm.Contains("bcm"))
             {
-                if (ContainsWorkshopKeyword(discoveryNorm, new[] { "write vin", "vin write", "program vin", "vin programming", "master vin", "slave vin" }))
+                if (ContainsAny(discoveryNorm, new[] { "write vin", "vin write", "program vin", "vin programming", "master vin", "slave vin" }))
                     return true;
             }
 
             if (ecuNorm.Contains("cluster") || ecuNorm.Contains("cruscotto") || ecuNorm.Contains("instrument") || ecuNorm.Contains("dashboard"))
             {
-                if (ContainsWorkshopKeyword(discoveryNorm, new[] { "vin", "vehicle identification", "chassis" }))
+                if (ContainsAny(discoveryNorm, new[] { "vin", "vehicle identification", "chassis" }))
                     return true;
             }
 

@@ -412,7 +412,7 @@ namespace JallaLix
 
             List<string> lines = new List<string>();
             string section = CleanText(f.section);
-            string id = CleanFaultGeneralValue(f.general);
+            string id = CleanGeneralForDisplay(f.general);
             string help = CleanText(f.help);
             string source = CleanText(f.source);
             if (!string.IsNullOrWhiteSpace(section)) lines.Add(TextReferenceLabel() + ": " + section);

@@ -381,7 +381,7 @@ namespace JallaLix
             string section = CleanText(f.section);
             // general is cleaned by its own helper rather than CleanText, so its blank test below
             // applies to that helper's output.
-            string general = CleanFaultGeneralValue(f.general);
+            string general = CleanGeneralForDisplay(f.general);
             string help = CleanText(f.help);
             string source = CleanText(f.source);
             // Each labelled part is added only when it is non-blank, and always in the order

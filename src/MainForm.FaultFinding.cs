@@ -344,25 +344,25 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// Runs an imported actuator or cycle through the same licence, connection and operator
-        /// confirmation as the Actions page. Rows without a candidate do nothing.
+        /// Runs an imported actuator or cycle through its row on the Actions page, so the licence,
+        /// connection, ALL OBD2 target and operator confirmation apply as there. Rows without a
+        /// candidate do nothing.
         /// </summary>
         private void RunFaultFindingImportedActionRow(DataGridView grid, int rowIndex)
         {
             if (grid == null || rowIndex < 0 || rowIndex >= grid.Rows.Count) return;
             FaultFindingActionCandidate candidate = grid.Rows[rowIndex].Tag as FaultFindingActionCandidate;
             if (candidate == null || candidate.Source == null) return;
-            try
+            DataGridView source = candidate.Cycle ? _cycleGrid : _actuatorGrid;
+            DataGridViewRow row = source == null ? null : source.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r != null && ReferenceEquals(r.Tag, candidate.Source));
+            if (row == null)
             {
-                SafeFunctionPlan plan = candidate.Source is CycleDef ? BuildSafeFunctionPlan((CycleDef)candidate.Source) : BuildSafeFunctionPlan(candidate.Source as ActuatorDef);
-                AppendLog("Fault Finding run: " + candidate.Name);
-                if (!ConfirmSafeFunctionExecution(plan, null)) return;
-                RunSafeFunctionPlan(plan, null);
+                SetStatus(TranslateFaultFindingBlockForUi("Select step 5 or click Import Actions to load matching actuators/cycles here."));
+                return;
             }
-            catch (Exception ex)
-            {
-                AppendLog("Fault Finding run error: " + ex.Message);
-            }
+            AppendLog("Fault Finding run: " + candidate.Name);
+            if (candidate.Cycle) RunCycleRowClick(row.Index);
+            else RunActuatorRowClick(row.Index);
         }
 
         private void OpenFaultFindingLiveParameterView(FaultFindingLiveParamCandidate candidate)

@@ -402,10 +402,10 @@ namespace JallaLix
                 string statusCol = !japanese ? (!danish ? (!italian ? (!french ? (!spanish ? (!german ? "Status" : "Status") : "Estado") : "Statut") : "Stato") : "Status") : "Ã§Å\u00A0Â¶Ã¦â€¦â€¹";
                 _actuatorGrid.Columns[0].HeaderText = nameCol;
                 _actuatorGrid.Columns[1].HeaderText = cautionCol;
-                // The caution column keeps a translated header but stays hidden with zero width.
+                // The caution column keeps a translated header but stays hidden at its minimum width.
                 // Hiding is repeated on every language change.
                 _actuatorGrid.Columns[1].Visible = false;
-                _actuatorGrid.Columns[1].Width = 0;
+                _actuatorGrid.Columns[1].Width = _actuatorGrid.Columns[1].MinimumWidth;
                 _actuatorGrid.Columns[2].HeaderText = statusCol;
                 _actuatorGrid.Columns[3].HeaderText = commentCol;
             }
@@ -417,7 +417,7 @@ namespace JallaLix
                 _cycleGrid.Columns[1].HeaderText = cautionCol;
                 // The cycle grid hides its caution column the same way as the actuator grid.
                 _cycleGrid.Columns[1].Visible = false;
-                _cycleGrid.Columns[1].Width = 0;
+                _cycleGrid.Columns[1].Width = _cycleGrid.Columns[1].MinimumWidth;
                 _cycleGrid.Columns[2].HeaderText = statusCol;
                 _cycleGrid.Columns[3].HeaderText = !japanese ? (!danish ? (!italian ? (!french ? (!spanish ? (!german ? "Outcome / Reference" : "Ergebnis / Referenz") : "Resultado / Referencia") : "RÃ©sultat / RÃ©fÃ©rence") : "Esito / Riferimento") : "Resultat / Reference") : "Ã§ÂµÂ\u0090Ã¦Å¾Å“ / Ã¥Â\u008Fâ€šÃ§â€¦Â§";
             }

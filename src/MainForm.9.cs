@@ -343,18 +343,18 @@ namespace JallaLix
                 string prog = ja ? "Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°" : (da ? "Kodning" : (it ? "Codifica" : (fr ? "Codage" : (es ? "CodificaciÃƒÂ³n" : (de ? "Codierung" : "Coding")))));
                 // Without access the label gets a prefix and a "(PRO)" suffix, but the button
                 // itself stays enabled so a click can still explain what is needed.
-                _viewProgrammingButton.Text = HasProgrammingCodingProAccess() ? prog : ("Ã°Å¸â€\u009Dâ€™ " + prog + " (PRO)");
+                _viewProgrammingButton.Text = HasProgrammingCodingProAccess() ? prog : ("🔒 " + prog + " (PRO)");
             }
 
 if (_viewProcedureButton != null)
 {
     string proc = ja ? "Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0" : (da ? "Procedure" : (it ? "Procedura" : (fr ? "ProcÃ©dure" : (es ? "Procedimiento" : (de ? "Prozedur" : "Procedure")))));
-    _viewProcedureButton.Text = IsProLicense() ? proc : ("Ã°Å¸â€\u009Dâ€™ " + proc + " (PRO)");
+    _viewProcedureButton.Text = IsProLicense() ? proc : ("🔒 " + proc + " (PRO)");
     _viewProcedureButton.Enabled = true;
 }
             if (_openHelpButton != null)
             {
-                _openHelpButton.Text = HasHelpAccess() ? TextFaultFindingTitle() : ("Ã°Å¸â€\u009Dâ€™ " + TextFaultFindingTitle());
+                _openHelpButton.Text = HasHelpAccess() ? TextFaultFindingTitle() : ("🔒 " + TextFaultFindingTitle());
                 _openHelpButton.Enabled = true;
             }
             // Button labels depend on the licence, so the per-row help labels are refreshed in the

@@ -497,7 +497,7 @@ namespace JallaLix
             rep(@"\bcontinue\b", pick("fortsÃ¦t", "continua", "continuer", "continuar", "fortfahren"));
             rep(@"\bModel\b", pick("Model", "Modello", "ModÃ¨le", "Modelo", "Modell"));
             rep(@"\bVehicle\b", pick("KÃ¸retÃ¸j", "Veicolo", "VÃ©hicule", "VehÃƒÂ\u00ADculo", "Fahrzeug"));
-            return manual;
+            return ReleaseUiText(manual);
         }
     }
 }

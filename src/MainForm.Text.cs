@@ -53,47 +53,51 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// Decodes each run of Windows-1252-representable characters that holds non-ASCII
-        /// characters back to UTF-8 when those bytes are valid UTF-8. Up to three passes undo
-        /// text that was mis-decoded more than once. Text that is not valid UTF-8 stays as it is.
+        /// Restores UTF-8 text that was read as Windows-1252: every character sequence whose
+        /// Windows-1252 bytes form one valid UTF-8 character is replaced by that character. Up to
+        /// three passes undo text that was mis-decoded more than once; other text stays as it is.
         /// </summary>
         private static string RepairMojibake(string text)
         {
             if (string.IsNullOrEmpty(text)) return text ?? string.Empty;
-            bool ascii = true;
-            foreach (char c in text) { if (c >= 0x80) { ascii = false; break; } }
-            if (ascii) return text;
             for (int pass = 0; pass < 3; pass++)
             {
-                StringBuilder sb = new StringBuilder(text.Length);
-                bool changed = false;
+                StringBuilder sb = null;
                 int i = 0;
                 while (i < text.Length)
                 {
-                    int start = i;
-                    bool high = false;
-                    List<byte> bytes = new List<byte>();
-                    int b;
-                    while (i < text.Length && (b = Cp1252Byte(text[i])) >= 0)
+                    int lead = Cp1252Byte(text[i]);
+                    int count = lead >= 0xC2 && lead <= 0xDF ? 1 : (lead >= 0xE0 && lead <= 0xEF ? 2 : (lead >= 0xF0 && lead <= 0xF4 ? 3 : 0));
+                    string decoded = null;
+                    if (count > 0 && i + count < text.Length)
                     {
-                        if (b >= 0x80) high = true;
-                        bytes.Add((byte)b);
+                        byte[] bytes = new byte[count + 1];
+                        bytes[0] = (byte)lead;
+                        int k = 1;
+                        for (; k <= count; k++)
+                        {
+                            int b = Cp1252Byte(text[i + k]);
+                            if (b < 0x80 || b > 0xBF) break;
+                            bytes[k] = (byte)b;
+                        }
+                        if (k > count)
+                        {
+                            try { decoded = StrictUtf8.GetString(bytes); } catch (DecoderFallbackException) { }
+                        }
+                    }
+                    if (decoded != null)
+                    {
+                        if (sb == null) sb = new StringBuilder(text.Substring(0, i));
+                        sb.Append(decoded);
+                        i += count + 1;
+                    }
+                    else
+                    {
+                        if (sb != null) sb.Append(text[i]);
                         i++;
                     }
-                    string run = text.Substring(start, i - start);
-                    if (high)
-                    {
-                        try
-                        {
-                            string decoded = StrictUtf8.GetString(bytes.ToArray());
-                            if (decoded != run) { run = decoded; changed = true; }
-                        }
-                        catch (DecoderFallbackException) { }
-                    }
-                    sb.Append(run);
-                    if (i < text.Length) sb.Append(text[i++]);
                 }
-                if (!changed) break;
+                if (sb == null) break;
                 text = sb.ToString();
             }
             return text;

@@ -45,10 +45,13 @@ namespace JallaLix
             }
             catch (Exception ex)
             {
-                result.Error = JalvalixAiOfflineFallback.FromException(ex);
+                // A backend that cannot be reached (WebException) leaves Error empty, so the caller
+                // shows its "saved locally; retry" guidance; a message from the backend is kept.
+                string error = JalvalixAiOfflineFallback.FromException(ex);
+                result.Error = ex is System.Net.WebException ? null : error;
                 result.UserText = JalvalixAiOfflineFallback.BuildGuidance(faults + Environment.NewLine + context, "upload_report");
                 result.UsedOfflineFallback = true;
-                JalvalixAiStatus.MarkFailed(result.Error);
+                JalvalixAiStatus.MarkFailed(error);
             }
             try
             {

@@ -300,8 +300,7 @@ namespace JallaLix
             lines.Add("SelsaNex " + BrandContext.ProductTitle + " Diagnostic Report");
             lines.Add("Date: " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
             string reportVin = CurrentVinOrEmpty();
-            // The VIN line appears only when a VIN is known. The HTML metadata block has no VIN
-            // row even though vin is computed.
+            // The VIN line appears only when a VIN is known, in the HTML metadata block too.
             if (!string.IsNullOrWhiteSpace(reportVin)) lines.Add("VIN: " + reportVin);
             lines.Add("Model: " + ReleaseUiText(model));
             lines.Add("ECU: " + ReleaseUiText(ecu));
@@ -336,7 +335,7 @@ namespace JallaLix
             html.AppendLine("<h1>SelsaNex SDx J2534</h1><div class=\"note\">Diagnostic Report</div>");
             // The Release mode value sits in a div, where colspan has no effect. The grid lays it
             // out as one cell.
-            html.AppendLine("<div class=\"meta\"><div class=\"label\">Date</div><div>" + Html(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "</div><div class=\"label\">VCI</div><div>" + Html(vci) + "</div><div class=\"label\">Model</div><div>" + Html(model) + "</div><div class=\"label\">ECU</div><div>" + Html(ecu) + "</div><div class=\"label\">Release mode</div><div colspan=\"3\">Model / AddOn / PRO licensing</div></div>");
+            html.AppendLine("<div class=\"meta\"><div class=\"label\">Date</div><div>" + Html(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")) + "</div><div class=\"label\">VCI</div><div>" + Html(vci) + "</div><div class=\"label\">Model</div><div>" + Html(model) + "</div><div class=\"label\">ECU</div><div>" + Html(ecu) + "</div>" + (string.IsNullOrWhiteSpace(vin) ? string.Empty : "<div class=\"label\">VIN</div><div>" + Html(vin) + "</div>") + "<div class=\"label\">Release mode</div><div colspan=\"3\">Model / AddOn / PRO licensing</div></div>");
             AppendInfoReportHtml(html);
             AppendEcuScanReportHtml(html);
             AppendFaultReportHtml(html);

@@ -88,7 +88,7 @@ namespace JallaLix.Tests
             return port;
         }
 
-        private static void WaitForPort(int port)
+        internal static void WaitForPort(int port)
         {
             for (int i = 0; i < 100; i++)
             {

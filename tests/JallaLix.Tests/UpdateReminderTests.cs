@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Threading;
 using Xunit;
 
 namespace JallaLix.Tests
@@ -15,7 +12,7 @@ namespace JallaLix.Tests
         [Fact]
         public void ManifestFromTheServerIsMergedOverTheLocalFile()
         {
-            int port = FreePort();
+            int port = AiEnv.FreePort();
             string served = Path.Combine(TestPaths.RepoRoot, "stubs", "update-server");
             string local = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update.ini");
             using (Process server = Process.Start(new ProcessStartInfo("python3", "-m http.server " + port + " --bind 127.0.0.1 -d \"" + served + "\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true }))
@@ -23,7 +20,7 @@ namespace JallaLix.Tests
                 try
                 {
                     File.WriteAllText(local, "UpdatesBaseUrl=http://127.0.0.1:" + port + "\nMessage=local message\nChannel=stable\n");
-                    WaitForPort(port);
+                    AiEnv.WaitForPort(port);
                     MethodInfo read = typeof(JalvalixUpdateReminder).GetMethod("ReadManifest", BindingFlags.NonPublic | BindingFlags.Static);
                     var manifest = (Dictionary<string, string>)read.Invoke(null, null);
 
@@ -36,33 +33,6 @@ namespace JallaLix.Tests
                 {
                     File.Delete(local);
                     server.Kill();
-                }
-            }
-        }
-
-        private static int FreePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        private static void WaitForPort(int port)
-        {
-            for (int i = 0; i < 100; i++)
-            {
-                try
-                {
-                    using (TcpClient client = new TcpClient("127.0.0.1", port))
-                    {
-                        return;
-                    }
-                }
-                catch (SocketException)
-                {
-                    Thread.Sleep(100);
                 }
             }
         }

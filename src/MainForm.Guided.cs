@@ -292,10 +292,17 @@ namespace JallaLix
                 SetStatus("Last guided procedure step completed. Press Finish or Cancel.");
                 return;
             }
-            // Same workshop gate as the Coding Assistant rows: without PRO access a restricted
-            // procedure needs the 24-hour pass.
-            if (IsRestrictedWorkshopProcedure(plan) && !HasProgrammingCodingProAccess())
+            // Same gate as the Coding Assistant rows: without PRO access a restricted procedure
+            // needs the 24-hour pass, any other procedure gets the PRO unlock request.
+            if (!HasProgrammingCodingProAccess())
             {
+                if (!IsRestrictedWorkshopProcedure(plan))
+                {
+                    ShowProcedureUnlockRequest(plan.Name);
+                    SetStatus("Procedure requires PRO Full Access: " + plan.Name);
+                    AppendLog("Guided procedure blocked - PRO Full Access required: " + plan.Name);
+                    return;
+                }
                 bool cluster = IsInstrumentClusterReplacementProcedure(plan);
                 string lockTitle = cluster ? "24-Hour Workshop Pass - Cluster" : (IsOdometerZeroRestrictedWorkshopProcedure(plan) ? "24-Hour Workshop Pass" : "24-Hour Workshop Pass - Sensitive Write");
                 if (!EnsureRestrictedWorkshopUnlock(plan, !cluster && IsOdometerZeroRestrictedWorkshopProcedure(plan), lockTitle))

@@ -15,7 +15,7 @@ namespace JallaLix.Tests
             var entries = MercedesCodingProcedureCatalog.Load(dataRoot);
             var reset = entries.Single(e => e.Id == "mb-svc-reset");
 
-            Assert.Equal(3, entries.Count);
+            Assert.Equal(4, entries.Count);
             Assert.Equal(3, reset.Steps.Count);
             Assert.True(MercedesCodingProcedureCatalog.MatchesCurrentContext(reset, "Demo Coupe", "Central Gateway Demo"));
             Assert.False(MercedesCodingProcedureCatalog.MatchesCurrentContext(reset, "Other model", "Central Gateway Demo"));

@@ -23,7 +23,7 @@ namespace JallaLix
             // The flash checks come before the "market"/"coding assistant" test below, so a name
             // matching both always opens the flash manager. Matching is a case-insensitive
             // substring test, and a null name becomes empty, so it matches no keyword here.
-            if (IsSoftwareFlashBackupRestoreGuide(guide) || n.Contains("flash ecu") || n.Contains("flash manager") || n.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
+            if (IsUnifiedFlashBackupRestoreGuide(guide) || n.Contains("flash ecu") || n.Contains("flash manager") || n.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
             if (n.Contains("tcu settings") || n.Contains("tcu data")) { RunFlashBackupRestoreManager(guide, "TCU Settings/Data Manager"); return; }
             // This branch only builds and shows a text report. It does not start the
             // backup/restore dialog.

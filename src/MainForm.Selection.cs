@@ -39,6 +39,8 @@ namespace JallaLix
             "sdxnet_start_session", "traffic_probe", "init_address", "init_warning"
         };
 
+        private readonly Dictionary<string, string> _connectionInfoRows = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
         private static readonly Dictionary<string, string> InfoRowLabels = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             { "_sd2_languages", "Languages" },
@@ -406,13 +408,22 @@ namespace JallaLix
             order = index + 1;
         }
 
+        /// <summary>
+        /// Moves the connection rows to the top. While the ECU is connected their values are kept,
+        /// so they come back after ShowEcuInfo has cleared the grid.
+        /// </summary>
         private void EnsureCurrentConnectionInfoRowsOnTop()
         {
+            if (!_ecuConnected) _connectionInfoRows.Clear();
             int order = 0;
             foreach (string key in ConnectionInfoRowKeys)
             {
                 DataGridViewRow row = FindInfoRow(key);
-                if (row != null) UpsertInfoRowAtTop(ref order, key, Convert.ToString(row.Cells[1].Value));
+                string value;
+                if (row != null) value = Convert.ToString(row.Cells[1].Value);
+                else if (!_connectionInfoRows.TryGetValue(key, out value)) continue;
+                if (_ecuConnected) _connectionInfoRows[key] = value;
+                UpsertInfoRowAtTop(ref order, key, value);
             }
         }
 

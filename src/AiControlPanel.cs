@@ -901,7 +901,7 @@ namespace JallaLix
             s = System.Text.RegularExpressions.Regex.Replace(s, @"(?<!\r?\n)(\s*)(JALVALIX_COMMAND\s*:)", Environment.NewLine + "$2", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             // The label is rebuilt from the captured word, so any spaces before the colon are
             // dropped, for example "Reason :" becomes "Reason:".
-            s = System.Text.RegularExpressions.Regex.Replace(s, @"(?<!\r?\n)(\s*)(Safety|Reason|Next steps|Result|Command|Status|Faults|Parameters|TX/RX|ALLOW)\s*:", Environment.NewLine + "$2:", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"(?<!\r?\n)(\s*)\b(Safety|Reason|Next steps|Result|Command|Status|Faults|Parameters|TX/RX|ALLOW)\s*:", Environment.NewLine + "$2:", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             string[] lines = s.Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
             StringBuilder sb = new StringBuilder();
             foreach (string line in lines)

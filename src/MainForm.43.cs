@@ -542,15 +542,17 @@ namespace JallaLix
             string faults = BuildAiFaultsSummary();
             string parameters = BuildAiParametersSummary();
             string txRxText = BuildAiTxRxSummary();
+            // The readers take one key=value line each, so multi-line values are folded onto one line.
+            Func<string, string> oneLine = v => string.Join(" || ", (v ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
             sb.AppendLine("model=" + aiModelName);
             sb.AppendLine("ecu=" + aiEcuName);
             sb.AppendLine("vin=" + aiVin);
-            sb.AppendLine("faults=" + faults);
-            sb.AppendLine("parameters=" + parameters);
-            sb.AppendLine("txrx=" + txRxText);
+            sb.AppendLine("faults=" + oneLine(faults));
+            sb.AppendLine("parameters=" + oneLine(parameters));
+            sb.AppendLine("txrx=" + oneLine(txRxText));
             // The full pack embeds a complete snapshot capped at 12000 characters, so faults,
             // parameters and TX/RX appear twice, raw above and again inside the context.
-            sb.AppendLine("context=" + JalvalixAiSanitize.ForAiContext(BuildAiContextSnapshot(), 12000));
+            sb.AppendLine("context=" + oneLine(JalvalixAiSanitize.ForAiContext(BuildAiContextSnapshot(), 12000)));
             return sb.ToString();
         }
 

@@ -388,7 +388,12 @@ namespace JallaLix
                 Button btn = JalvalixAiFindButton(f, texts);
                 if (btn != null)
                 {
+                    // Mono disables every other form while the modal AI panel is open, and a button
+                    // on a disabled form ignores PerformClick, so the form is enabled for the click.
+                    bool formEnabled = f.Enabled;
+                    f.Enabled = true;
                     btn.PerformClick();
+                    f.Enabled = formEnabled;
                     return "Clicked button: " + btn.Text;
                 }
             }
@@ -405,19 +410,19 @@ namespace JallaLix
 
         static Button JalvalixAiFindButton(Control root, params string[] texts)
         {
-            foreach (Control c in JalvalixAiAllControls(root))
+            foreach (string want in texts)
             {
-                Button b = c as Button;
-                if (b == null) continue;
-                // A null button text is treated as empty, so only an empty wanted string could
-                // match it.
-                string t = (b.Text ?? string.Empty).Trim();
-                foreach (string want in texts)
+                foreach (Control c in JalvalixAiAllControls(root))
                 {
+                    Button b = c as Button;
+                    if (b == null) continue;
+                    // A null button text is treated as empty, so only an empty wanted string could
+                    // match it.
+                    string t = (b.Text ?? string.Empty).Trim();
                     // The second test is a substring check, so the first test is already covered
-                    // by it. "Stop" matches "Stop Live Data", and buttons are taken in control
-                    // traversal order. Order the wanted texts from most to least specific, because
-                    // the first button matching any text is returned.
+                    // by it. "Stop" matches "Stop Live Data". The wanted texts are tried in
+                    // order, each against the buttons in control traversal order, so order them
+                    // from most to least specific.
                     if (string.Equals(t, want, StringComparison.OrdinalIgnoreCase)
                         || t.IndexOf(want, StringComparison.OrdinalIgnoreCase) >= 0)
                         return b;

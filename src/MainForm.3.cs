@@ -529,16 +529,16 @@ namespace JallaLix
       });
       this._actuatorGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
       {
-        // Only the last column ("Run") starts an actuator. The check uses Columns.Count - 1 rather
-        // than 3, so it still holds if columns are added later.
-        if (e.RowIndex < 0 || e.ColumnIndex != this._actuatorGrid.Columns.Count - 1)
+        // Only the "Run" column starts an actuator. The check goes by the column name, so it still
+        // holds with the "Ask AI" column added after it.
+        if (e.RowIndex < 0 || e.ColumnIndex < 0 || this._actuatorGrid.Columns[e.ColumnIndex].Name != "Run")
           return;
         this.RunActuatorRowClick(e.RowIndex);
       });
       this._cycleGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
       {
-        // Same rule as the actuator grid: only the last column starts a cycle.
-        if (e.RowIndex < 0 || e.ColumnIndex != this._cycleGrid.Columns.Count - 1)
+        // Same rule as the actuator grid: only the "Run" column starts a cycle.
+        if (e.RowIndex < 0 || e.ColumnIndex < 0 || this._cycleGrid.Columns[e.ColumnIndex].Name != "Run")
           return;
         this.RunCycleRowClick(e.RowIndex);
       });

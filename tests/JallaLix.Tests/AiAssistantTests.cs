@@ -44,6 +44,25 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void AskAiOnAnActuatorRowOpensTheAssistantWithoutRunningTheActuator()
+        {
+            using (var env = new AiEnv(false, true, Settings))
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                app.Click("_viewActuatorsButton");
+                DataGridView grid = app.Get<DataGridView>("_actuatorGrid");
+                string prompt = null;
+
+                WithDialog(app, f => f is AiControlPanel, () => App.ClickCell(grid, 0, grid.Columns["AskAI"].Index), panel => prompt = Field<TextBox>(panel, "_promptBox").Text);
+
+                Assert.Contains("Selected item: Actions / Actuators | Name=Radiator fan relay", prompt);
+                Assert.Empty(app.Dialogs);
+                Assert.DoesNotContain("Actuator function selected", app.Log);
+            }
+        }
+
+        [Fact]
         public void AllowOfTheSuggestedReadFaultsReadsTheFaultsInSimulation()
         {
             using (var env = new AiEnv(true, true, Settings))
@@ -128,7 +147,8 @@ namespace JallaLix.Tests
 
         /// <summary>
         /// Runs the trigger; when the matching window shows, does the work on it and closes it.
-        /// The harness's own dialog answering waits meanwhile, since it would cancel the window.
+        /// Other dialogs before it are recorded and cancelled. The harness's own dialog answering
+        /// waits meanwhile, since it would cancel the window.
         /// </summary>
         private static void WithDialog(App app, Func<Form, bool> match, Action trigger, Action<Form> work)
         {
@@ -137,12 +157,20 @@ namespace JallaLix.Tests
             bool seen = false;
             driver.Tick += delegate
             {
-                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f != app.Form && match(f));
-                if (form == null) return;
-                driver.Stop();
-                seen = true;
-                try { work(form); }
-                finally { if (form.Visible) form.Close(); }
+                foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal && f != app.Form).ToList())
+                {
+                    if (!match(form))
+                    {
+                        app.Dialogs.Add(form.Text);
+                        form.Close();
+                        continue;
+                    }
+                    driver.Stop();
+                    seen = true;
+                    try { work(form); }
+                    finally { if (form.Visible) form.Close(); }
+                    return;
+                }
             };
             answers.Stop();
             driver.Start();

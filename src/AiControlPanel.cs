@@ -323,6 +323,8 @@ namespace JallaLix
             close.Click += delegate { this.Close(); };
             // Load never probes the network. Only ShowAiStatus runs a live status capture.
             this.Load += delegate { RefreshStatusLine(false); };
+            // Mono leaves the docked text boxes one line high until their group boxes lay out again.
+            this.Shown += delegate { _promptBox.Parent.PerformLayout(); _responseBox.Parent.PerformLayout(); };
         }
 
         private static Button NewButton(string text, int width)

@@ -243,12 +243,12 @@ namespace JallaLix
         private string TextFaultFindingTitle()
         {
             string lang = SelectedUiLanguage();
-            if (lang == "Dansk") return "FejlsÃ¸gning";
+            if (lang == "Dansk") return ReleaseUiText("FejlsÃ¸gning");
             if (lang == "Italiano") return "Ricerca guasto";
             if (lang == "Français") return "Recherche de panne";
-            if (lang == "Español") return "LocalizaciÃƒÂ³n de averÃƒÂ\u00ADas";
+            if (lang == "Español") return ReleaseUiText("LocalizaciÃƒÂ³n de averÃƒÂ\u00ADas");
             if (lang == "Deutsch") return "Fehlersuche";
-            if (IsJapaneseLanguageName(lang)) return "Ã¦â€¢â€¦Ã©Å¡Å“Ã¨Â¨ÂºÃ¦â€“Â\u00AD";
+            if (IsJapaneseLanguageName(lang)) return ReleaseUiText("Ã¦â€¢â€¦Ã©Å¡Å“Ã¨Â¨ÂºÃ¦â€“Â\u00AD");
             return "Fault Finding";
         }
 

@@ -891,7 +891,7 @@ namespace JallaLix
         {
             if (_connectEcuButton == null) return;
 
-            _connectEcuButton.Text = TextConnectEcuButton();
+            _connectEcuButton.Text = ReleaseUiText(TextConnectEcuButton());
 
             // The "connected" tag is what the button's own mouse handlers check to keep it green.
             if (_ecuConnected)

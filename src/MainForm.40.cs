@@ -204,8 +204,8 @@ namespace JallaLix
         private string TextFaultStatus(string status)
         {
             string clean = CleanText(status);
-            if (string.Equals(clean, "Current", StringComparison.OrdinalIgnoreCase)) return TextFaultCurrent();
-            if (string.Equals(clean, "Stored", StringComparison.OrdinalIgnoreCase)) return TextFaultStored();
+            if (string.Equals(clean, "Current", StringComparison.OrdinalIgnoreCase)) return ReleaseUiText(TextFaultCurrent());
+            if (string.Equals(clean, "Stored", StringComparison.OrdinalIgnoreCase)) return ReleaseUiText(TextFaultStored());
             if (string.Equals(clean, "Catalogue", StringComparison.OrdinalIgnoreCase) || string.Equals(clean, "Mapped", StringComparison.OrdinalIgnoreCase)) return TextCatalogue();
             return clean;
         }

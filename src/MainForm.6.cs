@@ -529,12 +529,12 @@ private void RepopulateModelComboForVisibility(string reason)
         private string TextCatalogueLockedUntilConnect()
         {
             string lang = SelectedUiLanguage();
-            if (lang == "Dansk") return "Forbind ECU fÃ¸rst";
+            if (lang == "Dansk") return ReleaseUiText("Forbind ECU fÃ¸rst");
             if (lang == "Italiano") return "Collegare prima la ECU";
             if (lang == "Français") return "Connectez d'abord l'ECU";
             if (lang == "Español") return "Conecte primero la ECU";
             if (lang == "Deutsch") return "Zuerst ECU verbinden";
-            if (IsJapaneseLanguageName(lang)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£â€šâ€™Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€ž";
+            if (IsJapaneseLanguageName(lang)) return ReleaseUiText("Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£â€šâ€™Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€ž");
             return "Connect ECU first";
         }
 

@@ -362,7 +362,7 @@ namespace JallaLix
                 }
                 label = string.Join(" ", words);
             }
-            return TranslateFaultFindingBlockForUi(label);
+            return CleanText(TranslateFaultFindingBlockForUi(label));
         }
 
         private DataGridViewRow FindInfoRow(string key)

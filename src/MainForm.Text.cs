@@ -192,8 +192,8 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// Repairs mis-decoded captions on every control below root, grid column headers and
-        /// tool strip items included. Text boxes keep their content.
+        /// Repairs mis-decoded captions on every control below root, grid column headers, grid
+        /// text cells and tool strip items included. Text boxes keep their content.
         /// </summary>
         private void SanitizeVisibleUiText(Control root)
         {
@@ -205,6 +205,9 @@ namespace JallaLix
             {
                 foreach (DataGridViewColumn column in grid.Columns)
                     if (RepairMojibake(column.HeaderText) != column.HeaderText) column.HeaderText = RepairMojibake(column.HeaderText);
+                foreach (DataGridViewRow row in grid.Rows)
+                    foreach (DataGridViewCell cell in row.Cells)
+                        if (cell.Value is string && RepairMojibake((string)cell.Value) != (string)cell.Value) cell.Value = RepairMojibake((string)cell.Value);
             }
             ToolStrip strip = root as ToolStrip;
             if (strip != null) SanitizeToolStripItems(strip.Items);

@@ -331,16 +331,16 @@ namespace JallaLix
             bool ja = IsJapaneseLanguageName(lang);
             if (_viewActuatorsButton != null)
             {
-                _viewActuatorsButton.Text = ja ? "Ã£â€šÂ¢Ã£â€šÂ¯Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³" : (da ? "Handlinger" : (it ? "Azioni" : (fr ? "Actions" : (es ? "Acciones" : (de ? "Aktionen" : "Actions")))));
+                _viewActuatorsButton.Text = ReleaseUiText(ja ? "Ã£â€šÂ¢Ã£â€šÂ¯Ã£â€šÂ·Ã£Æ’Â§Ã£Æ’Â³" : (da ? "Handlinger" : (it ? "Azioni" : (fr ? "Actions" : (es ? "Acciones" : (de ? "Aktionen" : "Actions"))))));
                 _viewActuatorsButton.Enabled = true;
             }
             if (_viewCyclesButton != null)
             {
-                _viewCyclesButton.Text = ja ? "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«" : (da ? "Cyklusser" : (it ? "Cicli" : (fr ? "Cycles" : (es ? "Ciclos" : (de ? "Zyklen" : "Cycles")))));
+                _viewCyclesButton.Text = ReleaseUiText(ja ? "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«" : (da ? "Cyklusser" : (it ? "Cicli" : (fr ? "Cycles" : (es ? "Ciclos" : (de ? "Zyklen" : "Cycles"))))));
             }
             if (_viewProgrammingButton != null)
             {
-                string prog = ja ? "Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°" : (da ? "Kodning" : (it ? "Codifica" : (fr ? "Codage" : (es ? "CodificaciÃƒÂ³n" : (de ? "Codierung" : "Coding")))));
+                string prog = ReleaseUiText(ja ? "Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°" : (da ? "Kodning" : (it ? "Codifica" : (fr ? "Codage" : (es ? "CodificaciÃƒÂ³n" : (de ? "Codierung" : "Coding"))))));
                 // Without access the label gets a prefix and a "(PRO)" suffix, but the button
                 // itself stays enabled so a click can still explain what is needed.
                 _viewProgrammingButton.Text = HasProgrammingCodingProAccess() ? prog : ("🔒 " + prog + " (PRO)");
@@ -348,7 +348,7 @@ namespace JallaLix
 
 if (_viewProcedureButton != null)
 {
-    string proc = ja ? "Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0" : (da ? "Procedure" : (it ? "Procedura" : (fr ? "ProcÃ©dure" : (es ? "Procedimiento" : (de ? "Prozedur" : "Procedure")))));
+    string proc = ReleaseUiText(ja ? "Ã¦â€°â€¹Ã©Â\u00A0â€\u00A0" : (da ? "Procedure" : (it ? "Procedura" : (fr ? "ProcÃ©dure" : (es ? "Procedimiento" : (de ? "Prozedur" : "Procedure"))))));
     _viewProcedureButton.Text = IsProLicense() ? proc : ("🔒 " + proc + " (PRO)");
     _viewProcedureButton.Enabled = true;
 }

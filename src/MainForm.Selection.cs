@@ -107,6 +107,7 @@ namespace JallaLix
                 _lastSelectedCatalogEcu = ecu;
                 if (_currentDefinition != null && !_preserveConnectionDuringCatalogueSelection) ClearCurrentEcuDefinition("ecu-selection-changed");
             }
+            EnsureSelectedEcuDefinitionLoaded();
             UpdateIsoRouteSelector(ecu);
             if (ecu != null && _infoGrid != null)
             {

@@ -109,6 +109,7 @@ namespace JallaLix
                 _lastSelectedCatalogEcu = ecu;
                 if (_currentDefinition != null && !_preserveConnectionDuringCatalogueSelection) ClearCurrentEcuDefinition("ecu-selection-changed");
             }
+            EnsureSelectedEcuDefinitionLoaded();
             UpdateIsoRouteSelector(ecu);
             if (ecu != null && _infoGrid != null)
             {
@@ -364,7 +365,7 @@ namespace JallaLix
                 }
                 label = string.Join(" ", words);
             }
-            return TranslateFaultFindingBlockForUi(label);
+            return CleanText(TranslateFaultFindingBlockForUi(label));
         }
 
         private DataGridViewRow FindInfoRow(string key)

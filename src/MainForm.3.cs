@@ -705,6 +705,7 @@ namespace JallaLix
       flowLayoutPanel3.Controls.Add((Control) this._clearLogButton);
       flowLayoutPanel3.Controls.Add((Control) this._aiReplyButton);
       flowLayoutPanel3.Controls.Add((Control) this._liveRecordSwitch);
+      flowLayoutPanel3.Controls.Add((Control) this._developerModeSwitch);
       flowLayoutPanel3.Controls.Add((Control) this._saveLiveRecordingButton);
       flowLayoutPanel3.Controls.Add((Control) this._playLiveRecordingButton);
       tableLayoutPanel6_1.Controls.Add((Control) flowLayoutPanel3, 0, 0);

@@ -159,6 +159,21 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void DeveloperModeSwitchKeepsItsSetting()
+        {
+            using (App app = new App())
+            {
+                CheckBox box = app.Get<CheckBox>("_developerModeSwitch");
+                Assert.NotNull(box.Parent);
+                box.Checked = false;
+                App.Pump();
+                Assert.Contains("DeveloperMode=0", File.ReadAllLines(Path.Combine(app.ConfigHome, "SelsaNex", "priroza", "settings.ini")));
+                app.Start();
+                Assert.False(app.Get<bool>("_developerModeRuntime"));
+            }
+        }
+
+        [Fact]
         public void ClearLogEmptiesTheLogAndClosingDisconnectsAndSavesTheSettings()
         {
             using (App app = new App(licensed: true))

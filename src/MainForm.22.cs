@@ -273,7 +273,7 @@ namespace JallaLix
         }
         private string SafeFunctionSafetyLabel(SafeFunctionPlan plan)
         {
-            if (plan == null) return TextSafetyMapNeeded();
+            if (plan == null) return ReleaseUiText(TextSafetyMapNeeded());
             if (plan.ProgrammingCodingProcedure) return "PRO only";
             return plan.Cycle ? "AddOn Cycles / PRO" : "AddOn Actuators / PRO";
         }
@@ -310,7 +310,7 @@ namespace JallaLix
                 if (row == null || row.IsNewRow) return;
                 // The third cell is refreshed from the row's own plan; the status argument is not
                 // used for it.
-                if (row.Cells.Count > 2) row.Cells[2].Value = FunctionLicenseLabelForRow(row);
+                if (row.Cells.Count > 2) row.Cells[2].Value = ReleaseUiText(FunctionLicenseLabelForRow(row));
                 if (_darkModeEnabled)
                 {
                     ApplyDarkFunctionRowStyle(row, color);
@@ -346,7 +346,7 @@ namespace JallaLix
             // plans use group access.
             bool allowed = plan.ProgrammingCodingProcedure ? HasProgrammingCodingProAccess() : HasFunctionGroupAccess(plan);
             string label = allowed ? TextUnlockedShort() : TextLockedShort();
-            return label;
+            return ReleaseUiText(label);
         }
         private static string CleanCatalogueRefForDisplay(string value)
         {

@@ -20,9 +20,9 @@ namespace JallaLix
                 // after another ECU is selected.
                 bool allObd2Scan = IsAllScanSelection() || _allObd2DetectedTargetKeys.Count > 0;
 
-                // Real clear commands are only sent when connected and not simulating; otherwise
-                // only the window is reset further down.
-                if (allObd2Scan && !IsSimulationMode() && _ecuConnected)
+                // Clear requests go to Backend only when connected (in Simulation it simulates the
+                // clear without ECU traffic); otherwise only the window is reset further down.
+                if (allObd2Scan && _ecuConnected)
                 {
                     List<Tuple<VehicleItem, EcuCatalogItem>> targets = GetAllObd2ScanTargets();
                     foreach (Tuple<VehicleItem, EcuCatalogItem> target in targets)
@@ -53,7 +53,7 @@ namespace JallaLix
                         }
                     }
                 }
-                else if (!allObd2Scan && !IsSimulationMode() && _ecuConnected && _currentDefinitionPath != null)
+                else if (!allObd2Scan && _ecuConnected && _currentDefinitionPath != null)
                 {
                     try
                     {

@@ -13,32 +13,42 @@ namespace JallaLix
     public sealed partial class MainForm : Form
     {
         /// <summary>
-        /// The "Fault Finding" button: shows the fault list of the current selection. Rows already
-        /// read from the ECU stay; with no fault row listed, the definition catalogue is loaded.
-        /// A fault row then opens the guided test through OpenSelectedFaultHelp.
+        /// The "Fault Finding" button: opens the guided test for the selected fault row, else the
+        /// first fault row. With no fault row listed, the definition catalogue is loaded so a row
+        /// can be selected.
         /// </summary>
         private void OpenFaultFindingCatalogForCurrentSelection()
         {
             ShowMiddleView("faults");
-            bool hasFaultRow = false;
+            DataGridViewRow faultRow = null;
             if (_faultResultsGrid != null)
             {
-                foreach (DataGridViewRow row in _faultResultsGrid.Rows)
-                {
-                    if (row != null && (row.Tag is FaultDef || row.Tag is FaultResultItem)) { hasFaultRow = true; break; }
-                }
+                DataGridViewRow current = _faultResultsGrid.CurrentRow;
+                faultRow = current != null && (current.Tag is FaultDef || current.Tag is FaultResultItem) ? current
+                    : _faultResultsGrid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => r != null && (r.Tag is FaultDef || r.Tag is FaultResultItem));
             }
-            if (!hasFaultRow) LoadDefinitionFaultRows();
-            SetStatus(TranslateFaultFindingBlockForUi(IsAllScanSelection()
-                ? "Fault Finding catalogue opened for ALL OBD2 ECUs in selected model. Select a fault row to open the guided test."
-                : "Fault Finding catalogue opened. Select a fault row to open the guided test."));
-            AppendLog("Fault Finding catalogue opened: " + CurrentEcuTitle());
+            if (faultRow == null)
+            {
+                LoadDefinitionFaultRows();
+                SetStatus(TranslateFaultFindingBlockForUi(IsAllScanSelection()
+                    ? "Fault Finding catalogue opened for ALL OBD2 ECUs in selected model. Select a fault row to open the guided test."
+                    : "Fault Finding catalogue opened. Select a fault row to open the guided test."));
+                AppendLog("Fault Finding catalogue opened: " + CurrentEcuTitle());
+                return;
+            }
+            CaptureFaultHelpFromRow(faultRow.Index);
+            if (_selectedFaultHelp == null)
+            {
+                SetStatus(TextSelectFaultHelpFirst());
+                return;
+            }
+            ShowFaultFindingDialog(_selectedFaultHelp);
         }
 
         /// <summary>
-        /// Opens the fault captured from the fault grid. A fault that names a help context opens
-        /// the exact ECU help file, an imported one or the generated overview; otherwise, or when
-        /// none of them can be had, the guided fault-finding test opens.
+        /// Opens help for the fault captured from the fault grid: the exact ECU help file, else the
+        /// generated HTML overview, else a help file the user imports; with none of them, or no
+        /// help reference, the built-in guided explanation.
         /// </summary>
         private void OpenSelectedFaultHelp()
         {
@@ -59,12 +69,11 @@ namespace JallaLix
             if (!string.IsNullOrWhiteSpace(helpId))
             {
                 List<string> paths = BuildHelpCandidatePaths();
-                string helpFile = ResolveHelpFile(paths);
-                if (helpFile == null && paths.Count > 0) helpFile = PromptAndImportHelpFile(paths);
-                if (TryOpenResolvedHelpFile(helpFile, helpId)) return;
+                if (TryOpenResolvedHelpFile(ResolveHelpFile(paths), helpId)) return;
                 if (TryOpenGeneratedHelpOverview(ResolveGeneratedHelpOverview(paths), helpId)) return;
+                if (TryOpenResolvedHelpFile(PromptAndImportHelpFile(paths), helpId)) return;
             }
-            ShowFaultFindingDialog(fault);
+            ShowFaultGuidedExplanationDialog(fault, TextNoHelpReferenceUsingGuide());
         }
 
         private string FaultHelpActionText(FaultDef fault)

@@ -1,0 +1,95 @@
+using System.Windows.Forms;
+using Xunit;
+
+namespace JallaLix.Tests
+{
+    /// <summary>Read Faults, Clear Results, fault finding and fault help in Simulation, through the buttons and the fault grid.</summary>
+    [Collection("MainForm")]
+    public class FaultTests
+    {
+        [Fact]
+        public void SimulationReadShowsTheSampleFaultsInTheChosenLanguage()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                app.Click("_readFaultsButton");
+                DataGridView grid = app.Get<DataGridView>("_faultResultsGrid");
+                Assert.Equal(new[] { "Current", "Stored" }, App.Column(grid, 0));
+                Assert.Equal(new[] { "P0100", "P0335" }, App.Column(grid, 1));
+                Assert.Equal("Air flow meter signal implausible", App.Column(grid, 2)[0]);
+                Assert.Equal("Fault Finding", App.Column(grid, 3)[0]);
+                Assert.Equal("2 fault result(s) read", app.Get<Label>("_faultStatusLabel").Text);
+
+                app.Choose("_languageCombo", "Italiano");
+                app.Click("_readFaultsButton");
+                Assert.Equal("Segnale debimetro non plausibile", App.Column(grid, 2)[0]);
+            }
+        }
+
+        [Fact]
+        public void DeleteAndRescanReadsAgainAndShowsNone()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo Spider", "Engine");
+                app.Click("_readFaultsButton");
+                DataGridView grid = app.Get<DataGridView>("_faultResultsGrid");
+                Assert.Equal(2, App.Column(grid, 1).Count);
+
+                app.Answers.Enqueue("Delete + Re-scan");
+                app.Click("_clearFaultsButton");
+                Assert.Contains("fault memory clear simulated", app.Log);
+                Assert.Empty(App.Column(grid, 1));
+                Assert.Equal("Simulation: no fault data returned", app.Get<Label>("_faultStatusLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void UnlicensedReadShowsTheLockedText()
+        {
+            using (App app = new App())
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                app.Click("_readFaultsButton");
+                Assert.Empty(App.Column(app.Get<DataGridView>("_faultResultsGrid"), 1));
+                Assert.Equal(app.Call("TextFaultDefinitionsLockedForModel"), app.Get<Label>("_faultStatusLabel").Text);
+                Assert.Contains("Read Faults blocked by model license: Demo GT", app.Log);
+            }
+        }
+
+        [Fact]
+        public void FaultFindingGuidesThroughTheChecksOfTheSelectedFault()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                app.Click("_readFaultsButton");
+                app.Get<DataGridView>("_faultResultsGrid").CurrentCell = app.Get<DataGridView>("_faultResultsGrid").Rows[1].Cells[0];
+                app.Answers.Enqueue("Confirm OK");
+                app.Click("_openHelpButton");
+                Assert.Contains("Fault code: P0335  |  Crankshaft position sensor no signal", app.Dialogs[0]);
+                Assert.Contains("STEP 1/7: Check battery voltage", app.Dialogs[0]);
+                Assert.Contains("Check the sensor connector for corrosion.", app.Dialogs[0]);
+                Assert.Contains("STEP 2/7: Check ECU supply and ground", app.Dialogs[1]);
+                Assert.Contains("Fault Finding OK: Check battery voltage / P0335 / OK - Continue to the next guided check", app.Log);
+            }
+        }
+
+        [Fact]
+        public void HelpForAFaultWithoutAHelpFileFallsBackToTheGuidedExplanation()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Body Computer");
+                app.Click("_readFaultsButton");
+                app.Answers.Enqueue("No");
+                App.ClickCell(app.Get<DataGridView>("_faultResultsGrid"), 0, 3);
+                Assert.Equal(2, app.Dialogs.Count);
+                Assert.Contains("Fault code explanation", app.Dialogs[1]);
+                Assert.Contains("Fault code: B1001", app.Dialogs[1]);
+                Assert.Contains("Opened fault explanation: B1001", app.Log);
+            }
+        }
+    }
+}

@@ -115,6 +115,7 @@ namespace JallaLix
                 _currentCatalogEcu = ecu;
                 _currentVehicle = vehicle;
                 SelectCurrentEcu();
+                EnsureSelectedEcuDefinitionLoaded();
                 ConfigureFaultResultsGridColumns();
                 _faultResultsGrid.Rows.Clear();
                 ShowMiddleView("faults");

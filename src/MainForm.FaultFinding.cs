@@ -14,8 +14,8 @@ namespace JallaLix
     {
         /// <summary>
         /// The "Fault Finding" button: opens the guided test for the selected fault row, else the
-        /// first fault row. With no fault row listed, the definition catalogue is loaded so a row
-        /// can be selected.
+        /// first fault row, under the same licence as the locked caption shows. With no fault row
+        /// listed, the definition catalogue is loaded so a row can be selected.
         /// </summary>
         private void OpenFaultFindingCatalogForCurrentSelection()
         {
@@ -40,6 +40,12 @@ namespace JallaLix
             if (_selectedFaultHelp == null)
             {
                 SetStatus(TextSelectFaultHelpFirst());
+                return;
+            }
+            if (!HasHelpAccess())
+            {
+                SetStatus(TextFaultFindingTitle() + ": " + TextLockedShort());
+                AppendLog("Fault Finding blocked - license required: " + CurrentSelectedModelNameForLicense());
                 return;
             }
             ShowFaultFindingDialog(_selectedFaultHelp);

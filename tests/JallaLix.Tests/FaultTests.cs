@@ -46,6 +46,23 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void AllObd2RescanCellReadsThatTargetAgain()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "ALL OBD2");
+                app.Click("_readFaultsButton");
+                DataGridView grid = app.Get<DataGridView>("_faultResultsGrid");
+                Assert.Equal(new[] { "Fault Codes", "P0100", "P0335", "Fault Codes", "B1001" }, App.Column(grid, 1));
+
+                App.ClickCell(grid, 0, 3);
+                Assert.Contains("ALL OBD2 ECU rescan: Demo GT / Engine Demo / addr=0x10 / detected", app.Log);
+                Assert.Equal(new[] { "Current", "Stored" }, App.Column(grid, 0));
+                Assert.Equal(new[] { "P0100", "P0335" }, App.Column(grid, 1));
+            }
+        }
+
+        [Fact]
         public void UnlicensedReadShowsTheLockedText()
         {
             using (App app = new App())

@@ -515,7 +515,7 @@ private void HandleClearResultsClick()
         ShowFaultClearConfirmDialog();
         return;
     }
-    ClearAllResultsAndReturnToParams();
+    ClearCurrentMiddleWindowOnly();
 }
 
 private void ShowFaultClearConfirmDialog()

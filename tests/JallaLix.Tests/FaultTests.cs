@@ -46,6 +46,23 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void ClearingAnotherPageEmptiesOnlyItsGrid()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                app.Click("_readFaultsButton");
+                app.Click("_readParamsButton");
+                DataGridView parameters = app.Get<DataGridView>("_paramGrid");
+                Assert.NotEmpty(App.Column(parameters, 0));
+
+                app.Click("_clearFaultsButton");
+                Assert.Empty(App.Column(parameters, 0));
+                Assert.Equal(2, App.Column(app.Get<DataGridView>("_faultResultsGrid"), 1).Count);
+            }
+        }
+
+        [Fact]
         public void AllObd2RescanCellReadsThatTargetAgain()
         {
             using (App app = new App(licensed: true))

@@ -26,7 +26,6 @@ namespace JallaLix.Tests
             _app = new App(licensed: true);
             // The file dialogs need a typed file name, so this test's own watcher answers every dialog.
             ((Timer)typeof(App).GetField("_answerTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_app)).Stop();
-            _app.Connect("Demo GT", "Engine Demo");
         }
 
         public void Dispose()
@@ -42,6 +41,7 @@ namespace JallaLix.Tests
         [Fact]
         public void ReadFillsARowForEachDefinitionParameter()
         {
+            _app.Connect();
             _app.Click("_readParamsButton");
             Assert.Equal(new[] { "Battery voltage", "Coolant temperature", "Engine speed" }, App.Column(Grid, 0).Select(n => n.ToLowerInvariant().Substring(0, 1).ToUpperInvariant() + n.ToLowerInvariant().Substring(1)));
             Assert.Equal(new[] { "V", "°C", "rpm" }, App.Column(Grid, 2));
@@ -56,6 +56,7 @@ namespace JallaLix.Tests
         [Fact]
         public void LiveReadsOnceASecondUntilStop()
         {
+            _app.Connect();
             _app.Click("_liveButton");
             Wait(2.3);
             _app.Click("_liveButton");
@@ -70,6 +71,7 @@ namespace JallaLix.Tests
         [Fact]
         public void ViewShowsTheTickedRowsAndGraphDrawsThem()
         {
+            _app.Connect();
             _app.Click("_readParamsButton");
             App.ClickCell(Grid, 0, 7);
             App.ClickCell(Grid, 2, 7);
@@ -85,6 +87,7 @@ namespace JallaLix.Tests
         [Fact]
         public void ARecordingSavedAndPlayedBackGivesTheSamePoints()
         {
+            _app.Connect();
             _app.Get<CheckBox>("_liveRecordSwitch").Checked = true;
             _app.Click("_liveButton");
             Wait(1.3);
@@ -102,6 +105,18 @@ namespace JallaLix.Tests
             Assert.Equal(recorded, _dialogs.Rows.Last().Skip(3).Select(r => string.Join("|", r)));
         }
 
+        [Fact]
+        public void ReadOverJ2534ShowsTheStandInEcusValues()
+        {
+            ComboBox devices = _app.Get<ComboBox>("_deviceCombo");
+            devices.SelectedIndex = devices.Items.Add(new JDeviceInfo { key = "JallaLixStub", name = "J2534 stand-in (K-line ECU)", dll = Library.Value, source = "PassThruSupport.04.04" });
+            _app.Connect();
+            _app.Click("_readParamsButton");
+            Assert.Contains("TX sent: 82 10 F1 21 01 | 82 10 F1 21 02 | 82 10 F1 21 03", _app.Log);
+            Assert.Equal(new[] { "879", "842", "805" }, App.Column(Grid, 1));
+            Assert.Equal(new[] { "0x03", "0x02", "0x01" }, App.Column(Grid, 5));
+        }
+
         [Theory]
         [InlineData("")]
         [InlineData("Time,Parameter,Value,Unit,Min,Max\nyesterday,Engine speed,fast,rpm,1,2\n2024-01-01 10:00:00.000,Engine speed\n")]
@@ -114,6 +129,17 @@ namespace JallaLix.Tests
             Assert.Contains("No valid samples were found in this recording.", _dialogs.Seen.Last());
             Assert.Equal(2, _dialogs.Seen.Count);
         }
+
+        private static readonly Lazy<string> Library = new Lazy<string>(delegate
+        {
+            string lib = Path.Combine(Path.GetTempPath(), "jallalix-live-" + System.Diagnostics.Process.GetCurrentProcess().Id + ".so");
+            using (System.Diagnostics.Process gcc = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gcc", "-shared -fPIC -o \"" + lib + "\" \"" + Path.Combine(TestPaths.RepoRoot, "stubs", "j2534", "j2534stub.c") + "\"") { UseShellExecute = false }))
+            {
+                gcc.WaitForExit();
+                Assert.Equal(0, gcc.ExitCode);
+            }
+            return lib;
+        });
 
         private int Reads()
         {

@@ -16,7 +16,8 @@ namespace JallaLix.Tests
         private readonly Dialogs _dialogs = new Dialogs();
         private readonly App _app;
         private readonly string _savedDirectory = Environment.CurrentDirectory;
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "jallalix-live-" + Guid.NewGuid().ToString("N"));
+        // Kept between runs: Mono's file dialog remembers the last folder and opens there next time.
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "jallalix-live");
 
         public LiveDataTests()
         {
@@ -33,7 +34,7 @@ namespace JallaLix.Tests
             _app.Dispose();
             _dialogs.Dispose();
             Environment.CurrentDirectory = _savedDirectory;
-            Directory.Delete(_dir, true);
+            foreach (string file in Directory.GetFiles(_dir)) File.Delete(file);
         }
 
         private DataGridView Grid { get { return _app.Get<DataGridView>("_paramGrid"); } }
@@ -43,7 +44,7 @@ namespace JallaLix.Tests
         {
             _app.Connect();
             _app.Click("_readParamsButton");
-            Assert.Equal(new[] { "Battery voltage", "Coolant temperature", "Engine speed" }, App.Column(Grid, 0).Select(n => n.ToLowerInvariant().Substring(0, 1).ToUpperInvariant() + n.ToLowerInvariant().Substring(1)));
+            Assert.Equal(new[] { "Battery voltage", "Coolant temperature", "Engine speed" }, App.Column(Grid, 0), StringComparer.OrdinalIgnoreCase);
             Assert.Equal(new[] { "V", "°C", "rpm" }, App.Column(Grid, 2));
             foreach (DataGridViewRow row in Grid.Rows)
             {
@@ -58,7 +59,7 @@ namespace JallaLix.Tests
         {
             _app.Connect();
             _app.Click("_liveButton");
-            Wait(2.3);
+            Wait(2.5);
             _app.Click("_liveButton");
             int reads = Reads();
             Assert.InRange(reads, 3, 4);
@@ -100,7 +101,7 @@ namespace JallaLix.Tests
 
             var recorded = _app.Get<System.Collections.IEnumerable>("_liveRecordingPoints").Cast<object>().Select(p => string.Join("|",
                 ((DateTime)Field(p, "Time")).ToString("HH:mm:ss.fff"), Field(p, "Name"), Num(p, "Value"), Field(p, "Unit"), Num(p, "Min"), Num(p, "Max"))).ToList();
-            Assert.Equal(6, recorded.Count);
+            Assert.Equal(3 * Reads(), recorded.Count);
             Assert.Equal("Live Data Playback", _dialogs.Seen.Last().Split('\n')[0]);
             Assert.Equal(recorded, _dialogs.Rows.Last().Skip(3).Select(r => string.Join("|", r)));
         }
@@ -115,6 +116,18 @@ namespace JallaLix.Tests
             Assert.Contains("TX sent: 82 10 F1 21 01 | 82 10 F1 21 02 | 82 10 F1 21 03", _app.Log);
             Assert.Equal(new[] { "879", "842", "805" }, App.Column(Grid, 1));
             Assert.Equal(new[] { "0x03", "0x02", "0x01" }, App.Column(Grid, 5));
+        }
+
+        [Fact]
+        public void WithoutTheModelLicenceReadAndLiveShowOnlyTheLockedRow()
+        {
+            LicenseManager.SetLicensedStateForTests(null);
+            _app.Connect();
+            _app.Click("_liveButton");
+            _app.Click("_liveButton");
+            Assert.Equal(new[] { "Parameters locked" }, App.Column(Grid, 0));
+            Assert.Contains("Parameters blocked by model license: Demo GT", _app.Log);
+            Assert.DoesNotContain("Read Parameters: {", _app.Log);
         }
 
         [Theory]

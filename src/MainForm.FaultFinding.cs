@@ -82,12 +82,8 @@ namespace JallaLix
             ShowFaultGuidedExplanationDialog(fault, TextNoHelpReferenceUsingGuide());
         }
 
-        private string FaultHelpActionText(FaultDef fault)
-        {
-            return HasHelpAccess() ? TextFaultFindingTitle() : "\U0001F512 " + TextFaultFindingTitle();
-        }
-
-        private string FaultHelpActionText(FaultResultItem fault)
+        /// <summary>The fault grid's help cell: the same caption for a definition or a read fault.</summary>
+        private string FaultHelpActionText(object fault)
         {
             return HasHelpAccess() ? TextFaultFindingTitle() : "\U0001F512 " + TextFaultFindingTitle();
         }

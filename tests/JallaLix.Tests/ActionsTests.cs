@@ -13,38 +13,22 @@ namespace JallaLix.Tests
     public class ActionsTests : IDisposable
     {
         private static readonly Lazy<string> Library = new Lazy<string>(BuildStub);
-        private static readonly BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-        private readonly Timer _operator = new Timer();
-        private App _app;
-
-        public ActionsTests()
-        {
-            // The command and choice lists of the step prompts keep Send/Continue disabled until an
-            // entry is picked: the operator picks the first entry, then the harness answers, in the
-            // same tick (the harness's own timer is stopped so the two cannot race).
-            _operator.Interval = 50;
-            _operator.Tick += delegate
-            {
-                if (_app == null) return;
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
-                    foreach (ListBox list in App.AllControls(f).OfType<ListBox>().Where(l => l.SelectedIndex < 0 && l.Items.Count > 0))
-                        list.SelectedIndex = 0;
-                typeof(App).GetMethod("AnswerDialogs", Private).Invoke(_app, null);
-            };
-            _operator.Start();
-        }
-
         public void Dispose()
         {
-            _operator.Stop();
             Backend.Close();
         }
 
-        private App Start(bool licensed)
+        private static App Start(bool licensed)
         {
-            _app = new App(licensed);
-            ((Timer)typeof(App).GetField("_answerTimer", Private).GetValue(_app)).Stop();
-            return _app;
+            // The command and choice lists of the step prompts keep Send/Continue disabled until an
+            // entry is picked: the operator picks the first entry before the harness answers.
+            App app = new App(licensed);
+            app.Operator = f =>
+            {
+                foreach (ListBox list in App.AllControls(f).OfType<ListBox>().Where(l => l.SelectedIndex < 0 && l.Items.Count > 0))
+                    list.SelectedIndex = 0;
+            };
+            return app;
         }
 
         [Fact]

@@ -152,7 +152,6 @@ namespace JallaLix.Tests
         /// </summary>
         private static void WithDialog(App app, Func<Form, bool> match, Action trigger, Action<Form> work)
         {
-            System.Windows.Forms.Timer answers = (System.Windows.Forms.Timer)typeof(App).GetField("_answerTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app);
             System.Windows.Forms.Timer driver = new System.Windows.Forms.Timer { Interval = 50 };
             bool seen = false;
             driver.Tick += delegate
@@ -172,10 +171,10 @@ namespace JallaLix.Tests
                     return;
                 }
             };
-            answers.Stop();
+            app.Answering = false;
             driver.Start();
             try { trigger(); }
-            finally { driver.Stop(); answers.Start(); }
+            finally { driver.Stop(); app.Answering = true; }
             Assert.True(seen, "the window did not open");
         }
 

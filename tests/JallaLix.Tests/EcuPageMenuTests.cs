@@ -23,7 +23,7 @@ namespace JallaLix.Tests
                 // The operator picks the next menu entry or types the new value, then the harness
                 // presses the queued button, in the same tick (the harness's own timer is stopped).
                 Queue<string> picks = new Queue<string>(new[] { "CHANGE", "SAVE", "Are you sure", "EXIT" });
-                ((Timer)typeof(App).GetField("_answerTimer", Private).GetValue(app)).Stop();
+                app.Answering = false;
                 Timer op = new Timer { Interval = 50 };
                 op.Tick += delegate
                 {

@@ -42,7 +42,7 @@ namespace JallaLix.Tests
         /// </summary>
         private static Timer Operate(App app, Action<DataGridView> seen, params string[] captions)
         {
-            ((Timer)typeof(App).GetField("_answerTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(app)).Stop();
+            app.Answering = false;
             Queue<string> answers = new Queue<string>(captions);
             Timer driver = new Timer { Interval = 50 };
             Timer answerer = new Timer { Interval = 50 };

@@ -26,7 +26,7 @@ namespace JallaLix.Tests
             Environment.CurrentDirectory = _dir;
             _app = new App(licensed: true);
             // The file dialogs need a typed file name, so this test's own watcher answers every dialog.
-            ((Timer)typeof(App).GetField("_answerTimer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(_app)).Stop();
+            _app.Answering = false;
         }
 
         public void Dispose()

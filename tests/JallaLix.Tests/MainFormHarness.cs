@@ -29,6 +29,10 @@ namespace JallaLix.Tests
         internal Queue<string> Answers { get; } = new Queue<string>();
         /// <summary>Title and text of every modal dialog that opened.</summary>
         internal List<string> Dialogs { get; } = new List<string>();
+        /// <summary>The test's operator: acts on each modal dialog (picks an entry, types a value) before it is answered.</summary>
+        internal Action<Form> Operator { get; set; }
+        /// <summary>False while the test answers the dialogs itself.</summary>
+        internal bool Answering { set { _answerTimer.Enabled = value; } }
 
         internal App(bool licensed = false)
         {
@@ -142,6 +146,7 @@ namespace JallaLix.Tests
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
             {
                 if (f == Form || !f.Visible || !f.Modal) continue;
+                Operator?.Invoke(f);
                 Dialogs.Add(f.Text + "\n" + string.Join("\n", AllControls(f).Where(c => !(c is Button)).Select(c => c.Text)));
                 List<Button> buttons = AllControls(f).OfType<Button>().Where(b => b.Visible && b.Enabled).ToList();
                 string wanted = Answers.Count > 0 ? Answers.Dequeue() : null;

@@ -126,20 +126,6 @@ namespace JallaLix
             return KnownProfiles.FirstOrDefault(p => string.Equals(p.Key, k, StringComparison.OrdinalIgnoreCase));
         }
 
-        /// <summary>The shared Data folder: beside the exe, or up to three folders above it.</summary>
-        public static string DataRoot()
-        {
-            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            string[] candidates =
-            {
-                Path.Combine(baseDir, "Data"),
-                Path.GetFullPath(Path.Combine(baseDir, "..", "Data")),
-                Path.GetFullPath(Path.Combine(baseDir, "..", "..", "Data")),
-                Path.GetFullPath(Path.Combine(baseDir, "..", "..", "..", "Data"))
-            };
-            return candidates.FirstOrDefault(Directory.Exists) ?? candidates[0];
-        }
-
         public static string GetBrandDataRoot()
         {
             return GetBrandDataRoot(Current.Key);
@@ -147,7 +133,7 @@ namespace JallaLix
 
         public static string GetBrandDataRoot(string key)
         {
-            return Path.Combine(DataRoot(), "brands", string.IsNullOrWhiteSpace(key) ? "all" : key.Trim().ToLowerInvariant());
+            return Path.Combine(JalvalixAiSourceReference.ResolveAppDataRoot(), "brands", string.IsNullOrWhiteSpace(key) ? "all" : key.Trim().ToLowerInvariant());
         }
 
         private static string UserRoot()

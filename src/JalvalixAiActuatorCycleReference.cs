@@ -112,7 +112,7 @@ namespace JallaLix
         {
             try
             {
-                FileInfo file = new FileInfo(Path.Combine(BrandContext.DataRoot(), "AI", "actuator_cycle_reference.json"));
+                FileInfo file = new FileInfo(Path.Combine(JalvalixAiSourceReference.ResolveAiDataRoot(), "actuator_cycle_reference.json"));
                 if (!file.Exists) return new List<RefEntry>();
                 if (_entries == null || file.LastWriteTimeUtc != _stamp)
                 {

@@ -981,7 +981,7 @@ namespace JallaLix
             }
         }
 
-        private static string ResolveAppDataRoot()
+        internal static string ResolveAppDataRoot()
         {
             // The Data folder is searched in this directory and up to three parents, so
             // development build outputs find the repository's Data. If none exists, the first path
@@ -1004,7 +1004,7 @@ namespace JallaLix
             return Path.Combine(baseDir, "Data");
         }
 
-        private static string ResolveAiDataRoot()
+        internal static string ResolveAiDataRoot()
         {
             return Path.Combine(ResolveAppDataRoot(), "AI");
         }

@@ -38,7 +38,7 @@ namespace JallaLix
 
         internal static string KnowledgePath
         {
-            get { return Path.Combine(BrandContext.DataRoot(), "AI", "fault_knowledge.json"); }
+            get { return Path.Combine(JalvalixAiSourceReference.ResolveAiDataRoot(), "fault_knowledge.json"); }
         }
 
         internal static bool IsAvailable()

@@ -459,7 +459,7 @@ namespace JallaLix
         }
 
         /// <summary>"0x1A" and "1Ah" are hex, other text and numbers decimal.</summary>
-        private static bool TryParseId(object value, out int id)
+        internal static bool TryParseId(object value, out int id)
         {
             string s = FormatValue(value);
             if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return int.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out id);

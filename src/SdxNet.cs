@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 
 namespace JallaLix.App
 {
@@ -57,10 +56,8 @@ namespace JallaLix.App
 
         private static int Address(object value)
         {
-            string s = value == null ? string.Empty : Convert.ToString(value, CultureInfo.InvariantCulture).Trim();
             int n;
-            if (s.StartsWith("0x", StringComparison.OrdinalIgnoreCase)) return int.TryParse(s.Substring(2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out n) ? n : 0;
-            return int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out n) ? n : 0;
+            return Backend.TryParseId(value, out n) ? n : 0;
         }
     }
 }

@@ -97,7 +97,7 @@ namespace JallaLix
         {
             // PRO licences skip the pass prompt. Only workshop-locked flash guides ask for it
             // here, and always as a non-persistent unlock.
-            if (IsSoftwareFlashBackupRestoreGuide(guide) && !IsProLicense())
+            if (IsUnifiedFlashBackupRestoreGuide(guide) && !IsProLicense())
             {
                 if (!EnsureRestrictedWorkshopUnlock(guide, false, "24-Hour Workshop Pass - Flash ECU"))
                 {
@@ -190,15 +190,15 @@ namespace JallaLix
                 {
                     if (!HasProgrammingCodingProAccess())
                     {
-                        if (IsSoftwareFlashBackupRestoreGuide(guideRow) || IsRestrictedWorkshopProcedure(guideRow))
+                        if (IsUnifiedFlashBackupRestoreGuide(guideRow) || IsRestrictedWorkshopProcedure(guideRow))
                         {
                             // The title is chosen in priority order: flash, then instrument
                             // cluster, then odometer-zero, then the generic sensitive write.
-                            string reasonTitle = IsSoftwareFlashBackupRestoreGuide(guideRow) ? "24-Hour Workshop Pass - Flash ECU" : (IsInstrumentClusterReplacementProcedure(guideRow) ? "24-Hour Workshop Pass - Cluster" : (IsOdometerZeroRestrictedWorkshopProcedure(guideRow) ? "24-Hour Workshop Pass" : "24-Hour Workshop Pass - Sensitive Write"));
+                            string reasonTitle = IsUnifiedFlashBackupRestoreGuide(guideRow) ? "24-Hour Workshop Pass - Flash ECU" : (IsInstrumentClusterReplacementProcedure(guideRow) ? "24-Hour Workshop Pass - Cluster" : (IsOdometerZeroRestrictedWorkshopProcedure(guideRow) ? "24-Hour Workshop Pass" : "24-Hour Workshop Pass - Sensitive Write"));
                             // A persistent unlock is asked for only for odometer-zero procedures
                             // that are neither flash nor cluster procedures. All the others use
                             // the 24-hour pass.
-                            bool persistentNeeded = !IsSoftwareFlashBackupRestoreGuide(guideRow) && !IsInstrumentClusterReplacementProcedure(guideRow) && IsOdometerZeroRestrictedWorkshopProcedure(guideRow);
+                            bool persistentNeeded = !IsUnifiedFlashBackupRestoreGuide(guideRow) && !IsInstrumentClusterReplacementProcedure(guideRow) && IsOdometerZeroRestrictedWorkshopProcedure(guideRow);
                             if (!EnsureRestrictedWorkshopUnlock(guideRow, persistentNeeded, reasonTitle))
                             {
                                 SetStatus("Workshop Access required (PRO or 24-hour pass): " + guideRow.Name);

@@ -37,18 +37,28 @@ namespace JallaLix
                 return;
             }
             CaptureFaultHelpFromRow(faultRow.Index);
+            if (!CanOpenSelectedFaultHelp()) return;
+            ShowFaultFindingDialog(_selectedFaultHelp);
+        }
+
+        /// <summary>
+        /// A fault must be captured from the grid, and the help licence (shown by the lock on the
+        /// captions) must allow it; otherwise the status says why.
+        /// </summary>
+        private bool CanOpenSelectedFaultHelp()
+        {
             if (_selectedFaultHelp == null)
             {
                 SetStatus(TextSelectFaultHelpFirst());
-                return;
+                return false;
             }
             if (!HasHelpAccess())
             {
                 SetStatus(TextFaultFindingTitle() + ": " + TextLockedShort());
                 AppendLog("Fault Finding blocked - license required: " + CurrentSelectedModelNameForLicense());
-                return;
+                return false;
             }
-            ShowFaultFindingDialog(_selectedFaultHelp);
+            return true;
         }
 
         /// <summary>
@@ -58,18 +68,8 @@ namespace JallaLix
         /// </summary>
         private void OpenSelectedFaultHelp()
         {
+            if (!CanOpenSelectedFaultHelp()) return;
             FaultDef fault = _selectedFaultHelp;
-            if (fault == null)
-            {
-                SetStatus(TextSelectFaultHelpFirst());
-                return;
-            }
-            if (!HasHelpAccess())
-            {
-                SetStatus(TextFaultFindingTitle() + ": " + TextLockedShort());
-                AppendLog("Fault Finding blocked - license required: " + CurrentSelectedModelNameForLicense());
-                return;
-            }
 
             string helpId = CleanText(fault.help);
             if (!string.IsNullOrWhiteSpace(helpId))

@@ -654,7 +654,7 @@ namespace JallaLix
             {
                 if (_diagnosticDataProvider != null)
                 {
-                    string raw = _diagnosticDataProvider.Invoke("upload", string.Empty);
+                    string raw = this.InvokeRequired ? (string)this.Invoke(_diagnosticDataProvider, "upload", string.Empty) : _diagnosticDataProvider.Invoke("upload", string.Empty);
                     if (!string.IsNullOrWhiteSpace(raw))
                     {
                         // The provider returns "key=value" lines. Only the first '=' splits, so
@@ -748,7 +748,7 @@ namespace JallaLix
             try
             {
                 if (_diagnosticDataProvider == null) { return; }
-                string raw = _diagnosticDataProvider.Invoke("fields", string.Empty);
+                string raw = this.InvokeRequired ? (string)this.Invoke(_diagnosticDataProvider, "fields", string.Empty) : _diagnosticDataProvider.Invoke("fields", string.Empty);
                 // "fields" is the request key for this provider. The RunUploadReport path uses
                 // "upload", which also returns txrx and context.
                 foreach (string line in (raw ?? string.Empty).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
@@ -781,12 +781,12 @@ namespace JallaLix
             string context = string.Empty;
             // A failing context provider does not abort the request. Its message is sanitized and
             // sent as the context in place of real data.
-            try { context = _contextProvider == null ? string.Empty : _contextProvider.Invoke(); }
+            try { context = _contextProvider == null ? string.Empty : (this.InvokeRequired ? (string)this.Invoke(_contextProvider) : _contextProvider.Invoke()); }
             catch (Exception ex) { context = "context_error=" + JalvalixAiSanitize.ForUserDisplay(ex.Message); }
             // The context is capped through ForAiContext at 28000. The user prompt is appended
             // after it without that cap.
             context = JalvalixAiSanitize.ForAiContext(context, 28000);
-            string q = _promptBox.Text ?? string.Empty;
+            string q = (this.InvokeRequired ? (string)this.Invoke(new Func<string>(delegate { return _promptBox.Text; })) : _promptBox.Text) ?? string.Empty;
             // The prompt is appended after the section labels, so the model can tell app data from
             // the operator's words.
             return "APP CONTEXT:" + Environment.NewLine + context + Environment.NewLine + Environment.NewLine + "USER REQUEST:" + Environment.NewLine + q;

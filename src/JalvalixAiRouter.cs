@@ -141,9 +141,10 @@ namespace JallaLix
             }
 
             var offline = JalvalixOfflineAiMaster.Analyze(userPrompt, systemPrefix, reportMode, kind);
-            // Any one of the three conditions forces escalation. For example, with a threshold of
-            // 0.6, a successful result at 0.5 confidence still escalates.
-            var shouldEscalate = offline.Escalate || offline.Confidence < JalvalixAiConfig.OfflineEscalateConfidenceThreshold() || !offline.Ok;
+            // Outside ForceOffline, any one of the three conditions forces escalation. For example,
+            // with a threshold of 0.6, a successful result at 0.5 confidence still escalates.
+            var shouldEscalate = mode != JalvalixAiRouteMode.ForceOffline &&
+                (offline.Escalate || offline.Confidence < JalvalixAiConfig.OfflineEscalateConfidenceThreshold() || !offline.Ok);
 
             // If escalation is unwanted or impossible, an offline success is returned as is; an
             // offline failure still goes through EscalateOrFail, which may retry offline.
@@ -160,6 +161,11 @@ namespace JallaLix
                         SourceLabel = "AI",
                         UsedOffline = true
                     };
+                }
+
+                if (mode == JalvalixAiRouteMode.ForceOffline)
+                {
+                    return Fail(offline.Error ?? "AI unavailable.", started);
                 }
 
                 return EscalateOrFail(userPrompt, systemPrefix, reportMode, kind, started, offline.Error ?? "AI unavailable.");

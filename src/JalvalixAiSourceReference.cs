@@ -140,10 +140,10 @@ namespace JallaLix
                 return check;
             }
 
-            // A catalogue reference takes precedence over the selected-row and SW Finder checks
-            // below. Its result replaces the summary, including a Mercedes-confirmed summary set
-            // earlier.
-            if (reference != null)
+            // A catalogue reference takes precedence over the selected-row checks below, and over
+            // the SW Finder check except for searches. Its result replaces the summary, including a
+            // Mercedes-confirmed summary set earlier.
+            if (reference != null && baseId != "SW_FINDER_SEARCH")
             {
                 ReferenceCheck catalog = CompareWithReference(command, reference, brandKey, model, ecu, context);
                 check.Matched = catalog.Matched;
@@ -1109,7 +1109,8 @@ namespace JallaLix
             {
                 return true;
             }
-            return ContainsToken(current, arg) || ContainsToken(arg, current);
+            return ContainsToken(current, arg) || ContainsToken(arg, current) ||
+                String.Equals(ResolveBrandKey(arg), current, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>

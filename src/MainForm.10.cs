@@ -255,7 +255,8 @@ _wsdc32BridgeProcess.StartInfo = psi;
         // The Exited handler feeds a synthetic "Connected=0" line through the normal path, so the
         // connected flag drops to false when the host process ends.
         _wsdc32BridgeProcess.Exited += delegate(object s, EventArgs e) { AppendWsdc32HostLine("Connected=0 HOST_EXITED"); };
-        _wsdc32BridgeProcess.Start();
+        try { _wsdc32BridgeProcess.Start(); }
+        catch { _wsdc32BridgeProcess = null; throw; }
         // The flag is reset only after Start succeeds, so a failed start leaves the previous
         // value. Only a later "Connected=1" host line makes it true.
         _wsdc32BridgeConnected = false;

@@ -16,9 +16,9 @@ namespace JallaLix
         {
             try
             {
-                // Detected targets left from an earlier ALL OBD2 scan keep this path active even
-                // after another ECU is selected.
-                bool allObd2Scan = IsAllScanSelection() || _allObd2DetectedTargetKeys.Count > 0;
+                // Only the ALL OBD2 selection takes this path; a single selected ECU is cleared
+                // on its own.
+                bool allObd2Scan = IsAllScanSelection();
 
                 // Clear requests go to Backend only when connected (in Simulation it simulates the
                 // clear without ECU traffic); otherwise only the window is reset further down.

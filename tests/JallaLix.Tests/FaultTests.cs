@@ -46,6 +46,23 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void DeleteAfterAnAllObd2ScanClearsOnlyTheEcuSelectedSince()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "ALL OBD2");
+                app.Click("_connectEcuButton"); // Disconnect
+                app.Connect("Demo GT", "Body Computer");
+                Assert.True(app.Get<bool>("_ecuConnected"));
+
+                app.Answers.Enqueue("Delete Errors");
+                app.Click("_clearFaultsButton");
+                Assert.Contains("Delete Errors: {", app.Log);
+                Assert.DoesNotContain("Delete Errors: Engine Demo", app.Log);
+            }
+        }
+
+        [Fact]
         public void ClearingAnotherPageEmptiesOnlyItsGrid()
         {
             using (App app = new App(licensed: true))

@@ -76,7 +76,7 @@ namespace JallaLix
             var exact = typeFiltered
                 .Where(r => (string.IsNullOrWhiteSpace(currentModel) || string.Equals(CleanText(r.model), currentModel, StringComparison.OrdinalIgnoreCase)) &&
                             ((!string.IsNullOrWhiteSpace(currentEcuId) && CleanText(r.ecu_id).TrimStart('0') == currentEcuId) ||
-                             (!string.IsNullOrWhiteSpace(currentEcuName) && (Normalize(r.ecu_desc).Contains(currentEcuName) || currentEcuName.Contains(Normalize(r.ecu_desc))))))
+                             (!string.IsNullOrWhiteSpace(currentEcuName) && !string.IsNullOrWhiteSpace(Normalize(r.ecu_desc)) && (Normalize(r.ecu_desc).Contains(currentEcuName) || currentEcuName.Contains(Normalize(r.ecu_desc))))))
                 .ToList();
             if (exact.Count > 0)
                 return exact;

@@ -251,6 +251,8 @@ namespace JallaLix
             // A save/write/delete/reset confirmation is accepted before every exclusion below, so
             // it stays answerable even if it would also look like outcome or status text.
             if (IsProcedureSaveConfirmationToken(text)) return true;
+            // A restricted-page menu option that shares its name with a tester check is a real choice.
+            if (IsProcedureMenuOptionToken(text) && IsInternalTesterCheckName(text)) return true;
             // Completion text from the old tester, e.g. "TEST55 Positive", is a
             // possible outcome/status, not an answer the phone can choose.
             if (IsNonAnswerUiToken(text) || IsInternalTesterCheckName(text) || LooksLikeProcedureOutcomeText(text) || IsProcedureReferenceValueToken(text)) return false;

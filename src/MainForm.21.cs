@@ -30,7 +30,7 @@ namespace JallaLix
             string digits = String.Join(" ", Regex.Matches(source, @"\d+").Cast<Match>().Select(m => m.Value).ToArray());
             // Several needles here are short, such as "spie", so any name that merely contains
             // them is also treated as warning lights.
-            if (has("warning lights") || has("warning lignts") || has("warning lamp") || has("temoins") || has("spie") || has("testigos") || has("kontrollleuchten")) return ("warning lights " + digits).Trim();
+            if (has("warning lights") || has("warning lignts") || has("warning lamp") || has("temoins") || has("spie") || (has("testigos") && !has("multitestigos")) || has("kontrollleuchten")) return ("warning lights " + digits).Trim();
             if (has("automatic dashboard diagnosis") || has("diagnostic automatique tableau de bord") || has("diagnosi automatica cruscotto") || has("diagnostico automatico salpicadero")) return "automatic dashboard diagnosis";
             if (has("multi function display") || has("multifunction display") || has("afficheur") || has("multispia") || has("multitestigos")) return "multi function display";
             if (has("pointers") || has("pointer") || has("aiguilles") || has("lancette") || has("agujas") || has("anzeiger")) return "pointers";

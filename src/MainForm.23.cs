@@ -121,10 +121,11 @@ namespace JallaLix
                         catch (Exception ex)
                         {
                             AppendLog("Continuous command final exception: " + ex.Message);
+                            throw;
                         }
                     }
-                    // This status is set for every continuous-command plan, whether or not the
-                    // final execute ran in this call.
+                    // This status is set for every continuous-command plan whose final execute did
+                    // not throw, whether or not the final execute ran in this call.
                     SetStatus(TextCommandSentShort());
                     RecordFunctionVisualStatus(plan.Cycle, plan.Name, TextCommandSentShort(), Color.ForestGreen);
                     UpdateFunctionRowStatus(row, TextCommandSentShort(), Color.ForestGreen);

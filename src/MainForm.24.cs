@@ -479,7 +479,7 @@ namespace JallaLix
                 hintLabel.Left = 26;
                 hintLabel.Top = messageLabel.Bottom + 14;
                 hintLabel.Width = 668;
-                hintLabel.Height = RestrictedWorkshopUnlockHours;
+                hintLabel.Height = 24;
                 hintLabel.Font = new Font(this.Font, FontStyle.Bold);
 
                 answerBox.Left = 26;

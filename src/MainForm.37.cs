@@ -45,7 +45,7 @@ namespace JallaLix
 
             string ph = Backend.TestIso9141(mappedBaud);
             AppendLog("SDx mapped ISO/KWP connect @ " + plan.Baudrate + ": " + ph);
-            if (!JsonOk(ph)) { _vciConnected = false; _ecuConnected = false; UpdateConnectionLights(); SetStatus("SDx connect failed at mapped ISO/KWP connect. Stored baud was used exactly; no fallback/coercion was attempted."); return; }
+            if (!JsonOk(ph)) { AppendLog("Close J2534 after mapped ISO/KWP connect failed: " + Backend.Close()); _vciConnected = false; _ecuConnected = false; UpdateConnectionLights(); SetStatus("SDx connect failed at mapped ISO/KWP connect. Stored baud was used exactly; no fallback/coercion was attempted."); return; }
 
             // The interface counts as connected once the channel is up, but the ECU stays
             // unconnected until the 5-baud init reports initOk.

@@ -536,7 +536,8 @@ namespace JallaLix
             {
                 if (grid == null) return;
                 // The button column is added only once per grid, identified by its name AskAI.
-                if (!grid.Columns.Contains("AskAI"))
+                bool firstAttach = !grid.Columns.Contains("AskAI");
+                if (firstAttach)
                 {
                     DataGridViewButtonColumn c = new DataGridViewButtonColumn();
                     c.Name = "AskAI";
@@ -556,7 +557,7 @@ namespace JallaLix
                     OpenAiControlPanelWithPrompt(BuildAiFunctionSituationPrompt(page, sel + Environment.NewLine + "If safe, use read-only JALVALIX_COMMAND first, for example ACTUATOR_READ_STATUS for the selected actuator."));
                 });
                 grid.ContextMenuStrip = cm;
-                grid.CellContentClick += delegate (object sender, DataGridViewCellEventArgs e)
+                if (firstAttach) grid.CellContentClick += delegate (object sender, DataGridViewCellEventArgs e)
                 {
                     try
                     {

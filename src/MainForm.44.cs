@@ -594,7 +594,7 @@ namespace JallaLix
                         // so an empty cell never matches.
                         if (n.IndexOf(name, StringComparison.OrdinalIgnoreCase) < 0 && name.IndexOf(n, StringComparison.OrdinalIgnoreCase) < 0) continue;
                         _procedureGrid.CurrentCell = _procedureGrid.Rows[i].Cells[0];
-                        RunProgrammingRowClick(i);
+                        SelectGuidedProcedureRow(i);
                         return "Routine staged: " + n;
                     }
                 }

@@ -88,6 +88,20 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void AllowedRoutineRunStagesTheNamedProcedureAndRunsNoCodingRow()
+        {
+            using (App app = new App(licensed: true))
+            {
+                app.Connect("Demo GT", "Engine Demo");
+                string result = (string)app.Call("ExecuteAiAllowedCommand", "ROUTINE_RUN Service interval");
+
+                Assert.Equal("Routine staged: Service interval reset", result);
+                Assert.Equal("Selected procedure: Service interval reset", app.Get<Label>("_procedureGuideTitleLabel").Text);
+                Assert.DoesNotContain("Programming/Coding function selected", app.Log);
+            }
+        }
+
+        [Fact]
         public void ReplySendsTheTxRxLogAndLogsTheAiReply()
         {
             using (var env = new AiEnv(true, true, Settings))

@@ -305,6 +305,7 @@ namespace JallaLix
                 BeginRawLogArchiveProgress();
                 // Zip names also have one-second resolution.
                 var zipPath = System.IO.Path.Combine(dir, "KSDx_raw_logs_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".zip");
+                var archived = new System.Collections.Generic.List<string>();
                 // CreateNew throws if a zip with the same name already exists. The outer catch
                 // then reports failure, and no log file is deleted.
                 using (var output = new System.IO.FileStream(zipPath, System.IO.FileMode.CreateNew, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None))
@@ -322,13 +323,14 @@ namespace JallaLix
                             {
                                 src.CopyTo(dest);
                             }
+                            archived.Add(f);
                         }
                         catch { }
                     }
                 }
                 // Deletion runs only after the archive is disposed, so every entry is flushed
-                // before the source files go away.
-                foreach (var f in files)
+                // before the source files go away. Only files copied in full are deleted.
+                foreach (var f in archived)
                 {
                     try { if (System.IO.File.Exists(f)) System.IO.File.Delete(f); } catch { }
                 }

@@ -636,6 +636,7 @@ namespace JallaLix
                 if (iso != null) AppendLog("ISO9141 connect @ 9600: " + iso);
                 if (iso == null || !JsonOk(iso))
                 {
+                    if (iso != null) AppendLog("Close J2534 after ISO9141 connect failed: " + Backend.Close());
                     _vciConnected = false;
                     _ecuConnected = false;
                     UpdateConnectionLights();

@@ -700,6 +700,7 @@ namespace JallaLix
             AppendLog("ISO9141 connect @ " + baud + ": " + iso);
             if (!JsonOk(iso))
             {
+                AppendLog("Close J2534 after ISO9141 connect failed: " + Backend.Close());
                 _vciConnected = false;
                 _ecuConnected = false;
                 UpdateConnectionLights();

@@ -27,7 +27,7 @@ namespace JallaLix
       _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
       _root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
       _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
-      this.Controls.Add((Control) _root);
+      this.Controls.Add(_root);
       TableLayoutPanel tableLayoutPanel1 = new TableLayoutPanel();
       tableLayoutPanel1.Dock = DockStyle.Fill;
       tableLayoutPanel1.RowCount = 1;
@@ -37,7 +37,7 @@ namespace JallaLix
       table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
       table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
       table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
-      _root.Controls.Add((Control) table, 0, 0);
+      _root.Controls.Add(table, 0, 0);
       MainForm mainForm1 = this;
       Label label1 = new Label();
       label1.Text = AppTitle;
@@ -47,8 +47,8 @@ namespace JallaLix
       label1.TextAlign = ContentAlignment.MiddleLeft;
       label1.Padding = new Padding(8, 4, 0, 0);
       mainForm1._titleLabel = label1;
-      table.Controls.Add((Control) this._titleLabel, 0, 0);
-      table.Controls.Add((Control) new Panel()
+      table.Controls.Add(this._titleLabel, 0, 0);
+      table.Controls.Add(new Panel()
       {
         Dock = DockStyle.Fill
       }, 1, 0);
@@ -71,7 +71,7 @@ namespace JallaLix
       this._simulationFaultsButton.Margin = new Padding(0);
       this._simulationFaultsButton.FlatAppearance.BorderSize = 1;
       this._simulationFaultsButton.Visible = false;
-      this._simulationFaultsButton.Click += (EventHandler) ((s, e) => this.OpenSimulationFaultSelector());
+      this._simulationFaultsButton.Click += (s, e) => this.OpenSimulationFaultSelector();
       MainForm mainForm2 = this;
       ComboBox comboBox = new ComboBox();
       comboBox.Width = 136;
@@ -81,13 +81,13 @@ namespace JallaLix
       mainForm2._languageCombo = comboBox;
       this._languageCombo.MinimumSize = new Size(136, 22);
       this._languageCombo.MaximumSize = new Size(136, 22);
-      this._languageCombo.Items.Add((object) "Dansk");
-      this._languageCombo.Items.Add((object) "English");
-      this._languageCombo.Items.Add((object) "Italiano");
-      this._languageCombo.Items.Add((object) "Français");
-      this._languageCombo.Items.Add((object) "Español");
-      this._languageCombo.Items.Add((object) "Deutsch");
-      this._languageCombo.Items.Add((object) "日本語");
+      this._languageCombo.Items.Add("Dansk");
+      this._languageCombo.Items.Add("English");
+      this._languageCombo.Items.Add("Italiano");
+      this._languageCombo.Items.Add("Français");
+      this._languageCombo.Items.Add("Español");
+      this._languageCombo.Items.Add("Deutsch");
+      this._languageCombo.Items.Add("日本語");
       // Index 1 is English, so the list shows English before any saved setting is applied. Setting
       // the index here, before the handler is attached, keeps this first choice from running a
       // language change.
@@ -95,23 +95,23 @@ namespace JallaLix
       // On a language change both name caches are cleared before ApplyLanguage runs. Otherwise
       // mapped rows would keep names from the old language. Settings are saved last, after the new
       // text has been applied.
-      this._languageCombo.SelectedIndexChanged += (EventHandler) ((s, e) => this.RunUiProgress("Changing language", (Action) (() =>
+      this._languageCombo.SelectedIndexChanged += (s, e) => this.RunUiProgress("Changing language", () =>
       {
         this._ecuDisplayNameCache.Clear();
         this._functionLanguageCache.Clear();
         this.ApplyLanguage();
         this.RefreshMappedTextRows();
         this.SaveSettings();
-      })));
+      });
       this._headerCommandPanel = langPanel;
-      langPanel.Controls.Add((Control) this._simulationFaultsButton);
-      langPanel.Controls.Add((Control) this._languageCombo);
+      langPanel.Controls.Add(this._simulationFaultsButton);
+      langPanel.Controls.Add(this._languageCombo);
       // The header has no docking of its own, so it is laid out again on the panel's Layout event,
       // when the button is shown or hidden, and when the list changes size.
-      langPanel.Layout += (LayoutEventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
-      this._simulationFaultsButton.VisibleChanged += (EventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
-      this._languageCombo.SizeChanged += (EventHandler) ((s, e) => this.LayoutHeaderLanguageControls(langPanel));
-      table.Controls.Add((Control) langPanel, 2, 0);
+      langPanel.Layout += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
+      this._simulationFaultsButton.VisibleChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
+      this._languageCombo.SizeChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
+      table.Controls.Add(langPanel, 2, 0);
       TableLayoutPanel tableLayoutPanel2 = new TableLayoutPanel();
       tableLayoutPanel2.Dock = DockStyle.Fill;
       tableLayoutPanel2.RowCount = 1;
@@ -123,7 +123,7 @@ namespace JallaLix
       tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 390f));
       tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
       tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260f));
-      _root.Controls.Add((Control) tableLayoutPanel2_1, 0, 1);
+      _root.Controls.Add(tableLayoutPanel2_1, 0, 1);
       MainForm mainForm3 = this;
       Panel panel1 = new Panel();
       panel1.Dock = DockStyle.Fill;
@@ -139,7 +139,7 @@ namespace JallaLix
       mainForm4._headerLogo = pictureBox;
       // The brand image is applied before the logo box is added to its host panel.
       this.UpdateBrandVisuals();
-      this._headerLogoHost.Controls.Add((Control) this._headerLogo);
+      this._headerLogoHost.Controls.Add(this._headerLogo);
       MainForm mainForm5 = this;
       GroupBox groupBox1 = new GroupBox();
       groupBox1.Text = "Interface";
@@ -164,11 +164,11 @@ namespace JallaLix
       groupBox4.Dock = DockStyle.Fill;
       groupBox4.Margin = new Padding(0);
       mainForm8._connectionPanel = groupBox4;
-      tableLayoutPanel2_1.Controls.Add((Control) this._headerLogoHost, 0, 0);
-      tableLayoutPanel2_1.Controls.Add((Control) this._j2534Panel, 1, 0);
-      tableLayoutPanel2_1.Controls.Add((Control) this._modelPanel, 2, 0);
-      tableLayoutPanel2_1.Controls.Add((Control) this._ecuPanel, 3, 0);
-      tableLayoutPanel2_1.Controls.Add((Control) this._connectionPanel, 4, 0);
+      tableLayoutPanel2_1.Controls.Add(this._headerLogoHost, 0, 0);
+      tableLayoutPanel2_1.Controls.Add(this._j2534Panel, 1, 0);
+      tableLayoutPanel2_1.Controls.Add(this._modelPanel, 2, 0);
+      tableLayoutPanel2_1.Controls.Add(this._ecuPanel, 3, 0);
+      tableLayoutPanel2_1.Controls.Add(this._connectionPanel, 4, 0);
       // The four panels are filled only after they are placed in the table.
       this.BuildJ2534Panel();
       this.BuildModelPanel();
@@ -182,7 +182,7 @@ namespace JallaLix
       TableLayoutPanel tableLayoutPanel3_1 = tableLayoutPanel3;
       tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 61f));
       tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 39f));
-      _root.Controls.Add((Control) tableLayoutPanel3_1, 0, 2);
+      _root.Controls.Add(tableLayoutPanel3_1, 0, 2);
       MainForm mainForm9 = this;
       GroupBox groupBox5 = new GroupBox();
       groupBox5.Text = "Main Diagnostics";
@@ -190,7 +190,7 @@ namespace JallaLix
       groupBox5.Padding = new Padding(8);
       groupBox5.Margin = new Padding(2, 0, 2, 6);
       mainForm9._sessionPanel = groupBox5;
-      tableLayoutPanel3_1.Controls.Add((Control) this._sessionPanel, 0, 0);
+      tableLayoutPanel3_1.Controls.Add(this._sessionPanel, 0, 0);
       TableLayoutPanel tableLayoutPanel4 = new TableLayoutPanel();
       tableLayoutPanel4.Dock = DockStyle.Fill;
       tableLayoutPanel4.RowCount = 3;
@@ -200,11 +200,11 @@ namespace JallaLix
       tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 44f));
       tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
       tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      this._sessionPanel.Controls.Add((Control) tableLayoutPanel4_1);
+      this._sessionPanel.Controls.Add(tableLayoutPanel4_1);
       // These view buttons and the cycles button are set to null on purpose. Code elsewhere must
       // check for null before it uses them.
-      this._viewFaultsButton = (Button) null;
-      this._viewParamsButton = (Button) null;
+      this._viewFaultsButton = null;
+      this._viewParamsButton = null;
       this._faultResultsGrid = MakeGrid(new string[4]
       {
         "Type",
@@ -213,7 +213,7 @@ namespace JallaLix
         "Fault Finding"
       });
       this.ConfigureFaultResultsGridColumns();
-      this._faultResultsGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      this._faultResultsGrid.CellClick += (sender, e) =>
       {
         // The OBD2 rescan handling comes first. When it claims the click, fault help is never
         // captured for that row.
@@ -225,14 +225,14 @@ namespace JallaLix
         if (e.ColumnIndex == 3 && e.RowIndex >= 0 && e.RowIndex < this._faultResultsGrid.Rows.Count)
         {
           // A null cell value is read as empty text, so it never matches the rescan words.
-          string lower = (this._faultResultsGrid.Rows[e.RowIndex].Cells[3].Value ?? (object) string.Empty).ToString().Trim();
+          string lower = (this._faultResultsGrid.Rows[e.RowIndex].Cells[3].Value ?? string.Empty).ToString().Trim();
           if (string.Equals(lower, "Rescan", StringComparison.OrdinalIgnoreCase) || string.Equals(lower, "Re-scan", StringComparison.OrdinalIgnoreCase))
           {
-            this.RunMainDiagnosticButtonAction("Rescan Fault Codes", (Action) (() =>
+            this.RunMainDiagnosticButtonAction("Rescan Fault Codes", () =>
             {
               this.ShowMiddleView("faults");
               this.ReadFaultResults();
-            }));
+            });
             return;
           }
         }
@@ -242,15 +242,15 @@ namespace JallaLix
         if (e.ColumnIndex != 3)
           return;
         this.OpenSelectedFaultHelp();
-      });
+      };
       // A double-click opens help from any column, but the OBD2 rescan check still comes first.
-      this._faultResultsGrid.CellDoubleClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      this._faultResultsGrid.CellDoubleClick += (sender, e) =>
       {
         if (this.HandleAllObd2FaultGridRescanClick(e.RowIndex, e.ColumnIndex))
           return;
         this.CaptureFaultHelpFromRow(e.RowIndex);
         this.OpenSelectedFaultHelp();
-      });
+      };
       MainForm mainForm10 = this;
       Label label2 = new Label();
       label2.Text = "Not read";
@@ -289,22 +289,22 @@ namespace JallaLix
       this._aiControlButton = MakeActionButton("AI", 72);
       this._openHelpButton = MakeActionButton("Fault Finding", 135);
       this._viewActuatorsButton = MakeActionButton("Actions", 130);
-      this._viewCyclesButton = (Button) null;
+      this._viewCyclesButton = null;
       this._viewProgrammingButton = MakeActionButton("Coding", 120);
       this._viewProcedureButton = MakeActionButton("Procedure", 125);
       // Margins are set for every button in the bar, including AI, before AI is moved to the
       // header below. The header block then sets AI's margin back to zero.
       ApplyCenteredButtonBarMargins(new Button[] { this._liveButton, this._readParamsButton, this._readFaultsButton, this._openHelpButton, this._clearFaultsButton, this._viewActuatorsButton, this._viewProgrammingButton, this._viewProcedureButton, this._printButton, this._saveReportButton, this._aiControlButton });
-      flowLayoutPanel.Controls.Add((Control) this._liveButton);
-      flowLayoutPanel.Controls.Add((Control) this._readParamsButton);
-      flowLayoutPanel.Controls.Add((Control) this._readFaultsButton);
-      flowLayoutPanel.Controls.Add((Control) this._openHelpButton);
-      flowLayoutPanel.Controls.Add((Control) this._clearFaultsButton);
-      flowLayoutPanel.Controls.Add((Control) this._viewActuatorsButton);
-      flowLayoutPanel.Controls.Add((Control) this._viewProgrammingButton);
-      flowLayoutPanel.Controls.Add((Control) this._viewProcedureButton);
-      flowLayoutPanel.Controls.Add((Control) this._printButton);
-      flowLayoutPanel.Controls.Add((Control) this._saveReportButton);
+      flowLayoutPanel.Controls.Add(this._liveButton);
+      flowLayoutPanel.Controls.Add(this._readParamsButton);
+      flowLayoutPanel.Controls.Add(this._readFaultsButton);
+      flowLayoutPanel.Controls.Add(this._openHelpButton);
+      flowLayoutPanel.Controls.Add(this._clearFaultsButton);
+      flowLayoutPanel.Controls.Add(this._viewActuatorsButton);
+      flowLayoutPanel.Controls.Add(this._viewProgrammingButton);
+      flowLayoutPanel.Controls.Add(this._viewProcedureButton);
+      flowLayoutPanel.Controls.Add(this._printButton);
+      flowLayoutPanel.Controls.Add(this._saveReportButton);
       // The AI button is placed in the header beside the language list, not in the action bar, and
       // is sized to match the 58x22 Faults button. Without a header panel it is left out of every
       // container.
@@ -317,27 +317,27 @@ namespace JallaLix
         this._aiControlButton.Margin = new Padding(0);
         this._aiControlButton.Padding = new Padding(0);
         this._aiControlButton.FlatAppearance.BorderSize = 1;
-        this._headerCommandPanel.Controls.Add((Control) this._aiControlButton);
+        this._headerCommandPanel.Controls.Add(this._aiControlButton);
         // The header is laid out again at once, so the new button gets a position before the first
         // Layout event fires.
         this.LayoutHeaderLanguageControls(this._headerCommandPanel);
       }
-      this._liveButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Start Live Data", (Action) (() => this.StartLive())));
-      this._readParamsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Read Parameters", (Action) (() => this.ReadParameterSnapshot(true))));
-      this._clearFaultsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Clear Results", (Action) (() => this.HandleClearResultsClick())));
-      this._readFaultsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Read Faults", (Action) (() =>
+      this._liveButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Start Live Data", () => this.StartLive());
+      this._readParamsButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Read Parameters", () => this.ReadParameterSnapshot(true));
+      this._clearFaultsButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Clear Results", () => this.HandleClearResultsClick());
+      this._readFaultsButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Read Faults", () =>
       {
         this.ShowMiddleView("faults");
         this.ReadFaultResults();
-      })));
-      this._openHelpButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Fault Finding", (Action) (() =>
+      });
+      this._openHelpButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Fault Finding", () =>
       {
         if (!this.EnsureCatalogueConnectedForMainDiagnostics("Fault Finding"))
           return;
         this._selectedFaultHelp = null;
         this.OpenFaultFindingCatalogForCurrentSelection();
-      })));
-      this._viewActuatorsButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Actions", (Action) (() =>
+      });
+      this._viewActuatorsButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Actions", () =>
       {
         if (!this.EnsureCatalogueConnectedForMainDiagnostics("Actions"))
           return;
@@ -347,8 +347,8 @@ namespace JallaLix
         this.SetStatus("Actions shown. Actuators and Cycles are available side by side.");
         this.AppendLog("Actions page opened: Actuators and Cycles shown side by side.");
         this.ShowActuatorSafetyMessage(false);
-      })));
-      this._viewProgrammingButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Coding", (Action) (() =>
+      });
+      this._viewProgrammingButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Coding", () =>
       {
         if (!this.EnsureCatalogueConnectedForMainDiagnostics("Coding"))
           return;
@@ -356,8 +356,8 @@ namespace JallaLix
         this.ShowMiddleView("programming");
         this.SetStatus("Coding shown. PRO license required. Click a guided procedure to continue.");
         this.AppendLog("Coding page opened.");
-      })));
-      this._viewProcedureButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Procedure", (Action) (() =>
+      });
+      this._viewProcedureButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Procedure", () =>
       {
         if (!this.EnsureCatalogueConnectedForMainDiagnostics("Procedure"))
           return;
@@ -365,14 +365,14 @@ namespace JallaLix
         this.ShowMiddleView("procedures");
         this.SetStatus("Procedure page shown. Guided procedures are ECU-based and ready.");
         this.AppendLog("Procedure page opened: ECU-based guided procedures loaded.");
-      })));
-      this._printButton.Click += (EventHandler) ((s, e) => this.RunMainDiagnosticButtonAction("Print", (Action) (() => this.PrintCurrentReport())));
-      this._saveReportButton.Click += (EventHandler) ((s, e) => this.OpenSaveReportChoiceFromButton("Save Report"));
+      });
+      this._printButton.Click += (s, e) => this.RunMainDiagnosticButtonAction("Print", () => this.PrintCurrentReport());
+      this._saveReportButton.Click += (s, e) => this.OpenSaveReportChoiceFromButton("Save Report");
       if (this._aiControlButton != null)
-        this._aiControlButton.Click += (EventHandler) ((s, e) => this.OpenAiControlPanel());
-      tableLayoutPanel5.Controls.Add((Control) flowLayoutPanel, 1, 0);
-      tableLayoutPanel4_1.Controls.Add((Control) tableLayoutPanel5, 0, 0);
-      tableLayoutPanel4_1.Controls.Add((Control) this._faultStatusLabel, 0, 1);
+        this._aiControlButton.Click += (s, e) => this.OpenAiControlPanel();
+      tableLayoutPanel5.Controls.Add(flowLayoutPanel, 1, 0);
+      tableLayoutPanel4_1.Controls.Add(tableLayoutPanel5, 0, 0);
+      tableLayoutPanel4_1.Controls.Add(this._faultStatusLabel, 0, 1);
       this._paramGrid = MakeGrid(new string[8]
       {
         "Name",
@@ -423,14 +423,14 @@ namespace JallaLix
         viewCheckBoxColumn.Name = "Select";
         viewCheckBoxColumn.Width = 58;
         viewCheckBoxColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
-        viewCheckBoxColumn.TrueValue = (object) true;
-        viewCheckBoxColumn.FalseValue = (object) false;
+        viewCheckBoxColumn.TrueValue = true;
+        viewCheckBoxColumn.FalseValue = false;
         viewCheckBoxColumn.ThreeState = false;
         // The Select column made by MakeGrid is swapped for a checkbox column at the same index 7,
         // so code that finds it by index or by the name "Select" keeps working. If the swap
         // throws, the catch keeps the column MakeGrid made and the UI still builds.
         this._paramGrid.Columns.RemoveAt(7);
-        this._paramGrid.Columns.Insert(7, (DataGridViewColumn) viewCheckBoxColumn);
+        this._paramGrid.Columns.Insert(7, viewCheckBoxColumn);
         // Display order is set apart from the column index. Select is shown first on screen but
         // stays at index 7 in the data, so every Columns[n] lookup below still matches the header
         // array.
@@ -516,7 +516,7 @@ namespace JallaLix
       // e.RowCount and Rows.Count, so a range that has already shrunk by the time the event runs
       // is skipped. For example, RowIndex 5 with RowCount 3 handles rows 5 to 7 only while they
       // exist.
-      this._paramGrid.RowsAdded += (DataGridViewRowsAddedEventHandler) ((sender, e) =>
+      this._paramGrid.RowsAdded += (sender, e) =>
       {
         try
         {
@@ -526,31 +526,31 @@ namespace JallaLix
         catch
         {
         }
-      });
-      this._actuatorGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._actuatorGrid.CellClick += (sender, e) =>
       {
         // Only the "Run" column starts an actuator. It is found by name, because the "Ask AI"
         // column is added after it.
         if (e.RowIndex < 0 || e.ColumnIndex != this._actuatorGrid.Columns["Run"].Index)
           return;
         this.RunActuatorRowClick(e.RowIndex);
-      });
-      this._cycleGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._cycleGrid.CellClick += (sender, e) =>
       {
         // Same rule as the actuator grid: only the "Run" column starts a cycle.
         if (e.RowIndex < 0 || e.ColumnIndex != this._cycleGrid.Columns["Run"].Index)
           return;
         this.RunCycleRowClick(e.RowIndex);
-      });
-      this._programmingGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._programmingGrid.CellClick += (sender, e) =>
       {
         // RowIndex is -1 for header clicks. Any real row in the coding grid, whichever column is
         // clicked, starts the row action.
         if (e.RowIndex < 0)
           return;
         this.RunProgrammingRowClick(e.RowIndex);
-      });
-      this._paramGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._paramGrid.CellClick += (sender, e) =>
       {
         if (e.RowIndex < 0)
           return;
@@ -570,19 +570,19 @@ namespace JallaLix
             return;
           this.OpenLiveParameterViewForRow(e.RowIndex);
         }
-      });
-      this._paramGrid.CellDoubleClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._paramGrid.CellDoubleClick += (sender, e) =>
       {
         if (e.RowIndex < 0 || e.ColumnIndex != this.ParamColumnIndex("View", 6) || !this.IsParameterActionCellActive(e.RowIndex))
           return;
         this.OpenLiveParameterViewForRow(e.RowIndex);
-      });
+      };
       // EditOnEnter lets a single click reach the checkbox instead of needing a click to select
       // the cell first.
       this._paramGrid.EditMode = DataGridViewEditMode.EditOnEnter;
       // A checkbox change stays "dirty" until the cell loses focus. Committing at once makes the
       // new value visible straight away, and exceptions from the commit are ignored.
-      this._paramGrid.CurrentCellDirtyStateChanged += (EventHandler) ((sender, e) =>
+      this._paramGrid.CurrentCellDirtyStateChanged += (sender, e) =>
       {
         try
         {
@@ -593,25 +593,25 @@ namespace JallaLix
         catch
         {
         }
-      });
-      this._procedureGrid.CellClick += (DataGridViewCellEventHandler) ((sender, e) =>
+      };
+      this._procedureGrid.CellClick += (sender, e) =>
       {
         if (e.RowIndex < 0)
           return;
         this.SelectGuidedProcedureRow(e.RowIndex);
-      });
+      };
       this._workshopPanel = this.BuildActuatorsCyclesMainDiagnosticsPanel();
       this._procedurePanel = this.BuildProcedureMainDiagnosticsPanel();
       MainForm mainForm11 = this;
       Panel panel2 = new Panel();
       panel2.Dock = DockStyle.Fill;
       mainForm11._middleContentPanel = panel2;
-      this._middleContentPanel.Controls.Add((Control) this._faultResultsGrid);
-      this._middleContentPanel.Controls.Add((Control) this._paramGrid);
-      this._middleContentPanel.Controls.Add((Control) this._workshopPanel);
-      this._middleContentPanel.Controls.Add((Control) this._programmingGrid);
-      this._middleContentPanel.Controls.Add((Control) this._procedurePanel);
-      tableLayoutPanel4_1.Controls.Add((Control) this._middleContentPanel, 0, 2);
+      this._middleContentPanel.Controls.Add(this._faultResultsGrid);
+      this._middleContentPanel.Controls.Add(this._paramGrid);
+      this._middleContentPanel.Controls.Add(this._workshopPanel);
+      this._middleContentPanel.Controls.Add(this._programmingGrid);
+      this._middleContentPanel.Controls.Add(this._procedurePanel);
+      tableLayoutPanel4_1.Controls.Add(this._middleContentPanel, 0, 2);
       // All five views share one panel. ShowMiddleView picks which one is shown, and faults is
       // shown first with a placeholder.
       this.ClearFaultResultsPlaceholder();
@@ -621,7 +621,7 @@ namespace JallaLix
       tabControl.Dock = DockStyle.Fill;
       tabControl.Margin = new Padding(2, 0, 2, 0);
       mainForm12._tabs = tabControl;
-      tableLayoutPanel3_1.Controls.Add((Control) this._tabs, 0, 1);
+      tableLayoutPanel3_1.Controls.Add(this._tabs, 0, 1);
       this._infoGrid = MakeGrid(new string[2]
       {
         "Field",
@@ -650,11 +650,11 @@ namespace JallaLix
       flowLayoutPanel2.Padding = new Padding(0, 3, 0, 2);
       FlowLayoutPanel flowLayoutPanel3 = flowLayoutPanel2;
       this._saveRawLogButton = MakeActionButton("Save Report", 120);
-      this._saveRawLogButton.Click += (EventHandler) ((s, e) => this.OpenSaveReportChoiceFromButton("Save Report"));
+      this._saveRawLogButton.Click += (s, e) => this.OpenSaveReportChoiceFromButton("Save Report");
       this._clearLogButton = MakeActionButton("Clear Log", 120);
-      this._clearLogButton.Click += (EventHandler) ((s, e) => this.ClearLogWindow());
+      this._clearLogButton.Click += (s, e) => this.ClearLogWindow();
       this._aiReplyButton = MakeActionButton("Reply", 90);
-      this._aiReplyButton.Click += (EventHandler) ((s, e) => this.ReplyToAiFromTxRxLog());
+      this._aiReplyButton.Click += (s, e) => this.ReplyToAiFromTxRxLog();
       MainForm mainForm14 = this;
       CheckBox checkBox1 = new CheckBox();
       checkBox1.Text = "Record Live Data";
@@ -666,7 +666,7 @@ namespace JallaLix
       mainForm14._liveRecordSwitch = checkBox1;
       // Turning recording on clears earlier samples and the min and max values and starts a new
       // timer. Turning it off keeps the samples so they can still be saved or played back.
-      this._liveRecordSwitch.CheckedChanged += (EventHandler) ((s, e) =>
+      this._liveRecordSwitch.CheckedChanged += (s, e) =>
       {
         if (this._liveRecordSwitch.Checked)
         {
@@ -678,7 +678,7 @@ namespace JallaLix
         }
         else
           this.AppendLog("Live Data recording stopped. Samples: " + this._liveRecordingPoints.Count.ToString());
-      });
+      };
       MainForm mainForm15 = this;
       CheckBox checkBox2 = new CheckBox();
       checkBox2.Text = "Developer mode";
@@ -690,28 +690,28 @@ namespace JallaLix
       // does not call SetDeveloperModeRuntime.
       checkBox2.Checked = this.IsDeveloperMode();
       mainForm15._developerModeSwitch = checkBox2;
-      this._developerModeSwitch.CheckedChanged += (EventHandler) ((s, e) =>
+      this._developerModeSwitch.CheckedChanged += (s, e) =>
       {
         // The flag stops changes made from code from calling SetDeveloperModeRuntime again.
         if (this._updatingDeveloperModeSwitch)
           return;
         this.SetDeveloperModeRuntime(this._developerModeSwitch.Checked, "developer-mode-checkbox");
-      });
+      };
       this._saveLiveRecordingButton = MakeActionButton("Save Live", 105);
-      this._saveLiveRecordingButton.Click += (EventHandler) ((s, e) => this.SaveLiveRecordingAs());
+      this._saveLiveRecordingButton.Click += (s, e) => this.SaveLiveRecordingAs();
       this._playLiveRecordingButton = MakeActionButton("Playback", 105);
-      this._playLiveRecordingButton.Click += (EventHandler) ((s, e) => this.OpenLiveRecordingPlayback());
-      flowLayoutPanel3.Controls.Add((Control) this._saveRawLogButton);
-      flowLayoutPanel3.Controls.Add((Control) this._clearLogButton);
-      flowLayoutPanel3.Controls.Add((Control) this._aiReplyButton);
-      flowLayoutPanel3.Controls.Add((Control) this._liveRecordSwitch);
-      flowLayoutPanel3.Controls.Add((Control) this._developerModeSwitch);
-      flowLayoutPanel3.Controls.Add((Control) this._saveLiveRecordingButton);
-      flowLayoutPanel3.Controls.Add((Control) this._playLiveRecordingButton);
-      tableLayoutPanel6_1.Controls.Add((Control) flowLayoutPanel3, 0, 0);
-      tableLayoutPanel6_1.Controls.Add((Control) this._rawLog, 0, 1);
-      this._tabs.TabPages.Add(MakePage("Log", (Control) tableLayoutPanel6_1));
-      this._tabs.TabPages.Add(MakePage("ECU Info", (Control) this._infoGrid));
+      this._playLiveRecordingButton.Click += (s, e) => this.OpenLiveRecordingPlayback();
+      flowLayoutPanel3.Controls.Add(this._saveRawLogButton);
+      flowLayoutPanel3.Controls.Add(this._clearLogButton);
+      flowLayoutPanel3.Controls.Add(this._aiReplyButton);
+      flowLayoutPanel3.Controls.Add(this._liveRecordSwitch);
+      flowLayoutPanel3.Controls.Add(this._developerModeSwitch);
+      flowLayoutPanel3.Controls.Add(this._saveLiveRecordingButton);
+      flowLayoutPanel3.Controls.Add(this._playLiveRecordingButton);
+      tableLayoutPanel6_1.Controls.Add(flowLayoutPanel3, 0, 0);
+      tableLayoutPanel6_1.Controls.Add(this._rawLog, 0, 1);
+      this._tabs.TabPages.Add(MakePage("Log", tableLayoutPanel6_1));
+      this._tabs.TabPages.Add(MakePage("ECU Info", this._infoGrid));
       this._printDocument = new System.Drawing.Printing.PrintDocument();
       this._printDocument.DocumentName = "SelsaNex SDx J2534 Report";
       this._printDocument.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.PrintDocument_PrintPage);
@@ -734,7 +734,7 @@ namespace JallaLix
       textBox.Text = "Ready";
       textBox.BackColor = this.BackColor;
       mainForm16._statusBox = textBox;
-      tableLayoutPanel7_1.Controls.Add((Control) this._statusBox, 0, 0);
+      tableLayoutPanel7_1.Controls.Add(this._statusBox, 0, 0);
       MainForm mainForm17 = this;
       ProgressBar progressBar = new ProgressBar();
       progressBar.Dock = DockStyle.Fill;
@@ -743,7 +743,7 @@ namespace JallaLix
       progressBar.Visible = false;
       progressBar.Margin = new Padding(6, 5, 10, 5);
       mainForm17._modeSwitchProgress = progressBar;
-      tableLayoutPanel7_1.Controls.Add((Control) this._modeSwitchProgress, 1, 0);
+      tableLayoutPanel7_1.Controls.Add(this._modeSwitchProgress, 1, 0);
       FlowLayoutPanel flowLayoutPanel4 = new FlowLayoutPanel();
       flowLayoutPanel4.Dock = DockStyle.Fill;
       flowLayoutPanel4.FlowDirection = FlowDirection.LeftToRight;
@@ -762,9 +762,9 @@ namespace JallaLix
       label3.TextAlign = ContentAlignment.MiddleLeft;
       label3.ForeColor = Color.DimGray;
       mainForm18._actionLabel = label3;
-      flowLayoutPanel5.Controls.Add((Control) this._actionDot);
-      flowLayoutPanel5.Controls.Add((Control) this._actionLabel);
-      tableLayoutPanel7_1.Controls.Add((Control) flowLayoutPanel5, 2, 0);
+      flowLayoutPanel5.Controls.Add(this._actionDot);
+      flowLayoutPanel5.Controls.Add(this._actionLabel);
+      tableLayoutPanel7_1.Controls.Add(flowLayoutPanel5, 2, 0);
       FlowLayoutPanel flowLayoutPanel6 = new FlowLayoutPanel();
       flowLayoutPanel6.Dock = DockStyle.Fill;
       flowLayoutPanel6.FlowDirection = FlowDirection.LeftToRight;
@@ -777,12 +777,12 @@ namespace JallaLix
       this._greenDot = MakeConnectionDot();
       this._greenDot.Cursor = Cursors.Hand;
       // Clicking the green light also switches dark mode.
-      this._greenDot.Click += (EventHandler) ((s, e) => this.ToggleDarkModeFromGreenLightSecret());
-      flowLayoutPanel7.Controls.Add((Control) this._redDot);
-      flowLayoutPanel7.Controls.Add((Control) this._yellowDot);
-      flowLayoutPanel7.Controls.Add((Control) this._greenDot);
-      tableLayoutPanel7_1.Controls.Add((Control) flowLayoutPanel7, 3, 0);
-      _root.Controls.Add((Control) tableLayoutPanel7_1, 0, 3);
+      this._greenDot.Click += (s, e) => this.ToggleDarkModeFromGreenLightSecret();
+      flowLayoutPanel7.Controls.Add(this._redDot);
+      flowLayoutPanel7.Controls.Add(this._yellowDot);
+      flowLayoutPanel7.Controls.Add(this._greenDot);
+      tableLayoutPanel7_1.Controls.Add(flowLayoutPanel7, 3, 0);
+      _root.Controls.Add(tableLayoutPanel7_1, 0, 3);
       // The lights and action status are set only after every dot exists. ApplyLanguage runs last
       // so it can reach every control built above.
       this.UpdateConnectionLights();

@@ -19,9 +19,9 @@ namespace JallaLix
 
             // Multi-brand: show ALL plus each visible brand.
             // Standalone builds: hide dropdown, lock to this brand.
-            _brandCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = false, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _brandCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _brandCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _brandCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = false, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _brandCombo.MinimumSize = new Size(0, 24);
+            _brandCombo.MaximumSize = new Size(10000, 24);
             if (!singleBrandBuild)
             {
                 _brandCombo.Items.Add("ALL");
@@ -59,9 +59,9 @@ namespace JallaLix
             _sourceGroupCombo.Items.Add("All vehicle sources");
             _sourceGroupCombo.SelectedIndex = 0;
 
-            _modelCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
-            _modelCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _modelCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _modelCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = 24, IntegralHeight = false };
+            _modelCombo.MinimumSize = new Size(0, 24);
+            _modelCombo.MaximumSize = new Size(10000, 24);
             _modelCombo.Format += delegate(object sender, ListControlConvertEventArgs e)
             {
                 if (e.ListItem is VehicleItem && JalvalixVinDetect.IsDetectOption(e.ListItem as VehicleItem))

@@ -21,7 +21,7 @@ namespace JallaLix
         Dock = DockStyle.Fill,
         RowCount = 4,
         ColumnCount = 1,
-        Padding = new Padding(RestrictedWorkshopUnlockHours, 12, RestrictedWorkshopUnlockHours, 6)
+        Padding = new Padding(24, 12, 24, 6)
       };
       _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 76f));
       _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));

@@ -298,10 +298,10 @@ namespace JallaLix
             _deviceCombo.Dock = DockStyle.Fill;
             _deviceCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             _deviceCombo.Margin = new Padding(0);
-            _deviceCombo.Height = RestrictedWorkshopUnlockHours;
+            _deviceCombo.Height = 24;
             _deviceCombo.IntegralHeight = false;
-            _deviceCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _deviceCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _deviceCombo.MinimumSize = new Size(0, 24);
+            _deviceCombo.MaximumSize = new Size(10000, 24);
             _deviceCombo.Visible = false;
             grid.Controls.Add(new Label { Text = "SDconnect", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 9F, FontStyle.Bold), Margin = new Padding(0) }, 0, 0);
             _deviceCombo.Visible = false;
@@ -312,7 +312,7 @@ namespace JallaLix
             _checkVciButton = MakeActionButton("Check VCI", 0);
             _checkVciButton.Dock = DockStyle.Fill;
             _checkVciButton.Margin = new Padding(0);
-            _checkVciButton.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
+            _checkVciButton.MinimumSize = new Size(0, 24);
             _checkVciButton.MaximumSize = new Size(10000, 28);
             grid.Controls.Add(_checkVciButton, 0, 1);
 

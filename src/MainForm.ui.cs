@@ -25,10 +25,10 @@ namespace JallaLix
             vinRow.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
 
             _vinLabel = new Label { Text = "VIN", Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, Margin = new Padding(0) };
-            // MaxLength caps the typed chassis number at 20 characters. The same height constant
+            // MaxLength caps the typed chassis number at 20 characters. The same 24-pixel height
             // is used as both Height and MinimumSize, so the box lines up with the combo boxes
             // below it.
-            _vinTextBox = new TextBox { Dock = DockStyle.Fill, MaxLength = 20, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, MinimumSize = new Size(0, RestrictedWorkshopUnlockHours) };
+            _vinTextBox = new TextBox { Dock = DockStyle.Fill, MaxLength = 20, Margin = new Padding(0), Height = 24, MinimumSize = new Size(0, 24) };
             // Every keystroke raises TextChanged, including edits made from code, so the handler
             // runs for partial input as well.
             _vinTextBox.TextChanged += (a, b) => OnVinTextBoxTextChanged();
@@ -37,12 +37,12 @@ namespace JallaLix
             box.Controls.Add(vinRow, 0, 0);
 
             // IntegralHeight is off so the drop-down list is not rounded to whole items. Height is
-            // pinned to the same constant as the VIN box.
-            _ecuCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = RestrictedWorkshopUnlockHours, IntegralHeight = false };
+            // pinned to the same 24 pixels as the VIN box.
+            _ecuCombo = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, FormattingEnabled = true, Margin = new Padding(0), Height = 24, IntegralHeight = false };
             // The equal minimum and maximum heights keep DockStyle.Fill from stretching the combo
             // vertically. Only the width follows the cell.
-            _ecuCombo.MinimumSize = new Size(0, RestrictedWorkshopUnlockHours);
-            _ecuCombo.MaximumSize = new Size(10000, RestrictedWorkshopUnlockHours);
+            _ecuCombo.MinimumSize = new Size(0, 24);
+            _ecuCombo.MaximumSize = new Size(10000, 24);
             // Display text comes from DisplayEcuComboName rather than ToString. Any list item that
             // is not an EcuCatalogItem reaches it as null through the "as" cast.
             _ecuCombo.Format += (sender, e) => { e.Value = DisplayEcuComboName(e.ListItem as EcuCatalogItem); };
@@ -80,11 +80,11 @@ namespace JallaLix
 
         private void BuildConnectionPanel()
         {
-            // The top padding reuses the same height constant as the ECU row controls.
+            // The top padding of 24 matches the height of the ECU row controls.
             var box = new Panel
             {
                 Dock = DockStyle.Fill,
-                Padding = new Padding(16, RestrictedWorkshopUnlockHours, 16, 18)
+                Padding = new Padding(16, 24, 16, 18)
             };
 
             _connectEcuButton = MakeActionButton("Connect ECU", 0);

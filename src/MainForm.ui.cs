@@ -211,7 +211,7 @@ namespace JallaLix
                 _viewParamsButton.Text = !japanese
                     ? (!danish ? (!italian ? (!french ? (!spanish ? (!german ? "Parameters" : "Parameter") : "ParÃƒÂ¡metros") : "ParamÃ¨tres") : "Parametri") : "Parametre")
                     : "Ã£Æ’â€˜Ã£Æ’Â©Ã£Æ’Â¡Ã£Æ’Â¼Ã£â€šÂ¿";
-            // Layer 5.8d: adjust lock text also when language is changed.
+            // The lock text is also updated when the language changes.
             UpdateLicenseLockedUi();
             // Tab captions are set only when at least two tabs exist. The first tab is always
             // "Log" in every language.
@@ -243,7 +243,7 @@ namespace JallaLix
         }
 
         /// <summary>
-        /// Layer 6 pre-v2.0.0 Japanese review font fallback.
+        /// Japanese review font fallback.
         /// Prefers Meiryo UI/Yu Gothic UI when present. On systemer uden dedikerede
         /// Japanese UI-fonts falder Windows tilbage til dets standard-UI font; det er fint til review.
         /// </summary>

@@ -28,13 +28,13 @@ namespace JallaLix
                 // Builds the aggregate license snapshot once, so the visibility checks in the loop
                 // do not each trigger a full check.
                 EnsureAllModeLicenseSnapshot();
-                foreach (BrandProfile brown in BrandContext.AllProfiles)
+                foreach (BrandProfile profile in BrandContext.AllProfiles)
                 {
                     // When ALL is the active mode, brands without a passing license are left out
                     // of the list; in single-brand mode every profile is listed.
-                    if (BrandContext.AllBrandsSelected && !IsBrandVisibleInAllMode(brown.Key))
+                    if (BrandContext.AllBrandsSelected && !IsBrandVisibleInAllMode(profile.Key))
                         continue;
-                    _brandCombo.Items.Add(brown.DisplayName);
+                    _brandCombo.Items.Add(profile.DisplayName);
                 }
             }
             else

@@ -28,16 +28,15 @@ namespace JallaLix
       _root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
       _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
       this.Controls.Add(_root);
-      TableLayoutPanel tableLayoutPanel1 = new TableLayoutPanel();
-      tableLayoutPanel1.Dock = DockStyle.Fill;
-      tableLayoutPanel1.RowCount = 1;
-      tableLayoutPanel1.ColumnCount = 3;
-      tableLayoutPanel1.BackColor = this.BackColor;
-      TableLayoutPanel table = tableLayoutPanel1;
-      table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-      table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
-      table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
-      _root.Controls.Add(table, 0, 0);
+      TableLayoutPanel headerLayout = new TableLayoutPanel();
+      headerLayout.Dock = DockStyle.Fill;
+      headerLayout.RowCount = 1;
+      headerLayout.ColumnCount = 3;
+      headerLayout.BackColor = this.BackColor;
+      headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
+      headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
+      _root.Controls.Add(headerLayout, 0, 0);
       this._titleLabel = new Label();
       this._titleLabel.Text = AppTitle;
       this._titleLabel.AutoSize = false;
@@ -45,8 +44,8 @@ namespace JallaLix
       this._titleLabel.Dock = DockStyle.Fill;
       this._titleLabel.TextAlign = ContentAlignment.MiddleLeft;
       this._titleLabel.Padding = new Padding(8, 4, 0, 0);
-      table.Controls.Add(this._titleLabel, 0, 0);
-      table.Controls.Add(new Panel()
+      headerLayout.Controls.Add(this._titleLabel, 0, 0);
+      headerLayout.Controls.Add(new Panel()
       {
         Dock = DockStyle.Fill
       }, 1, 0);
@@ -107,7 +106,7 @@ namespace JallaLix
       langPanel.Layout += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
       this._simulationFaultsButton.VisibleChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
       this._languageCombo.SizeChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
-      table.Controls.Add(langPanel, 2, 0);
+      headerLayout.Controls.Add(langPanel, 2, 0);
       TableLayoutPanel tableLayoutPanel2 = new TableLayoutPanel();
       tableLayoutPanel2.Dock = DockStyle.Fill;
       tableLayoutPanel2.RowCount = 1;
@@ -158,31 +157,29 @@ namespace JallaLix
       this.BuildModelPanel();
       this.BuildEcuPanel();
       this.BuildConnectionPanel();
-      TableLayoutPanel tableLayoutPanel3 = new TableLayoutPanel();
-      tableLayoutPanel3.Dock = DockStyle.Fill;
-      tableLayoutPanel3.RowCount = 2;
-      tableLayoutPanel3.ColumnCount = 1;
-      tableLayoutPanel3.Padding = new Padding(0);
-      TableLayoutPanel tableLayoutPanel3_1 = tableLayoutPanel3;
-      tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 61f));
-      tableLayoutPanel3_1.RowStyles.Add(new RowStyle(SizeType.Percent, 39f));
-      _root.Controls.Add(tableLayoutPanel3_1, 0, 2);
+      TableLayoutPanel bodyLayout = new TableLayoutPanel();
+      bodyLayout.Dock = DockStyle.Fill;
+      bodyLayout.RowCount = 2;
+      bodyLayout.ColumnCount = 1;
+      bodyLayout.Padding = new Padding(0);
+      bodyLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 61f));
+      bodyLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 39f));
+      _root.Controls.Add(bodyLayout, 0, 2);
       this._sessionPanel = new GroupBox();
       this._sessionPanel.Text = "Main Diagnostics";
       this._sessionPanel.Dock = DockStyle.Fill;
       this._sessionPanel.Padding = new Padding(8);
       this._sessionPanel.Margin = new Padding(2, 0, 2, 6);
-      tableLayoutPanel3_1.Controls.Add(this._sessionPanel, 0, 0);
-      TableLayoutPanel tableLayoutPanel4 = new TableLayoutPanel();
-      tableLayoutPanel4.Dock = DockStyle.Fill;
-      tableLayoutPanel4.RowCount = 3;
-      tableLayoutPanel4.ColumnCount = 1;
-      tableLayoutPanel4.Padding = new Padding(6);
-      TableLayoutPanel tableLayoutPanel4_1 = tableLayoutPanel4;
-      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 44f));
-      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
-      tableLayoutPanel4_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      this._sessionPanel.Controls.Add(tableLayoutPanel4_1);
+      bodyLayout.Controls.Add(this._sessionPanel, 0, 0);
+      TableLayoutPanel sessionLayout = new TableLayoutPanel();
+      sessionLayout.Dock = DockStyle.Fill;
+      sessionLayout.RowCount = 3;
+      sessionLayout.ColumnCount = 1;
+      sessionLayout.Padding = new Padding(6);
+      sessionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 44f));
+      sessionLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
+      sessionLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      this._sessionPanel.Controls.Add(sessionLayout);
       // These view buttons and the cycles button are set to null on purpose. Code elsewhere must
       // check for null before it uses them.
       this._viewFaultsButton = null;
@@ -250,16 +247,15 @@ namespace JallaLix
       tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
       tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
       tableLayoutPanel5_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      FlowLayoutPanel flowLayoutPanel1 = new FlowLayoutPanel();
-      flowLayoutPanel1.AutoSize = true;
-      flowLayoutPanel1.AutoSizeMode = AutoSizeMode.GrowAndShrink;
-      flowLayoutPanel1.Dock = DockStyle.None;
-      flowLayoutPanel1.Anchor = AnchorStyles.None;
-      flowLayoutPanel1.FlowDirection = FlowDirection.LeftToRight;
-      flowLayoutPanel1.WrapContents = false;
-      flowLayoutPanel1.Padding = new Padding(0);
-      flowLayoutPanel1.Margin = new Padding(0);
-      FlowLayoutPanel flowLayoutPanel = flowLayoutPanel1;
+      FlowLayoutPanel buttonBar = new FlowLayoutPanel();
+      buttonBar.AutoSize = true;
+      buttonBar.AutoSizeMode = AutoSizeMode.GrowAndShrink;
+      buttonBar.Dock = DockStyle.None;
+      buttonBar.Anchor = AnchorStyles.None;
+      buttonBar.FlowDirection = FlowDirection.LeftToRight;
+      buttonBar.WrapContents = false;
+      buttonBar.Padding = new Padding(0);
+      buttonBar.Margin = new Padding(0);
       this._liveButton = MakeActionButton("▶  Start Live Data", 150);
       this._readParamsButton = MakeActionButton("Read Parameters", 145);
       this._readFaultsButton = MakeActionButton("Read Faults", 120);
@@ -275,16 +271,16 @@ namespace JallaLix
       // Margins are set for every button in the bar, including AI, before AI is moved to the
       // header below. The header block then sets AI's margin back to zero.
       ApplyCenteredButtonBarMargins(new Button[] { this._liveButton, this._readParamsButton, this._readFaultsButton, this._openHelpButton, this._clearFaultsButton, this._viewActuatorsButton, this._viewProgrammingButton, this._viewProcedureButton, this._printButton, this._saveReportButton, this._aiControlButton });
-      flowLayoutPanel.Controls.Add(this._liveButton);
-      flowLayoutPanel.Controls.Add(this._readParamsButton);
-      flowLayoutPanel.Controls.Add(this._readFaultsButton);
-      flowLayoutPanel.Controls.Add(this._openHelpButton);
-      flowLayoutPanel.Controls.Add(this._clearFaultsButton);
-      flowLayoutPanel.Controls.Add(this._viewActuatorsButton);
-      flowLayoutPanel.Controls.Add(this._viewProgrammingButton);
-      flowLayoutPanel.Controls.Add(this._viewProcedureButton);
-      flowLayoutPanel.Controls.Add(this._printButton);
-      flowLayoutPanel.Controls.Add(this._saveReportButton);
+      buttonBar.Controls.Add(this._liveButton);
+      buttonBar.Controls.Add(this._readParamsButton);
+      buttonBar.Controls.Add(this._readFaultsButton);
+      buttonBar.Controls.Add(this._openHelpButton);
+      buttonBar.Controls.Add(this._clearFaultsButton);
+      buttonBar.Controls.Add(this._viewActuatorsButton);
+      buttonBar.Controls.Add(this._viewProgrammingButton);
+      buttonBar.Controls.Add(this._viewProcedureButton);
+      buttonBar.Controls.Add(this._printButton);
+      buttonBar.Controls.Add(this._saveReportButton);
       // The AI button is placed in the header beside the language list, not in the action bar, and
       // is sized to match the 58x22 Faults button. Without a header panel it is left out of every
       // container.
@@ -350,9 +346,9 @@ namespace JallaLix
       this._saveReportButton.Click += (s, e) => this.OpenSaveReportChoiceFromButton("Save Report");
       if (this._aiControlButton != null)
         this._aiControlButton.Click += (s, e) => this.OpenAiControlPanel();
-      tableLayoutPanel5.Controls.Add(flowLayoutPanel, 1, 0);
-      tableLayoutPanel4_1.Controls.Add(tableLayoutPanel5, 0, 0);
-      tableLayoutPanel4_1.Controls.Add(this._faultStatusLabel, 0, 1);
+      tableLayoutPanel5.Controls.Add(buttonBar, 1, 0);
+      sessionLayout.Controls.Add(tableLayoutPanel5, 0, 0);
+      sessionLayout.Controls.Add(this._faultStatusLabel, 0, 1);
       this._paramGrid = MakeGrid(new string[8]
       {
         "Name",
@@ -589,7 +585,7 @@ namespace JallaLix
       this._middleContentPanel.Controls.Add(this._workshopPanel);
       this._middleContentPanel.Controls.Add(this._programmingGrid);
       this._middleContentPanel.Controls.Add(this._procedurePanel);
-      tableLayoutPanel4_1.Controls.Add(this._middleContentPanel, 0, 2);
+      sessionLayout.Controls.Add(this._middleContentPanel, 0, 2);
       // All five views share one panel. ShowMiddleView picks which one is shown, and faults is
       // shown first with a placeholder.
       this.ClearFaultResultsPlaceholder();
@@ -597,7 +593,7 @@ namespace JallaLix
       this._tabs = new TabControl();
       this._tabs.Dock = DockStyle.Fill;
       this._tabs.Margin = new Padding(2, 0, 2, 0);
-      tableLayoutPanel3_1.Controls.Add(this._tabs, 0, 1);
+      bodyLayout.Controls.Add(this._tabs, 0, 1);
       this._infoGrid = MakeGrid(new string[2]
       {
         "Field",
@@ -609,20 +605,18 @@ namespace JallaLix
       this._rawLog.ScrollBars = ScrollBars.Vertical;
       this._rawLog.WordWrap = false;
       this._rawLog.Font = new Font("Consolas", 9f);
-      TableLayoutPanel tableLayoutPanel6 = new TableLayoutPanel();
-      tableLayoutPanel6.Dock = DockStyle.Fill;
-      tableLayoutPanel6.RowCount = 2;
-      tableLayoutPanel6.ColumnCount = 1;
-      tableLayoutPanel6.Padding = new Padding(0);
-      TableLayoutPanel tableLayoutPanel6_1 = tableLayoutPanel6;
-      tableLayoutPanel6_1.RowStyles.Add(new RowStyle(SizeType.Absolute, 42f));
-      tableLayoutPanel6_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      FlowLayoutPanel flowLayoutPanel2 = new FlowLayoutPanel();
-      flowLayoutPanel2.Dock = DockStyle.Fill;
-      flowLayoutPanel2.FlowDirection = FlowDirection.LeftToRight;
-      flowLayoutPanel2.WrapContents = false;
-      flowLayoutPanel2.Padding = new Padding(0, 3, 0, 2);
-      FlowLayoutPanel flowLayoutPanel3 = flowLayoutPanel2;
+      TableLayoutPanel logLayout = new TableLayoutPanel();
+      logLayout.Dock = DockStyle.Fill;
+      logLayout.RowCount = 2;
+      logLayout.ColumnCount = 1;
+      logLayout.Padding = new Padding(0);
+      logLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 42f));
+      logLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      FlowLayoutPanel logButtonBar = new FlowLayoutPanel();
+      logButtonBar.Dock = DockStyle.Fill;
+      logButtonBar.FlowDirection = FlowDirection.LeftToRight;
+      logButtonBar.WrapContents = false;
+      logButtonBar.Padding = new Padding(0, 3, 0, 2);
       this._saveRawLogButton = MakeActionButton("Save Report", 120);
       this._saveRawLogButton.Click += (s, e) => this.OpenSaveReportChoiceFromButton("Save Report");
       this._clearLogButton = MakeActionButton("Clear Log", 120);
@@ -671,16 +665,16 @@ namespace JallaLix
       this._saveLiveRecordingButton.Click += (s, e) => this.SaveLiveRecordingAs();
       this._playLiveRecordingButton = MakeActionButton("Playback", 105);
       this._playLiveRecordingButton.Click += (s, e) => this.OpenLiveRecordingPlayback();
-      flowLayoutPanel3.Controls.Add(this._saveRawLogButton);
-      flowLayoutPanel3.Controls.Add(this._clearLogButton);
-      flowLayoutPanel3.Controls.Add(this._aiReplyButton);
-      flowLayoutPanel3.Controls.Add(this._liveRecordSwitch);
-      flowLayoutPanel3.Controls.Add(this._developerModeSwitch);
-      flowLayoutPanel3.Controls.Add(this._saveLiveRecordingButton);
-      flowLayoutPanel3.Controls.Add(this._playLiveRecordingButton);
-      tableLayoutPanel6_1.Controls.Add(flowLayoutPanel3, 0, 0);
-      tableLayoutPanel6_1.Controls.Add(this._rawLog, 0, 1);
-      this._tabs.TabPages.Add(MakePage("Log", tableLayoutPanel6_1));
+      logButtonBar.Controls.Add(this._saveRawLogButton);
+      logButtonBar.Controls.Add(this._clearLogButton);
+      logButtonBar.Controls.Add(this._aiReplyButton);
+      logButtonBar.Controls.Add(this._liveRecordSwitch);
+      logButtonBar.Controls.Add(this._developerModeSwitch);
+      logButtonBar.Controls.Add(this._saveLiveRecordingButton);
+      logButtonBar.Controls.Add(this._playLiveRecordingButton);
+      logLayout.Controls.Add(logButtonBar, 0, 0);
+      logLayout.Controls.Add(this._rawLog, 0, 1);
+      this._tabs.TabPages.Add(MakePage("Log", logLayout));
       this._tabs.TabPages.Add(MakePage("ECU Info", this._infoGrid));
       this._printDocument = new System.Drawing.Printing.PrintDocument();
       this._printDocument.DocumentName = "SelsaNex SDx J2534 Report";

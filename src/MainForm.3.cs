@@ -204,8 +204,8 @@ namespace JallaLix
         if (e.ColumnIndex == 3 && e.RowIndex >= 0 && e.RowIndex < this._faultResultsGrid.Rows.Count)
         {
           // A null cell value is read as empty text, so it never matches the rescan words.
-          string lower = (this._faultResultsGrid.Rows[e.RowIndex].Cells[3].Value ?? string.Empty).ToString().Trim();
-          if (string.Equals(lower, "Rescan", StringComparison.OrdinalIgnoreCase) || string.Equals(lower, "Re-scan", StringComparison.OrdinalIgnoreCase))
+          string cellText = (this._faultResultsGrid.Rows[e.RowIndex].Cells[3].Value ?? string.Empty).ToString().Trim();
+          if (string.Equals(cellText, "Rescan", StringComparison.OrdinalIgnoreCase) || string.Equals(cellText, "Re-scan", StringComparison.OrdinalIgnoreCase))
           {
             this.RunMainDiagnosticButtonAction("Rescan Fault Codes", () =>
             {
@@ -459,8 +459,8 @@ namespace JallaLix
       this._paramGrid.ReadOnly = false;
       // Every parameter column is read-only even though the grid is not. The grid has to stay
       // editable so checkbox clicks are taken, but values typed by the user never reach a cell.
-      foreach (DataGridViewColumn readOnly in this._paramGrid.Columns)
-        readOnly.ReadOnly = true;
+      foreach (DataGridViewColumn column in this._paramGrid.Columns)
+        column.ReadOnly = true;
       // Select is also kept read-only, so clicking it does not toggle it through editing.
       // ToggleParameterSelectForGraph in the CellClick handler changes it instead, and that gives
       // one path for the graph selection.
@@ -532,9 +532,9 @@ namespace JallaLix
           return;
         // The Select and View columns are looked up by name, with 7 and 6 used when the name is
         // not found, so the handler follows the columns even if they are rebuilt.
-        int num1 = this.ParamColumnIndex("Select", 7);
-        int num2 = this.ParamColumnIndex("View", 6);
-        if (e.ColumnIndex == num1)
+        int selectColumn = this.ParamColumnIndex("Select", 7);
+        int viewColumn = this.ParamColumnIndex("View", 6);
+        if (e.ColumnIndex == selectColumn)
         {
           this.ToggleParameterSelectForGraph(e.RowIndex);
         }
@@ -542,7 +542,7 @@ namespace JallaLix
         {
           // View only opens a live view when the row's action cell is active. Clicks on inactive
           // rows, and on any other column, do nothing.
-          if (e.ColumnIndex != num2 || !this.IsParameterActionCellActive(e.RowIndex))
+          if (e.ColumnIndex != viewColumn || !this.IsParameterActionCellActive(e.RowIndex))
             return;
           this.OpenLiveParameterViewForRow(e.RowIndex);
         }

@@ -17,7 +17,7 @@ namespace JallaLix
     {
 private void EnsureSimulationBridgeCaptureArmed()
 {
-    // v1.1.2: capture-only and simulate modes have no other UI requirement to keep the Bridge
+    // Capture-only and simulate modes have no other UI requirement to keep the Bridge
     // running; disconnected/untested simulated communication must still not look complete.
     try
     {
@@ -38,7 +38,7 @@ private void EnsureSimulationBridgeCaptureArmed()
 
 private string Wsdc32BridgeModeText()
 {
-    // v1.1.2: simulate is a managed test path, not an augmented vehicle communication path.
+    // Simulate is a managed test path, not an augmented vehicle communication path.
     if (!IsWsdc32BridgeRunning()) return "OFF";
     // "Armed" means the process is alive but no "Connected=1" line has been seen since it started.
     if (!_wsdc32BridgeConnected) return "ARMED / WAITING_FOR_BACKEND";
@@ -83,7 +83,7 @@ private string Wsdc32ArmedStatusLong()
     if (!_wsdc32SimulateMode)
         return TextWsdc32ForwardArmedLong();
 
-    // v1.1.2 net-new: the operator opted into simulate mode. Same armed state, but synthetic
+    // The operator opted into simulate mode. Same armed state, but synthetic
     // ECU data -- human-on-the-loop testing, not a faked real ECU connection.
     return "SIMULATED TESTER REPLY -- SYNTHETIC, NOT REAL ECU DATA. No tool, ECU, or J2534 device was involved; logged only to *_SIMULATE capture files.";
 }
@@ -95,7 +95,7 @@ private string Wsdc32ArmedStatusShort()
 
 private Color Wsdc32ArmedColor()
 {
-    // v1.1.2: a bright unmistakable color for the synthetic-data path so it can never be
+    // A bright unmistakable color for the synthetic-data path so it can never be
     // mistaken for "connected"/"untested" if a screenshot is taken out of context.
     return _wsdc32SimulateMode ? Color.DarkOrchid : Color.DodgerBlue;
 }
@@ -121,7 +121,7 @@ private void TagWsdc32BridgeFunctionSelection(SafeFunctionPlan plan, DataGridVie
     string bridgeOutcome = !HasRealJ2534SelectedForBridge() ? "FORWARDED" : "LIVE COMMUNICATION";
     AppendLog("SDx communication host armed for selected " + (!plan.ProgrammingCodingProcedure ? (!plan.Cycle ? "actuator" : "cycle") : "programming/coding") + ": " + (plan.Name ?? string.Empty) + " / state=" + bridgeMode + " / mode=" + bridgeOutcome);
 
-    // v1.1.2: the Backend the operator ran is either a built-in Backend's routed forwarding path
+    // The Backend the operator ran is either a built-in Backend's routed forwarding path
     // or its communication translator -- never this app. No new vehicle communication is
     // initiated by this UI; this records only the request/response the existing Read Faults path
     // already forwards/records, and only when the operator explicitly clicked a diagnostic procedure.
@@ -166,7 +166,7 @@ private void TagWsdc32SimulateFunctionSelection(SafeFunctionPlan plan, DataGridV
     AppendLog("SIMULATE bridge: synthetic RUN sent for selected " + simCapName + ": " + (plan.Name ?? string.Empty) + " (no real tool, no real ECU, no J2534 -- see *_SIMULATE capture files)");
 
     AppendLog("CAPTURE BACKEND_UI_TAG START");
-    // v1.1.2: recorded as human-initiated only; synthetic=1 means the bridge's reply came from
+    // Recorded as human-initiated only; synthetic=1 means the bridge's reply came from
     // the local test handler, never a physical ECU. BACKEND/UI tag
     // alone never claims ECU communication.
     AppendLog("CAPTURE VEHICLE=" + (_currentVehicle == null ? string.Empty : _currentVehicle.name) + " ECU=" + (_currentCatalogEcu == null ? string.Empty : DisplayEcuName(_currentCatalogEcu)));
@@ -208,7 +208,7 @@ private void StartWsdc32BridgeHost()
         }
     JDeviceInfo selectedDevice = _deviceCombo == null ? null : _deviceCombo.SelectedItem as JDeviceInfo;
     bool selectedDeviceIsSimDevice = selectedDevice != null && IsSimulationDevice(selectedDevice);
-    bool faultForwardTestEnabled = false; // v4.3.15: Fake RX / selftest path removed from release I/O.
+    bool faultForwardTestEnabled = false; // Fake RX / selftest path is off in release I/O.
     string selectedRealJ2534Dll = selectedDevice == null || IsSimulationDevice(selectedDevice) ? string.Empty : CleanText(selectedDevice.dll);
     // Mode selection: a real J2534 DLL gives "live-forward"; a selected simulation device gives
     // "live-forward-sim"; anything else, including no selection, gives "capture".
@@ -221,9 +221,9 @@ private void StartWsdc32BridgeHost()
         // Every mode except plain simulate listens on the same fixed named pipe, so only one host
         // instance can own it at a time.
         if (!simulateMode) args += " --pipe " + QuoteArg(@"\\.\pipe\sd2-port");
-        // v1.1.16: a selected simulation J2534 device is still "not a real vehicle connection
+        // A selected simulation J2534 device is still "not a real vehicle connection
         // yet" as far as logging goes -- force capture on for that case even if the checkbox is
-        // off, since the v1.1 promise is that simulation ISN'T an
+        // off, since simulation ISN'T an
         // untested/assumed ECU connection either way.
         if (_captureLogsEnabled || IsSimulationMode() || selectedDeviceIsSimDevice || faultForwardTestEnabled) args += " --capture-base " + QuoteArg(BuildWsdc32CaptureBase());
         else args += " --no-capture";
@@ -407,7 +407,7 @@ private void AppendWsdc32HostLine(string line)
         bool hostCapturePointer = clean.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || clean.StartsWith("Simulation ", StringComparison.OrdinalIgnoreCase);
         AppendLog(hostCapturePointer ? clean : ("K-SDxHost: " + clean));
 
-        // v1.1.3: pair a Bridge "Simulation RX" reply with the pending procedure/test name
+        // Pair a Bridge "Simulation RX" reply with the pending procedure/test name
         // captured in TagWsdc32SimulateFunctionSelection. Bridge line format:
         // "Simulation RX ecu=... hex=..."
         if (clean.StartsWith("Simulation TX", StringComparison.OrdinalIgnoreCase)) _wsdc32LastSimulationTx = RegexValue(clean, @"hex=([0-9A-Fa-f ]+)");
@@ -439,7 +439,7 @@ private void StopWsdc32BridgeHost()
             // follows regardless, and any failure to write is ignored.
             if (_wsdc32BridgeProcess.StartInfo.RedirectStandardInput)
             {
-                try { _wsdc32BridgeProcess.StandardInput.WriteLine("EXIT"); } catch { } // v1.1: tell the simulate host to stop cleanly first
+                try { _wsdc32BridgeProcess.StandardInput.WriteLine("EXIT"); } catch { } // Tell the simulate host to stop cleanly first
             }
             _wsdc32BridgeProcess.Kill();
             // The process field is cleared only when a live process was found. If the host already
@@ -456,8 +456,8 @@ private void StopWsdc32BridgeHost()
 
 private void SendWsdc32SimulateCommand(string line)
 {
-    // v1.1.0: only meaningful for a real simulate-mode Bridge process -- never forwarded
-    // traffic, never touched a physical TP2.0 channel or tool.
+    // Only meaningful for a real simulate-mode Bridge process -- never forwarded
+    // traffic, never a physical TP2.0 channel or tool.
     if (!_wsdc32SimulateMode) return;
     try
     {
@@ -481,13 +481,13 @@ private void ClearFaultResultsPlaceholder()
 {
     ConfigureFaultResultsGridColumns();
     _faultResultsGrid.Rows.Clear();
-    // v4.3.68: restore the normal enabled-but-empty state (V4.2.3). The v4.3.67 Reset force-disable was a
-    // dead end: once the DataGridView is disabled, BackgroundColor/DefaultCellStyle changes make no visual
-    // change, so the Read Faults panel looked exactly like the not-found banner. Return it to the app's normal
+    // Restore the normal enabled-but-empty state. The grid must stay enabled:
+    // once the DataGridView is disabled, BackgroundColor/DefaultCellStyle changes make no visual
+    // change, so the Read Faults panel would look exactly like the not-found banner. Return it to the app's normal
     // light cell look so the Reset is actually visible, and render NullValue as blank.
     _faultResultsGrid.Enabled = true;
     _faultResultsGrid.ClearSelection();
-    // v4.3.68: this app's reliable visible blank state is a NORMAL enabled DataGridView that is
+    // This app's reliable visible blank state is a NORMAL enabled DataGridView that is
     // then styled explicitly. White BackgroundColor/DefaultCellStyle sets the stable pane and
     // row background; NullValue renders cleared cells as blank instead of the framework
     // "{NULL}" sentinel.
@@ -542,7 +542,7 @@ private void ShowFaultClearConfirmDialog()
             dlg.ClientSize = new Size(500, 130);
             // Initial colors are selected through Dm/ApplyDarkTheme below; no startup blue flash.
             dlg.BackColor = Dm(SystemColors.Control, DarkBase);
-            // v4.3.65: mirror importer's consistent dark theme instead of the old white-default dialog.
+            // Mirror the importer's consistent dark theme.
             if (_darkModeEnabled) { try { ApplyDarkTheme(dlg); } catch { } }
             dlg.Font = new Font("Segoe UI", 9f);
 

@@ -404,8 +404,8 @@ private void AppendWsdc32HostLine(string line)
         // Lines already reworded as "Connected..." or "Simulation ..." are logged as they stand;
         // every other host line gets the "K-SDxHost: " prefix so its source stays visible in the
         // app log.
-        bool hostCapturePointer = clean.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || clean.StartsWith("Simulation ", StringComparison.OrdinalIgnoreCase);
-        AppendLog(hostCapturePointer ? clean : ("K-SDxHost: " + clean));
+        bool alreadyReworded = clean.StartsWith("Connected", StringComparison.OrdinalIgnoreCase) || clean.StartsWith("Simulation ", StringComparison.OrdinalIgnoreCase);
+        AppendLog(alreadyReworded ? clean : ("K-SDxHost: " + clean));
 
         // Pair a Bridge "Simulation RX" reply with the pending procedure/test name
         // captured in TagWsdc32SimulateFunctionSelection. Bridge line format:

@@ -765,9 +765,9 @@ private void LoadSafeFunctionCatalogue()
                     return;
                 }
 
-                List<SafeFunctionCatalogueEntry> root = DeserializeDataFile<List<SafeFunctionCatalogueEntry>>(ksd2Path);
-                if (root != null)
-                    _safeFunctionCatalogue.AddRange(root.Where(r => r != null && !string.IsNullOrWhiteSpace(r.function_name)));
+                List<SafeFunctionCatalogueEntry> entries = DeserializeDataFile<List<SafeFunctionCatalogueEntry>>(ksd2Path);
+                if (entries != null)
+                    _safeFunctionCatalogue.AddRange(entries.Where(r => r != null && !string.IsNullOrWhiteSpace(r.function_name)));
 
                 AppendLog("Function group catalogue loaded: " + _safeFunctionCatalogue.Count + " rows.");
             }

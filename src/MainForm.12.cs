@@ -280,7 +280,7 @@ namespace JallaLix
         /// Only logs how many catalogue ECUs have a definition file on disk. Nothing is loaded
         /// here, and any exception is logged rather than allowed to abort catalogue loading.
         /// </summary>
-        private void EnsureCatalogueJ2534Coverage(List<VehicleItem> vehicles)
+        private void LogCatalogueDefinitionCoverage(List<VehicleItem> vehicles)
         {
             try
             {
@@ -364,13 +364,13 @@ namespace JallaLix
                     v.brandKey = brand.Key;
                     v.brandDisplayName = brand.DisplayName;
                     v.dataRoot = brandRoot;
-                    foreach (string p in VehicleSourceGroups(v))
+                    foreach (string group in VehicleSourceGroups(v))
                     {
-                        int cur;
+                        int current;
                         // Source counts are taken before the hidden-alias and data-source filters,
                         // so the log shows totals for the catalogue, not only the visible models.
-                        counts.TryGetValue(p, out cur);
-                        counts[p] = cur + 1;
+                        counts.TryGetValue(group, out current);
+                        counts[group] = current + 1;
                     }
                     allVehicles.Add(v);
                 }
@@ -391,7 +391,7 @@ namespace JallaLix
             AppendLog("ALL brand vehicle catalogue: " + cSdc + " SDC / " + cWsdc + " WSDC32 / " + cSdx + " SDx. Selected: " + selectedMode + " => " + allVehicles.Count + " model(s).");
 
             _vehicles.AddRange(allVehicles.Where(v => v != null));
-            EnsureCatalogueJ2534Coverage(_vehicles);
+            LogCatalogueDefinitionCoverage(_vehicles);
             int allLocked = _vehicles.Count(v => v != null && !LicenseManager.HasVehicleAccess(v));
             if (allLocked > 0)
                 AppendLog("ALL catalogue visible: " + _vehicles.Count + " model(s); " + allLocked + " model(s) require their brand license before protected functions run.");
@@ -525,7 +525,7 @@ namespace JallaLix
             allVehicles = allVehicles.Where(v => v != null && !v.hiddenAlias).Where(VehicleMatchesSelectedDataSource).ToList();
             int cSdx = (counts.ContainsKey("SDx_NET") ? counts["SDx_NET"] : 0) + (counts.ContainsKey("BACKEND_FORWARD") ? counts["BACKEND_FORWARD"] : 0);
             AppendLog("Vehicle source catalogue: " + (counts.ContainsKey("SDC") ? counts["SDC"] : 0) + " SDC / " + (counts.ContainsKey("WSDC32") ? counts["WSDC32"] : 0) + " WSDC32 / " + cSdx + " SDx. Selected: " + selectedMode + " => " + allVehicles.Count + " model(s).");
-            EnsureCatalogueJ2534Coverage(allVehicles);
+            LogCatalogueDefinitionCoverage(allVehicles);
             _vehicles.AddRange(allVehicles.Where(v => v != null));
             int licensedCount = _vehicles.Count(v => v != null && !LicenseManager.HasVehicleAccess(v));
             if (licensedCount > 0)

@@ -353,11 +353,11 @@ namespace JallaLix
             AddInfoRow("connection", "ALL ECU scan mode - selected model only");
             AddInfoRow("definition", scanTargets.Count.ToString() + " ECU target(s) in selected model");
             if (_faultStatusLabel != null) _faultStatusLabel.Text = selectionTitle + " selected";
-            string vinF = GetEffectiveVinForFiltering();
+            string vin = GetEffectiveVinForFiltering();
             // The VIN summary is logged only when a VIN is set, a model is selected and that model
             // has VIN applicability data. The matched count is taken over all of the model's ECUs
             // using the access test for the current pin mode.
-            if (!string.IsNullOrWhiteSpace(vinF) && _currentVehicle != null && VehicleHasVinApplicabilityData(_currentVehicle))
+            if (!string.IsNullOrWhiteSpace(vin) && _currentVehicle != null && VehicleHasVinApplicabilityData(_currentVehicle))
             {
                 int matched;
                 if (!allPins)
@@ -365,7 +365,7 @@ namespace JallaLix
                 else
                     matched = EnumerateModelReleaseEcus(_currentVehicle).Count(t => EcuAccessIncludesPin(t.Item1, t.Item2));
                 LogAllConnectVinFilterSummary(scanTargets.Count, _currentVehicle, matched);
-                SetStatus("ALL connect: " + scanTargets.Count + " ECU(s) matched VIN " + vinF + ". Connect ECU to scan matched ECUs.");
+                SetStatus("ALL connect: " + scanTargets.Count + " ECU(s) matched VIN " + vin + ". Connect ECU to scan matched ECUs.");
             }
             else
             {

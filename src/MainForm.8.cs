@@ -38,16 +38,16 @@ namespace JallaLix
                 // In simulation mode no traffic is sent and ok stays true, so every rescanned
                 // target is reported as detected.
                 bool ok = true;
-                // The value named baud is taken from slowInitAddress, not from a baud rate. It
+                // The init address is taken from slowInitAddress. It
                 // defaults to 0x10 when there is no j2534 block or no address. ParseUInt falls
                 // back to 0x10 as well. The same value is sent to the five-baud init and shown as
                 // the address, for example "0x10".
-                uint baud = def.j2534 == null || def.j2534.slowInitAddress == null ? 0x10u : ParseUInt(def.j2534.slowInitAddress, 0x10u);
+                uint address = def.j2534 == null || def.j2534.slowInitAddress == null ? 0x10u : ParseUInt(def.j2534.slowInitAddress, 0x10u);
 
                 if (!IsSimulationMode())
                 {
-                    BeginTrafficIndicator("ALL OBD2 ECU rescan: TX init 0x" + baud.ToString("X2"));
-                    string init = Backend.TryFiveBaud(baud);
+                    BeginTrafficIndicator("ALL OBD2 ECU rescan: TX init 0x" + address.ToString("X2"));
+                    string init = Backend.TryFiveBaud(address);
                     // A running bridge counts as a reply even when the five-baud init did not
                     // report initOk. With the bridge up, a target is always marked detected.
                     ok = JsonBool(init, "initOk") || IsWsdc32BridgeRunning();
@@ -57,7 +57,7 @@ namespace JallaLix
                     string fault = Backend.ReadFaults(path ?? string.Empty);
                     AppendLog("ALL OBD2 ECU rescan communication check: " + fault);
                     AppendReadProbeExecutionTrace("ALL OBD2 ECU rescan", fault);
-                    EndTrafficIndicator(!ok ? "ALL OBD2 ECU rescan: no reply 0x" + baud.ToString("X2") : "ALL OBD2 ECU rescan: RX ready 0x" + baud.ToString("X2"), ok);
+                    EndTrafficIndicator(!ok ? "ALL OBD2 ECU rescan: no reply 0x" + address.ToString("X2") : "ALL OBD2 ECU rescan: RX ready 0x" + address.ToString("X2"), ok);
                 }
 
                 string key = AllObd2TargetKey(vehicle, ecu);
@@ -73,12 +73,12 @@ namespace JallaLix
                 {
                     DataGridViewRow row = _faultResultsGrid.Rows[rowIndex];
                     if (row.Cells.Count > 0) row.Cells[0].Value = ok ? "Detected" : "No reply";
-                    if (row.Cells.Count > 1) row.Cells[1].Value = "0x" + baud.ToString("X2");
+                    if (row.Cells.Count > 1) row.Cells[1].Value = "0x" + address.ToString("X2");
                     if (row.Cells.Count > 2) row.Cells[2].Value = AllObd2GroupTitle(vehicle, ecu);
                     if (row.Cells.Count > 3) row.Cells[3].Value = "Rescan";
                 }
 
-                AppendLog("ALL OBD2 ECU rescan: " + AllObd2GroupTitle(vehicle, ecu) + " / addr=0x" + baud.ToString("X2") + " / " + (ok ? "detected" : "no reply"));
+                AppendLog("ALL OBD2 ECU rescan: " + AllObd2GroupTitle(vehicle, ecu) + " / addr=0x" + address.ToString("X2") + " / " + (ok ? "detected" : "no reply"));
                 SetStatus("ALL OBD2 ECU rescan " + (ok ? "detected: " : "no reply: ") + DisplayEcuName(ecu));
 
                 // A fault memory read for just this target is only queued after a successful
@@ -118,8 +118,8 @@ namespace JallaLix
 
                 // The group row is only added for targets that have at least one parameter in the
                 // selected language. ECUs without parameters leave no empty group.
-                int gr = _paramGrid.Rows.Add(ParameterGroupRowValues("ECU", AllObd2GroupTitle(target.Item1, target.Item2), source.Count.ToString(), "--", "--", target.Item2 == null ? string.Empty : target.Item2.id));
-                if (gr >= 0 && gr < _paramGrid.Rows.Count) { var gr0 = _paramGrid.Rows[gr]; gr0.ReadOnly = true; gr0.DefaultCellStyle.BackColor = Dm(Color.FromArgb(235,235,235), DarkZebra); gr0.DefaultCellStyle.Font = new Font(_paramGrid.Font, FontStyle.Bold); }
+                int groupRowIndex = _paramGrid.Rows.Add(ParameterGroupRowValues("ECU", AllObd2GroupTitle(target.Item1, target.Item2), source.Count.ToString(), "--", "--", target.Item2 == null ? string.Empty : target.Item2.id));
+                if (groupRowIndex >= 0 && groupRowIndex < _paramGrid.Rows.Count) { var groupRow = _paramGrid.Rows[groupRowIndex]; groupRow.ReadOnly = true; groupRow.DefaultCellStyle.BackColor = Dm(Color.FromArgb(235,235,235), DarkZebra); groupRow.DefaultCellStyle.Font = new Font(_paramGrid.Font, FontStyle.Bold); }
                 ecuCount++;
 
                 // The duplicate check is per ECU and ignores case. The same name and address under
@@ -133,16 +133,16 @@ namespace JallaLix
                     string key = name + "|" + address;
                     if (!local.Add(key)) continue;
                     string unit = ReleaseUiText(p.units ?? string.Empty);
-                    int row = _paramGrid.Rows.Add(ParameterRowValues(name, "--", unit, "--", "--", address, false));
-                    if (row >= 0 && row < _paramGrid.Rows.Count)
+                    int rowIndex = _paramGrid.Rows.Add(ParameterRowValues(name, "--", unit, "--", "--", address, false));
+                    if (rowIndex >= 0 && rowIndex < _paramGrid.Rows.Count)
                     {
-                        DataGridViewRow r = _paramGrid.Rows[row];
+                        DataGridViewRow row = _paramGrid.Rows[rowIndex];
                         // The tag carries the row's own vehicle, ECU and definition path, so an
                         // action on a row uses that target and not the current selection.
                         Tuple<VehicleItem, EcuCatalogItem, string> tag = Tuple.Create(target.Item1, target.Item2, path);
-                        r.Tag = tag;
-                        _allObd2RowTargets[r] = tag;
-                        ApplyParameterGraphCell(r);
+                        row.Tag = tag;
+                        _allObd2RowTargets[row] = tag;
+                        ApplyParameterGraphCell(row);
                     }
                     paramCount++;
                     // The listing stops at 1600 parameters in total across all ECUs, not per ECU.
@@ -175,8 +175,8 @@ namespace JallaLix
                 _faultResultsGrid.Rows.Clear();
                 foreach (var target in targets)
                 {
-                    int row = _faultResultsGrid.Rows.Add(new object[] { "Detected", target.Item2 == null ? string.Empty : target.Item2.id, AllObd2GroupTitle(target.Item1, target.Item2), "Rescan" });
-                    if (row >= 0 && row < _faultResultsGrid.Rows.Count) _faultResultsGrid.Rows[row].Tag = Tuple.Create(target.Item1, target.Item2, string.Empty);
+                    int rowIndex = _faultResultsGrid.Rows.Add(new object[] { "Detected", target.Item2 == null ? string.Empty : target.Item2.id, AllObd2GroupTitle(target.Item1, target.Item2), "Rescan" });
+                    if (rowIndex >= 0 && rowIndex < _faultResultsGrid.Rows.Count) _faultResultsGrid.Rows[rowIndex].Tag = Tuple.Create(target.Item1, target.Item2, string.Empty);
                 }
                 if (_faultStatusLabel != null) _faultStatusLabel.Text = targets.Count.ToString() + " OBD2 ECU target(s) ready";
             }

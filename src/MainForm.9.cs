@@ -57,16 +57,16 @@ namespace JallaLix
                 // Lookup is by exact language key; a missing key, missing map or null entry gives
                 // an empty string.
                 if (def == null || def.sourceMap == null || def.sourceMap.originalLanguages == null) return string.Empty;
-                OriginalLangData dict;
-                if (!def.sourceMap.originalLanguages.TryGetValue(languageCode, out dict) || dict == null)
+                OriginalLangData langData;
+                if (!def.sourceMap.originalLanguages.TryGetValue(languageCode, out langData) || langData == null)
                     return string.Empty;
                 // Screens are searched before tester texts and menu texts, and the first candidate
                 // that looks like a control-unit description wins.
-                var best = new List<string>();
-                if (dict.screens != null) best.AddRange(dict.screens);
-                if (dict.tester != null) best.AddRange(dict.tester);
-                if (dict.menus != null) best.AddRange(dict.menus);
-                foreach (string raw in best)
+                var candidates = new List<string>();
+                if (langData.screens != null) candidates.AddRange(langData.screens);
+                if (langData.tester != null) candidates.AddRange(langData.tester);
+                if (langData.menus != null) candidates.AddRange(langData.menus);
+                foreach (string raw in candidates)
                 {
                     string text = ExtractQuotedText(raw);
                     if (LooksLikeEcuDescription(text)) return text;

@@ -66,8 +66,7 @@ namespace JallaLix
                     // Columns from MakeGrid are replaced so that column 0 is a checkbox column.
                     // The handlers index that column as 0.
                     grid.Columns.Clear();
-                    DataGridViewCheckBoxColumn useCol = new DataGridViewCheckBoxColumn { HeaderText = TranslateUiRuntimeText("Use"), Width = 54, AutoSizeMode = DataGridViewAutoSizeColumnMode.None };
-                    grid.Columns.Add(useCol);
+                    grid.Columns.Add(new DataGridViewCheckBoxColumn { HeaderText = TranslateUiRuntimeText("Use"), Width = 54, AutoSizeMode = DataGridViewAutoSizeColumnMode.None });
                     grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = "ECU", Width = 270, AutoSizeMode = DataGridViewAutoSizeColumnMode.None });
                     grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = TranslateUiRuntimeText("Code"), Width = 80, AutoSizeMode = DataGridViewAutoSizeColumnMode.None });
                     grid.Columns.Add(new DataGridViewTextBoxColumn { HeaderText = TranslateUiRuntimeText("Fault"), AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });

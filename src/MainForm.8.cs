@@ -387,17 +387,16 @@ namespace JallaLix
                         if (gp == null) continue;
 
                         string displayName = DisplayFunctionName(gp.Name ?? string.Empty);
-                        GuidedProcedureUiRow rowTag = gp;
                         // This writes the display name onto the object returned by
                         // BuildGuidedProceduresForCurrentEcu. It is not a copy, so the row tag and
                         // that list entry share the changed name.
-                        rowTag.Name = displayName;
+                        gp.Name = displayName;
 
-                        int idx = _procedureGrid.Rows.Add(new object[] { rowTag.Name, rowTag.Category });
+                        int idx = _procedureGrid.Rows.Add(new object[] { gp.Name, gp.Category });
                         if (idx >= 0 && idx < _procedureGrid.Rows.Count)
                         {
                             DataGridViewRow row = _procedureGrid.Rows[idx];
-                            row.Tag = rowTag;
+                            row.Tag = gp;
                             row.Cells[0].Style.ForeColor = Dm(System.Drawing.Color.Black, DarkText);
                             row.Cells[0].Style.BackColor = Dm(Color.FromArgb(248, 248, 248), DarkBtnCell);
                             _allObd2RowTargets[row] = Tuple.Create(target.Item1, target.Item2, targetPath);

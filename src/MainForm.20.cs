@@ -525,16 +525,7 @@ namespace JallaLix
         List<CycleDef> list;
         if (_currentDefinition != null && _currentDefinition.cycles != null)
         {
-            IEnumerable<CycleDef> e0 = _currentDefinition.cycles;
-            // The predicate is created once and cached in a field, then reused on later loads.
-            if (ia == null)
-            {
-                ia = delegate(CycleDef c)
-                {
-                    return c != null && IsRealCycleCandidate(c) && !c.procedureStepOnly && !IsProgrammingCodingProcedure(c) && !IsUnsafeUserVisibleServiceFunction(c.name);
-                };
-            }
-            list = Enumerable.ToList<CycleDef>(Enumerable.Where<CycleDef>(e0, ia));
+            list = _currentDefinition.cycles.Where(c => c != null && IsRealCycleCandidate(c) && !c.procedureStepOnly && !IsProgrammingCodingProcedure(c) && !IsUnsafeUserVisibleServiceFunction(c.name)).ToList();
         }
         else
         {
@@ -545,12 +536,7 @@ namespace JallaLix
         // visible cycles.
         if (list.Count == 0)
         {
-            IEnumerable<CycleDef> e1 = Enumerable.Select<SafeFunctionCatalogueEntry, CycleDef>(SafeCatalogueRowsForCurrentEcu(true), CycleFromSafeCatalogue);
-            if (ib == null)
-            {
-                ib = delegate(CycleDef c) { return c != null; };
-            }
-            list = Enumerable.ToList<CycleDef>(Enumerable.Where<CycleDef>(e1, ib));
+            list = SafeCatalogueRowsForCurrentEcu(true).Select(CycleFromSafeCatalogue).Where(c => c != null).ToList();
         }
 
         if (list.Count == 0)
@@ -570,7 +556,7 @@ namespace JallaLix
         // Rows are sorted by language score, then by display name ignoring case. At most 500 are
         // processed, and this cap applies before duplicate filtering, so fewer than 500 may be
         // added.
-        foreach (CycleDef c in Enumerable.Take<CycleDef>(Enumerable.ThenBy(Enumerable.OrderBy(list, delegate(CycleDef x) { return LanguagePreferenceScore(x == null ? string.Empty : x.name); }), delegate(CycleDef x) { return DisplayFunctionName(x == null ? string.Empty : x.name); }, StringComparer.OrdinalIgnoreCase), 500))
+        foreach (CycleDef c in list.OrderBy(x => LanguagePreferenceScore(x == null ? string.Empty : x.name)).ThenBy(x => DisplayFunctionName(x == null ? string.Empty : x.name), StringComparer.OrdinalIgnoreCase).Take(500))
         {
             string displayName = DisplayFunctionName(c.name);
             // The unsafe check runs again on the display name, because the cleaned name can match
@@ -614,25 +600,12 @@ namespace JallaLix
                 ? _currentDefinition.actuators
                 : _currentDefinition != null && _currentDefinition.activeDiagnoses != null ? _currentDefinition.activeDiagnoses : new List<ActuatorDef>();
 
-            IEnumerable<ActuatorDef> e0 = actuators;
-            if (ic == null)
-            {
-                ic = delegate(ActuatorDef a)
-                {
-                    return a != null && IsRealActuatorCandidate(a) && !a.procedureStepOnly && !IsProgrammingCodingProcedure(a) && !IsUnsafeUserVisibleServiceFunction(a.name);
-                };
-            }
-            List<ActuatorDef> visible = Enumerable.ToList<ActuatorDef>(Enumerable.Where<ActuatorDef>(e0, ic));
+            List<ActuatorDef> visible = actuators.Where(a => a != null && IsRealActuatorCandidate(a) && !a.procedureStepOnly && !IsProgrammingCodingProcedure(a) && !IsUnsafeUserVisibleServiceFunction(a.name)).ToList();
             // This mirrors the cycle loader's catalogue fallback, so the keys match the actuator
             // rows actually shown.
             if (visible.Count == 0)
             {
-                IEnumerable<ActuatorDef> e1 = Enumerable.Select<SafeFunctionCatalogueEntry, ActuatorDef>(SafeCatalogueRowsForCurrentEcu(false), ActuatorFromSafeCatalogue);
-                if (ie == null)
-                {
-                    ie = delegate(ActuatorDef a) { return a != null; };
-                }
-                visible = Enumerable.ToList<ActuatorDef>(Enumerable.Where<ActuatorDef>(e1, ie));
+                visible = SafeCatalogueRowsForCurrentEcu(false).Select(ActuatorFromSafeCatalogue).Where(a => a != null).ToList();
             }
 
             foreach (ActuatorDef a in visible)

@@ -248,14 +248,14 @@ namespace JallaLix
 
         private void ExecuteGuidedProcedureStep(GuidedProcedureUiRow plan, string step, int index, int total)
         {
-            string st = (step ?? string.Empty).ToLowerInvariant();
+            string lowerStep = (step ?? string.Empty).ToLowerInvariant();
 
             // Catalog execution rows run the whole execution at once, on any step whose text
             // matches one of these keywords or on the last step. None of the backup and restore
             // gates below apply to them.
             if (IsMercedesCatalogExecutionRow(plan))
             {
-                if (st.Contains("execute") || st.Contains("stage") || st.Contains("backend") || st.Contains("routine") || st.Contains("flash") || st.Contains("reset") || index >= total)
+                if (lowerStep.Contains("execute") || lowerStep.Contains("stage") || lowerStep.Contains("backend") || lowerStep.Contains("routine") || lowerStep.Contains("flash") || lowerStep.Contains("reset") || index >= total)
                 {
                     RunMercedesCatalogExecution(plan);
                     // The index is 1-based and stored 0-based; an index of 0 or less is never
@@ -271,7 +271,7 @@ namespace JallaLix
             {
                 // In the unified flash guide, the choice step hands control to the flash manager
                 // and skips the generic backup and restore handling.
-                if (st.Contains("choose backup") || st.Contains("backup or restore"))
+                if (lowerStep.Contains("choose backup") || lowerStep.Contains("backup or restore"))
                 {
                     string title = plan == null || string.IsNullOrWhiteSpace(plan.Name) ? "Flash/Backup/Restore ECU Configuration DATA" : plan.Name;
                     RunFlashBackupRestoreManager(plan, title);
@@ -299,11 +299,10 @@ namespace JallaLix
 
             if (StepNeedsRestore(step, plan))
             {
-                string cleanStep = (step ?? string.Empty).ToLowerInvariant();
                 bool isClusterReplacement = IsInstrumentClusterReplacementProcedure(plan);
                 // For cluster replacement, "open cluster backup" always asks for a file, even when
                 // a path was kept from an earlier step, so that the backup can be chosen again.
-                bool isOpenClusterBackupOnly = isClusterReplacement && cleanStep.Contains("open cluster backup");
+                bool isOpenClusterBackupOnly = isClusterReplacement && lowerStep.Contains("open cluster backup");
                 string restorePath = (!isOpenClusterBackupOnly) ? _selectedProcedureRestorePath : string.Empty;
                 if (string.IsNullOrWhiteSpace(restorePath))
                 {
@@ -321,12 +320,11 @@ namespace JallaLix
                 AppendLog("Guided procedure restore selected: " + restorePath);
             }
 
-            string cleanStepForRestoreGate = (step ?? string.Empty).ToLowerInvariant();
             bool isClusterReplacementForRestoreGate = IsInstrumentClusterReplacementProcedure(plan);
             // The cluster restore and coding steps are blocked until a backup path has been
             // chosen, whether in this step or an earlier one.
             if (isClusterReplacementForRestoreGate &&
-                (cleanStepForRestoreGate.Contains("restore cluster backup") || cleanStepForRestoreGate.Contains("restore supported coding")))
+                (lowerStep.Contains("restore cluster backup") || lowerStep.Contains("restore supported coding")))
             {
                 if (string.IsNullOrWhiteSpace(_selectedProcedureRestorePath))
                 {

@@ -184,11 +184,11 @@ namespace JallaLix
 
             // A blank target code is treated as "ing", and the code is compared
             // case-insensitively.
-            string tc = !string.IsNullOrWhiteSpace(targetCode) ? targetCode.Trim().ToLowerInvariant() : "ing";
-            if (!string.Equals(tc, "ing", StringComparison.OrdinalIgnoreCase))
+            string code = !string.IsNullOrWhiteSpace(targetCode) ? targetCode.Trim().ToLowerInvariant() : "ing";
+            if (!string.Equals(code, "ing", StringComparison.OrdinalIgnoreCase))
             {
                 string canonicalEnglish = ManualFunctionTranslation(s, "ing");
-                return TranslateCanonicalEnglishFunctionToTarget(canonicalEnglish, tc);
+                return TranslateCanonicalEnglishFunctionToTarget(canonicalEnglish, code);
             }
 
             string w = s;

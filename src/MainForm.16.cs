@@ -307,14 +307,14 @@ namespace JallaLix
         /// The selection is recorded before anything is sent, so the log holds it even if the send
         /// later throws.
         /// </summary>
-        private string ExecuteContinuousCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string Answer)
+        private string ExecuteContinuousCommandSelection(SafeFunctionPlan plan, DataGridViewRow row, string selectedDisplay, string backendChoice)
         {
-            RecordProcedureCommandSelection(plan, row, selectedDisplay, Answer, false);
+            RecordProcedureCommandSelection(plan, row, selectedDisplay, backendChoice, false);
             // The display label is preferred, then the mapped value. The literal "Command" is used
             // only when both are blank.
             string command = CleanText(selectedDisplay).Trim();
             if (string.IsNullOrWhiteSpace(command))
-                command = CleanText(Answer).Trim();
+                command = CleanText(backendChoice).Trim();
             if (string.IsNullOrWhiteSpace(command))
                 command = "Command";
 

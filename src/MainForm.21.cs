@@ -299,8 +299,8 @@ namespace JallaLix
         {
             if (_backendForward == null && _sourceBackendForward == null) return String.Empty;
             if (!IsBackendForwardOrNotMappedForwardOnlyDefinition()) return String.Empty;
-            BackendForwardDecision f = ClassifyBackendForwardDecision(functionName);
-            return f == null ? String.Empty : (f.UiStateLabel ?? String.Empty);
+            BackendForwardDecision decision = ClassifyBackendForwardDecision(functionName);
+            return decision == null ? String.Empty : (decision.UiStateLabel ?? String.Empty);
         }
         /// <summary>
         /// Order matters. Marking comes first, so the tier, safety and grid_status passed to the

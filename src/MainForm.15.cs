@@ -254,7 +254,7 @@ namespace JallaLix
             // A restricted-page menu option that shares its name with a tester check is a real choice.
             if (IsProcedureMenuOptionToken(text) && IsInternalTesterCheckName(text)) return true;
             // Completion text from the old tester, e.g. "TEST55 Positive", is a
-            // possible outcome/status, not an answer the phone can choose.
+            // possible outcome/status, not an answer the operator can choose.
             if (IsNonAnswerUiToken(text) || IsInternalTesterCheckName(text) || LooksLikeProcedureOutcomeText(text) || IsProcedureReferenceValueToken(text)) return false;
 
             string lower = Regex.Replace(text.ToLowerInvariant(), @"\s+", " ").Trim();

@@ -115,9 +115,9 @@ namespace JallaLix
                     return true;
             }
 
-            // Fallback when no keyword matched: only the last step of a plan with at least five
-            // steps counts as an ECU command. For example, with total 6 only index 5 qualifies,
-            // and a three-step plan never does. This assumes index is zero-based against total.
+            // Fallback when no keyword matched: in a plan with at least five steps, only index
+            // total - 1 counts as an ECU command, and a three-step plan never qualifies. The only
+            // caller passes a 1-based index, so with total 6 this is step 5, the second-to-last.
             return total >= 5 && index == total - 1;
         }
 

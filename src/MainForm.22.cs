@@ -79,7 +79,7 @@ namespace JallaLix
             string trailerHex = execution == null ? string.Empty : CleanText(execution.trailerHex);
             string sequenceId = execution == null ? string.Empty : CleanText(execution.sequence);
 
-            bool nonVerifiedInitCableCommand = hasStart && !trustedSource;
+            bool untrustedStartCommand = hasStart && !trustedSource;
             bool commandKindIsDerived =
                 !String.IsNullOrWhiteSpace(commandKind) &&
                 !String.Equals(commandKind, "static-startHex", StringComparison.OrdinalIgnoreCase);
@@ -87,7 +87,7 @@ namespace JallaLix
             // Any one of these signals marks the plan as a candidate map, including a start
             // command from a source that IsTrustedExecutionSource rejects.
             bool candidateMap =
-                nonVerifiedInitCableCommand ||
+                untrustedStartCommand ||
                 commandKindIsDerived ||
                 !String.IsNullOrWhiteSpace(candidateStart) ||
                 candidateMapStatus.IndexOf("candidate", StringComparison.OrdinalIgnoreCase) >= 0;
@@ -154,7 +154,7 @@ namespace JallaLix
             // The reason follows a fixed priority: dangerous, then verified, then candidate map,
             // then PRO tier, then command map needed. For a candidate the shown text uses
             // candidateStartHex first, then the untrusted startHex, then kind plus protocol.
-            plan.Reason = isDangerous ? TextDangerousFunctionLocked() : (hasVerifiedCommand ? TextVerifiedCommandReady() : (candidateMap ? TextCandidateMapNeedsValidation(string.IsNullOrWhiteSpace(candidateStart) ? (nonVerifiedInitCableCommand ? startHex : (commandKind + " " + commandProtocol)) : candidateStart) : (proByCatalogue ? (IsSimulationMode() ? "PRO-only (Simulation Mode)." : "PRO-only group license.") : TextCommandMapNeeded())));
+            plan.Reason = isDangerous ? TextDangerousFunctionLocked() : (hasVerifiedCommand ? TextVerifiedCommandReady() : (candidateMap ? TextCandidateMapNeedsValidation(string.IsNullOrWhiteSpace(candidateStart) ? (untrustedStartCommand ? startHex : (commandKind + " " + commandProtocol)) : candidateStart) : (proByCatalogue ? (IsSimulationMode() ? "PRO-only (Simulation Mode)." : "PRO-only group license.") : TextCommandMapNeeded())));
             plan.Tier = tier;
             plan.ProOnly = proByCatalogue;
             // Start and stop bytes are passed on only for a verified direct command, so an
@@ -501,26 +501,26 @@ namespace JallaLix
         }
         private string TextConnectEcuFirstForActiveFunction(bool cycle)
         {
-            string l = SelectedUiLanguage();
-            if (l == "Dansk") return "Forbind ECU fÃ¸rst. " + (!cycle ? "Aktuatorer" : "Cyklusser") + " kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
-            if (l == "Italiano") return "Collegare prima la ECU. " + (!cycle ? "Gli attuatori" : "I cicli") + " non possono essere avviati finchÃ© l'init ECU non Ã¨ confermato.";
-            if (l == "Français") return "Connectez d'abord l'ECU. " + (!cycle ? "Les actionneurs" : "Les cycles") + " ne peuvent pas dÃ©marrer avant confirmation de l'initialisation ECU.";
-            if (l == "Español") return "Conecte primero la ECU. " + (!cycle ? "Los actuadores" : "Los ciclos") + " no pueden iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
-            if (l == "Deutsch") return "Zuerst ECU verbinden. " + (!cycle ? "Aktoren" : "Zyklen") + " kÃ¶nnen erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
-            if (IsJapaneseLanguageName(l)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§" + (!cycle ? "Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿" : "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«") + "Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
+            string lang = SelectedUiLanguage();
+            if (lang == "Dansk") return "Forbind ECU fÃ¸rst. " + (!cycle ? "Aktuatorer" : "Cyklusser") + " kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
+            if (lang == "Italiano") return "Collegare prima la ECU. " + (!cycle ? "Gli attuatori" : "I cicli") + " non possono essere avviati finchÃ© l'init ECU non Ã¨ confermato.";
+            if (lang == "Français") return "Connectez d'abord l'ECU. " + (!cycle ? "Les actionneurs" : "Les cycles") + " ne peuvent pas dÃ©marrer avant confirmation de l'initialisation ECU.";
+            if (lang == "Español") return "Conecte primero la ECU. " + (!cycle ? "Los actuadores" : "Los ciclos") + " no pueden iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
+            if (lang == "Deutsch") return "Zuerst ECU verbinden. " + (!cycle ? "Aktoren" : "Zyklen") + " kÃ¶nnen erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
+            if (IsJapaneseLanguageName(lang)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§" + (!cycle ? "Ã£â€šÂ¢Ã£â€šÂ¯Ã£Æ’Â\u0081Ã£Æ’Â¥Ã£â€šÂ¨Ã£Æ’Â¼Ã£â€šÂ¿" : "Ã£â€šÂµÃ£â€šÂ¤Ã£â€šÂ¯Ã£Æ’Â«") + "Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
             return "Connect ECU first. " + (!cycle ? "Actuators" : "Cycles") + " cannot start until ECU initialization is confirmed.";
         }
         private string TextConnectEcuFirstForActiveFunction(SafeFunctionPlan plan)
         {
-            string l = SelectedUiLanguage();
+            string lang = SelectedUiLanguage();
             if (plan != null && plan.ProgrammingCodingProcedure)
             {
-                if (l == "Dansk") return "Forbind ECU fÃ¸rst. Programmering/Kodning kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
-                if (l == "Italiano") return "Collegare prima la ECU. Programmazione/Codifica non puÃƒÂ² essere avviata finchÃ© l'init ECU non Ã¨ confermato.";
-                if (l == "Français") return "Connectez d'abord l'ECU. La programmation/le codage ne peut pas dÃ©marrer avant confirmation de l'initialisation ECU.";
-                if (l == "Español") return "Conecte primero la ECU. ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n no puede iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
-                if (l == "Deutsch") return "Zuerst ECU verbinden. Programmierung/Codierung kann erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
-                if (IsJapaneseLanguageName(l)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
+                if (lang == "Dansk") return "Forbind ECU fÃ¸rst. Programmering/Kodning kan ikke startes fÃ¸r ECU-init er bekrÃ¦ftet.";
+                if (lang == "Italiano") return "Collegare prima la ECU. Programmazione/Codifica non puÃƒÂ² essere avviata finchÃ© l'init ECU non Ã¨ confermato.";
+                if (lang == "Français") return "Connectez d'abord l'ECU. La programmation/le codage ne peut pas dÃ©marrer avant confirmation de l'initialisation ECU.";
+                if (lang == "Español") return "Conecte primero la ECU. ProgramaciÃƒÂ³n/CodificaciÃƒÂ³n no puede iniciarse hasta confirmar la inicializaciÃƒÂ³n de la ECU.";
+                if (lang == "Deutsch") return "Zuerst ECU verbinden. Programmierung/Codierung kann erst nach bestÃ¤tigter ECU-Initialisierung gestartet werden.";
+                if (IsJapaneseLanguageName(lang)) return "Ã¥â€¦Ë†Ã£Â\u0081Â«ECUÃ£Â\u0081Â«Ã¦Å½Â¥Ã§Â¶Å¡Ã£Â\u0081â€”Ã£Â\u0081Â¦Ã£Â\u0081Â\u008FÃ£Â\u0081Â\u00A0Ã£Â\u0081â€¢Ã£Â\u0081â€žÃ£â‚¬â€šECUÃ¥Ë†Â\u009DÃ¦Å“Å¸Ã¥Å’â€“Ã£Â\u0081Å’Ã§Â¢ÂºÃ¨ÂªÂ\u008DÃ£Â\u0081â€¢Ã£â€šÅ’Ã£â€šâ€¹Ã£Â\u0081Â¾Ã£Â\u0081Â§Ã£Æ’â€”Ã£Æ’Â\u00ADÃ£â€šÂ°Ã£Æ’Â©Ã£Æ’Å¸Ã£Æ’Â³Ã£â€šÂ°/Ã£â€šÂ³Ã£Æ’Â¼Ã£Æ’â€¡Ã£â€šÂ£Ã£Æ’Â³Ã£â€šÂ°Ã£Â\u0081Â¯Ã©â€“â€¹Ã¥Â§â€¹Ã£Â\u0081Â§Ã£Â\u0081Â\u008DÃ£Â\u0081Â¾Ã£Â\u0081â€ºÃ£â€šâ€œÃ£â‚¬â€š";
                 return "Connect ECU first. Programming/Coding cannot start until ECU initialization is confirmed.";
             }
             // Only programming/coding plans have their own text; other plans, and a null plan, use

@@ -138,9 +138,9 @@ namespace JallaLix
                 StartActionBlink(TextRunningSafeFunction(plan));
                 UpdateFunctionRowStatus(row, TextRunningShort(), Color.DarkOrange);
                 SetStatus(TextRunningSafeFunction(plan));
-                Dictionary<string, object> request2 = BuildSafeFunctionBackendRequest(plan);
+                Dictionary<string, object> runRequest = BuildSafeFunctionBackendRequest(plan);
                 AppendLog("Live vehicle communication execute: " + TextFunctionTypeTitle(plan) + " / " + (plan.Name ?? string.Empty));
-                string outText = plan.IsKwp71Command ? Backend.RunActuatorKwp71(_json.Serialize(request2)) : Backend.RunSafeFunction(_json.Serialize(request2));
+                string outText = plan.IsKwp71Command ? Backend.RunActuatorKwp71(_json.Serialize(runRequest)) : Backend.RunSafeFunction(_json.Serialize(runRequest));
                 AppendLog((plan.ProgrammingCodingProcedure ? "Programming/Coding result: " : (plan.Cycle ? "Cycle result: " : "Actuator result: ")) + outText);
                 AppendCommandExecutionTraceFromBackend(plan, outText);
                 bool ok = JsonOk(outText);

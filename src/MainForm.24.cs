@@ -90,7 +90,7 @@ namespace JallaLix
             using (Form dlg = new Form())
             using (Label headerLabel = new Label())
             using (Label messageLabel = new Label())
-            using (Label gateLabel = new Label())
+            using (Label answersLabel = new Label())
             using (ListBox choiceList = new ListBox())
             using (Button continueButton = new Button())
             using (Button cancelButton = new Button())
@@ -100,28 +100,28 @@ namespace JallaLix
                 // The list height is 26 px per entry plus one spare row, counted as at least 6
                 // rows and clamped to 150..235. With 0 choices it is 26*6 = 156. With 10 choices
                 // 26*11 = 286 clamps to 235.
-                int gateHeight = Math.Max(150, Math.Min(235, 26 * Math.Max(6, choiceCount + 1)));
+                int listHeight = Math.Max(150, Math.Min(235, 26 * Math.Max(6, choiceCount + 1)));
                 // The dialog grows with the list but is never below 590. With 156 it is max(590,
                 // 588) = 590. With 235 it is 667.
-                int dlgHeight = Math.Max(590, 432 + gateHeight);
+                int dlgHeight = Math.Max(590, 432 + listHeight);
                 PrepareGuidedProcedureDialog(dlg, title, headerLabel, messageLabel, continueButton, cancelButton, 720, dlgHeight);
 
                 messageLabel.Text = message;
                 // The message gets what the list and the fixed chrome leave. With 590 and 156 it
                 // is 590 - 156 - 210 = 224 px.
-                messageLabel.Height = dlgHeight - gateHeight - 210;
+                messageLabel.Height = dlgHeight - listHeight - 210;
 
-                gateLabel.Text = TextProcedureAvailableAnswersLabel();
-                gateLabel.Left = 26;
-                gateLabel.Top = messageLabel.Bottom + 12;
-                gateLabel.Width = 668;
-                gateLabel.Height = 20;
-                gateLabel.Font = new Font(this.Font, FontStyle.Bold);
+                answersLabel.Text = TextProcedureAvailableAnswersLabel();
+                answersLabel.Left = 26;
+                answersLabel.Top = messageLabel.Bottom + 12;
+                answersLabel.Width = 668;
+                answersLabel.Height = 20;
+                answersLabel.Font = new Font(this.Font, FontStyle.Bold);
 
                 choiceList.Left = 26;
-                choiceList.Top = gateLabel.Bottom + 6;
+                choiceList.Top = answersLabel.Bottom + 6;
                 choiceList.Width = 668;
-                choiceList.Height = gateHeight;
+                choiceList.Height = listHeight;
                 choiceList.IntegralHeight = false;
                 choiceList.Font = GuidedBodyFont();
 
@@ -148,7 +148,7 @@ namespace JallaLix
 
                 dlg.Controls.Add(headerLabel);
                 dlg.Controls.Add(messageLabel);
-                dlg.Controls.Add(gateLabel);
+                dlg.Controls.Add(answersLabel);
                 dlg.Controls.Add(choiceList);
                 dlg.Controls.Add(continueButton);
                 dlg.Controls.Add(cancelButton);
@@ -184,14 +184,14 @@ namespace JallaLix
                 // Same sizing rule as the simpler choice dialog, with 27 px per row, clamped to
                 // 170..260. With 0 choices 27*6 = 162 rises to 170. With 12 choices 27*13 = 351
                 // clamps to 260.
-                int gateHeight = Math.Max(170, Math.Min(260, 27 * Math.Max(6, choiceCount + 1)));
+                int listHeight = Math.Max(170, Math.Min(260, 27 * Math.Max(6, choiceCount + 1)));
                 // With a 170 px list this is max(640, 655) = 655. With 260 it is 745.
-                int dlgHeight = Math.Max(640, 485 + gateHeight);
+                int dlgHeight = Math.Max(640, 485 + listHeight);
                 PrepareGuidedProcedureDialog(dlg, title, headerLabel, messageLabel, continueButton, cancelButton, 760, dlgHeight);
 
                 messageLabel.Text = message;
                 // With a 655 px dialog and a 170 px list this is 655 - 170 - 250 = 235 px.
-                messageLabel.Height = dlgHeight - gateHeight - 250;
+                messageLabel.Height = dlgHeight - listHeight - 250;
 
                 answersLabel.Text = TextProcedureAvailableAnswersLabel();
                 answersLabel.Left = 26;
@@ -203,7 +203,7 @@ namespace JallaLix
                 choiceList.Left = 26;
                 choiceList.Top = answersLabel.Bottom + 6;
                 choiceList.Width = 708;
-                choiceList.Height = gateHeight;
+                choiceList.Height = listHeight;
                 choiceList.IntegralHeight = false;
                 choiceList.Font = GuidedBodyFont();
 

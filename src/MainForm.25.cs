@@ -106,18 +106,18 @@ namespace JallaLix
             if (lang == "English") return clean;
             // Matching is case-insensitive through ToLowerInvariant, which stays culture-neutral
             // whatever UI language is selected.
-            string c = clean.ToLowerInvariant();
+            string lowered = clean.ToLowerInvariant();
             // The checks run in order and the first match wins, so a message holding several
             // phrases is mapped by the earliest test that matches.
-            if (c.Contains("connect ecu first") || c.Contains("ecu init is not confirmed") || c.Contains("ecu not connected")) return TextConnectEcuFirstForActiveFunction(false);
-            if (c.Contains("backend live-forward is required")) return TextNoCommandSent();
+            if (lowered.Contains("connect ecu first") || lowered.Contains("ecu init is not confirmed") || lowered.Contains("ecu not connected")) return TextConnectEcuFirstForActiveFunction(false);
+            if (lowered.Contains("backend live-forward is required")) return TextNoCommandSent();
             // Both "transmitted" and one of the reaction phrases must appear; "transmitted" on its
             // own falls through to the later checks.
-            if (c.Contains("transmitted") && (c.Contains("check ecu response") || c.Contains("vehicle reaction"))) return TextEcuResponseSeen();
-            if (c.Contains("transmit failed") || c.Contains("stop command failed")) return TextSafeFunctionFailed();
+            if (lowered.Contains("transmitted") && (lowered.Contains("check ecu response") || lowered.Contains("vehicle reaction"))) return TextEcuResponseSeen();
+            if (lowered.Contains("transmit failed") || lowered.Contains("stop command failed")) return TextSafeFunctionFailed();
             // Only the listed languages have a text here; any other non-English language falls
             // through to the fault-data check and then returns the cleaned input.
-            if (c.Contains("no live parameter data returned"))
+            if (lowered.Contains("no live parameter data returned"))
             {
                 if (lang == "Dansk") return "Ingen livedata returneret endnu.";
                 if (lang == "Italiano") return "Nessun dato live restituito finora.";
@@ -127,7 +127,7 @@ namespace JallaLix
             }
             // Same fall-through rule as above: a language with no entry here ends with the cleaned
             // input being returned.
-            if (c.Contains("no fault data returned"))
+            if (lowered.Contains("no fault data returned"))
             {
                 if (lang == "Dansk") return "Ingen fejldata returneret endnu.";
                 if (lang == "Italiano") return "Nessun dato guasto restituito finora.";

@@ -601,32 +601,32 @@ namespace JallaLix
         {
             // The string is built before the language is read, so every branch appends the same
             // suffix.
-            string diagHex = !string.IsNullOrWhiteSpace(candidateStartHex) ? Environment.NewLine + "Candidate TX: " + candidateStartHex : string.Empty;
+            string candidateSuffix = !string.IsNullOrWhiteSpace(candidateStartHex) ? Environment.NewLine + "Candidate TX: " + candidateStartHex : string.Empty;
             string language = SelectedUiLanguage();
 
             // There is no Japanese branch here; a Japanese selection gets the English sentence
             // plus the same suffix.
             if (language == "Dansk")
             {
-                return "Kandidat-TX er fundet. Brug korrekt gruppe/PRO-licens og operatÃ¸rbekrÃ¦ftelse." + diagHex;
+                return "Kandidat-TX er fundet. Brug korrekt gruppe/PRO-licens og operatÃ¸rbekrÃ¦ftelse." + candidateSuffix;
             }
             if (language == "Italiano")
             {
-                return "TX candidato trovato. Usare la licenza gruppo/PRO corretta e la conferma operatore." + diagHex;
+                return "TX candidato trovato. Usare la licenza gruppo/PRO corretta e la conferma operatore." + candidateSuffix;
             }
             if (language == "Français")
             {
-                return "TX candidat trouvÃ©. Utiliser la licence groupe/PRO correcte et la confirmation opÃ©rateur." + diagHex;
+                return "TX candidat trouvÃ©. Utiliser la licence groupe/PRO correcte et la confirmation opÃ©rateur." + candidateSuffix;
             }
             if (language == "Español")
             {
-                return "TX candidato encontrado. Use la licencia grupo/PRO correcta y confirmaciÃƒÂ³n del operador." + diagHex;
+                return "TX candidato encontrado. Use la licencia grupo/PRO correcta y confirmaciÃƒÂ³n del operador." + candidateSuffix;
             }
             if (language == "Deutsch")
             {
-                return "Kandidaten-TX gefunden. Korrekte Gruppen-/PRO-Lizenz und BedienerbestÃ¤tigung verwenden." + diagHex;
+                return "Kandidaten-TX gefunden. Korrekte Gruppen-/PRO-Lizenz und BedienerbestÃ¤tigung verwenden." + candidateSuffix;
             }
-            return "Candidate TX available. Use the correct group/PRO license and operator confirmation." + diagHex;
+            return "Candidate TX available. Use the correct group/PRO license and operator confirmation." + candidateSuffix;
         }
 
         

@@ -102,8 +102,8 @@ namespace JallaLix
                 titleBar.Controls.Add(titleIcon);
                 root.Controls.Add(titleBar, 0, 0);
 
-                string de = FaultDescriptionForLanguage(fault);
-                faultLabel.Text = CurrentEcuTitle() + "  |  " + TextFaultCodeLabel() + " " + code + (!string.IsNullOrWhiteSpace(de) ? "  |  " + de : "");
+                string description = FaultDescriptionForLanguage(fault);
+                faultLabel.Text = CurrentEcuTitle() + "  |  " + TextFaultCodeLabel() + " " + code + (!string.IsNullOrWhiteSpace(description) ? "  |  " + description : "");
                 faultLabel.Dock = DockStyle.Fill;
                 faultLabel.TextAlign = ContentAlignment.MiddleLeft;
                 faultLabel.ForeColor = Color.DimGray;
@@ -252,10 +252,10 @@ namespace JallaLix
 
                     // The key combines index and title, for example "2:Check wiring". Revisiting
                     // the same step does not pulse again.
-                    string vm = activeIndex[0].ToString() + ":" + (active.Title ?? string.Empty);
-                    if (!string.Equals(lastProgressKey[0], vm, StringComparison.OrdinalIgnoreCase))
+                    string progressKey = activeIndex[0].ToString() + ":" + (active.Title ?? string.Empty);
+                    if (!string.Equals(lastProgressKey[0], progressKey, StringComparison.OrdinalIgnoreCase))
                     {
-                        lastProgressKey[0] = vm;
+                        lastProgressKey[0] = progressKey;
                         PulseFaultFindingProgress("step " + (activeIndex[0] + 1).ToString() + " / " + steps.Count.ToString());
                     }
 
@@ -346,11 +346,11 @@ namespace JallaLix
                         {
                             // -1 never matches a column index, so view and graph are turned off in
                             // grids narrower than six columns.
-                            int actionColumn = importedActionsGrid.Columns.Count >= 6 ? importedActionsGrid.Columns.Count - 3 : -1;
+                            int viewColumn = importedActionsGrid.Columns.Count >= 6 ? importedActionsGrid.Columns.Count - 3 : -1;
                             int graphColumn = importedActionsGrid.Columns.Count >= 6 ? importedActionsGrid.Columns.Count - 2 : -1;
                             int showColumn = importedActionsGrid.Columns.Count - 1;
 
-                            if (e.ColumnIndex == actionColumn)
+                            if (e.ColumnIndex == viewColumn)
                             {
                                 OpenFaultFindingLiveParameterView(candidate);
                                 return;

@@ -493,8 +493,7 @@ namespace JallaLix
                 {
                     try
                     {
-                        Size clientSize = split.ClientSize;
-                        int totalWidth = clientSize.Width;
+                        int totalWidth = split.ClientSize.Width;
                         int splitterWidth = Math.Max(4, split.SplitterWidth);
                         int minLeftRequirement = 560;
                         int minRightRequirement = 650;

@@ -43,23 +43,23 @@ namespace JallaLix
             AppendLog("PassThruOpen: " + open);
             if (!JsonOk(open)) { _vciConnected = false; _ecuConnected = false; UpdateConnectionLights(); SetStatus("Vehicle connection failed. See Log."); return; }
 
-            string ph = Backend.TestIso9141(mappedBaud);
-            AppendLog("SDx mapped ISO/KWP connect @ " + plan.Baudrate + ": " + ph);
-            if (!JsonOk(ph)) { AppendLog("Close J2534 after mapped ISO/KWP connect failed: " + Backend.Close()); _vciConnected = false; _ecuConnected = false; UpdateConnectionLights(); SetStatus("SDx connect failed at mapped ISO/KWP connect. Stored baud was used exactly; no fallback/coercion was attempted."); return; }
+            string channelResult = Backend.TestIso9141(mappedBaud);
+            AppendLog("SDx mapped ISO/KWP connect @ " + plan.Baudrate + ": " + channelResult);
+            if (!JsonOk(channelResult)) { AppendLog("Close J2534 after mapped ISO/KWP connect failed: " + Backend.Close()); _vciConnected = false; _ecuConnected = false; UpdateConnectionLights(); SetStatus("SDx connect failed at mapped ISO/KWP connect. Stored baud was used exactly; no fallback/coercion was attempted."); return; }
 
             // The interface counts as connected once the channel is up, but the ECU stays
             // unconnected until the 5-baud init reports initOk.
             _vciConnected = true; _ecuConnected = false; UpdateConnectionLights();
             // The K-line probe result is kept so it can be shown as an info row if the init then
             // fails.
-            string line = Backend.KLineActivityProbe();
-            AppendLog("SDx K-line physical TX probe: " + line);
-            string r = Backend.TryFiveBaud(mappedAddressWord);
-            AppendLog("SDx mapped init address 0x" + mappedAddressWord.ToString("X2") + ": " + r);
+            string kLineProbe = Backend.KLineActivityProbe();
+            AppendLog("SDx K-line physical TX probe: " + kLineProbe);
+            string initResult = Backend.TryFiveBaud(mappedAddressWord);
+            AppendLog("SDx mapped init address 0x" + mappedAddressWord.ToString("X2") + ": " + initResult);
 
             // The SDx plan is authoritative here. Do not require the ECU's VIN list.
             // Classic ISO2-only startHex/addressword must never affect SM carrozzeria or role 09 testers after .session activation.
-            if (!JsonBool(r, "initOk"))
+            if (!JsonBool(initResult, "initOk"))
             {
                 // On an unconfirmed init the route is cleared and J2534 is closed before the flags
                 // are reset, so no open channel is left behind while the catalogue is relocked.
@@ -71,7 +71,7 @@ namespace JallaLix
                 ApplyLanguage();
                 ResetCatalogueUntilEcuConnected("mapped-ecu-init-not-confirmed");
                 AddInfoRow("connection", "Mapped ECU init not confirmed");
-                AddInfoRow("traffic_probe", line);
+                AddInfoRow("traffic_probe", kLineProbe);
                 AddInfoRow("init_warning", "mapped 5-baud init not confirmed; diagnostic functions remain locked");
                 EnsureCurrentConnectionInfoRowsOnTop();
                 AppendLog("Vehicle communication: mapped ECU init was not confirmed; diagnostic functions remain locked to prevent unsafe reads after timeout.");
@@ -81,8 +81,8 @@ namespace JallaLix
 
             // The protocol name falls back to "SDx" when the plan carries none; the same fallback
             // is used for the info row below.
-            string proto = Backend.ProtocolTrafficProbe(plan.ProtocolText ?? "SDx");
-            AppendLog("SDx protocol traffic probe: " + proto);
+            string protocolProbe = Backend.ProtocolTrafficProbe(plan.ProtocolText ?? "SDx");
+            AppendLog("SDx protocol traffic probe: " + protocolProbe);
             // Both flags are set only after initOk, so diagnostic functions unlock only on a
             // confirmed init.
             _vciConnected = true;
@@ -96,7 +96,7 @@ namespace JallaLix
             AddInfoRow("sdxnet_tester", "0x" + (plan.TesterAdr & 0xFF).ToString("X2"));
             AddInfoRow("sdxnet_keyport", plan.Keyport.ToString());
             AddInfoRow("sdxnet_start_session", !string.IsNullOrWhiteSpace(plan.StartDiagnosticSession) ? plan.StartDiagnosticSession : "(none)");
-            AddInfoRow("traffic_probe", proto);
+            AddInfoRow("traffic_probe", protocolProbe);
             EnsureCurrentConnectionInfoRowsOnTop();
             // The catalogue is unlocked only after the info rows are in place, and VIN detection
             // runs last, once the ECU is marked connected.
@@ -162,9 +162,9 @@ namespace JallaLix
                 // are never parsed into the grid.
                 if (!IsSimulationMode())
                 {
-                    string pBulk = Backend.ReadLiveData(_currentDefinitionPath ?? string.Empty);
-                    AppendLog("ALL OBD2 Read Parameters communication check: " + pBulk);
-                    AppendReadProbeExecutionTrace("ALL OBD2 Read Parameters", pBulk);
+                    string bulkReadResult = Backend.ReadLiveData(_currentDefinitionPath ?? string.Empty);
+                    AppendLog("ALL OBD2 Read Parameters communication check: " + bulkReadResult);
+                    AppendReadProbeExecutionTrace("ALL OBD2 Read Parameters", bulkReadResult);
                 }
                 SetStatus("ALL OBD2 parameters grouped by ECU. Run a specific ECU for live ECU values.");
                 return;

@@ -12,7 +12,7 @@ namespace JallaLix
 {
     public sealed partial class MainForm : Form
     {
-        // Part2: real-world mapped ECU init. This connects only with the SDx plan already built from .session + .per2.
+        // Real-world mapped ECU init. This connects only with the SDx plan already built from .session + .per2.
         // No VIN-list fallback, no VIN-generated addressword, no classic ISO2-only startHex path.
         private void ConnectSdxNetMappedRealWorld(JDeviceInfo d, App.SdxNetConnectPlan plan)
         {
@@ -153,7 +153,7 @@ namespace JallaLix
             if (switchToParameters)
                 ShowMiddleView("params");
 
-            // Options > ECU > ALL now expands database rows at once.  Parameters/Live Data stay
+            // Options > ECU > ALL expands database rows at once.  Parameters/Live Data stay
             // as the current-ECU snapshot: they read only values that the selected ECU answered.
             if (IsAllScanSelection())
             {

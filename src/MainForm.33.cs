@@ -32,8 +32,8 @@ namespace JallaLix
             };
 
             // The sentence naming ALL OBD2 ECUs runs before the shorter "catalogue opened"
-            // sentence. Line 26 only matches text that follows "opened" directly, so the order
-            // keeps the two sentences distinct.
+            // sentence. The shorter pattern only matches "opened" followed directly by a period, so
+            // it cannot match inside the longer sentence.
             rx("Fault Finding catalogue opened for ALL OBD2 ECUs in selected model\\. Select a fault row to open the guided test\\.", "Catalogue Recherche de panne ouvert pour TOUS les ECU OBD2 du modÃ¨le sÃ©lectionnÃ©. SÃ©lectionnez une ligne de dÃ©faut pour ouvrir le test guidÃ©.");
             rx("Fault Finding catalogue opened\\. Select a fault row to open the guided test\\.", "Catalogue Recherche de panne ouvert. SÃ©lectionnez une ligne de dÃ©faut pour ouvrir le test guidÃ©.");
             rx("Fault Finding live parameters loaded for this step\\. Use Show on the matching value\\.", "ParamÃ¨tres live de Recherche de panne chargÃ©s pour cette Ã©tape. Utilisez Afficher sur la valeur correspondante.");
@@ -42,7 +42,7 @@ namespace JallaLix
             // start of a longer sentence, which is why the full "Fault Finding ..." sentences are
             // replaced above it.
             rx("Fault Finding opened for", "Recherche de panne ouverte pour");
-            // The longer checklist sentence must run before line 31. Otherwise "Follow the
+            // The longer checklist sentence must run before the shorter one. Otherwise "Follow the
             // checklist" would be translated alone and leave "and confirm OK / Not OK" in English.
             rx("Follow the checklist and confirm OK / Not OK", "Suivez la checklist et confirmez OK / Pas OK");
             rx("Follow the checklist", "Suivez la checklist");
@@ -97,14 +97,14 @@ namespace JallaLix
             rx("\\bSupported as\\b", "Pris en charge comme");
             rx("\\bModel note\\b", "Note modÃ¨le");
             rx("\\bCurrent result\\b", "RÃ©sultat actuel");
-            // The full result label must be replaced before the bare "Not OK" on line 78.
+            // The full result label must be replaced before the bare "Not OK" below.
             // Otherwise it would become "Pas OK - likely cause found" and no longer match.
             rx("\\bNot OK - likely cause found\\b", "Pas OK - cause probable trouvÃ©e");
             // This also catches any "Not OK" that the longer sentences above did not consume.
             rx("\\bNot OK\\b", "Pas OK");
             rx("\\bError\\b", "Erreur");
             // The headings below use (?-i) so only the exact upper-case form matches. Without it,
-            // "STEP" on line 87 would also rewrite "step" inside sentences that have no entry of
+            // "STEP" below would also rewrite "step" inside sentences that have no entry of
             // their own, such as "Select step 5" text that reaches this point.
             rx("(?-i)\\bCHECK THIS STEP\\b", "VÃƒâ€°RIFIEZ CETTE Ãƒâ€°TAPE");
             rx("(?-i)\\bANSWER CHOICES\\b", "CHOIX DE RÃƒâ€°PONSE");
@@ -211,7 +211,7 @@ namespace JallaLix
             // French version and has no visible effect.
             rx("\\bError\\b", "Error");
             // The upper-case headings match case-sensitively through (?-i). Longer headings that
-            // contain STEP come before the lone STEP on line 166.
+            // contain STEP come before the lone STEP.
             rx("(?-i)\\bCHECK THIS STEP\\b", "COMPRUEBE ESTE PASO");
             rx("(?-i)\\bANSWER CHOICES\\b", "OPCIONES DE RESPUESTA");
             rx("(?-i)\\bFAULT REFERENCE\\b", "REFERENCIA DE AVERÃƒÂ\u008DA");

@@ -161,11 +161,11 @@ namespace JallaLix
                     ok.DialogResult = DialogResult.OK;
                     // The FlowLayoutPanel is not in a using block. It is disposed with dlg as its
                     // child control.
-                    FlowLayoutPanel panel = new FlowLayoutPanel();
-                    panel.Dock = DockStyle.Fill;
-                    panel.FlowDirection = FlowDirection.RightToLeft;
-                    panel.Controls.Add(ok);
-                    layout.Controls.Add(panel, 0, 4);
+                    FlowLayoutPanel buttonPanel = new FlowLayoutPanel();
+                    buttonPanel.Dock = DockStyle.Fill;
+                    buttonPanel.FlowDirection = FlowDirection.RightToLeft;
+                    buttonPanel.Controls.Add(ok);
+                    layout.Controls.Add(buttonPanel, 0, 4);
                     dlg.AcceptButton = ok;
                     // Blocks until the dialog closes. The using blocks then dispose every control.
                     dlg.ShowDialog();
@@ -193,8 +193,8 @@ namespace JallaLix
             // Margins reserve 78 px left for Y labels, 42 px top for the title, and room right and
             // below for time labels. Width and height are floored at 40, so the 20 px check below
             // never trips and very small panels still draw.
-            Rectangle r = new Rectangle(outer.Left + 78, outer.Top + 42, Math.Max(40, outer.Width - 110), Math.Max(40, outer.Height - 82));
-            if (r.Width < 20 || r.Height < 20)
+            Rectangle plot = new Rectangle(outer.Left + 78, outer.Top + 42, Math.Max(40, outer.Width - 110), Math.Max(40, outer.Height - 82));
+            if (plot.Width < 20 || plot.Height < 20)
             {
                 return;
             }
@@ -206,9 +206,9 @@ namespace JallaLix
             // value at 100 gives a range of 98 to 102 before the general padding.
             if (Math.Abs(yMax - yMin) < 0.000001)
             {
-                double pad0 = Math.Max(0.5, Math.Abs(yMax) * 0.02);
-                yMin -= pad0;
-                yMax += pad0;
+                double flatPad = Math.Max(0.5, Math.Abs(yMax) * 0.02);
+                yMin -= flatPad;
+                yMax += flatPad;
             }
             // 12% headroom on each side keeps lines off the frame, with at least 0.1. For example,
             // values from 10 to 60 span 50, so pad is 6 and the axis runs from 4 to 66.
@@ -230,37 +230,37 @@ namespace JallaLix
 
             Func<double, float> yToPixel = delegate(double v)
             {
-                return r.Bottom - (float)((v - yMin) / (yMax - yMin) * r.Height);
+                return plot.Bottom - (float)((v - yMin) / (yMax - yMin) * plot.Height);
             };
 
             Func<DateTime, float> xToPixel = delegate(DateTime t)
             {
-                return singleTime ? r.Right : r.Left + (float)((t - start).TotalMilliseconds / totalMs * r.Width);
+                return singleTime ? plot.Right : plot.Left + (float)((t - start).TotalMilliseconds / totalMs * plot.Width);
             };
 
             Color[] colors = new Color[] { Color.DodgerBlue, Color.ForestGreen, Color.DarkOrange, Color.MediumVioletRed, Color.Teal, Color.Purple, Color.SaddleBrown, Color.DarkRed };
             using (Pen axisPen = new Pen(Color.DimGray))
             using (Pen gridPen = new Pen(Color.Gainsboro) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
             using (SolidBrush textBrush = new SolidBrush(Color.Black))
-            using (Font f = new Font(Font.FontFamily, Font.Size))
-            using (Font sf = new Font(Font.FontFamily, Math.Max(7, Font.Size - 0.5f)))
+            using (Font titleFont = new Font(Font.FontFamily, Font.Size))
+            using (Font smallFont = new Font(Font.FontFamily, Math.Max(7, Font.Size - 0.5f)))
             {
-                g.DrawString("Selected parameter graph", f, textBrush, outer.Left + 10, outer.Top + 8);
-                g.DrawRectangle(axisPen, r);
+                g.DrawString("Selected parameter graph", titleFont, textBrush, outer.Left + 10, outer.Top + 8);
+                g.DrawRectangle(axisPen, plot);
                 for (int i = 1; i < 4; i++)
                 {
-                    int x = r.Left + r.Width * i / 4;
-                    int y = r.Top + r.Height * i / 4;
-                    g.DrawLine(gridPen, x, r.Top, x, r.Bottom);
-                    g.DrawLine(gridPen, r.Left, y, r.Right, y);
+                    int x = plot.Left + plot.Width * i / 4;
+                    int y = plot.Top + plot.Height * i / 4;
+                    g.DrawLine(gridPen, x, plot.Top, x, plot.Bottom);
+                    g.DrawLine(gridPen, plot.Left, y, plot.Right, y);
                 }
 
-                g.DrawString(yMax.ToString("0.###", CultureInfo.InvariantCulture), sf, textBrush, r.Left - 54, r.Top - 6);
-                g.DrawString(yMin.ToString("0.###", CultureInfo.InvariantCulture), sf, textBrush, r.Left - 54, r.Bottom - 10);
-                g.DrawString(start.ToString("HH:mm:ss"), sf, textBrush, r.Left - 3, r.Bottom + 8);
+                g.DrawString(yMax.ToString("0.###", CultureInfo.InvariantCulture), smallFont, textBrush, plot.Left - 54, plot.Top - 6);
+                g.DrawString(yMin.ToString("0.###", CultureInfo.InvariantCulture), smallFont, textBrush, plot.Left - 54, plot.Bottom - 10);
+                g.DrawString(start.ToString("HH:mm:ss"), smallFont, textBrush, plot.Left - 3, plot.Bottom + 8);
                 // The right-hand label is the newest sample's time, not the wall clock. With a
                 // single instant it matches the start label.
-                g.DrawString(end.ToString("HH:mm:ss") + " (Now)", sf, textBrush, r.Right - 88, r.Bottom + 8);
+                g.DrawString(end.ToString("HH:mm:ss") + " (Now)", smallFont, textBrush, plot.Right - 88, plot.Bottom + 8);
 
                 int legendIndex = 0;
                 int legendY = outer.Top + 8;
@@ -270,9 +270,9 @@ namespace JallaLix
                 foreach (var group in points.GroupBy(x => x.Name).OrderBy(x => x.Key))
                 {
                     // Colours repeat every 8 series, so the ninth series reuses the first colour.
-                    Color c = colors[legendIndex % colors.Length];
-                    using (Pen drawPen = new Pen(c, 2))
-                    using (SolidBrush legendBrush = new SolidBrush(c))
+                    Color color = colors[legendIndex % colors.Length];
+                    using (Pen drawPen = new Pen(color, 2))
+                    using (SolidBrush legendBrush = new SolidBrush(color))
                     {
                         List<LiveRecordPoint> ordered = group.OrderBy(x => x.Time).ToList();
                         // One sample cannot form a segment, so it is drawn as a horizontal line
@@ -280,7 +280,7 @@ namespace JallaLix
                         if (ordered.Count == 1)
                         {
                             float singleY = yToPixel(ordered[0].Value);
-                            g.DrawLine(drawPen, r.Left, singleY, r.Right, singleY);
+                            g.DrawLine(drawPen, plot.Left, singleY, plot.Right, singleY);
                         }
                         else
                         {
@@ -304,7 +304,7 @@ namespace JallaLix
                             shortName = shortName.Substring(0, 35) + "...";
                         }
                         g.FillRectangle(legendBrush, outer.Right - 190, legendY + legendIndex * 16, 10, 10);
-                        g.DrawString(shortName, sf, textBrush, outer.Right - 176, legendY - 2 + legendIndex * 16);
+                        g.DrawString(shortName, smallFont, textBrush, outer.Right - 176, legendY - 2 + legendIndex * 16);
                     }
                     legendIndex++;
                     // The legend and the drawn series stop after 14 groups, so later series in

@@ -135,18 +135,18 @@ namespace JallaLix
             if (string.IsNullOrWhiteSpace(parameter)) return;
             // Matching ignores case, in line with the combo list. Sorting by time lets the trace
             // be drawn left to right, and the last item is taken as the current value.
-            var list = points.Where(x => string.Equals(x.Name, parameter, StringComparison.OrdinalIgnoreCase)).OrderBy(x => x.Time).ToList();
-            if (list.Count == 0) return;
+            var samples = points.Where(x => string.Equals(x.Name, parameter, StringComparison.OrdinalIgnoreCase)).OrderBy(x => x.Time).ToList();
+            if (samples.Count == 0) return;
 
-            string unit = list.Select(x => x.Unit).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? string.Empty;
+            string unit = samples.Select(x => x.Unit).FirstOrDefault(x => !string.IsNullOrWhiteSpace(x)) ?? string.Empty;
             // These bounds use the same rule as the summary grid, so the graph's recommended lines
             // agree with the numbers in the table.
-            double recommendedMin = list.Select(x => x.Min).Where(x => !double.IsNaN(x) && !double.IsInfinity(x)).DefaultIfEmpty(list.Min(x => x.Value)).Min();
-            double recommendedMax = list.Select(x => x.Max).Where(x => !double.IsNaN(x) && !double.IsInfinity(x)).DefaultIfEmpty(list.Max(x => x.Value)).Max();
-            double minimumObserved = list.Min(x => x.Value);
-            double maximumObserved = list.Max(x => x.Value);
+            double recommendedMin = samples.Select(x => x.Min).Where(x => !double.IsNaN(x) && !double.IsInfinity(x)).DefaultIfEmpty(samples.Min(x => x.Value)).Min();
+            double recommendedMax = samples.Select(x => x.Max).Where(x => !double.IsNaN(x) && !double.IsInfinity(x)).DefaultIfEmpty(samples.Max(x => x.Value)).Max();
+            double minimumObserved = samples.Min(x => x.Value);
+            double maximumObserved = samples.Max(x => x.Value);
             // "Current" means the latest sample by timestamp, not the last one in the file.
-            double currentObserved = list[list.Count - 1].Value;
+            double currentObserved = samples[samples.Count - 1].Value;
             // The axis spans both the recommended limits and every observed value, so neither a
             // limit line nor a sample can fall off the plot.
             double yMin = Math.Min(recommendedMin, minimumObserved);
@@ -167,39 +167,39 @@ namespace JallaLix
             yMin -= verticalPadding;
             yMax += verticalPadding;
 
-            Rectangle r = Rectangle.Inflate(bounds, -10, -10);
+            Rectangle frame = Rectangle.Inflate(bounds, -10, -10);
             // The plot is inset 120 px on the left for the Max/Current/Min captions and 44 px at
             // the top for the title. Width and height never drop below 40, so the check that
             // follows never returns early.
-            Rectangle plot = new Rectangle(r.Left + 120, r.Top + 44, Math.Max(40, r.Width - 150), Math.Max(40, r.Height - 92));
+            Rectangle plot = new Rectangle(frame.Left + 120, frame.Top + 44, Math.Max(40, frame.Width - 150), Math.Max(40, frame.Height - 92));
             if (plot.Width < 20 || plot.Height < 20) return;
             // Maps a value to a pixel row, with larger values drawn higher. yMin and yMax never
             // match here, because the flat-range widening and the padding of at least 0.1 above
             // always keep them apart.
-            Func<double, float> y = v => (float)(plot.Bottom - ((v - yMin) / (yMax - yMin)) * plot.Height);
-            DateTime start = list[0].Time;
-            DateTime end = list[list.Count - 1].Time;
+            Func<double, float> yAt = v => (float)(plot.Bottom - ((v - yMin) / (yMax - yMin)) * plot.Height);
+            DateTime start = samples[0].Time;
+            DateTime end = samples[samples.Count - 1].Time;
             // A span of at least 1 ms keeps xAt from dividing by zero when every sample shares one
             // timestamp. All points then sit at or near the left edge.
             double totalMs = Math.Max(1, (end - start).TotalMilliseconds);
             // A lone sample has no time span, so the axis is given a fixed 60-second window to
             // match the "-60 sec" to "0 sec (Now)" labels drawn below.
-            if (list.Count == 1) totalMs = 60000;
+            if (samples.Count == 1) totalMs = 60000;
             Func<DateTime, float> xAt = t => (float)(plot.Left + ((t - start).TotalMilliseconds / totalMs) * plot.Width);
 
             using (Pen axis = new Pen(Color.DimGray))
             using (Pen grid = new Pen(Color.Gainsboro) { DashStyle = DashStyle.Dash })
-            using (Pen line = new Pen(Color.DodgerBlue, 2))
+            using (Pen tracePen = new Pen(Color.DodgerBlue, 2))
             using (Pen observedMinimumPen = new Pen(Color.ForestGreen, 1.5f) { DashStyle = DashStyle.Dash })
             using (Pen observedMaximumPen = new Pen(Color.DodgerBlue, 1.5f) { DashStyle = DashStyle.Dash })
             using (Pen observedCurrentPen = new Pen(Color.DodgerBlue, 2))
-            using (SolidBrush text = new SolidBrush(Color.Black))
+            using (SolidBrush textBrush = new SolidBrush(Color.Black))
             using (SolidBrush maxText = new SolidBrush(Color.DodgerBlue))
             using (SolidBrush minText = new SolidBrush(Color.ForestGreen))
             using (Font font = new Font(Font.FontFamily, Font.Size))
             using (Font small = new Font(Font.FontFamily, Math.Max(7, Font.Size - 0.5f)))
             {
-                g.DrawString(parameter + (!string.IsNullOrWhiteSpace(unit) ? " (" + unit + ")" : string.Empty), font, text, r.Left + 10, r.Top + 8);
+                g.DrawString(parameter + (!string.IsNullOrWhiteSpace(unit) ? " (" + unit + ")" : string.Empty), font, textBrush, frame.Left + 10, frame.Top + 8);
                 g.DrawRectangle(axis, plot);
                 for (int i = 1; i < 4; i++)
                 {
@@ -212,25 +212,25 @@ namespace JallaLix
                     g.DrawLine(grid, plot.Left, hy, plot.Right, hy);
                 }
 
-                float maxY = y(recommendedMax);
-                float minY = y(recommendedMin);
-                float currentY = y(currentObserved);
+                float maxY = yAt(recommendedMax);
+                float minY = yAt(recommendedMin);
+                float currentY = yAt(currentObserved);
                 g.DrawLine(observedMaximumPen, plot.Left, maxY, plot.Right, maxY);
                 g.DrawLine(observedMinimumPen, plot.Left, minY, plot.Right, minY);
 
                 // With one sample there is no line to draw, so the value is shown only as a
                 // horizontal line across the plot.
-                if (list.Count == 1)
+                if (samples.Count == 1)
                 {
                     g.DrawLine(observedCurrentPen, plot.Left, currentY, plot.Right, currentY);
                 }
                 else
                 {
                     PointF? previous = null;
-                    foreach (LiveRecordPoint item in list)
+                    foreach (LiveRecordPoint item in samples)
                     {
-                        PointF current = new PointF(xAt(item.Time), y(item.Value));
-                        if (previous.HasValue) g.DrawLine(line, previous.Value, current);
+                        PointF current = new PointF(xAt(item.Time), yAt(item.Value));
+                        if (previous.HasValue) g.DrawLine(tracePen, previous.Value, current);
                         previous = current;
                     }
                     g.DrawLine(observedCurrentPen, plot.Left, currentY, plot.Right, currentY);
@@ -238,35 +238,35 @@ namespace JallaLix
 
                 // Max captions are clamped so they stay below the title when the limit lies near
                 // the top of the plot.
-                g.DrawString("Max", small, maxText, r.Left + 10, Math.Max(r.Top + 34, maxY - 24));
-                g.DrawString("Recommended", small, maxText, r.Left + 10, Math.Max(r.Top + 48, maxY - 10));
-                g.DrawString("(" + recommendedMax.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, maxText, r.Left + 10, Math.Max(r.Top + 62, maxY + 4));
-                g.DrawString("Current", small, maxText, r.Left + 10, currentY - 16);
-                g.DrawString("(" + currentObserved.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, maxText, r.Left + 10, currentY);
+                g.DrawString("Max", small, maxText, frame.Left + 10, Math.Max(frame.Top + 34, maxY - 24));
+                g.DrawString("Recommended", small, maxText, frame.Left + 10, Math.Max(frame.Top + 48, maxY - 10));
+                g.DrawString("(" + recommendedMax.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, maxText, frame.Left + 10, Math.Max(frame.Top + 62, maxY + 4));
+                g.DrawString("Current", small, maxText, frame.Left + 10, currentY - 16);
+                g.DrawString("(" + currentObserved.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, maxText, frame.Left + 10, currentY);
                 // Min captions are clamped so they stay above the bottom edge when the limit lies
                 // near the bottom of the plot.
-                g.DrawString("Min", small, minText, r.Left + 10, Math.Min(r.Bottom - 62, minY - 24));
-                g.DrawString("Recommended", small, minText, r.Left + 10, Math.Min(r.Bottom - 48, minY - 10));
-                g.DrawString("(" + recommendedMin.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, minText, r.Left + 10, Math.Min(r.Bottom - 34, minY + 4));
+                g.DrawString("Min", small, minText, frame.Left + 10, Math.Min(frame.Bottom - 62, minY - 24));
+                g.DrawString("Recommended", small, minText, frame.Left + 10, Math.Min(frame.Bottom - 48, minY - 10));
+                g.DrawString("(" + recommendedMin.ToString("0.###", CultureInfo.InvariantCulture) + " " + unit + ")", small, minText, frame.Left + 10, Math.Min(frame.Bottom - 34, minY + 4));
 
-                g.DrawString(yMax.ToString("0.###", CultureInfo.InvariantCulture), small, text, plot.Left - 48, plot.Top - 6);
+                g.DrawString(yMax.ToString("0.###", CultureInfo.InvariantCulture), small, textBrush, plot.Left - 48, plot.Top - 6);
                 g.DrawString(recommendedMax.ToString("0.###", CultureInfo.InvariantCulture), small, maxText, plot.Left - 48, maxY - 7);
                 g.DrawString(currentObserved.ToString("0.###", CultureInfo.InvariantCulture), small, maxText, plot.Left - 48, currentY - 7);
                 g.DrawString(recommendedMin.ToString("0.###", CultureInfo.InvariantCulture), small, minText, plot.Left - 48, minY - 7);
-                g.DrawString(yMin.ToString("0.###", CultureInfo.InvariantCulture), small, text, plot.Left - 48, plot.Bottom - 10);
+                g.DrawString(yMin.ToString("0.###", CultureInfo.InvariantCulture), small, textBrush, plot.Left - 48, plot.Bottom - 10);
 
-                if (list.Count == 1)
+                if (samples.Count == 1)
                 {
-                    g.DrawString("-60 sec", small, text, plot.Left - 3, plot.Bottom + 8);
-                    g.DrawString("-45 sec", small, text, plot.Left + plot.Width / 4 - 12, plot.Bottom + 8);
-                    g.DrawString("-30 sec", small, text, plot.Left + plot.Width / 2 - 12, plot.Bottom + 8);
-                    g.DrawString("-15 sec", small, text, plot.Left + 3 * plot.Width / 4 - 12, plot.Bottom + 8);
-                    g.DrawString("0 sec (Now)", small, text, plot.Right - 64, plot.Bottom + 8);
+                    g.DrawString("-60 sec", small, textBrush, plot.Left - 3, plot.Bottom + 8);
+                    g.DrawString("-45 sec", small, textBrush, plot.Left + plot.Width / 4 - 12, plot.Bottom + 8);
+                    g.DrawString("-30 sec", small, textBrush, plot.Left + plot.Width / 2 - 12, plot.Bottom + 8);
+                    g.DrawString("-15 sec", small, textBrush, plot.Left + 3 * plot.Width / 4 - 12, plot.Bottom + 8);
+                    g.DrawString("0 sec (Now)", small, textBrush, plot.Right - 64, plot.Bottom + 8);
                 }
                 else
                 {
-                    g.DrawString(start.ToString("HH:mm:ss"), small, text, plot.Left - 3, plot.Bottom + 8);
-                    g.DrawString(end.ToString("HH:mm:ss") + " (Now)", small, text, plot.Right - 88, plot.Bottom + 8);
+                    g.DrawString(start.ToString("HH:mm:ss"), small, textBrush, plot.Left - 3, plot.Bottom + 8);
+                    g.DrawString(end.ToString("HH:mm:ss") + " (Now)", small, textBrush, plot.Right - 88, plot.Bottom + 8);
                 }
             }
         }

@@ -20,7 +20,7 @@ namespace JallaLix
         /// </summary>
         private static DataGridView MakeGrid(params string[] columns)
         {
-            DataGridView g = new DataGridView
+            DataGridView grid = new DataGridView
             {
                 Dock = DockStyle.Fill,
                 AllowUserToAddRows = false,
@@ -42,57 +42,57 @@ namespace JallaLix
             // The same colours are set on the default, alternating, rows and row-template styles,
             // so one style cannot override another with a stock colour when rows alternate or are
             // selected.
-            g.DefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
-            g.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
-            g.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
-            g.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-            g.AlternatingRowsDefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
-            g.AlternatingRowsDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
-            g.AlternatingRowsDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
-            g.AlternatingRowsDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-            g.RowsDefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
-            g.RowsDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
-            g.RowsDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
-            g.RowsDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-            g.RowTemplate.DefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
-            g.RowTemplate.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
-            g.RowTemplate.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
-            g.RowTemplate.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-            g.ColumnHeadersDefaultCellStyle.BackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
-            g.ColumnHeadersDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
-            g.ColumnHeadersDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
-            g.ColumnHeadersDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-            g.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9f, FontStyle.Regular);
+            grid.DefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
+            grid.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
+            grid.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
+            grid.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+            grid.AlternatingRowsDefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
+            grid.AlternatingRowsDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
+            grid.AlternatingRowsDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
+            grid.AlternatingRowsDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+            grid.RowsDefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
+            grid.RowsDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
+            grid.RowsDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
+            grid.RowsDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+            grid.RowTemplate.DefaultCellStyle.BackColor = Dm(Color.White, DarkInput);
+            grid.RowTemplate.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
+            grid.RowTemplate.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
+            grid.RowTemplate.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+            grid.ColumnHeadersDefaultCellStyle.BackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
+            grid.ColumnHeadersDefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
+            grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
+            grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+            grid.ColumnHeadersDefaultCellStyle.Font = new Font("Segoe UI", 9f, FontStyle.Regular);
 
-            g.RowTemplate.Height = 28;
+            grid.RowTemplate.Height = 28;
 
             // Each header text becomes a column; its name is the text with spaces removed, so
             // "Step Name" is found as "StepName". Two headers that differ only by spaces end up
             // with the same column name.
-            foreach (string c in columns)
+            foreach (string header in columns)
             {
-                int i = g.Columns.Add(
-                    c.Replace(" ", string.Empty),   // internal column name
-                    c);                              // visible header text
+                int index = grid.Columns.Add(
+                    header.Replace(" ", string.Empty),   // internal column name
+                    header);                              // visible header text
                 // Columns.Add returns the new index, which is used here instead of looking the
                 // column up by name.
-                DataGridViewColumn col = g.Columns[i];
-                col.SortMode = DataGridViewColumnSortMode.NotSortable;
+                DataGridViewColumn column = grid.Columns[index];
+                column.SortMode = DataGridViewColumnSortMode.NotSortable;
 
                 // List rows: keep the selected row neutral blue.
-                col.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
-                col.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
+                column.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(204, 228, 247), DarkSelection);
+                column.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
                 // Header cells get their own selection colours, the same as their normal ones, so
                 // a header does not light up when a row is selected.
-                col.HeaderCell.Style.BackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
-                col.HeaderCell.Style.ForeColor = Dm(Color.Black, DarkText);
-                col.HeaderCell.Style.SelectionBackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
-                col.HeaderCell.Style.SelectionForeColor = Dm(Color.Black, Color.White);
+                column.HeaderCell.Style.BackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
+                column.HeaderCell.Style.ForeColor = Dm(Color.Black, DarkText);
+                column.HeaderCell.Style.SelectionBackColor = Dm(Color.FromArgb(242, 242, 242), DarkHeader);
+                column.HeaderCell.Style.SelectionForeColor = Dm(Color.Black, Color.White);
             }
             // Called after all columns exist so the double-buffering setting covers the finished
             // grid.
-            EnableGridDoubleBuffering(g);
-            return g;
+            EnableGridDoubleBuffering(grid);
+            return grid;
         }
 
         // Replaces the first column with a button column so the list functions
@@ -385,7 +385,7 @@ namespace JallaLix
 
         private Button MakeWorkshopNavButton(string text)
         {
-            Button b = new Button
+            Button button = new Button
             {
                 Text = text,
                 Dock = DockStyle.Fill,
@@ -398,21 +398,21 @@ namespace JallaLix
                 ForeColor = Color.Black,
                 UseVisualStyleBackColor = false
             };
-            b.FlatAppearance.BorderColor = Color.FromArgb(205, 205, 205);
-            return b;
+            button.FlatAppearance.BorderColor = Color.FromArgb(205, 205, 205);
+            return button;
         }
 
         private Button MakeWorkshopQuickButton(string text)
         {
             // A width of 0 is passed because Dock Fill sets the width; the height is held between
             // 28 and 32.
-            Button b = MakeActionButton(text, 0);
-            b.Dock = DockStyle.Fill;
-            b.Height = 30;
-            b.MinimumSize = new Size(0, 28);
-            b.MaximumSize = new Size(4096, 32);
-            b.Margin = new Padding(0, 0, 0, 5);
-            return b;
+            Button button = MakeActionButton(text, 0);
+            button.Dock = DockStyle.Fill;
+            button.Height = 30;
+            button.MinimumSize = new Size(0, 28);
+            button.MaximumSize = new Size(4096, 32);
+            button.Margin = new Padding(0, 0, 0, 5);
+            return button;
         }
 
         /// <summary>
@@ -563,23 +563,23 @@ namespace JallaLix
             List<string> names = BuildEcuQuickActionNames(ecu);
             for (int i = 0; i < _quickActionButtons.Count; i++)
             {
-                Button b = _quickActionButtons[i];
+                Button button = _quickActionButtons[i];
                 // Buttons with no matching name stay visible but disabled as "ECU Action"
                 // placeholders, so the layout does not change size.
                 if (i < names.Count)
                 {
-                    b.Text = names[i];
+                    button.Text = names[i];
                     // Tag holds the pre-check text that the click handler can show.
-                    b.Tag = BuildQuickActionText(names[i]);
-                    b.Enabled = true;
-                    b.Visible = true;
+                    button.Tag = BuildQuickActionText(names[i]);
+                    button.Enabled = true;
+                    button.Visible = true;
                 }
                 else
                 {
-                    b.Text = "ECU Action";
-                    b.Tag = string.Empty;
-                    b.Enabled = false;
-                    b.Visible = true;
+                    button.Text = "ECU Action";
+                    button.Tag = string.Empty;
+                    button.Enabled = false;
+                    button.Visible = true;
                 }
             }
         }

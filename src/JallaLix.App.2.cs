@@ -18,10 +18,10 @@ namespace JallaLix
         {
             try
             {
-                foreach (string p in expectedPaths)
+                foreach (string path in expectedPaths)
                 {
-                    if (!string.IsNullOrWhiteSpace(p) && File.Exists(p))
-                        return p;
+                    if (!string.IsNullOrWhiteSpace(path) && File.Exists(path))
+                        return path;
                 }
             }
             catch { }
@@ -31,7 +31,7 @@ namespace JallaLix
 
         private List<string> BuildHelpCandidatePaths()
         {
-            List<string> list = new List<string>();
+            List<string> candidates = new List<string>();
 
             try
             {
@@ -42,11 +42,11 @@ namespace JallaLix
                 string wsdc32 = Path.Combine(dataDir, "Help", "WSDC32");
                 string appDir = Application.StartupPath;
 
-                string dir = _currentCatalogEcu == null ? string.Empty : CleanText(_currentCatalogEcu.dir);
+                string ecuDir = _currentCatalogEcu == null ? string.Empty : CleanText(_currentCatalogEcu.dir);
                 string helpDir = _currentCatalogEcu == null ? string.Empty : CleanText(_currentCatalogEcu.helpDir);
 
-                if (_currentDefinition != null && _currentDefinition.sourceMap != null && string.IsNullOrWhiteSpace(dir))
-                    dir = CleanText(_currentDefinition.sourceMap.folder);
+                if (_currentDefinition != null && _currentDefinition.sourceMap != null && string.IsNullOrWhiteSpace(ecuDir))
+                    ecuDir = CleanText(_currentDefinition.sourceMap.folder);
 
                 // ------------------------------------------------------
                 // ECU-specific Backend help file names.
@@ -57,13 +57,13 @@ namespace JallaLix
                     string flat = helpDir + "_" + langCodeUpper;
                     string flatFile = helpDir + "_" + langCodeUpper + ".HLP";
 
-                    list.Add(Path.Combine(wsdc32, flat, flatFile));
-                    list.Add(Path.Combine(appDir, flat, flatFile));
+                    candidates.Add(Path.Combine(wsdc32, flat, flatFile));
+                    candidates.Add(Path.Combine(appDir, flat, flatFile));
 
                     if (!string.Equals(langCode, "ing", StringComparison.OrdinalIgnoreCase))
                     {
-                        list.Add(Path.Combine(wsdc32, helpDir + "_ING", helpDir + "_ING.HLP"));
-                        list.Add(Path.Combine(appDir, helpDir + "_ING", helpDir + "_ING.HLP"));
+                        candidates.Add(Path.Combine(wsdc32, helpDir + "_ING", helpDir + "_ING.HLP"));
+                        candidates.Add(Path.Combine(appDir, helpDir + "_ING", helpDir + "_ING.HLP"));
                     }
                 }
 
@@ -71,18 +71,18 @@ namespace JallaLix
                 // Shared Backend message/help file names.
                 // Example: ICU_PVM4\HelpStandardSD1_ita.hlp
                 // ------------------------------------------------------
-                if (!string.IsNullOrWhiteSpace(dir))
+                if (!string.IsNullOrWhiteSpace(ecuDir))
                 {
-                    list.Add(Path.Combine(wsdc32, dir, "HelpStandardSD1_" + langCode + ".hlp"));
-                    list.Add(Path.Combine(appDir, dir, "HelpStandardSD1_" + langCode + ".hlp"));
+                    candidates.Add(Path.Combine(wsdc32, ecuDir, "HelpStandardSD1_" + langCode + ".hlp"));
+                    candidates.Add(Path.Combine(appDir, ecuDir, "HelpStandardSD1_" + langCode + ".hlp"));
 
-                    list.Add(Path.Combine(dataDir, "help", dir, "HelpStandardSD1_" + langCode + ".hlp"));
+                    candidates.Add(Path.Combine(dataDir, "help", ecuDir, "HelpStandardSD1_" + langCode + ".hlp"));
 
                     if (!string.Equals(langCode, "ing", StringComparison.OrdinalIgnoreCase))
                     {
-                        list.Add(Path.Combine(wsdc32, dir, "HelpStandardSD1_ing.hlp"));
-                        list.Add(Path.Combine(appDir, dir, "HelpStandardSD1_ing.hlp"));
-                        list.Add(Path.Combine(dataDir, "help", dir, "HelpStandardSD1_ing.hlp"));
+                        candidates.Add(Path.Combine(wsdc32, ecuDir, "HelpStandardSD1_ing.hlp"));
+                        candidates.Add(Path.Combine(appDir, ecuDir, "HelpStandardSD1_ing.hlp"));
+                        candidates.Add(Path.Combine(dataDir, "help", ecuDir, "HelpStandardSD1_ing.hlp"));
                     }
                 }
 
@@ -99,21 +99,21 @@ namespace JallaLix
                     {
                         string flat = helpDir + "_" + langCodeUpper;
                         string flatFile = helpDir + "_" + langCodeUpper + ".HLP";
-                        list.Add(Path.Combine(root, flat, flatFile));
+                        candidates.Add(Path.Combine(root, flat, flatFile));
                         if (!string.Equals(langCode, "ing", StringComparison.OrdinalIgnoreCase))
-                            list.Add(Path.Combine(root, helpDir + "_ING", helpDir + "_ING.HLP"));
+                            candidates.Add(Path.Combine(root, helpDir + "_ING", helpDir + "_ING.HLP"));
                     }
-                    if (!string.IsNullOrWhiteSpace(dir))
+                    if (!string.IsNullOrWhiteSpace(ecuDir))
                     {
-                        list.Add(Path.Combine(root, dir, "HelpStandardSD1_" + langCode + ".hlp"));
+                        candidates.Add(Path.Combine(root, ecuDir, "HelpStandardSD1_" + langCode + ".hlp"));
                         if (!string.Equals(langCode, "ing", StringComparison.OrdinalIgnoreCase))
-                            list.Add(Path.Combine(root, dir, "HelpStandardSD1_ing.hlp"));
+                            candidates.Add(Path.Combine(root, ecuDir, "HelpStandardSD1_ing.hlp"));
                     }
                 }
             }
             catch { }
 
-            return list.Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            return candidates.Where(p => !string.IsNullOrWhiteSpace(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private string HelpLanguageCode()
@@ -143,11 +143,11 @@ namespace JallaLix
                     return null;
 
                 string expectedName = Path.GetFileName(target);
-                string msg = TextExactHelpMissingImportQuestion() + Environment.NewLine + Environment.NewLine +
+                string question = TextExactHelpMissingImportQuestion() + Environment.NewLine + Environment.NewLine +
                              TextExpectedHelpFile() + Environment.NewLine + target;
-                DialogResult ask = MessageBox.Show(this, msg, TextOpenHelp(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+                DialogResult answer = MessageBox.Show(this, question, TextOpenHelp(), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
 
-                if (ask != DialogResult.Yes)
+                if (answer != DialogResult.Yes)
                     return null;
 
                 using (OpenFileDialog dlg = new OpenFileDialog())
@@ -254,19 +254,19 @@ namespace JallaLix
                     if (string.IsNullOrWhiteSpace(expected))
                         continue;
 
-                    string rel;
+                    string relativePath;
                     if (expected.StartsWith(helpRoot, StringComparison.OrdinalIgnoreCase))
-                        rel = expected.Substring(helpRoot.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                        relativePath = expected.Substring(helpRoot.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     else
                     {
-                        int idx = expected.IndexOf("WSDC32", StringComparison.OrdinalIgnoreCase);
-                        if (idx >= 0)
-                            rel = expected.Substring(idx + "WSDC32".Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                        int wsdc32Index = expected.IndexOf("WSDC32", StringComparison.OrdinalIgnoreCase);
+                        if (wsdc32Index >= 0)
+                            relativePath = expected.Substring(wsdc32Index + "WSDC32".Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                         else
                             continue;
                     }
 
-                    string html = Path.ChangeExtension(rel, ".html");
+                    string html = Path.ChangeExtension(relativePath, ".html");
                     string candidate = Path.Combine(generatedRoot, html);
                     if (File.Exists(candidate))
                         return candidate;
@@ -451,38 +451,38 @@ namespace JallaLix
                 if (items == null || items.Count == 0)
                     return string.Empty;
 
-                List<string> clean = new List<string>();
+                List<string> cleanLines = new List<string>();
                 foreach (string raw in items)
                 {
-                    string c = CleanText(raw);
-                    if (!string.IsNullOrWhiteSpace(c) && !IsInternalFaultLanguageUiNoise(c))
-                        clean.Add(c);
+                    string line = CleanText(raw);
+                    if (!string.IsNullOrWhiteSpace(line) && !IsInternalFaultLanguageUiNoise(line))
+                        cleanLines.Add(line);
                 }
-                if (clean.Count == 0 || !clean.Any(IsActionableWorkshopCheckLine))
+                if (cleanLines.Count == 0 || !cleanLines.Any(IsActionableWorkshopCheckLine))
                     return string.Empty;
 
                 string title = FaultDescriptionForLanguage(f);
                 string hint = Normalize((title ?? string.Empty) + " " + (f.description ?? string.Empty) + " " + (f.name ?? string.Empty) + " " + Convert.ToString(f.code ?? f.id ?? f.address ?? string.Empty) + " " + (f.general ?? string.Empty));
-                HashSet<string> stop = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+                HashSet<string> stopWords = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                 {
                     "fault", "error", "check", "checking", "diagnosis", "diagnostic", "sensor", "value", "values",
                     "status", "present", "stored", "control", "unit", "ecu", "code"
                 };
                 List<string> tokens = new List<string>();
-                foreach (string tok in Regex.Split(hint, "[^a-z0-9]+"))
+                foreach (string part in Regex.Split(hint, "[^a-z0-9]+"))
                 {
-                    string t = tok.Trim();
-                    if (t.Length < 3) continue;
-                    if (stop.Contains(t)) continue;
-                    if (!tokens.Contains(t, StringComparer.OrdinalIgnoreCase)) tokens.Add(t);
+                    string token = part.Trim();
+                    if (token.Length < 3) continue;
+                    if (stopWords.Contains(token)) continue;
+                    if (!tokens.Contains(token, StringComparer.OrdinalIgnoreCase)) tokens.Add(token);
                 }
 
                 int bestStart = -1;
                 int bestScore = 0;
-                for (int i = 0; i < clean.Count; i++)
+                for (int i = 0; i < cleanLines.Count; i++)
                 {
-                    int score = ScoreTextForFaultFinding(clean[i], tokens);
-                    string n = Normalize(clean[i]);
+                    int score = ScoreTextForFaultFinding(cleanLines[i], tokens);
+                    string n = Normalize(cleanLines[i]);
                     // Extra preference for wording that matches the selected fault side/position.
                     if (hint.Contains("front") && n.Contains("front")) score += 8;
                     if (hint.Contains("rear") && n.Contains("rear")) score += 8;
@@ -502,14 +502,14 @@ namespace JallaLix
                 if (bestStart >= 0 && bestScore >= 6)
                 {
                     start = Math.Max(0, bestStart - 2);
-                    end = Math.Min(clean.Count, bestStart + 14);
+                    end = Math.Min(cleanLines.Count, bestStart + 14);
                 }
                 else
                 {
-                    int diagnosisStart = clean.FindIndex(x => Normalize(x).Contains("diagnosis"));
+                    int diagnosisStart = cleanLines.FindIndex(x => Normalize(x).Contains("diagnosis"));
                     if (diagnosisStart < 0) diagnosisStart = 0;
                     start = diagnosisStart;
-                    end = Math.Min(clean.Count, diagnosisStart + 18);
+                    end = Math.Min(cleanLines.Count, diagnosisStart + 18);
                 }
 
                 List<string> lines = new List<string>();
@@ -518,9 +518,9 @@ namespace JallaLix
                 lines.Add("Recommended checks. Compare with live ECU values before replacing parts.");
                 for (int i = start; i < end; i++)
                 {
-                    string t = ReleaseUiText(clean[i]);
-                    if (t.Length > 170) t = t.Substring(0, 167) + "...";
-                    lines.Add("- " + t);
+                    string text = ReleaseUiText(cleanLines[i]);
+                    if (text.Length > 170) text = text.Substring(0, 167) + "...";
+                    lines.Add("- " + text);
                 }
                 return string.Join(Environment.NewLine, lines.ToArray());
             }

@@ -32,15 +32,15 @@ namespace JallaLix
 
             if (!isJapanese && !string.IsNullOrWhiteSpace(f.guide)) return CleanFaultGuideText(f.guide);
 
-            string txt = Normalize(
+            string faultText = Normalize(
                 (f.name ?? string.Empty) + " " +
                 (f.description ?? string.Empty) + " " +
                 Convert.ToString(f.code ?? f.id ?? f.address ?? string.Empty)
             );
 
-            if (string.IsNullOrWhiteSpace(txt)) return string.Empty;
+            if (string.IsNullOrWhiteSpace(faultText)) return string.Empty;
 
-            if (txt.Contains("commun") || txt.Contains("can") || txt.Contains("serial") || txt.Contains("line"))
+            if (faultText.Contains("commun") || faultText.Contains("can") || faultText.Contains("serial") || faultText.Contains("line"))
             {
                 if (isJapanese) return "通信故障: ECUが正しく応答していません。正しいECUが選択され、イグニッションがONであることを確認し、ECU電源/アース、コネクタピン、診断/CAN/K-line配線を点検してください。";
                 if (plainDa) return "Kommunikationsfejl: ECU'en svarer ikke korrekt. Kontroller at korrekt ECU er valgt, at tænding er ON, samt ECU strøm/stel, stikben og diagnose/CAN/K-line ledninger.";
@@ -51,7 +51,7 @@ namespace JallaLix
                 return "Communication fault: the ECU is not replying correctly. Check that the correct ECU is selected, ignition is ON, then check ECU power/ground, connector pins, and diagnostic/CAN/K-line wiring.";
             }
 
-            if (txt.Contains("voltage") || txt.Contains("battery") || txt.Contains("supply"))
+            if (faultText.Contains("voltage") || faultText.Contains("battery") || faultText.Contains("supply"))
             {
                 if (isJapanese) return "電圧/電源系統の故障: バッテリーまたはECU電源が低い、不安定、またはありません。安定化電源を使用し、ヒューズ、リレー、アース、ECU電源ピンを点検してください。";
                 if (plainDa) return "Spændings-/forsyningsfejl: Batteri eller ECU forsyning er for lav, ustabil eller mangler. Brug stabil strømforsyning, kontroller sikringer, relæer, stel og ECU forsyningsben.";
@@ -62,7 +62,7 @@ namespace JallaLix
                 return "Voltage/supply fault: battery or ECU supply is low, unstable, or missing. Use stable support power, then check fuses, relays, grounds, and ECU supply pins.";
             }
 
-            if (txt.Contains("short") || txt.Contains("open") || txt.Contains("no contact") || txt.Contains("circuit") || txt.Contains("interruption"))
+            if (faultText.Contains("short") || faultText.Contains("open") || faultText.Contains("no contact") || faultText.Contains("circuit") || faultText.Contains("interruption"))
             {
                 if (isJapanese) return "回路故障: 通常は配線断線、接触不良、または短絡です。コネクタ嵌合、配線導通、ヒューズ/リレー電源、アース/プラス、故障文に記載された部品を点検してください。";
                 if (plainDa) return "Kredsløbsfejl: Der er typisk afbrudt ledning, dårlig kontakt eller kortslutning. Kontroller stik, ledningsnet, sikring/relæforsyning, stel/plus og komponenten nævnt i fejlen.";
@@ -73,7 +73,7 @@ namespace JallaLix
                 return "Circuit fault: usually an open wire, bad contact, or short circuit. Check connector fitment, wiring continuity, fuse/relay supply, ground/positive, and the component named in the fault.";
             }
 
-            if (txt.Contains("sensor") || txt.Contains("potentiometer") || txt.Contains("temperature") || txt.Contains("pressure") || txt.Contains("level") || txt.Contains("speed") || txt.Contains("rpm") || txt.Contains("rev"))
+            if (faultText.Contains("sensor") || faultText.Contains("potentiometer") || faultText.Contains("temperature") || faultText.Contains("pressure") || faultText.Contains("level") || faultText.Contains("speed") || faultText.Contains("rpm") || faultText.Contains("rev"))
             {
                 if (isJapanese) return "センサー/値の故障: ECUが実車状態と一致しない値を検出しています。ライブデータを実車状態と比較し、基準電圧、アース、コネクタ、配線、センサーを点検してください。";
                 if (plainDa) return "Sensor-/værdi-fejl: ECU'en ser en værdi som ikke passer. Sammenlign livedata med bilens faktiske tilstand, kontroller reference, stel, stik, ledning og sensoren.";
@@ -84,7 +84,7 @@ namespace JallaLix
                 return "Sensor/value fault: the ECU sees a value that does not match the vehicle condition. Compare live data with the real condition, then check reference voltage, ground, connector, wiring, and the sensor.";
             }
 
-            if (txt.Contains("relay") || txt.Contains("pump") || txt.Contains("valve") || txt.Contains("solenoid") || txt.Contains("motor") || txt.Contains("actuator") || txt.Contains("injector") || txt.Contains("lamp"))
+            if (faultText.Contains("relay") || faultText.Contains("pump") || faultText.Contains("valve") || faultText.Contains("solenoid") || faultText.Contains("motor") || faultText.Contains("actuator") || faultText.Contains("injector") || faultText.Contains("lamp"))
             {
                 if (isJapanese) return "出力/アクチュエータ故障: ECUが選択した出力を正しく制御または検出できません。該当するアクチュエータテストを実行し、応答を確認してから、ヒューズ/リレー、電源、アース、配線、負荷部品を点検してください。";
                 if (plainDa) return "Udgangs-/aktuatorfejl: ECU'en kan ikke styre eller se den valgte udgang korrekt. Kør matchende aktuatortest, lyt/mål respons, og kontroller sikring, relæ, strøm, stel, ledning og komponent.";
@@ -95,7 +95,7 @@ namespace JallaLix
                 return "Output/actuator fault: the ECU cannot control or see the selected output correctly. Run the matching actuator test, listen/measure for response, then check fuse/relay, supply, ground, wiring, and the component load.";
             }
 
-            if (txt.Contains("configuration") || txt.Contains("coding") || txt.Contains("calibration") || txt.Contains("learning"))
+            if (faultText.Contains("configuration") || faultText.Contains("coding") || faultText.Contains("calibration") || faultText.Contains("learning"))
             {
                 if (isJapanese) return "設定/適応故障: 車両装備とコーディングを確認し、正しいモデル/ECUを使用してください。ガイド機能は安定したバッテリー電圧でのみ実行してください。";
                 if (plainDa) return "Konfiguration/tilpasning: Kontroller bilens udstyr og kodning, brug korrekt model/ECU, og udfør kun proceduren med stabil batterispænding.";

@@ -388,26 +388,26 @@ namespace JallaLix
             // reference, ID, help. With English selected, section "A1", general "42" and help "H7"
             // give "Reference: A1 / ID: 42 / Help: H7". If only help is set, the result is "Help:
             // H7" with no separators.
-            List<string> list = new List<string>();
+            List<string> parts = new List<string>();
             if (!string.IsNullOrWhiteSpace(section))
             {
                 // The labels follow the selected UI language through TextReferenceLabel and
                 // TextHelpLabel. The "ID" label is the same in every language.
-                list.Add(TextReferenceLabel() + ": " + section);
+                parts.Add(TextReferenceLabel() + ": " + section);
             }
             if (!string.IsNullOrWhiteSpace(general))
             {
-                list.Add("ID: " + general);
+                parts.Add("ID: " + general);
             }
             if (!string.IsNullOrWhiteSpace(help))
             {
-                list.Add(TextHelpLabel() + ": " + help);
+                parts.Add(TextHelpLabel() + ": " + help);
             }
             // An empty list means none of the three labelled fields had content. Only then is
             // comment used, so a fault with both a section and a comment shows only the section.
-            if (list.Count > 0)
+            if (parts.Count > 0)
             {
-                return string.Join(" / ", list.ToArray());
+                return string.Join(" / ", parts.ToArray());
             }
 
             // comment is returned as cleaned, even when blank. Callers can therefore receive an

@@ -97,20 +97,20 @@ namespace JallaLix
 
         // Replaces the first column with a button column so the list functions
         // are directly clickable.
-        private static void MakeFunctionColumnButtonLike(DataGridView g)
+        private static void MakeFunctionColumnButtonLike(DataGridView grid)
         {
             // Does nothing for a missing or empty grid; any error during the swap is swallowed,
             // which can leave the grid without its first column.
-            if (g == null || g.Columns.Count == 0) return;
+            if (grid == null || grid.Columns.Count == 0) return;
             try
             {
                 // Name and header are kept so code that finds the column by name still finds the
                 // button column.
-                string name = g.Columns[0].Name;
-                string header = g.Columns[0].HeaderText;
+                string name = grid.Columns[0].Name;
+                string header = grid.Columns[0].HeaderText;
                 // A column's type cannot be changed in place, so the text column is removed and a
                 // button column is put back at index 0.
-                g.Columns.RemoveAt(0);
+                grid.Columns.RemoveAt(0);
 
                 DataGridViewButtonColumn buttonColumn = new DataGridViewButtonColumn
                 {
@@ -127,28 +127,28 @@ namespace JallaLix
                 buttonColumn.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
                 buttonColumn.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(235, 244, 255), DarkSelection);
                 buttonColumn.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-                g.Columns.Insert(0, buttonColumn);
+                grid.Columns.Insert(0, buttonColumn);
                 // The taller row template only affects rows added after this call, so it has to
                 // run before the grid is filled.
-                g.RowTemplate.Height = 34;
-                g.Cursor = Cursors.Hand;
+                grid.RowTemplate.Height = 34;
+                grid.Cursor = Cursors.Hand;
             }
             catch { }
         }
 
         // Diagnostic tables show a Run button in the last column.
-        private static void MakeRunColumnButtonLike(DataGridView g)
+        private static void MakeRunColumnButtonLike(DataGridView grid)
         {
             // Same guard and silent catch as the first-column version; a one-column grid has its
             // only column replaced.
-            if (g == null || g.Columns.Count == 0) return;
+            if (grid == null || grid.Columns.Count == 0) return;
             try
             {
                 // Index of the last column, which is also where the button column goes back in.
-                int last = g.Columns.Count - 1;
-                string name = g.Columns[last].Name;
-                string header = g.Columns[last].HeaderText;
-                g.Columns.RemoveAt(last);
+                int last = grid.Columns.Count - 1;
+                string name = grid.Columns[last].Name;
+                string header = grid.Columns[last].HeaderText;
+                grid.Columns.RemoveAt(last);
 
                 DataGridViewButtonColumn buttonColumn = new DataGridViewButtonColumn
                 {
@@ -165,11 +165,11 @@ namespace JallaLix
                 buttonColumn.DefaultCellStyle.ForeColor = Dm(Color.Black, DarkText);
                 buttonColumn.DefaultCellStyle.SelectionBackColor = Dm(Color.FromArgb(235, 244, 255), DarkSelection);
                 buttonColumn.DefaultCellStyle.SelectionForeColor = Dm(Color.Black, Color.White);
-                g.Columns.Insert(last, buttonColumn);
+                grid.Columns.Insert(last, buttonColumn);
                 // 30 here against 34 for the function column: whichever of the two calls runs last
                 // sets the row height.
-                g.RowTemplate.Height = 30;
-                g.Cursor = Cursors.Hand;
+                grid.RowTemplate.Height = 30;
+                grid.Cursor = Cursors.Hand;
             }
             catch { }
         }

@@ -387,7 +387,7 @@ namespace JallaLix
                 title.Top = 0;
                 title.Width = w;
                 title.Height = 58;
-                title.Padding = new Padding(RestrictedWorkshopUnlockHours, 0, 0, 0);
+                title.Padding = new Padding(24, 0, 0, 0);
                 title.BackColor = BrandLogoYellow();
                 title.ForeColor = Color.Black;
                 title.Font = GuidedHeaderFont();

@@ -80,7 +80,7 @@ namespace JallaLix
                 progressForm.ClientSize = new Size(360, 86);
                 progressForm.ShowInTaskbar = false;
                 // The progress window follows the look that is running now, not the target look.
-                progressForm.BackColor = !_darkModeEnabled ? SystemColors.Control : Color.FromArgb(32, 32, 36);
+                progressForm.BackColor = !_darkModeEnabled ? SystemColors.Control : DarkBase;
                 progressForm.ForeColor = !_darkModeEnabled ? SystemColors.ControlText : Color.FromArgb(230, 230, 230);
 
                 marqueeLabel = new Label();
@@ -634,8 +634,8 @@ namespace JallaLix
                     b.FlatStyle = FlatStyle.Flat;
                     b.FlatAppearance.BorderColor = DarkButtonBorder;
                     b.FlatAppearance.BorderSize = 1;
-                    b.FlatAppearance.MouseOverBackColor = Color.FromArgb(70, 70, 78);
-                    b.FlatAppearance.MouseDownBackColor = Color.FromArgb(84, 84, 94);
+                    b.FlatAppearance.MouseOverBackColor = DarkHover;
+                    b.FlatAppearance.MouseDownBackColor = DarkPressed;
                     b.BackColor = DarkButton;
                 }
                 if (IsNeutralDarkFore(b.ForeColor)) b.ForeColor = DarkText;

@@ -19,17 +19,17 @@ namespace JallaLix
         private void RunCodingAssistantAction(GuidedProcedureUiRow guide)
         {
             if (guide == null) return;
-            string n = (guide.Name ?? "").ToLowerInvariant();
+            string lowerName = (guide.Name ?? "").ToLowerInvariant();
             // The flash checks come before the "market"/"coding assistant" test below, so a name
             // matching both always opens the flash manager. Matching is a case-insensitive
             // substring test, and a null name becomes empty, so it matches no keyword here.
-            if (IsUnifiedFlashBackupRestoreGuide(guide) || n.Contains("flash ecu") || n.Contains("flash manager") || n.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
-            if (n.Contains("tcu settings") || n.Contains("tcu data")) { RunFlashBackupRestoreManager(guide, "TCU Settings/Data Manager"); return; }
+            if (IsUnifiedFlashBackupRestoreGuide(guide) || lowerName.Contains("flash ecu") || lowerName.Contains("flash manager") || lowerName.Contains("ecu flash")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash ECU"); return; }
+            if (lowerName.Contains("tcu settings") || lowerName.Contains("tcu data")) { RunFlashBackupRestoreManager(guide, "TCU Settings/Data Manager"); return; }
             // This branch only builds and shows a text report. It does not start the
             // backup/restore dialog.
-            if (n.Contains("raw coding") || n.Contains("variant data")) { AppendLog("Coding Assistant read-only decode prepared: " + CurrentEcuTitle()); ShowGuidedResultDialog(guide.Name, BuildRawCodingVariantReport()); SetStatus("Raw Coding / Variant Data shown read-only."); return; }
-            if (n.Contains("backup current variant") || n.Contains("make ecu backup") || n.Contains("restore previous backup") || n.Contains("coding vault")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash/Backup/Restore"); return; }
-            if (n.Contains("market") || n.Contains("coding assistant"))
+            if (lowerName.Contains("raw coding") || lowerName.Contains("variant data")) { AppendLog("Coding Assistant read-only decode prepared: " + CurrentEcuTitle()); ShowGuidedResultDialog(guide.Name, BuildRawCodingVariantReport()); SetStatus("Raw Coding / Variant Data shown read-only."); return; }
+            if (lowerName.Contains("backup current variant") || lowerName.Contains("make ecu backup") || lowerName.Contains("restore previous backup") || lowerName.Contains("coding vault")) { RunFlashBackupRestoreManager(guide, !string.IsNullOrWhiteSpace(guide.Name) ? guide.Name : "Flash/Backup/Restore"); return; }
+            if (lowerName.Contains("market") || lowerName.Contains("coding assistant"))
             {
                 RunCodingAssistantBackupRestoreWorkflow(guide);
                 return;

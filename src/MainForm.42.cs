@@ -372,24 +372,24 @@ namespace JallaLix
         {
             try
             {
-                Action<DataGridViewCellStyle> sw = delegate (DataGridViewCellStyle st)
+                Action<DataGridViewCellStyle> swapForeColor = delegate (DataGridViewCellStyle st)
                 {
                     if (st == null) return;
                     if (IsRethemeableForeground(st.ForeColor, target)) st.ForeColor = target;
                 };
                 // Alternating, header and row-header styles are included so that every default
                 // style moves to the new brand color together.
-                sw(grid.DefaultCellStyle);
-                sw(grid.AlternatingRowsDefaultCellStyle);
-                sw(grid.RowsDefaultCellStyle);
-                sw(grid.ColumnHeadersDefaultCellStyle);
-                sw(grid.RowHeadersDefaultCellStyle);
-                if (grid.RowTemplate != null) sw(grid.RowTemplate.DefaultCellStyle);
+                swapForeColor(grid.DefaultCellStyle);
+                swapForeColor(grid.AlternatingRowsDefaultCellStyle);
+                swapForeColor(grid.RowsDefaultCellStyle);
+                swapForeColor(grid.ColumnHeadersDefaultCellStyle);
+                swapForeColor(grid.RowHeadersDefaultCellStyle);
+                if (grid.RowTemplate != null) swapForeColor(grid.RowTemplate.DefaultCellStyle);
                 foreach (DataGridViewColumn col in grid.Columns)
                 {
                     if (col == null) continue;
-                    sw(col.DefaultCellStyle);
-                    if (col.HeaderCell != null) sw(col.HeaderCell.Style);
+                    swapForeColor(col.DefaultCellStyle);
+                    if (col.HeaderCell != null) swapForeColor(col.HeaderCell.Style);
                 }
                 // Uses the same 60000 rows-times-columns limit as the dark grid pass, so per-cell
                 // text is recolored on exactly the grids whose cell backgrounds were darkened.
@@ -397,12 +397,12 @@ namespace JallaLix
                 foreach (DataGridViewRow row in grid.Rows)
                 {
                     if (row == null) continue;
-                    sw(row.DefaultCellStyle);
+                    swapForeColor(row.DefaultCellStyle);
                     if (weight <= 60000L)
                     {
                         foreach (DataGridViewCell cell in row.Cells)
                         {
-                            if (cell != null && cell.HasStyle) sw(cell.Style);
+                            if (cell != null && cell.HasStyle) swapForeColor(cell.Style);
                         }
                     }
                 }

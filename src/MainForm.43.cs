@@ -33,8 +33,8 @@ namespace JallaLix
                 // With no active brand the key is empty and matching runs across whatever the
                 // matcher accepts for an empty key.
                 string brandKey = BrandContext.Current == null ? string.Empty : BrandContext.Current.Key;
-                JalvalixVinMatchResult m = JalvalixVinDetect.MatchVehicle(brandKey, _dataDir, _vehicles, vin);
-                if (!m.Success || string.IsNullOrWhiteSpace(m.MatchedModelId))
+                JalvalixVinMatchResult vinMatch = JalvalixVinDetect.MatchVehicle(brandKey, _dataDir, _vehicles, vin);
+                if (!vinMatch.Success || string.IsNullOrWhiteSpace(vinMatch.MatchedModelId))
                 {
                     AppendLog("VIN Detect before ALL scan: no model match for VIN " + vin + ".");
                     return;
@@ -43,7 +43,7 @@ namespace JallaLix
                 VehicleItem matched = null;
                 foreach (VehicleItem v in _vehicles)
                 {
-                    if (v != null && string.Equals(v.id, m.MatchedModelId, StringComparison.OrdinalIgnoreCase))
+                    if (v != null && string.Equals(v.id, vinMatch.MatchedModelId, StringComparison.OrdinalIgnoreCase))
                     {
                         matched = v;
                         break;
@@ -99,7 +99,7 @@ namespace JallaLix
                 // sees the new selection.
                 SetVinTextBoxValue(vin, true);
                 RefreshVinFromDetection();
-                AppendLog("VIN Detect before ALL scan matched: " + (m.MatchedModelName ?? matched.name));
+                AppendLog("VIN Detect before ALL scan matched: " + (vinMatch.MatchedModelName ?? matched.name));
             }
             catch (Exception ex)
             {
@@ -290,10 +290,10 @@ namespace JallaLix
                 try
                 {
                     string composed = context + Environment.NewLine + Environment.NewLine + "OPERATOR REPLY:" + Environment.NewLine + prompt;
-                    JalvalixAiRouterResult rr = JalvalixAiRouter.Route(composed, JalvalixAiClient.DefaultSystemPrefix() + " Answer inside the TX/RX log. Use concise workshop steps. If a vehicle action is needed, ask the operator during the visible step before it happens.", false, JalvalixAiRouteMode.Auto, "txrx_reply");
+                    JalvalixAiRouterResult routed = JalvalixAiRouter.Route(composed, JalvalixAiClient.DefaultSystemPrefix() + " Answer inside the TX/RX log. Use concise workshop steps. If a vehicle action is needed, ask the operator during the visible step before it happens.", false, JalvalixAiRouteMode.Auto, "txrx_reply");
                     // Falls back from text to error to a fixed message, so the log line is never
                     // null. The shown text is cut to 1800 characters.
-                    answer = rr.Text ?? rr.Error ?? "AI returned no response.";
+                    answer = routed.Text ?? routed.Error ?? "AI returned no response.";
                 }
                 catch (Exception ex)
                 {
@@ -615,11 +615,11 @@ namespace JallaLix
             try
             {
                 if (_rawLog == null || string.IsNullOrWhiteSpace(_rawLog.Text)) return string.Empty;
-                string r = _rawLog.Text;
+                string logText = _rawLog.Text;
                 // Tail of 12000 characters, not the head, so the newest traffic survives. In the
                 // full snapshot this is further capped at 8000.
-                if (r.Length > 12000) r = r.Substring(r.Length - 12000);
-                return r;
+                if (logText.Length > 12000) logText = logText.Substring(logText.Length - 12000);
+                return logText;
             }
             catch
             {

@@ -241,16 +241,16 @@ namespace JallaLix
                 lines.Add("No data shown yet.");
         }
 
-        private static string SanitizeFileName(string s)
+        private static string SanitizeFileName(string name)
         {
-            if (string.IsNullOrWhiteSpace(s))
+            if (string.IsNullOrWhiteSpace(name))
                 return "Report";
 
             // Each invalid file-name character is replaced with an underscore, and spaces are
             // replaced too. Example: "A/B C" becomes "A_B_C".
             foreach (char invalid in Path.GetInvalidFileNameChars())
-                s = s.Replace(invalid, '_');
-            return s.Replace(' ', '_');
+                name = name.Replace(invalid, '_');
+            return name.Replace(' ', '_');
         }
 
         private void PrintCurrentReport()
@@ -412,16 +412,16 @@ namespace JallaLix
             e.HasMorePages = false;
         }
 
-        private static string TrimForPrint(string s, int max)
+        private static string TrimForPrint(string text, int max)
         {
             // Null input comes back as an empty string, so DrawString always receives a non-null
             // value.
-            if (string.IsNullOrEmpty(s) || s.Length <= max)
-                return s ?? string.Empty;
+            if (string.IsNullOrEmpty(text) || text.Length <= max)
+                return text ?? string.Empty;
             // Three characters are reserved for the ellipsis, so the result is exactly max
             // characters long. Example: a 60-character description with max 44 becomes 41
             // characters plus "...". If max is below 3, the result is only "...".
-            return s.Substring(0, Math.Max(0, max - 3)) + "...";
+            return text.Substring(0, Math.Max(0, max - 3)) + "...";
         }
 
         private void StartLive()

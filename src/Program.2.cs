@@ -65,34 +65,34 @@ namespace JallaLix
             int found = -1;
             for (int i = 0; i < _deviceCombo.Items.Count; i++)
             {
-                JDeviceInfo d = _deviceCombo.Items[i] as JDeviceInfo;
+                JDeviceInfo device = _deviceCombo.Items[i] as JDeviceInfo;
                 // Entries that are not JDeviceInfo, and simulation or native entries, are never
                 // picked as the last used real VCI.
-                if (d == null || IsSimulationDevice(d) || IsNativeProviderDevice(d)) continue;
+                if (device == null || IsSimulationDevice(device) || IsNativeProviderDevice(device)) continue;
                 // Each device is tested in this order: exact DLL path, then key, then DLL file
                 // name, then exact name, then name containing the stored name. The first device
                 // that passes any test wins, even if a later device would match a stronger test.
-                if (!String.IsNullOrEmpty(lastDll) && String.Equals(d.dll, lastDll, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
-                if (!String.IsNullOrEmpty(lastKey) && String.Equals(d.key, lastKey, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
-                if (!String.IsNullOrEmpty(lastFile) && String.Equals(Path.GetFileName(d.dll), lastFile, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
-                if (!String.IsNullOrEmpty(lastName) && String.Equals(d.name, lastName, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
-                if (!String.IsNullOrEmpty(lastName) && !String.IsNullOrEmpty(d.name) && d.name.IndexOf(lastName, StringComparison.OrdinalIgnoreCase) >= 0) { found = i; break; }
+                if (!String.IsNullOrEmpty(lastDll) && String.Equals(device.dll, lastDll, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
+                if (!String.IsNullOrEmpty(lastKey) && String.Equals(device.key, lastKey, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
+                if (!String.IsNullOrEmpty(lastFile) && String.Equals(Path.GetFileName(device.dll), lastFile, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
+                if (!String.IsNullOrEmpty(lastName) && String.Equals(device.name, lastName, StringComparison.OrdinalIgnoreCase)) { found = i; break; }
+                if (!String.IsNullOrEmpty(lastName) && !String.IsNullOrEmpty(device.name) && device.name.IndexOf(lastName, StringComparison.OrdinalIgnoreCase) >= 0) { found = i; break; }
             }
             // With no match, index 0 is selected whatever kind of entry sits there.
             _deviceCombo.SelectedIndex = found < 0 ? 0 : found;
         }
-        private static string FormatLines(LineInfo l)
+        private static string FormatLines(LineInfo lineInfo)
         {
             // A null LineInfo gives an empty string, and a LineInfo with no flags set gives one
             // too. Flags appear in the fixed order ISO1, ISO2, CAN, RS232, for example "ISO1,
             // CAN".
-            if (l == null) return "";
-            List<string> a = new List<string>();
-            if (l.iso1) a.Add("ISO1");
-            if (l.iso2) a.Add("ISO2");
-            if (l.can) a.Add("CAN");
-            if (l.rs232) a.Add("RS232");
-            return String.Join(", ", a.ToArray());
+            if (lineInfo == null) return "";
+            List<string> names = new List<string>();
+            if (lineInfo.iso1) names.Add("ISO1");
+            if (lineInfo.iso2) names.Add("ISO2");
+            if (lineInfo.can) names.Add("CAN");
+            if (lineInfo.rs232) names.Add("RS232");
+            return String.Join(", ", names.ToArray());
         }
 
         private void RecordExecutionReportEvent(string type, string name, string txHex, string rxHex, bool accepted, string details)
@@ -264,9 +264,9 @@ namespace JallaLix
                 return;
             }
 
-            System.Collections.IEnumerable en = rxObj as System.Collections.IEnumerable;
-            if (en == null) return;
-            foreach (object item in en)
+            System.Collections.IEnumerable items = rxObj as System.Collections.IEnumerable;
+            if (items == null) return;
+            foreach (object item in items)
             {
                 Dictionary<string,object> dict = item as Dictionary<string,object>;
                 if (dict != null)
@@ -368,9 +368,9 @@ namespace JallaLix
                 return nativeOk;
             }
 
-            JDeviceInfo d = _deviceCombo.SelectedItem as JDeviceInfo;
+            JDeviceInfo device = _deviceCombo.SelectedItem as JDeviceInfo;
 
-            if (d == null)
+            if (device == null)
             {
                 AppendLog("No J2534 device selected.");
                 return false;
@@ -393,10 +393,10 @@ namespace JallaLix
                 addr = ParseUInt(_currentDefinition.j2534.slowInitAddress, 0x10);
             }
 
-            AppendLog("Check VCI started: " + d.name);
-            AppendLog("DLL: " + d.dll);
+            AppendLog("Check VCI started: " + device.name);
+            AppendLog("DLL: " + device.dll);
 
-            string open = Backend.OpenDll(d.dll);
+            string open = Backend.OpenDll(device.dll);
             AppendLog("PassThruOpen: " + open);
             if (!JsonOk(open))
             {
@@ -425,19 +425,19 @@ namespace JallaLix
             string traffic = Backend.KLineActivityProbe();
             AppendLog("K-line physical TX probe: " + traffic);
 
-            string five = Backend.TryFiveBaud(addr);
-            AppendLog("5-baud init address 0x" + addr.ToString("X2") + ": " + five);
+            string fiveBaud = Backend.TryFiveBaud(addr);
+            AppendLog("5-baud init address 0x" + addr.ToString("X2") + ": " + fiveBaud);
 
             // Check VCI accepts a 5-baud result that only carries "warning". Connect ECU below is
             // stricter and requires "initOk".
-            if (!JsonOk(five) && !JsonBool(five, "warning"))
+            if (!JsonOk(fiveBaud) && !JsonBool(fiveBaud, "warning"))
             {
                 SetStatus("Check VCI failed at 5-baud init. See Log.");
                 // This return leaves _vciConnected true, as it was set after ISO9141 succeeded.
                 return false;
             }
 
-            if (JsonBool(five, "warning") && !JsonBool(five, "initOk"))
+            if (JsonBool(fiveBaud, "warning") && !JsonBool(fiveBaud, "initOk"))
             {
                 _vciConnected = true;
                 UpdateConnectionLights();
@@ -606,9 +606,9 @@ namespace JallaLix
                 return;
             }
 
-            JDeviceInfo d = _deviceCombo.SelectedItem as JDeviceInfo;
+            JDeviceInfo device = _deviceCombo.SelectedItem as JDeviceInfo;
 
-            if (d == null)
+            if (device == null)
             {
                 _vciConnected = false;
                 _ecuConnected = false;
@@ -646,7 +646,7 @@ namespace JallaLix
                 // report/bridge mode must remain passive: no init TX, no read loop, no actuator TX.
                 if (plan.Result == SdxNetConnectResult.MappedInitTxRxAllowed && plan.TxAllowed)
                 {
-                    ConnectSdxNetMappedRealWorld(d, plan);
+                    ConnectSdxNetMappedRealWorld(device, plan);
                     return;
                 }
 
@@ -681,11 +681,11 @@ namespace JallaLix
             // step must come after the definition default is applied.
             addr = GetSelectedIsoRouteSlowInitAddress(addr);
 
-            AppendLog("Connect ECU started: " + d.name);
+            AppendLog("Connect ECU started: " + device.name);
             AppendLog("ISO/KWP init using selected ISO address: " + GetSelectedIsoRouteDisplay() + " / 5-baud init address 0x" + addr.ToString("X2"));
-            AppendLog("DLL: " + d.dll);
+            AppendLog("DLL: " + device.dll);
 
-            string open = Backend.OpenDll(d.dll);
+            string open = Backend.OpenDll(device.dll);
             AppendLog("PassThruOpen: " + open);
             if (!JsonOk(open))
             {
@@ -716,12 +716,12 @@ namespace JallaLix
             string traffic = Backend.KLineActivityProbe();
             AppendLog("K-line physical TX probe: " + traffic);
 
-            string five = Backend.TryFiveBaud(addr);
-            AppendLog("5-baud init address 0x" + addr.ToString("X2") + ": " + five);
+            string fiveBaud = Backend.TryFiveBaud(addr);
+            AppendLog("5-baud init address 0x" + addr.ToString("X2") + ": " + fiveBaud);
 
             // Only an explicit initOk=true unlocks the functions. A bare "warning" that Check VCI
             // accepts is not enough here.
-            if (!JsonBool(five, "initOk"))
+            if (!JsonBool(fiveBaud, "initOk"))
             {
                 // The channel is closed and the route cleared so that a failed init leaves no open
                 // J2534 session behind.
@@ -750,8 +750,8 @@ namespace JallaLix
                 string family = _currentDefinition.protocol == null ? "unknown" : _currentDefinition.protocol.family;
                 string addrText = _currentDefinition.protocol == null ? "" : FormatValue(_currentDefinition.protocol.address);
 
-                string traffic2 = Backend.ProtocolTrafficProbe(family);
-                AppendLog("Protocol traffic probe: " + traffic2);
+                string protocolTraffic = Backend.ProtocolTrafficProbe(family);
+                AppendLog("Protocol traffic probe: " + protocolTraffic);
 
                 CaptureActiveIsoRouteFromSelection();
                 _vciConnected = true;
@@ -761,7 +761,7 @@ namespace JallaLix
                 AddInfoRow("connection", TextEcuInitConfirmed());
                 AddIsoSessionInfoRow(_currentCatalogEcu);
                 AddInfoRow("protocol_engine", family + " / " + TextReadOnly());
-                AddInfoRow("traffic_probe", traffic2);
+                AddInfoRow("traffic_probe", protocolTraffic);
                 if (!String.IsNullOrEmpty(addrText)) AddInfoRow("init_address", addrText);
                 EnsureCurrentConnectionInfoRowsOnTop();
                 UnlockCatalogueAfterEcuConnect("real-vci-definition");

@@ -193,9 +193,8 @@ namespace JallaLix
         {
             try
             {
-                foreach (var rawLine in (pack ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var line in (pack ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    var line = rawLine;
                     var eq = line.IndexOf('=');
                     // Skips lines with no '=' and lines that start with '=', which have no key.
                     if (eq <= 0) continue;

@@ -16,18 +16,18 @@ namespace JallaLix
     /// </summary>
     private void BuildUi()
     {
-      TableLayoutPanel _root = new TableLayoutPanel()
+      TableLayoutPanel rootLayout = new TableLayoutPanel()
       {
         Dock = DockStyle.Fill,
         RowCount = 4,
         ColumnCount = 1,
         Padding = new Padding(24, 12, 24, 6)
       };
-      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 76f));
-      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
-      _root.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
-      _root.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
-      this.Controls.Add(_root);
+      rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 76f));
+      rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 150f));
+      rootLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 26f));
+      this.Controls.Add(rootLayout);
       TableLayoutPanel headerLayout = new TableLayoutPanel();
       headerLayout.Dock = DockStyle.Fill;
       headerLayout.RowCount = 1;
@@ -36,7 +36,7 @@ namespace JallaLix
       headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
       headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 170f));
       headerLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
-      _root.Controls.Add(headerLayout, 0, 0);
+      rootLayout.Controls.Add(headerLayout, 0, 0);
       this._titleLabel = new Label();
       this._titleLabel.Text = AppTitle;
       this._titleLabel.AutoSize = false;
@@ -107,18 +107,17 @@ namespace JallaLix
       this._simulationFaultsButton.VisibleChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
       this._languageCombo.SizeChanged += (s, e) => this.LayoutHeaderLanguageControls(langPanel);
       headerLayout.Controls.Add(langPanel, 2, 0);
-      TableLayoutPanel tableLayoutPanel2 = new TableLayoutPanel();
-      tableLayoutPanel2.Dock = DockStyle.Fill;
-      tableLayoutPanel2.RowCount = 1;
-      tableLayoutPanel2.ColumnCount = 5;
-      tableLayoutPanel2.Padding = new Padding(0, 0, 0, 8);
-      TableLayoutPanel tableLayoutPanel2_1 = tableLayoutPanel2;
-      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
-      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
-      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 390f));
-      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-      tableLayoutPanel2_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260f));
-      _root.Controls.Add(tableLayoutPanel2_1, 0, 1);
+      TableLayoutPanel selectorLayout = new TableLayoutPanel();
+      selectorLayout.Dock = DockStyle.Fill;
+      selectorLayout.RowCount = 1;
+      selectorLayout.ColumnCount = 5;
+      selectorLayout.Padding = new Padding(0, 0, 0, 8);
+      selectorLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 112f));
+      selectorLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 330f));
+      selectorLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 390f));
+      selectorLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      selectorLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 260f));
+      rootLayout.Controls.Add(selectorLayout, 0, 1);
       this._headerLogoHost = new Panel();
       this._headerLogoHost.Dock = DockStyle.Fill;
       this._headerLogoHost.Margin = new Padding(0, 0, 12, 0);
@@ -147,11 +146,11 @@ namespace JallaLix
       this._connectionPanel.Text = "Connection";
       this._connectionPanel.Dock = DockStyle.Fill;
       this._connectionPanel.Margin = new Padding(0);
-      tableLayoutPanel2_1.Controls.Add(this._headerLogoHost, 0, 0);
-      tableLayoutPanel2_1.Controls.Add(this._j2534Panel, 1, 0);
-      tableLayoutPanel2_1.Controls.Add(this._modelPanel, 2, 0);
-      tableLayoutPanel2_1.Controls.Add(this._ecuPanel, 3, 0);
-      tableLayoutPanel2_1.Controls.Add(this._connectionPanel, 4, 0);
+      selectorLayout.Controls.Add(this._headerLogoHost, 0, 0);
+      selectorLayout.Controls.Add(this._j2534Panel, 1, 0);
+      selectorLayout.Controls.Add(this._modelPanel, 2, 0);
+      selectorLayout.Controls.Add(this._ecuPanel, 3, 0);
+      selectorLayout.Controls.Add(this._connectionPanel, 4, 0);
       // The four panels are filled only after they are placed in the table.
       this.BuildJ2534Panel();
       this.BuildModelPanel();
@@ -164,7 +163,7 @@ namespace JallaLix
       bodyLayout.Padding = new Padding(0);
       bodyLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 61f));
       bodyLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 39f));
-      _root.Controls.Add(bodyLayout, 0, 2);
+      rootLayout.Controls.Add(bodyLayout, 0, 2);
       this._sessionPanel = new GroupBox();
       this._sessionPanel.Text = "Main Diagnostics";
       this._sessionPanel.Dock = DockStyle.Fill;
@@ -236,17 +235,16 @@ namespace JallaLix
       this._faultStatusLabel.TextAlign = ContentAlignment.MiddleLeft;
       this._faultStatusLabel.ForeColor = Color.DimGray;
       this._faultStatusLabel.Padding = new Padding(2, 0, 0, 0);
-      TableLayoutPanel tableLayoutPanel5 = new TableLayoutPanel();
-      tableLayoutPanel5.Dock = DockStyle.Fill;
-      tableLayoutPanel5.RowCount = 1;
-      tableLayoutPanel5.ColumnCount = 3;
-      tableLayoutPanel5.Padding = new Padding(0, 4, 0, 4);
-      tableLayoutPanel5.Margin = new Padding(0);
-      TableLayoutPanel tableLayoutPanel5_1 = tableLayoutPanel5;
-      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
-      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-      tableLayoutPanel5_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
-      tableLayoutPanel5_1.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
+      TableLayoutPanel buttonBarLayout = new TableLayoutPanel();
+      buttonBarLayout.Dock = DockStyle.Fill;
+      buttonBarLayout.RowCount = 1;
+      buttonBarLayout.ColumnCount = 3;
+      buttonBarLayout.Padding = new Padding(0, 4, 0, 4);
+      buttonBarLayout.Margin = new Padding(0);
+      buttonBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+      buttonBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+      buttonBarLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50f));
+      buttonBarLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100f));
       FlowLayoutPanel buttonBar = new FlowLayoutPanel();
       buttonBar.AutoSize = true;
       buttonBar.AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -346,8 +344,8 @@ namespace JallaLix
       this._saveReportButton.Click += (s, e) => this.OpenSaveReportChoiceFromButton("Save Report");
       if (this._aiControlButton != null)
         this._aiControlButton.Click += (s, e) => this.OpenAiControlPanel();
-      tableLayoutPanel5.Controls.Add(buttonBar, 1, 0);
-      sessionLayout.Controls.Add(tableLayoutPanel5, 0, 0);
+      buttonBarLayout.Controls.Add(buttonBar, 1, 0);
+      sessionLayout.Controls.Add(buttonBarLayout, 0, 0);
       sessionLayout.Controls.Add(this._faultStatusLabel, 0, 1);
       this._paramGrid = MakeGrid(new string[8]
       {
@@ -394,19 +392,19 @@ namespace JallaLix
       MakeFunctionColumnButtonLike(this._procedureGrid);
       try
       {
-        DataGridViewCheckBoxColumn viewCheckBoxColumn = new DataGridViewCheckBoxColumn();
-        viewCheckBoxColumn.HeaderText = "Select";
-        viewCheckBoxColumn.Name = "Select";
-        viewCheckBoxColumn.Width = 58;
-        viewCheckBoxColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
-        viewCheckBoxColumn.TrueValue = true;
-        viewCheckBoxColumn.FalseValue = false;
-        viewCheckBoxColumn.ThreeState = false;
+        DataGridViewCheckBoxColumn selectCheckColumn = new DataGridViewCheckBoxColumn();
+        selectCheckColumn.HeaderText = "Select";
+        selectCheckColumn.Name = "Select";
+        selectCheckColumn.Width = 58;
+        selectCheckColumn.AutoSizeMode = DataGridViewAutoSizeColumnMode.None;
+        selectCheckColumn.TrueValue = true;
+        selectCheckColumn.FalseValue = false;
+        selectCheckColumn.ThreeState = false;
         // The Select column made by MakeGrid is swapped for a checkbox column at the same index 7,
         // so code that finds it by index or by the name "Select" keeps working. If the swap
         // throws, the catch keeps the column MakeGrid made and the UI still builds.
         this._paramGrid.Columns.RemoveAt(7);
-        this._paramGrid.Columns.Insert(7, viewCheckBoxColumn);
+        this._paramGrid.Columns.Insert(7, selectCheckColumn);
         // Display order is set apart from the column index. Select is shown first on screen but
         // stays at index 7 in the data, so every Columns[n] lookup below still matches the header
         // array.
@@ -679,38 +677,36 @@ namespace JallaLix
       this._printDocument = new System.Drawing.Printing.PrintDocument();
       this._printDocument.DocumentName = "SelsaNex SDx J2534 Report";
       this._printDocument.PrintPage += new System.Drawing.Printing.PrintPageEventHandler(this.PrintDocument_PrintPage);
-      TableLayoutPanel tableLayoutPanel7 = new TableLayoutPanel();
-      tableLayoutPanel7.Dock = DockStyle.Fill;
-      tableLayoutPanel7.RowCount = 1;
-      tableLayoutPanel7.ColumnCount = 4;
-      tableLayoutPanel7.BackColor = this.BackColor;
-      tableLayoutPanel7.Padding = new Padding(0, 0, 0, 0);
-      TableLayoutPanel tableLayoutPanel7_1 = tableLayoutPanel7;
-      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220f));
-      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 300f));
-      tableLayoutPanel7_1.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 104f));
+      TableLayoutPanel statusLayout = new TableLayoutPanel();
+      statusLayout.Dock = DockStyle.Fill;
+      statusLayout.RowCount = 1;
+      statusLayout.ColumnCount = 4;
+      statusLayout.BackColor = this.BackColor;
+      statusLayout.Padding = new Padding(0, 0, 0, 0);
+      statusLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+      statusLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 220f));
+      statusLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 300f));
+      statusLayout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 104f));
       this._statusBox = new TextBox();
       this._statusBox.Dock = DockStyle.Fill;
       this._statusBox.BorderStyle = BorderStyle.None;
       this._statusBox.ReadOnly = true;
       this._statusBox.Text = "Ready";
       this._statusBox.BackColor = this.BackColor;
-      tableLayoutPanel7_1.Controls.Add(this._statusBox, 0, 0);
+      statusLayout.Controls.Add(this._statusBox, 0, 0);
       this._modeSwitchProgress = new ProgressBar();
       this._modeSwitchProgress.Dock = DockStyle.Fill;
       this._modeSwitchProgress.Style = ProgressBarStyle.Marquee;
       this._modeSwitchProgress.MarqueeAnimationSpeed = 28;
       this._modeSwitchProgress.Visible = false;
       this._modeSwitchProgress.Margin = new Padding(6, 5, 10, 5);
-      tableLayoutPanel7_1.Controls.Add(this._modeSwitchProgress, 1, 0);
-      FlowLayoutPanel flowLayoutPanel4 = new FlowLayoutPanel();
-      flowLayoutPanel4.Dock = DockStyle.Fill;
-      flowLayoutPanel4.FlowDirection = FlowDirection.LeftToRight;
-      flowLayoutPanel4.WrapContents = false;
-      flowLayoutPanel4.Padding = new Padding(4, 0, 0, 0);
-      flowLayoutPanel4.Margin = new Padding(0);
-      FlowLayoutPanel flowLayoutPanel5 = flowLayoutPanel4;
+      statusLayout.Controls.Add(this._modeSwitchProgress, 1, 0);
+      FlowLayoutPanel actionStatusPanel = new FlowLayoutPanel();
+      actionStatusPanel.Dock = DockStyle.Fill;
+      actionStatusPanel.FlowDirection = FlowDirection.LeftToRight;
+      actionStatusPanel.WrapContents = false;
+      actionStatusPanel.Padding = new Padding(4, 0, 0, 0);
+      actionStatusPanel.Margin = new Padding(0);
       this._actionDot = MakeConnectionDot();
       this._actionLabel = new Label();
       this._actionLabel.Text = "Action idle";
@@ -720,27 +716,26 @@ namespace JallaLix
       this._actionLabel.Margin = new Padding(0, 2, 0, 0);
       this._actionLabel.TextAlign = ContentAlignment.MiddleLeft;
       this._actionLabel.ForeColor = Color.DimGray;
-      flowLayoutPanel5.Controls.Add(this._actionDot);
-      flowLayoutPanel5.Controls.Add(this._actionLabel);
-      tableLayoutPanel7_1.Controls.Add(flowLayoutPanel5, 2, 0);
-      FlowLayoutPanel flowLayoutPanel6 = new FlowLayoutPanel();
-      flowLayoutPanel6.Dock = DockStyle.Fill;
-      flowLayoutPanel6.FlowDirection = FlowDirection.LeftToRight;
-      flowLayoutPanel6.WrapContents = false;
-      flowLayoutPanel6.Padding = new Padding(18, 0, 0, 0);
-      flowLayoutPanel6.Margin = new Padding(0);
-      FlowLayoutPanel flowLayoutPanel7 = flowLayoutPanel6;
+      actionStatusPanel.Controls.Add(this._actionDot);
+      actionStatusPanel.Controls.Add(this._actionLabel);
+      statusLayout.Controls.Add(actionStatusPanel, 2, 0);
+      FlowLayoutPanel lightsPanel = new FlowLayoutPanel();
+      lightsPanel.Dock = DockStyle.Fill;
+      lightsPanel.FlowDirection = FlowDirection.LeftToRight;
+      lightsPanel.WrapContents = false;
+      lightsPanel.Padding = new Padding(18, 0, 0, 0);
+      lightsPanel.Margin = new Padding(0);
       this._redDot = MakeConnectionDot();
       this._yellowDot = MakeConnectionDot();
       this._greenDot = MakeConnectionDot();
       this._greenDot.Cursor = Cursors.Hand;
       // Clicking the green light also switches dark mode.
       this._greenDot.Click += (s, e) => this.ToggleDarkModeFromGreenLightSecret();
-      flowLayoutPanel7.Controls.Add(this._redDot);
-      flowLayoutPanel7.Controls.Add(this._yellowDot);
-      flowLayoutPanel7.Controls.Add(this._greenDot);
-      tableLayoutPanel7_1.Controls.Add(flowLayoutPanel7, 3, 0);
-      _root.Controls.Add(tableLayoutPanel7_1, 0, 3);
+      lightsPanel.Controls.Add(this._redDot);
+      lightsPanel.Controls.Add(this._yellowDot);
+      lightsPanel.Controls.Add(this._greenDot);
+      statusLayout.Controls.Add(lightsPanel, 3, 0);
+      rootLayout.Controls.Add(statusLayout, 0, 3);
       // The lights and action status are set only after every dot exists. ApplyLanguage runs last
       // so it can reach every control built above.
       this.UpdateConnectionLights();

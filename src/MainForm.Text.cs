@@ -13,11 +13,6 @@ namespace JallaLix
         // Windows-1252 characters for the bytes 0x80-0x9F; the five unassigned bytes stand for themselves.
         private const string Cp1252High = "\u20AC\u0081\u201A\u0192\u201E\u2026\u2020\u2021\u02C6\u2030\u0160\u2039\u0152\u008D\u017D\u008F\u0090\u2018\u2019\u201C\u201D\u2022\u2013\u2014\u02DC\u2122\u0161\u203A\u0153\u009D\u017E\u0178";
 
-        private Func<CycleDef, bool> ia;
-        private Func<CycleDef, bool> ib;
-        private Func<ActuatorDef, bool> ic;
-        private Func<ActuatorDef, bool> ie;
-
         /// <summary>
         /// Text clean-up used everywhere: null gives "", UTF-8 text that was read as Windows-1252
         /// (once or more) is restored, control characters other than line breaks and tabs are

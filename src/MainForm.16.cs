@@ -543,7 +543,7 @@ namespace JallaLix
                     // Menu navigation and save-confirmation tokens are not sent as procedure
                     // answers. Only real answers go through the TX/RX path.
                     if (!IsProcedureMenuOptionToken(actionValue) && !IsProcedureSaveConfirmationToken(actionValue))
-                        ExecuteProcedureSelectionTxRxForBuild321G(plan, row, clean, actionValue, "procedure-answer");
+                        ExecuteProcedureSelectionTxRx(plan, row, clean, actionValue, "procedure-answer");
                     // An EXIT menu option ends the procedure early, and the run still returns
                     // true.
                     if (IsProcedureExitMenuOption(actionValue)) { AppendLog("Procedure menu closed by EXIT selection: " + (plan.Name ?? string.Empty)); break; }

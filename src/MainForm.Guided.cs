@@ -466,7 +466,7 @@ namespace JallaLix
                     // A cancelled edit returns to the menu.
                     if (!ShowEcuPageEditValueDialog(title, prompt, out fields, out edits)) continue;
                     RecordProcedureCommandSelection(plan, row, fields, edits, false);
-                    ExecuteProcedureSelectionTxRxForBuild321G(plan, row, fields, edits, "ecu-page-change");
+                    ExecuteProcedureSelectionTxRx(plan, row, fields, edits, "ecu-page-change");
                     continue;
                 }
                 if (!ConfirmAndRecordMenuCommandIfNeeded(plan, row, prompt, selected, value)) return false;
@@ -476,7 +476,7 @@ namespace JallaLix
                     continue;
                 }
                 if (!IsProcedureMenuOptionToken(value) && !IsProcedureSaveConfirmationToken(value))
-                    ExecuteProcedureSelectionTxRxForBuild321G(plan, row, selected, value, "ecu-page-menu");
+                    ExecuteProcedureSelectionTxRx(plan, row, selected, value, "ecu-page-menu");
             }
         }
 
@@ -511,7 +511,7 @@ namespace JallaLix
             if (!ShowChoiceContinueCancelDialog(TextProcedurePromptTitle(plan), TranslateProcedurePromptText(prompt), confirmations, out selected)) return false;
             if (string.IsNullOrWhiteSpace(selected)) return true;
             RecordProcedureCommandSelection(plan, row, selected, selected, false);
-            ExecuteProcedureSelectionTxRxForBuild321G(plan, row, selected, selected, "save-confirmation");
+            ExecuteProcedureSelectionTxRx(plan, row, selected, selected, "save-confirmation");
             return true;
         }
 
@@ -530,7 +530,7 @@ namespace JallaLix
         /// Sends the chosen answer: a simulation line, or the safe-function request carrying the
         /// selection to the backend.
         /// </summary>
-        private void ExecuteProcedureSelectionTxRxForBuild321G(SafeFunctionPlan plan, DataGridViewRow row, string display, string value, string source)
+        private void ExecuteProcedureSelectionTxRx(SafeFunctionPlan plan, DataGridViewRow row, string display, string value, string source)
         {
             string command = CleanText(value).Trim();
             if (string.IsNullOrWhiteSpace(command)) command = CleanText(display).Trim();

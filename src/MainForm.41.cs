@@ -11,9 +11,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using JallaLix;
-using PrirozaZip = System.IO.Compression.ZipFile;
-using PrirozaZipEntry = System.IO.Compression.ZipArchiveEntry;
-using PrirozaZipMode = System.IO.Compression.ZipArchiveMode;
 using System.Windows.Forms;
 using System.Security.Principal;
 namespace JallaLix

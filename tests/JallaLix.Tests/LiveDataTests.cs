@@ -52,6 +52,11 @@ namespace JallaLix.Tests
                 Assert.Equal(value, double.Parse(Convert.ToString(row.Cells[3].Value), CultureInfo.InvariantCulture), 3);
                 Assert.Equal(value, double.Parse(Convert.ToString(row.Cells[4].Value), CultureInfo.InvariantCulture), 3);
             }
+
+            // A Japanese name is translated as a whole phrase before its single words.
+            _app.Choose("_languageCombo", "日本語");
+            _app.Click("_readParamsButton");
+            Assert.Contains("冷却水温度", App.Column(Grid, 0));
         }
 
         [Fact]

@@ -21,14 +21,12 @@ namespace JallaLix
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             };
 
-            rep(@"\bSTEP\b", "ステップ");
             rep(@"\bCONNECTION\b", "接続");
             rep(@"\bCHECK THIS STEP\b", "このステップを確認");
             rep(@"\bANSWER CHOICES\b", "回答選択");
             rep(@"\bFAULT REFERENCE\b", "故障参照");
             rep(@"\bFAULT GUIDE\b", "故障ガイド");
             rep(@"\bECU / WORKSHOP GUIDE\b", "ECU / ワークショップガイド");
-            rep(@"\bRESULT\b", "結果");
 
             rep("Check battery voltage", "バッテリー電圧確認");
             rep("Check ECU supply and ground", "ECU電源とアース確認");
@@ -109,7 +107,6 @@ namespace JallaLix
             rep("Answer", "回答");
             rep("OK", "OK");
             rep("Not OK - likely cause found", "NG - 原因候補を検出");
-            rep("Not OK", "NG");
             rep("SHOW LIVE", "ライブ表示");
             rep("MANUAL CHECK", "手動確認");
             rep("IMPORT ACTIONS", "アクション読込");
@@ -177,11 +174,15 @@ namespace JallaLix
                 "Follow the checklist",
                 "チェックリストに従ってください");
 
-            rep("Opening faults page", "故障ページを開いています");
             rep("Opening faults page complete", "故障ページを開きました");
+            rep("Opening faults page", "故障ページを開いています");
             rep("Main Diagnostics complete", "メイン診断完了");
             rep("Select an ECU-specific", "ECU固有の");
             rep("guided procedure", "ガイド手順");
+
+            rep("Not OK", "NG");
+            rep(@"\bSTEP\b", "ステップ");
+            rep(@"\bRESULT\b", "結果");
 
             return r;
         }

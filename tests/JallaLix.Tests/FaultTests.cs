@@ -124,6 +124,14 @@ namespace JallaLix.Tests
                 Assert.Contains("Check the sensor connector for corrosion.", app.Dialogs[0]);
                 Assert.Contains("STEP 2/7: Check ECU supply and ground", app.Dialogs[1]);
                 Assert.Contains("Fault Finding OK: Check battery voltage / P0335 / OK - Continue to the next guided check", app.Log);
+
+                // In Japanese the step's whole phrases are translated, not their single words.
+                app.Choose("_languageCombo", "日本語");
+                app.Click("_openHelpButton");
+                string japanese = app.Dialogs[app.Dialogs.Count - 1];
+                Assert.Contains("このステップを確認", japanese);
+                Assert.Contains("このステップで原因が見つかった場合はNGを選択してください。", japanese);
+                Assert.Contains("現在の結果: -", japanese);
             }
         }
 

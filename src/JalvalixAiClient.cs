@@ -130,7 +130,7 @@ namespace JallaLix
             try
             {
                 string input = BuildInput(userPrompt, systemPrefix, reportMode);
-                AiCallResult result = CallDirectOpenAi(input);
+                AiCallResult result = JalvalixAiConfig.IsBackendProxy ? CallBackendProxy(input, apiRoute, reportMode) : CallDirectOpenAi(input);
 
                 // The output guard runs before the timing is taken, so ResponseMs includes the
                 // guard time.
@@ -175,11 +175,11 @@ namespace JallaLix
 
             try
             {
-                // A blank payload is sent as "{}", so the model always gets a JSON document to
-                // analyze.
+                // A blank payload is sent as "{}", so the backend's report route always gets a
+                // JSON document to analyze.
                 string report = (!string.IsNullOrWhiteSpace(jsonPayload) ? jsonPayload : "{}");
                 string wrapped = "Analyze this diagnostic JSON. Respond with operator-facing fault codes, descriptions, next steps. No developer internals.\r\n\r\n" + report;
-                AiCallResult result = CallDirectOpenAi(wrapped);
+                AiCallResult result = CallBackendProxy(wrapped, "upload_report", true);
                 int ms = (int)Math.Max(0, (DateTime.UtcNow - started).TotalMilliseconds);
                 result.ResponseMs = ms;
                 if (result.Ok)

@@ -67,6 +67,17 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void BackendProxyModeAsksTheBackendRouteWithoutALocalKey()
+        {
+            using (var env = new AiEnv(true, false, "Mode=BackendProxy", "Endpoint={url}", "UploadToken=" + AiEnv.Token))
+            using (var panel = new PanelDriver(string.Empty))
+            {
+                panel.Data = "model=C200\necu=ME97\nvin=WDD2050461A123456\nfaults=P0171 System too lean";
+                Assert.Contains("fault-guide for explain_fault: P0171.", panel.Click("_explainFaultButton"));
+            }
+        }
+
+        [Fact]
         public void UploadWithTheBackendDownGivesOfflineGuidanceAndStillWritesHistory()
         {
             using (var env = new AiEnv(false, false, "Mode=BackendProxy", "Endpoint={url}"))

@@ -244,9 +244,9 @@ private void StartWsdc32BridgeHost()
         psi.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
         psi.RedirectStandardOutput = true;
         psi.RedirectStandardError = true;
-        // Stdin is redirected only in plain simulate mode. SendWsdc32SimulateCommand and the EXIT
-        // line in StopWsdc32BridgeHost both check this flag and do nothing without it.
-        psi.RedirectStandardInput = simulateMode;
+        // Stdin is redirected in both simulate modes. SendWsdc32SimulateCommand and the EXIT line
+        // in StopWsdc32BridgeHost both check this flag and do nothing without it.
+        psi.RedirectStandardInput = _wsdc32SimulateMode;
         _wsdc32BridgeProcess = new Process();
 _wsdc32BridgeProcess.StartInfo = psi;
         _wsdc32BridgeProcess.EnableRaisingEvents = true;

@@ -103,6 +103,36 @@ namespace JallaLix.Tests
         }
 
         [Fact]
+        public void WithTheBridgeHostBesideTheExeASimulatedCycleGetsTheHostsSyntheticReply()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KSDx_WSDC32_Bridge.exe");
+            using (Process mcs = Process.Start(new ProcessStartInfo("mcs", "-out:\"" + exe + "\" \"" + Path.Combine(TestPaths.RepoRoot, "stubs", "bridge", "KSDx_WSDC32_Bridge.cs") + "\"") { UseShellExecute = false }))
+            {
+                mcs.WaitForExit();
+                Assert.Equal(0, mcs.ExitCode);
+            }
+            try
+            {
+                using (App app = Start(true))
+                {
+                    DataGridView actuators, cycles;
+                    OpenActions(app, "Engine Demo", out actuators, out cycles);
+                    Assert.Contains("Started Backend Host: " + exe + " --mode \"live-forward-sim\"", app.Log);
+                    Answer(app, "Continue", "Continue", "Continue", "OK");
+                    App.ClickCell(cycles, 0, cycles.Columns["Run"].Index);
+
+                    const string reply = "Simulation test reply received for cycle: Idle speed test / TX=3E / RX=7E";
+                    for (int i = 0; i < 50 && !app.Log.Contains(reply); i++) System.Threading.Thread.Sleep(100);
+                    Assert.Contains(reply, app.Log);
+                }
+            }
+            finally
+            {
+                File.Delete(exe);
+            }
+        }
+
+        [Fact]
         public void RunAgainstTheStandInSendsStartAndStopFramesAndFinalizesAnUnsentCommand()
         {
             using (App app = Start(true))
